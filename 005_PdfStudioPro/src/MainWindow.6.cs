@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace PdfStudioPro;
+
+public partial class MainWindow : Window
+{
+}

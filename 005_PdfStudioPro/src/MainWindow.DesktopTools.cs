@@ -1,0 +1,5 @@
+namespace PdfStudioPro;
+
+public partial class MainWindow
+{
+}

@@ -1,0 +1,248 @@
+using System.IO.Compression;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Xml;
+using System.Xml.Linq;
+using CydeVan;
+using CydeVan.Text;
+
+namespace PdfStudioPro;
+
+static partial class OfficeExports
+{
+    static void Word(string source,ZipArchive zip,CancellationToken cancellation)
+    {
+        using var document = PdfDocument.Open(source);
+        var recognizer = new ImageRecognition();
+        var body = new XElement(W + "body");
+        var links = new List<(string Id, string Type, string Target)> {
+            ("rIdNumbering", "numbering", "numbering.xml")
+        };
+        var numbering = new WordLists();
+        int imageId = 0;
+        for (int index = 0; index < document.PageCount; index++)
+        {
+            cancellation.ThrowIfCancellationRequested();
+            var page = document.GetPage(index + 1);
+            var physical = PageSize(page);
+            // The longer page side is capped at 1584 units. For example, a 3168×2448 page gets
+            // shrink 0.5 and becomes 1584×1224. Smaller pages keep scale 1.
+            var shrink = Math.Min(1, 1584 / Math.Max(physical.Width, physical.Height));
+            var size = new Size(physical.Width * shrink, physical.Height * shrink);
+            var geometry = PdfLayoutAnalyzer.Analyze(page, new TextExtractionOptions { IncludeHiddenLayers = false });
+            var whole = new Rect(0, 0, 1, 1);
+            var pieces = new List<WordPiece>();
+            var glyphs = PdfEngine.ReadGlyphs(source, index);
+            bool hasHiddenText = glyphs.Any(glyph => glyph.Invisible);
+            var blocks = geometry.Blocks.Select(block =>
+                {
+                    // Block bounds are normalized to 0–1 page fractions and clipped to the page,
+                    // so all later thresholds are page-relative.
+                    var area = new Rect(block.Bounds.Left / physical.Width, block.Bounds.Top / physical.Height,
+                        block.Bounds.Width / physical.Width, block.Bounds.Height / physical.Height);
+                    area.Intersect(whole);
+                    return (block, area);
+                })
+                .Where(item => !item.area.IsEmpty && !string.IsNullOrWhiteSpace(item.block.Text) &&
+                    item.block.Text.Length > 0).ToArray();
+            BitmapSource? raster = null;
+            Color? HighlightColor(int highlightIndex)
+            {
+                if (highlightIndex < 0)
+                    return null;
+                // Rendering happens at most once per page and is shared with PageRaster, and only
+                // when a highlight or a raster fallback actually needs it.
+                raster ??= PdfEngine.RenderPage(source, null, index, 220, false);
+                int width = raster.PixelWidth, height = raster.PixelHeight;
+                var pixels = new byte[width * height * 4];
+                raster.CopyPixels(pixels, width * 4, 0);
+                var high = PageHighlights.Impl(pixels, width, height);
+                return highlightIndex < high.Length ? high[highlightIndex].Color : null;
+            }
+            BitmapSource PageRaster()
+            {
+                raster ??= PdfEngine.RenderPage(source, null, index, 220, false);
+                var image = new WriteableBitmap(raster);
+                image.Freeze();
+                return image;
+            }
+            var ink = new WordInk(PdfEngine.ReadHighlights(source, null, index,
+                highlightIndex =>
+                {
+                    return HighlightColor(highlightIndex);
+                }),
+                () =>
+                {
+                    return PdfEngine.ReadGlyphs(source, index);
+                },
+                PageRaster);
+            // A page counts as Latin when ASCII letters outnumber letters above U+024F, which lies
+            // beyond Latin Extended-B.
+            var latinPage = blocks.Sum(item => item.block.Text.Count(c => c is >= 'a' and <= 'z' or >= 'A' and <= 'Z')) >
+                blocks.Sum(item => item.block.Text.Count(c => char.IsLetter(c) && c > 0x024F));
+            var tables = NativeTables(page, blocks.Select(item => item.block).ToArray(), physical).Where(table =>
+                table.Cells.Any(cell => cell.Text.Length > 0)).ToList();
+            foreach (var table in tables) pieces.Add(new WordPiece(table.Area,
+                _ => TableXml(table, ink, latinPage, image => EmbeddedImage(imageId++, image)), false, false));
+            foreach (var item in blocks)
+            {
+                var block = item.block;
+                var area = item.area;
+                // Blocks overlapping a detected table are skipped so their text is not emitted
+                // twice.
+                if (block.Table is not null || string.IsNullOrWhiteSpace(block.Text) || tables.Any(table => table.Area.IntersectsWith(area))) continue;
+                pieces.Add(new WordPiece(area,
+                    fragment => ParagraphXml(block, fragment, ink, latinPage),
+                    block.Kind is LayoutBlockKind.Figure or LayoutBlockKind.Formula));
+            }
+            var nativeWords = blocks.Where(item => item.block.Table is null)
+                .SelectMany(item => WordBoxes(item.block.Text).Select(text => (
+                    WordBoundingBox(item.block, text, item.area, physical), Key(text))))
+                .Where(item => item.Item2.Count > 0 && !item.Item1.IsEmpty).ToArray();
+            var images = PdfEngine.ReadImages(source, null, index, true, true);
+            bool scanPage = blocks.Length == 0;
+            foreach (var image in images)
+            {
+                cancellation.ThrowIfCancellationRequested();
+                BitmapSource crop;
+                try { crop = PdfEngine.CopyImage(source, null, index, image, false, false); }
+                catch (InvalidOperationException) { crop = CropBitmap(PageRaster(), image.Bounds); }
+                AddImage(crop, image.Bounds);
+            }
+            // A page with no text or table pieces still produces its full-page image.
+            if (pieces.Count == 0) AddImage(PageRaster(), whole);
+            // Margins follow the outermost content but are clamped to fixed page fractions, so a
+            // stray mark near the edge cannot collapse or widen the Word margins. The defaults
+            // apply when there are no pieces.
+            var contentLeft = Math.Clamp(pieces.Select(piece => piece.Area.Left).DefaultIfEmpty(.065).Min(), .045, .12);
+            var contentRight = Math.Clamp(pieces.Select(piece => piece.Area.Right).DefaultIfEmpty(.935).Max(), .88, .955);
+            var contentTop = Math.Clamp(pieces.Select(piece => piece.Area.Top).DefaultIfEmpty(.055).Min(), .038, .115);
+            var contentBottom = Math.Clamp(pieces.Select(piece => piece.Area.Bottom).DefaultIfEmpty(.95).Max(), .885, .963);
+            // Scanned pages use wider clamp ranges and small padding, because scan content often
+            // runs closer to the paper edge.
+            if (scanPage && pieces.Any(piece => piece.Scan))
+            {
+                contentLeft = Math.Clamp(pieces.Min(piece => piece.Area.Left), .012, .18);
+                contentRight = Math.Clamp(pieces.Max(piece => piece.Area.Right) + .014, .84, .991);
+                contentTop = Math.Clamp(pieces.Min(piece => piece.Area.Top) - .009, .010, .38);
+                contentBottom = Math.Clamp(pieces.Max(piece => piece.Area.Bottom) + .025, .880, .991);
+            }
+            var contentRegion = new Rect(contentLeft, contentTop, contentRight - contentLeft, contentBottom - contentTop);
+            WordColumns? pageColumns = DetectWordColumns(pieces, contentRegion, scanPage);
+            var wordLayoutSections = new List<(WordPiece[] Pieces, WordColumns? Columns)>();
+            if (pageColumns is not null)
+            {
+                // Header and footer pieces outside the column band are split into single-column
+                // sections before and after the column section. The 0.006 and 0.055 tolerances
+                // must match the filter on the middle section, or pieces would be lost or
+                // duplicated.
+                var header = pieces.Where(piece => piece.Area.Bottom < contentRegion.Top + .006).ToArray();
+                var footer = pieces.Where(piece => piece.Area.Top > contentRegion.Bottom - .055).ToArray();
+                if (header.Length > 0) wordLayoutSections.Add((header, null));
+                wordLayoutSections.Add((pieces.Where(piece => piece.Area.Top >= contentRegion.Top + .006 &&
+                    piece.Area.Bottom <= contentRegion.Bottom - .055).ToArray(), pageColumns));
+                if (footer.Length > 0) wordLayoutSections.Add((footer, null));
+            }
+            else wordLayoutSections.Add((pieces.ToArray(), null));
+            for (int wordSection = 0; wordSection < wordLayoutSections.Count; wordSection++)
+            {
+                var layoutSection = wordLayoutSections[wordSection];
+                var two = layoutSection.Columns;
+                if (two is not null)
+                {
+                    double leftEnd = two.Split - two.Gap / 2, rightStart = two.Split + two.Gap / 2;
+                    var left = new Rect(contentRegion.Left, contentRegion.Top, leftEnd - contentRegion.Left, contentRegion.Height);
+                    var right = new Rect(rightStart, contentRegion.Top, contentRegion.Right - rightStart, contentRegion.Height);
+                    // On scans the vertical space between the previous section and the column top
+                    // is reproduced, in shrunk page units minus 8. It is emitted at the head of
+                    // each column so both start level.
+                    double flowGap = scanPage && wordSection > 0
+                        ? Math.Max(0, (two.Top - wordLayoutSections[wordSection - 1].Pieces.Max(piece => piece.Area.Bottom)
+                        ) * size.Height - 8) : 0;
+                    if (flowGap > 3) body.Add(ScanWordSpacer(flowGap));
+                    AddColumn(layoutSection.Pieces.Where(piece => piece.Area.Left + piece.Area.Width / 2 < two.Split),
+                        left, two.Top);
+                    // A column break ends the left column's content. Pieces are assigned by their
+                    // horizontal centre, so every piece lands in exactly one column.
+                    body.Add(new XElement(W + "p", new XElement(W + "pPr", WordSpacing(1)),
+                        new XElement(W + "r", new XElement(W + "br", WA("type", "column")))));
+                    if (flowGap > 3) body.Add(ScanWordSpacer(flowGap));
+                    AddColumn(layoutSection.Pieces.Where(piece => piece.Area.Left + piece.Area.Width / 2 >= two.Split),
+                        right, two.Top);
+                }
+                else AddColumn(layoutSection.Pieces, contentRegion,
+                    wordSection == 0 ? contentRegion.Top : pageColumns?.Bottom ?? contentRegion.Top);
+                var flowingSection = FlowWordSection(size, contentRegion, wordSection == 0, layoutSection.Columns);
+                // The PDF page size is supplied in every section's `w:sectPr`.  Only the final section may be
+                // the document's final root-level element; middle flow sections are paragraphs containing a
+                // section break, so additional body elements continue to parse as valid Word content.
+                if (index + 1 == document.PageCount && wordSection + 1 == wordLayoutSections.Count)
+                    body.Add(flowingSection);
+                else body.Add(new XElement(W + "p", new XElement(W + "pPr", WordSpacing(1), flowingSection)));
+            }
+        }
+        AddTypes(zip, new[] {
+            ("word/document.xml", "application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml"),
+            ("word/numbering.xml", "application/vnd.openxmlformats-officedocument.wordprocessingml.numbering+xml")
+        }, true);
+        AddRels(zip, "_rels/.rels", ("rId1", "officeDocument", "word/document.xml"));
+        Xml(zip, "word/document.xml", new XElement(W + "document", new XAttribute(XNamespace.Xmlns + "w", W), body));
+        Xml(zip, "word/numbering.xml", numbering.Xml());
+        AddRels(zip, "word/_rels/document.xml.rels", links);
+    }
+
+    static WordColumns? DetectWordColumns(List<WordPiece> pieces, Rect region, bool scan = false)
+    {
+        // Pieces wider than 55% of the region (60% on scans) are taken as spanning both columns
+        // and are never candidates.
+        var candidates = pieces.Where(piece => piece.Area.IntersectsWith(region) &&
+            piece.Area.Width < region.Width * (scan ? .6 : .55)).ToArray();
+        if (candidates.Length < 2) return null;
+        WordColumns? best = null;
+        int bestCount = 0;
+        // Candidate split lines are tried every 0.015 of page width across the middle 32%–68% of
+        // the region; a split is kept only if it beats the best so far.
+        for (double x = region.Left + region.Width * .32; x <= region.Left + region.Width * .68; x += .015)
+        {
+            var left = candidates.Where(piece => piece.Area.Right <= x).ToArray();
+            var right = candidates.Where(piece => piece.Area.Left >= x).ToArray();
+            if (left.Length == 0 || right.Length == 0) continue;
+            if (scan && (!left.Any(piece => piece.Scan) || !right.Any(piece => piece.Scan))) continue;
+            // On scanned pages, a non-scan piece counts toward a column body only if it sits level
+            // with something on the other side. This stops stray labels from stretching the column
+            // band.
+            var leftBody = scan ? left.Where(piece => piece.Scan || right.Any(other =>
+                other.Area.Top < piece.Area.Bottom && other.Area.Bottom > piece.Area.Top)).ToArray() : left;
+            var rightBody = scan ? right.Where(piece => piece.Scan || left.Any(other =>
+                other.Area.Top < piece.Area.Bottom && other.Area.Bottom > piece.Area.Top)).ToArray() : right;
+            if (leftBody.Length == 0 || rightBody.Length == 0) continue;
+            double top = Math.Min(leftBody.Min(piece => piece.Area.Top), rightBody.Min(piece => piece.Area.Top));
+            double bottom = Math.Max(leftBody.Max(piece => piece.Area.Bottom), rightBody.Max(piece => piece.Area.Bottom));
+            // The two sides must share at least 0.055 of page height vertically, and no piece may
+            // straddle the split inside the column band; otherwise text blocks stacked one above
+            // another would read as columns.
+            if (Math.Min(left.Max(piece => piece.Area.Bottom), right.Max(piece => piece.Area.Bottom)) -
+                Math.Max(left.Min(piece => piece.Area.Top), right.Min(piece => piece.Area.Top)) < .055 ||
+                pieces.Any(piece => piece.Area.Left < x && piece.Area.Right > x &&
+                    piece.Area.Top < bottom && piece.Area.Bottom > top)) continue;
+            double end = leftBody.Max(piece => piece.Area.Right), start = rightBody.Min(piece => piece.Area.Left);
+            double gap = Math.Min(.085, start - end);
+            int count = Math.Min(leftBody.Length, rightBody.Length);
+            // Ties never replace an earlier split, so among equally balanced splits the leftmost
+            // one wins. The gap is capped at 0.085 so a wide gutter does not squeeze the Word
+            // columns.
+            if (gap < .014 || count <= bestCount) continue;
+            // Pieces in the 0.08 band just above the columns that already fall cleanly to one side
+            // of the gutter are pulled into the column section, so headings lead their own column.
+            var above = pieces.Where(piece => piece.Area.Bottom <= top && piece.Area.Top >= top - .08).ToArray();
+            if (above.Any(piece => piece.Area.Right <= end) && above.Any(piece => piece.Area.Left >= start) &&
+                above.All(piece => piece.Area.Right <= end || piece.Area.Left >= start))
+                top = above.Min(piece => piece.Area.Top);
+            best = new WordColumns((end + start) / 2, gap, top, bottom);
+            bestCount = count;
+        }
+        return best;
+    }
+}

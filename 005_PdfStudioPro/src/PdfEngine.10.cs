@@ -1,0 +1,84 @@
+using CydeVan;
+using System.Collections.Concurrent;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace PdfStudioPro;
+
+internal static partial class PdfEngine
+{
+    internal sealed partial record PageDecorations
+    {
+        public string Watermark { get => dkz; init => dkz = value; }
+
+        public int WatermarkedPages { get => dla; init => dla = value; }
+
+        /// <summary>
+        /// Null means pages are not numbered; a value gives the page numbering starts on.
+        /// </summary>
+        public int? NumberedFrom { get => dlb; init => dlb = value; }
+
+        public int FirstNumber { get => dlc; init => dlc = value; }
+
+        /// <summary>
+        /// Hand-written deconstructor so positional patterns and tuple assignment still work
+        /// although the properties sit over private fields; the out order is Watermark,
+        /// WatermarkedPages, NumberedFrom, FirstNumber.
+        /// </summary>
+        public void Deconstruct(out string Watermark, out int WatermarkedPages, out int? NumberedFrom, out int FirstNumber)
+        {
+            Watermark = this.Watermark;
+            WatermarkedPages = this.WatermarkedPages;
+            NumberedFrom = this.NumberedFrom;
+            FirstNumber = this.FirstNumber;
+        }
+    }
+
+    /// <summary>
+    /// Readonly record struct, so glyphs compare by value and copies never share mutable state;
+    /// Text and Separator default to empty, not null.
+    /// </summary>
+    internal readonly record struct TextGlyph(
+        Rect Bounds,
+        string Text = "",
+        string Separator = "",
+        bool Movable = false,
+        bool Invisible = false);
+
+    /// <summary>
+    /// Children, ScanRegion and Frame stay null when absent, so callers must check before use.
+    /// </summary>
+    internal record ImageTarget(
+        int Index,
+        Rect Bounds,
+        int[]? Children = null,
+        bool IsIllustration = false,
+        Rect? ScanRegion = null,
+        ImageFrame? Frame = null,
+        bool LineShape = false);
+
+    internal partial record TextTarget(
+        int Index,
+        string Text,
+        Rect Bounds,
+        double Size,
+        string FontName,
+        byte R,
+        byte G,
+        byte B,
+        int[]? Paragraph = null,
+        double LineHeight = 0d,
+        BoxAlignment Alignment = BoxAlignment.Left,
+        string? Block = null,
+        Rect? SavedBox = null,
+        bool Bold = false,
+        bool Italic = false,
+        bool UnmappedText = false,
+        InlineParagraph[]? Rich = null,
+        bool ScanText = false,
+        Rect? Cell = null,
+        TableTarget? Table = null,
+        bool SharedCellText = false,
+        double? Baseline = null,
+        bool OcrRows = false);
+}
