@@ -690,7 +690,7 @@ namespace PDFBulkPassword
             {
                 AddResultLine(
                     resultLines,
-                    "No password found:        " +
+                    "No password found:          " +
                     noPasswordFound);
             }
 
@@ -698,7 +698,7 @@ namespace PDFBulkPassword
             {
                 AddResultLine(
                     resultLines,
-                    "Protected file exists:    " +
+                    "Protected file exists:      " +
                     protectedFileAlreadyExists);
             }
 
