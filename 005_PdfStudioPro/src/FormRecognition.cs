@@ -6,7 +6,7 @@ using System.Windows.Media.Imaging;
 using CydeVan;
 using CydeVan.Content;
 using OpenCvSharp;
-using PdfEngine;
+using static PdfStudioPro.PdfEngine;
 using System.Threading;
 using Rect = System.Windows.Rect;
 using Point = System.Windows.Point;

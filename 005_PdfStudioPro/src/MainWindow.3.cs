@@ -11,8 +11,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using Microsoft.Win32;
-using PdfEngine;
-using PdfStudioPro.Ocr;
+using static PdfStudioPro.PdfEngine;
 using TextBox = System.Windows.Controls.TextBox;
 
 namespace PdfStudioPro;

@@ -36,8 +36,6 @@ namespace PdfStudioPro;
 
 public partial class MainWindow
 {
-    private record StampMenuEntry(PersonalStamp Stamp, ImageSource Preview);
-
     private static StampMenuEntry[] ReadPersonalStamps()
     {
         if (!Directory.Exists(StampDirectory))

@@ -24,9 +24,6 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 using System.Printing;
 using Image = System.Windows.Controls.Image;
-using NAPS2.Images;
-using NAPS2.Images.Wpf;
-using NAPS2.Scan;
 using ComboBox = System.Windows.Controls.ComboBox;
 using DataColumn = System.Data.DataColumn;
 using DataGrid = System.Windows.Controls.DataGrid;
@@ -48,7 +45,6 @@ using Color = System.Windows.Media.Color;
 using Rectangle = System.Windows.Shapes.Rectangle;
 using RectangleGeometry = System.Windows.Media.RectangleGeometry;
 using UserControl = System.Windows.Controls.UserControl;
-using PdfStudioPro.Models;
 
 namespace PdfStudioPro;
 

@@ -1,8 +1,5 @@
 using CydeVan;
 using Microsoft.Win32;
-using NAPS2.Images;
-using NAPS2.Images.Wpf;
-using NAPS2.Scan;
 using System;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;

@@ -14,9 +14,8 @@ using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using CydeVan;
-using ProfessionalPdf;
-using ProfessionalXml;
-using PdfEngine;
+using static PdfStudioPro.ProfessionalPdf;
+using static PdfStudioPro.PdfEngine;
 
 namespace PdfStudioPro;
 

@@ -1,10 +1,9 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
-using ProfessionalPdf;
-using PdfEngine;
+using static PdfStudioPro.ProfessionalPdf;
+using static PdfStudioPro.PdfEngine;
 using PdfStudioPro.Licensing;
-using PdfStudioPro.StudioOffice;
 using WpfRect=System.Windows.Rect;
 using WpfPoint=System.Windows.Point;
 

@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Media.Imaging;
-using ProfessionalPdf;
-using PdfEngine;
+using static PdfStudioPro.ProfessionalPdf;
+using static PdfStudioPro.PdfEngine;
 using WpfRect=System.Windows.Rect;
 
 namespace PdfStudioPro;
@@ -28,8 +28,7 @@ public partial class MainWindow
             PageElementLayer.Children.Clear();
             try
             {
-                // Rendering runs off the UI thread at a fixed 500 for the resolution argument.
-                PageImage rendered=await Task.Run(()=>engine.RenderPage(current.Path,page,current.Info,secret,500,search));
+                PageImage rendered=await RenderCurrentPageAsync(current,page,secret,search);
                 if(version!=renderVersion||closed)return;
                 // Form documents get a writable copy of the bitmap so field values can be drawn
                 // onto it.
@@ -53,7 +52,7 @@ public partial class MainWindow
         // A frozen copy is taken so the bitmap can be read from the background save thread.
         BitmapSource? replacement=draftImageReplacement is{IsFrozen:false}unfrozen?(BitmapSource)unfrozen.GetAsFrozen():draftImageReplacement;
         double angle=draftImageAngle;
-        ImageFrame? editingLine=editingLineShape;
+        bool line=editingLineShape;
         bool stretch=stretchDraftImage;
         if(!remove&&replacement==null)
         {
@@ -66,9 +65,6 @@ public partial class MainWindow
             }
         }
         int page=PageIndex;
-        await Run(UiText.Get("Applicazione della modifica…"),ct=>Task.Run(()=>
-        {
-            engine.SaveImageContent(source.Path,source.Path,page,bounds,remove,ct,target,replacement,angle,editingLine,stretch);
-        },ct),false);
+        await Run(UiText.Get("Applicazione della modifica…"),ct=>UpdateTransformedImageAsync(source,page,target,replacement,line,bounds,angle,stretch,remove),false);
     }
 }

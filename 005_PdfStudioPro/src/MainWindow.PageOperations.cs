@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using NAPS2.Scan;
 using System;
 using System.Collections.Generic;
 using System.IO;

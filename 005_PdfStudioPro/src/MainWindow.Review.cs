@@ -8,13 +8,8 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using PdfEngine;
+using static PdfStudioPro.PdfEngine;
 using System.IO.Compression;
-using NAPS2.Images;
-using NAPS2.Images.Wpf;
-using NAPS2.Scan;
-using NAPS2.Scan.Exceptions;
-using NAPS2.Sdk.Worker;
 
 namespace PdfStudioPro;
 

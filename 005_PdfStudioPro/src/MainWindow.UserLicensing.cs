@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using PdfStudioPro.Licensing;
-using PdfStudioPro.StudioOffice;
 
 namespace PdfStudioPro;
 

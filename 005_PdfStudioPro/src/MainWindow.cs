@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Linq;
-using PdfStudioPro.Localization;
 
 namespace PdfStudioPro;
 

@@ -10,7 +10,6 @@ internal static partial class OfficeExports
 {
     private sealed partial class ExcelStyleCatalog
     {
-        private readonly partial record struct FontStyle(bool Bold, bool Italic, uint? Ink);
         private readonly record struct CellStyle(int Font, int Fill, bool Bordered);
     }
 

@@ -7,8 +7,13 @@ namespace PdfStudioPro;
 
 internal static partial class PdfEngine
 {
-    internal sealed partial record PageDecorations
+    internal sealed partial record PageDecorations(string Watermark, int WatermarkedPages, int? NumberedFrom, int FirstNumber)
     {
+        private string dkz = Watermark;
+        private int dla = WatermarkedPages;
+        private int? dlb = NumberedFrom;
+        private int dlc = FirstNumber;
+
         public string Watermark { get => dkz; init => dkz = value; }
 
         public int WatermarkedPages { get => dla; init => dla = value; }
@@ -56,29 +61,4 @@ internal static partial class PdfEngine
         Rect? ScanRegion = null,
         ImageFrame? Frame = null,
         bool LineShape = false);
-
-    internal partial record TextTarget(
-        int Index,
-        string Text,
-        Rect Bounds,
-        double Size,
-        string FontName,
-        byte R,
-        byte G,
-        byte B,
-        int[]? Paragraph = null,
-        double LineHeight = 0d,
-        BoxAlignment Alignment = BoxAlignment.Left,
-        string? Block = null,
-        Rect? SavedBox = null,
-        bool Bold = false,
-        bool Italic = false,
-        bool UnmappedText = false,
-        InlineParagraph[]? Rich = null,
-        bool ScanText = false,
-        Rect? Cell = null,
-        TableTarget? Table = null,
-        bool SharedCellText = false,
-        double? Baseline = null,
-        bool OcrRows = false);
 }

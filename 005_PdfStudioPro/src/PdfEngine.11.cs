@@ -89,6 +89,6 @@ internal static partial class PdfEngine
     internal sealed record InternalLink(Rect Area, int Target, Point? Position);
 
     private sealed record ScanSource(int Index, Rect Field, BitmapSource Pixels);
-    private sealed record ScanContent(ScanSource Source, ImageRecognition.TextLine[][] Paragraphs,
+    private sealed partial record ScanContent(ScanSource Source, ImageRecognition.TextLine[][] Paragraphs,
         RecognizedTable[] Tables, Rect[] Figures);
 }

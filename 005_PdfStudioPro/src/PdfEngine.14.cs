@@ -477,18 +477,6 @@ internal static partial class PdfEngine
         public TextTarget[] group;
     }
 
-    private struct AnnotationQuad
-    {
-        internal float X1;
-        internal float Y1;
-        internal float X2;
-        internal float Y2;
-        internal float X3;
-        internal float Y3;
-        internal float X4;
-        internal float Y4;
-    }
-
     [StructLayout(LayoutKind.Auto)]
     private struct ImageTargetState
     {
@@ -538,26 +526,4 @@ internal static partial class PdfEngine
         public Page page;
         public nint face;
     }
-    internal enum BoxAlignment
-    {
-        Left,
-        Center,
-        Right,
-    }
-    internal enum PageTextAlignment
-    {
-        Left,
-        Center,
-        Right,
-    }
-    private struct PdfMemoryFile
-    {
-        internal uint Length;
-
-        internal PdfReadBlock Read;
-        internal nint Parameter;
-    }
-
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    private delegate int PdfReadBlock(nint parameter, uint position, nint buffer, uint length);
 }

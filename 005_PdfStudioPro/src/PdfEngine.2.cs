@@ -7,7 +7,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using static Pdfium;
+using static PdfStudioPro.Pdfium;
 
 namespace PdfStudioPro;
 

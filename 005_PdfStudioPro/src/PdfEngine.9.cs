@@ -1,4 +1,3 @@
-using CydeVan.Pdf;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -10,17 +9,6 @@ using SysShapes = System.Windows.Shapes;
 namespace PdfStudioPro;
 internal static partial class PdfEngine
 {
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
-    private static extern nint FPDFPageObj_CreateNewRect(float x, float y, float width, float height);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
-    private static extern int FPDFPath_SetDrawMode(nint path, int fill, int stroke);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
-    private static extern nint FPDFPageObj_AddMark(nint obj, [MarshalAs(UnmanagedType.LPStr)] string name);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
-    private static extern int FPDFPageObjMark_SetStringParam(nint doc, nint obj, nint mark,
-        [MarshalAs(UnmanagedType.LPStr)] string key, [MarshalAs(UnmanagedType.LPStr)] string value);
-    private static readonly object Gate = new();
-    private const string OcrBackgroundMark = "SelneRaOcrBackground";
     internal static void PutTextFlow(string source, string output, int index, BoxText box,
         int? removeObject, TextFlow? flow = null)
     {

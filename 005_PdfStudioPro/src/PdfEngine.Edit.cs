@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using CydeVan.Parsing;
 
 namespace PdfStudioPro;
 

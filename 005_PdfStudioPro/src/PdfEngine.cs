@@ -5,8 +5,6 @@ using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using NAPS2.Images;
-using NAPS2.Images.Wpf;
 
 namespace PdfStudioPro;
 

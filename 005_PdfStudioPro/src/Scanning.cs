@@ -1,9 +1,5 @@
 using System.IO;
 using System.Windows.Media.Imaging;
-using NAPS2.Images;
-using NAPS2.Images.Wpf;
-using NAPS2.Scan;
-using NAPS2.Scan.Internal.Twain;
 
 namespace PdfStudioPro;
 

@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using System.Printing;
 using System.Runtime.InteropServices;
-using PdfEngine;
+using static PdfStudioPro.PdfEngine;
 
 namespace PdfStudioPro;
 
