@@ -74,7 +74,7 @@ internal static class SetupLauncher
         { "Partager les statistiques d’utilisation de l’essai", "Partager le nom du PC et la version de Windows", "Confidentialité" },
         { "Compartir estadísticas de uso de la prueba", "Compartir nombre del PC y versión de Windows", "Aviso de privacidad" } };
     static readonly string SettingsDirectory = Path.Combine(Environment.GetFolderPath(
-        Environment.SpecialFolder.LocalApplicationData), "SelneRa", "PdfStudioPro");
+        Environment.SpecialFolder.LocalApplicationData), "RG-Tech", "PdfStudioPro");
 
     sealed class LanguageWindow : Form
     {
