@@ -291,7 +291,7 @@ namespace PdfStudioPro
                     var revision = new Revision(path, info, page);
                     var optimized = PageText(Count, UiText.Format($"OCR applicato: pagina {page + 1}."),
                         UiText.Get("OCR applicato alla pagina corrente, ottimizzato per lo streaming."));
-                    ApplyAdvancedChange(source, revision, revision.Message + optimized);
+                    ApplyAdvancedChange(source, revision, optimized);
                 }
                 catch
                 {

@@ -383,7 +383,7 @@ public partial class MainWindow
                 // Only the first selected page is previewed, and its adjustment is applied to
                 // every selected page.
                 var bitmap = PdfEngine.RenderForManipulation(current.Path, pages[0], 1_400, cancellation);
-                return new StraightenPreview(bitmap, ScanGeometry.Detect(bitmap));
+                return new StraightenPreview(bitmap, ScanRestoration.Detect(bitmap, cancellation));
             }, cancellation);
         }, protectDraft: false);
         if (preview is null || !PagesEditable || Current?.Path != current.Path)

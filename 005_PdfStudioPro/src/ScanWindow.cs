@@ -14,7 +14,7 @@ namespace PdfStudioPro;
 
 #region Scanner
 
-internal sealed class ScanWindow : Window, IDisposable
+internal sealed partial class ScanWindow : Window, IDisposable
 {
     private enum SideMode { Front, Automatic, Manual }
     private sealed record Option<T>(T Value, string Label)
