@@ -11,7 +11,7 @@ static class NameTree
         public List<(byte[], PdfObject)> result;
     }
 
-    public static List<(byte[] Name, PdfObject Value)> Read(PdfDictionary? root)
+    public static List<(byte[] Key, PdfObject Value)> Read(PdfDictionary? root)
     {
         CollectState state;
         state.result = [];

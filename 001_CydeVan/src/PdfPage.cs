@@ -861,7 +861,7 @@ public sealed class PdfPage : IResourceContainer
         embedParams.Set(PdfName.Get("Size"), data.Length);
         embedParams[PdfName.Get("ModDate")] = new PdfString(PdfDate.Format(DateTimeOffset.Now));
         // CheckSum is the MD5 of the bytes, stored as a hex string.
-        embedParams[PdfName.Get("CheckSum")] = new PdfString(System.Security.Cryptography.MD5.HashData(data), isHex: true);
+        embedParams[PdfName.Get("CheckSum")] = new PdfString(System.Security.Cryptography.MD5.HashData(data), hex: true);
         embedded[PdfName.Get("Params")] = embedParams;
         PdfReference file = Document.AddObject(embedded);
 

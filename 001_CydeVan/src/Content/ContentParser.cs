@@ -61,7 +61,7 @@ public static class ContentParser
 
             switch (lexer.Kind)
             {
-                case TokenKind.ArrayEnd or TokenKind.DictionaryEnd or TokenKind.EndOfFile or TokenKind.Error:
+                case TokenKind.ArrayEnd or TokenKind.DictEnd or TokenKind.Eof:
                     // This break leaves only the switch; the loop carries on with the next token.
                     break; // stray tokens are ignored
                 default:

@@ -198,8 +198,8 @@ internal static class CcittFaxDecoder
         int num = parms?.GetInt(PdfName.Get("K"), 0) ?? 0;
         int num2 = parms?.GetInt(PdfName.Get("Columns"), 1728) ?? 1728;
         int num3 = Math.Max(0, parms?.GetInt(PdfName.Get("Rows"), 0) ?? 0);
-        bool flag = parms?.GetBool(PdfName.Get("EncodedByteAlign"), @default: false) ?? false;
-        bool flag2 = parms?.GetBool(PdfName.Get("BlackIs1"), @default: false) ?? false;
+        bool flag = parms?.GetBool(PdfName.Get("EncodedByteAlign"), defaultValue: false) ?? false;
+        bool flag2 = parms?.GetBool(PdfName.Get("BlackIs1"), defaultValue: false) ?? false;
         if (num2 <= 0 || num2 > 1000000)
         {
             throw new PdfException($"Invalid CCITT /Columns {num2}.");

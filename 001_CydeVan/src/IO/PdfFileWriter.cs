@@ -99,7 +99,7 @@ internal sealed class PdfFileWriter
                 if (obj is PdfStream compressible && compressible.GetFilters().Count == 0
                     && compressible.RawLength > 64 && !IsMetadata(compressible))
                 {
-                    compressible.SetBytes(compressible.RawBytes, flate: true);
+                    compressible.SetBytes(compressible.RawBytes, compress: true);
                 }
             }
         }

@@ -35,7 +35,7 @@ internal sealed class PdfObjectParser
     /// Parse starting from the already-read token; Next() is not called first, as the parent
     /// (array, dictionary) has already read the token.
     /// </summary>
-    public PdfObject? ParseCurrent(int depth)
+    public PdfObject? ParseCurrent(int depth = 0)
     {
         // The limit bounds recursion through nested arrays and dictionaries so hostile input
         // throws a parse error instead of overflowing the stack.
@@ -44,8 +44,8 @@ internal sealed class PdfObjectParser
         {
             TokenKind.Integer => ParseIntegerOrReference(),
             TokenKind.Real => new PdfNumber(Lexer.RealValue),
-            TokenKind.String => new PdfString(Lexer.Bytes, IsHex: false),
-            TokenKind.HexString => new PdfString(Lexer.Bytes, IsHex: true),
+            TokenKind.String => new PdfString(Lexer.Bytes, hex: false),
+            TokenKind.HexString => new PdfString(Lexer.Bytes, hex: true),
             TokenKind.Name => PdfName.Get(Lexer.Text),
             TokenKind.ArrayStart => ParseArray(depth),
             TokenKind.DictStart => ParseDictionary(depth),
