@@ -407,14 +407,8 @@ public partial class MainWindow
         }
 
         await Edit(PageText(pages.Length, "Pagina raddrizzata.", "Pagine raddrizzate."), PageIndex,
-            (output, cancellation) =>
-            {
-                foreach (int page in pages)
-                {
-                    cancellation.ThrowIfCancellationRequested();
-                    PdfEngine.StraightenScan(current.Path, output, page, adjustment, cancellation);
-                }
-            }, selection: pages);
+            (output, cancellation) => PdfEngine.Straighten(current.Path, output, pages, adjustment, cancellation),
+            selection: pages);
     }
 
     async void ScanDocument(object sender, RoutedEventArgs e)
