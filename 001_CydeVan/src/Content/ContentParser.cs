@@ -1,4 +1,3 @@
-using CydeVan.Annotations;
 using CydeVan.IO;
 using CydeVan.Objects;
 

@@ -1,4 +1,3 @@
-using CydeVan.Annotations;
 using CydeVan.Graphics;
 using CydeVan.Objects;
 using CydeVan.Text;

@@ -44,7 +44,7 @@ internal abstract partial class ColorSpace
     /// A missing value, an unknown name or a malformed array all resolve to Gray rather than null.
     /// Each nested resolve adds one to depth.
     /// </summary>
-    public static ColorSpace Resolve(PdfObject? value, PdfDictionary? resources, int depth = 0)
+    public static ColorSpace Resolve(PdfObject? value, PdfDictionary? resources = null, int depth = 0)
     {
         value = value?.Resolve();
         if (depth > MaxDepth || value is null) return Gray;

@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using CydeVan.Content;
 using CydeVan.Graphics;
 using CydeVan.Objects;
-using CydeVan.Reading;
 
 namespace CydeVan.Text;
 
