@@ -12,7 +12,7 @@ public partial class MainWindow
     /// doubles as the identifier matched after the dialog closes, so the text must stay identical
     /// in both places.
     /// </summary>
-    private async void KeyButton(object sender, RoutedEventArgs e)
+    private async void ManageLicense(object sender, RoutedEventArgs e)
     {
         // Without a configured endpoint and public key nothing can be activated, so only an
         // information box is shown.
@@ -73,12 +73,16 @@ public partial class MainWindow
         string chosen=dialog.Values[^1];
         if(chosen=="Inizia prova di 14 giorni")await BeginTrialAsync();
         else if(chosen=="Verifica licenza online")await RefreshLicense(true,false);
-        else if(chosen=="Acquista licenza")await Run(UiText.Get("Apertura dei piani di licenza…"),_=>
+        else if(chosen=="Acquista licenza")await Run(UiText.Get("Apertura dei piani di licenza…"),async cancellation=>
         {
+            // The licence server's checkout, for the plan of the current receipt, when it is
+            // available; otherwise the plans page.
+            Uri page=await license.CheckoutAvailable(cancellation)
+                ?await license.StartPurchase(display?.Plan??"annuale",cancellation)
+                :new($"https://licenze.example/prodotto/?origine=app&versione={StudioUpdates.CurrentVersion.ToString(3)}#prezzi");
             // The shell opens the URL in the default browser; the returned process handle is
             // released at once.
-            Process.Start(new ProcessStartInfo($"https://licenze.example/prodotto/?origine=app&versione={StudioUpdates.CurrentVersion.ToString(3)}#prezzi"){UseShellExecute=true})?.Dispose();
-            return Task.CompletedTask;
+            Process.Start(new ProcessStartInfo(page.AbsoluteUri){UseShellExecute=true})?.Dispose();
         },false);
         else await ActivateCodeAsync(dialog.Values[0]);
     }
