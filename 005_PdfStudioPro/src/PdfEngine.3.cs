@@ -123,7 +123,7 @@ static partial class PdfEngine
             {
                 var item = Pdfium.FPDFPage_GetObject(page.Handle,
                     objectIndex);
-                if (Pdfium.FPDFPageObj_GetType(item) != Pdfium.TextObject) continue;
+                if (Pdfium.FPDFPageObj_GetType(item) != Pdfium.FPDF_PAGEOBJ_TEXT) continue;
                 switch (FPDFTextObj_GetTextRenderMode(item))
                 {
                     // Render mode 3 is invisible text and 7 only adds to the clip, so neither can
@@ -316,7 +316,7 @@ static partial class PdfEngine
             for (var itemIndex = 0; itemIndex < Pdfium.FPDFPage_CountObjects(page.Handle); itemIndex++)
             {
                 var item = Pdfium.FPDFPage_GetObject(page.Handle, itemIndex);
-                if (Pdfium.FPDFPageObj_GetType(item) != Pdfium.TextObject) continue;
+                if (Pdfium.FPDFPageObj_GetType(item) != Pdfium.FPDF_PAGEOBJ_TEXT) continue;
                 switch (FPDFTextObj_GetTextRenderMode(item))
                 {
                     case 3: continue;

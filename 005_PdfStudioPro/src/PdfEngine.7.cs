@@ -8,6 +8,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Windows;
 using System.Windows.Media.Imaging;
+using static PdfStudioPro.Pdfium;
 
 namespace PdfStudioPro;
 

@@ -138,12 +138,12 @@ internal static partial class PdfEngine
             if (!GetPageBounds(page, item, out var bounds) || OcrImageKind(item) == OcrBackgroundMark) continue;
             nint mark = TableMark(item);
             bool owned = mark != 0 && ReadStudioValue(mark, "Id", 120) == table.Id;
-            bool insideTable = Pdfium.FPDFPageObj_GetType(item) == (int)PdfPageObjectType.Text
+            bool insideTable = Pdfium.FPDFPageObj_GetType(item) == (int)PageObjectType.Text
                 && ReadStudioBlock(item).Box is { } area
                 && area.Left >= tableBounds.Left - .006 && area.Right <= tableBounds.Right + .002
                 && area.Top >= tableBounds.Top - .005 && area.Bottom <= tableBounds.Bottom + .002;
             if (owned || insideTable)
-                moves.Add((offset, item, bounds, owned && Pdfium.FPDFPageObj_GetType(item) == (int)PdfPageObjectType.Path));
+                moves.Add((offset, item, bounds, owned && Pdfium.FPDFPageObj_GetType(item) == (int)PageObjectType.Path));
             else
             {
                 var obstacle = Rect.Intersect(shift, bounds);

@@ -300,6 +300,21 @@ internal static class Pdfium
     [DllImport(Library, CallingConvention = CallingConvention.StdCall)]
     internal static extern int FPDFPageObj_SetIsActive(IntPtr obj, int active);
 
+    [DllImport(Library, CallingConvention = CallingConvention.StdCall)]
+    internal static extern IntPtr FPDFPageObj_CreateNewPath(float x, float y);
+
+    [DllImport(Library, CallingConvention = CallingConvention.StdCall)]
+    internal static extern int FPDFPath_LineTo(IntPtr path, float x, float y);
+
+    // Page object types, text render modes and action types as pdfium numbers them.
+    internal const int FPDF_PAGEOBJ_TEXT = 1;
+    internal const int FPDF_PAGEOBJ_PATH = 2;
+    internal const int FPDF_PAGEOBJ_IMAGE = 3;
+    internal const int FPDF_PAGEOBJ_SHADING = 4;
+    internal const int FPDF_TEXTRENDERMODE_INVISIBLE = 3;
+    internal const int FPDF_TEXTRENDERMODE_CLIP = 7;
+    internal const uint PDFACTION_GOTO = 1;
+
     /// <summary>
     /// Form-fill exports. FPDF_LoadXFA is absent from builds that leave XFA out; <see cref="XfaForm"/>
     /// handles that absence.
