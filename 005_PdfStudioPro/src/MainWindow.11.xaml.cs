@@ -33,7 +33,7 @@ public partial class MainWindow : Window
         string message = pages.Length == 1 ? UiText.Format($"Inizia un nuovo PDF prima della pagina {pages[0] + 1}.")
             : UiText.Format($"Inizia un nuovo PDF prima delle pagine {PageLabel(pages)}.");
         var choice = new StudioDialog(this, UiText.Get("Dividi PDF"), message + " " + UiText.Format($"Verranno creati {ranges.Length} file."),
-            confirmText: "Annulla");
+            cancel: "Annulla");
         if (choice.ShowDialog() == true) await ExportPageGroups(document.Path, ranges);
     }
 

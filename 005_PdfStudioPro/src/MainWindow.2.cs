@@ -82,7 +82,7 @@ if(values[^1]=="Applica dalla pagina indicata"&&
 // The upper bound keeps start+(count-from), the number on the last page, from overflowing int;
 // e.g. count 10, from 3 allows start up to int.MaxValue-7.
 return int.TryParse(values[0],out start)&&start>=1&&start<=int.MaxValue-(count-from)?null:"Inserisci un numero di partenza valido.";},
-buttons:choices.ToArray());
+options:choices.ToArray());
 if(dialog.ShowDialog()!=true)return;
 var input=dialog.Values;
 bool remove=input[^1]=="Elimina numerazione";
@@ -149,7 +149,7 @@ choices.AddRange(readable.Select((entry,index)=>$"{index+1}. {entry.Title} · pa
 var all=choices.ToArray();
 if(all.Length==0){Status.Text=UiText.Get("Nessun segnalibro interno.");return;}
 var selected=new StudioDialog(this,UiText.Get("Segnalibri"),UiText.Get("Scegli una destinazione o aggiungi un segnalibro."),
-buttons:all,cancel:"Annulla");
+options:all,cancel:"Annulla");
 if(selected.ShowDialog()!=true)return;
 int chosen=Array.IndexOf(all,selected.Values[0]);
 // When adding is allowed, button 0 is "add" and the outline entries are shifted by one; Page is

@@ -115,7 +115,7 @@ public partial class MainWindow : Window
 		int first = pages[0];
 		int last = pages[^1];
 		var dialog = new StudioDialog(this, UiText.Get("Posizione di inserimento"), options:
-			[UiText.Format($"Dopo pagina {last + 1}"), UiText.Format($"Prima di pagina {first + 1}")], cancelText: "Annulla");
+			[UiText.Format($"Dopo pagina {last + 1}"), UiText.Format($"Prima di pagina {first + 1}")], cancel: "Annulla");
 		if (dialog.ShowDialog() != true) return null;
 		// The chosen option is matched back by rebuilding the same label text, so the two must
 		// stay identical. "Before" yields the first selected index, otherwise the gap just after
@@ -131,7 +131,7 @@ public partial class MainWindow : Window
 		if (removeCount == 0)
 		{
 			var origin = new StudioDialog(this, UiText.Get("Inserisci…"), UiText.Format($"Posizione · {GapLabel(gap)}"),
-				options: ["Da file", "Pagina vuota"], cancelText: "Annulla");
+				options: ["Da file", "Pagina vuota"], cancel: "Annulla");
 			if (origin.ShowDialog() != true) return;
 			if (origin.Values[0] == "Pagina vuota")
 			{
@@ -207,7 +207,7 @@ public partial class MainWindow : Window
 		if (selected.Length > 1)
 		{
 			var choice = new StudioDialog(this, UiText.Get("Estrai pagine selezionate"), UiText.Format($"Pagine selezionate · {PageLabel(selected)}"),
-				options: ["Un unico PDF", "Un file per pagina"], cancelText: "Annulla");
+				options: ["Un unico PDF", "Un file per pagina"], cancel: "Annulla");
 			if (choice.ShowDialog() != true) return;
 			if (choice.Values[0] == "Un file per pagina")
 			{
@@ -319,7 +319,7 @@ public partial class MainWindow : Window
 				null,
 				-1,
 				values => ProfessionalPdf.FieldRule(values[0].Trim(), values[2], values[1]),
-				cancelText: "Annulla");
+				cancel: "Annulla");
 		if (dialog.ShowDialog() != true) return;
 		fieldName = dialog.Values[0].Trim();
 		initialFieldValue = dialog.Values[1];
@@ -494,7 +494,7 @@ public partial class MainWindow : Window
 		var text = new StudioDialog(this, UiText.Get("Inserisci nota"), UiText.Get("Scrivi il testo per il punto selezionato."),
 			[("Nota", "")], false, null, null, 0,
 			values => string.IsNullOrWhiteSpace(values[0]) ? "Scrivi il testo della nota." : null,
-			"Aggiungi nota", cancelText: "Annulla");
+			"Aggiungi nota", cancel: "Annulla");
 		if (text.ShowDialog() != true) return;
 		int page = PageIndex;
 		// The note text is trimmed; the dialog already refuses blank text.

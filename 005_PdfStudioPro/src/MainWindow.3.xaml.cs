@@ -69,7 +69,7 @@ public partial class MainWindow
             "",
             [("Nome del timbro", "")],
             false,
-            okText: "Memorizza timbro",
+            primary: "Memorizza timbro",
             validate: values =>
             {
                 var value = values[0].Trim();
@@ -538,7 +538,7 @@ public partial class MainWindow
         string body = string.Join("\n\n", checks.Select(DescribeSignature));
         new StudioDialog(this, UiText.Get("Firme della busta P7M"),
             UiText.Get("Controllo locale. L’attendibilità è valutata nell’archivio Windows con lo stato di revoca disponibile in cache."),
-            null, false, body: body)
+            null, false, details: body)
             .ShowDialog();
     }
 }

@@ -308,7 +308,7 @@ public partial class MainWindow
     /// published in `operation`, which disables most commands through UpdateControls and lets
     /// Cancel reach the action.
     /// </summary>
-    private async Task Run(string message, Func<CancellationToken, Task> action, bool cancellable = false)
+    private async Task Run(string message, Func<CancellationToken, Task> action, bool allowCancel = false)
     {
         if (operation is not null) return;
         var cancellation = new CancellationTokenSource();
@@ -318,7 +318,7 @@ public partial class MainWindow
             ResetPlacement();
             UpdateControls();
             Status.Text = message;
-            CancelButton.Visibility = cancellable ? Visibility.Visible : Visibility.Collapsed;
+            CancelButton.Visibility = allowCancel ? Visibility.Visible : Visibility.Collapsed;
             try
             {
                 await action(cancellation.Token);
@@ -382,7 +382,7 @@ public partial class MainWindow
                 UiText.Get("Modifica in corso"), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes;
         if (!Changed) return true;
         var prompt = new StudioDialog(this, UiText.Get("Modifiche non salvate"), UiText.Format($"Come vuoi procedere con «{documentName}.pdf»?"),
-            showCheckBox: false, resultLabels: ["Salva", "Scarta le modifiche"], cancelText: "Annulla");
+            options: ["Salva", "Scarta le modifiche"], cancel: "Annulla");
         if (prompt.ShowDialog() != true) return false;
         // The document stays open if saving is chosen but fails or is abandoned.
         if (prompt.Values[0] == "Salva" && !await SaveDocument(false)) return false;

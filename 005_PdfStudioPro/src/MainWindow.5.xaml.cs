@@ -61,10 +61,10 @@ namespace PdfStudioPro
                                 ? "Inserisci la password per includere il PDF."
                                 : "Password errata o permessi insufficienti. Riprova con la password autorizzata."),
                             new (string Label, string Value)[] { ("Password", "") }, required: true,
-                            validator: value => string.IsNullOrEmpty(value[0])
+                            validate: value => string.IsNullOrEmpty(value[0])
                                 ? "Inserisci una password."
                                 : null,
-                            primary: "Sblocca", secondary: "Annulla");
+                            primary: "Sblocca", cancel: "Annulla");
                         if (dialog.ShowDialog() != true) return null;
                         secret = dialog.Values[0];
                     }
@@ -433,12 +433,12 @@ namespace PdfStudioPro
         /// This overload adapts edits that ignore cancellation. They still run inside Run but
         /// cannot stop part-way.
         /// </summary>
-        Task Edit(string message, int page, Action<string> edit, string name = null, int[] selection = null)
+        Task Edit(string message, int page, Action<string> action, string name = null, int[] selection = null)
         {
             return Edit(message, page,
-                (path, _) => edit(path), name, selection);
+                (path, _) => action(path), name, selection);
         }
-        Task Edit(string message, int page, Action<string, CancellationToken> edit,
+        Task Edit(string message, int page, Action<string, CancellationToken> action,
             string name = null, int[] selection = null, bool cancellable = false)
         {
             // Without an editing license nothing runs and the returned task is already complete.
@@ -450,7 +450,7 @@ namespace PdfStudioPro
                 {
                     // The edit and the Inspect of its output both run off the UI thread. The
                     // revision is built only from a file that Inspect has read successfully.
-                    PdfEngine.Info info = await Task.Run(() => { edit(path, cancellation); return PdfEngine.Inspect(path); }, cancellation);
+                    PdfEngine.Info info = await Task.Run(() => { action(path, cancellation); return PdfEngine.Inspect(path); }, cancellation);
                     cancellation.ThrowIfCancellationRequested();
                     var revision = new Revision(path, info, page, selection);
                     // Without a name the result becomes an unsaved revision of the current tab.
@@ -547,7 +547,7 @@ namespace PdfStudioPro
                 UiText.Format($"Aggiorna a RG-PdfPro {update.Version.ToString(3)}"),
                 UiText.Get("Dopo il download potrai salvare i documenti aperti prima di avviare il setup."),
                 details: string.IsNullOrWhiteSpace(update.Notes) ? null : update.Notes,
-                primary: "Scarica e aggiorna", secondary: "Annulla");
+                primary: "Scarica e aggiorna", cancel: "Annulla");
             if (message.ShowDialog() != true || closed || operation != null || DraftInProgress) return;
             string setup = null;
             bool launched = false;

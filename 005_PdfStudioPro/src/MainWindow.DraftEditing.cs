@@ -263,7 +263,7 @@ public partial class MainWindow
 		await Run(UiText.Get("Individuazione del paragrafo…"), async cancellation =>
 		{
 			found = await Task.Run(() => PdfEngine.FindTextObject(revision.Path, page, point.X, point.Y), cancellation);
-		}, refresh: false);
+		});
 		// The document, page or draft may have changed while the search was running. In that case
 		// the result is dropped.
 		if (Current == revision && PageIndex == page && found?.Block is not null && !found.ScanText && !DraftInProgress)
@@ -426,7 +426,7 @@ public partial class MainWindow
 				TryDelete(output);
 				throw;
 			}
-		}, refresh: false);
+		});
 	}
 
 	private void CancelDraft(object sender, RoutedEventArgs e)

@@ -290,7 +290,7 @@ public partial class MainWindow
             {
                 Status.Text = UiText.Get("Il documento non contiene note.");
             }
-        }, protectDraft: false);
+        });
         // Current is compared by reference: any new revision, even of the same file, makes the
         // note list stale.
         if (notes is not { Length: > 0 } found || Current != source)
@@ -309,7 +309,7 @@ public partial class MainWindow
             return UiText.Format($"{index + 1}. Pagina {note.Page} · {snippet}");
         }).ToArray();
         var dialog = new StudioDialog(this, "Elenco note", "Seleziona una nota per andare alla pagina.",
-            cancelButton: "Annulla", options: choices);
+            cancel: "Annulla", options: choices);
         if (dialog.ShowDialog() != true)
         {
             return;
@@ -385,7 +385,7 @@ public partial class MainWindow
                 var bitmap = PdfEngine.RenderForManipulation(current.Path, pages[0], 1_400, cancellation);
                 return new StraightenPreview(bitmap, ScanRestoration.Detect(bitmap, cancellation));
             }, cancellation);
-        }, protectDraft: false);
+        });
         if (preview is null || !PagesEditable || Current?.Path != current.Path)
         {
             return;
@@ -467,8 +467,7 @@ public partial class MainWindow
         int page = PageIndex;
         System.Windows.Media.Imaging.BitmapSource? bitmap = null;
         await Run(UiText.Get("Preparazione anteprima…"), async cancellation =>
-            bitmap = await Task.Run(() => PdfEngine.ReadScanPreview(source.Path, page), cancellation),
-            protectDraft: false);
+            bitmap = await Task.Run(() => PdfEngine.ReadScanPreview(source.Path, page), cancellation));
         if (bitmap is null || Current != source || !PagesEditable)
         {
             return;
