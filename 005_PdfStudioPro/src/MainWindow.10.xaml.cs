@@ -90,7 +90,7 @@ namespace PdfStudioPro
             // and state stay unchanged.
             if (glyphs.Length == 0) { Status.Text = UiText.Get("Questa pagina non contiene testo selezionabile. Usa l’OCR per una scansione."); return; }
             markupType = type; textGlyphs = glyphs; Preview.Cursor = Cursors.IBeam;
-            Status.Text = UiText.Get(type switch { CydeVan.TextMarkupType.Underline => "Trascina sul testo da sottolineare. Esc annulla.", CydeVan.TextMarkupType.Strikeout => "Trascina sul testo da barrare. Esc annulla.", _ => "Trascina il mouse sul testo da evidenziare. Esc annulla." });
+            Status.Text = UiText.Get(type switch { CydeVan.TextMarkupType.Underline => "Trascina sul testo da sottolineare. Esc annulla.", CydeVan.TextMarkupType.StrikeOut => "Trascina sul testo da barrare. Esc annulla.", _ => "Trascina il mouse sul testo da evidenziare. Esc annulla." });
         }
 
         async Task<bool> WriteCurrentRevisionAsync(Revision current, string destination, string? expected)

@@ -52,7 +52,7 @@ public partial class MainWindow
         await StartTextMarkup(CydeVan.TextMarkupType.Underline);
 
     private async void StrikeText(object sender, RoutedEventArgs e) =>
-        await StartTextMarkup(CydeVan.TextMarkupType.Strikethrough);
+        await StartTextMarkup(CydeVan.TextMarkupType.StrikeOut);
 
     private async Task StartTextMarkup(CydeVan.TextMarkupType type)
     {
@@ -120,7 +120,7 @@ public partial class MainWindow
         var page = PageIndex;
         var ink = MarkupColor(type);
         await Edit(UiText.Get(type == CydeVan.TextMarkupType.Underline ? "Testo sottolineato."
-            : type == CydeVan.TextMarkupType.Strikethrough ? "Testo barrato." : "Testo evidenziato."),
+            : type == CydeVan.TextMarkupType.StrikeOut ? "Testo barrato." : "Testo evidenziato."),
             page: page,
             action: output => ProfessionalPdf.Modify(source.Path, output, document =>
             {
@@ -214,7 +214,7 @@ public partial class MainWindow
             var top = markupType switch
             {
                 CydeVan.TextMarkupType.Underline => area.Bottom - area.Height * 0.1,
-                CydeVan.TextMarkupType.Strikethrough => area.Top + area.Height * 0.52,
+                CydeVan.TextMarkupType.StrikeOut => area.Top + area.Height * 0.52,
                 _ => area.Top
             };
             Canvas.SetTop(pageRect, top * Sheet.Height);
@@ -225,7 +225,7 @@ public partial class MainWindow
     private Color MarkupColor(CydeVan.TextMarkupType type) => type switch
     {
         CydeVan.TextMarkupType.Underline => Color.FromRgb(0x08, 0x79, 0x6E),
-        CydeVan.TextMarkupType.Strikethrough => Color.FromRgb(0xB3, 0x34, 0x30),
+        CydeVan.TextMarkupType.StrikeOut => Color.FromRgb(0xB3, 0x34, 0x30),
         _ => highlightColor
     };
 
