@@ -86,7 +86,7 @@ internal static partial class OfficeExports
                 // numbering stays aligned with page numbers.
                 if (fragments.Length < 2)
                 {
-                    yield return (UiText.Get("Pagina {0}", pageIndex + 1), Sheet([], size, new Rect(0, 0, size.Width, size.Height), styles));
+                    yield return (UiText.Format($"Pagina {pageIndex + 1}"), Sheet([], size, new Rect(0, 0, size.Width, size.Height), styles));
                     continue;
                 }
 
@@ -109,7 +109,7 @@ internal static partial class OfficeExports
                 // column edges gives 750000, which is still accepted.
                 if (rows.Length < 2 || columns.Length < 2 || rows.Length * (columns.Length - 1) > 750000)
                 {
-                    yield return (UiText.Get("Pagina {0}", pageIndex + 1),
+                    yield return (UiText.Format($"Pagina {pageIndex + 1}"),
                         Sheet(cells.Select(item => new ExportCell(item.Area, item.Text, false, item.Area.Top <= rows[0] + .02, item.Bold)), size, new Rect(0, 0, size.Width, size.Height), styles));
                     continue;
                 }
@@ -139,7 +139,7 @@ internal static partial class OfficeExports
 
                     output.Add(new ExportCell(seed.Area, seed.Text, seed.Bordered, seed.Header != 0, seed.Bold));
                 }
-                yield return (UiText.Get("Pagina {0}", pageIndex + 1), Sheet(output, size, new Rect(0, 0, columns[^1], rows[^1]), styles));
+                yield return (UiText.Format($"Pagina {pageIndex + 1}"), Sheet(output, size, new Rect(0, 0, columns[^1], rows[^1]), styles));
             }
         }
         WriteWorkbook(zip, Sheets(), styles);

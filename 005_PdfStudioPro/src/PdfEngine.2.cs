@@ -328,7 +328,7 @@ internal static partial class PdfEngine
         finally { FPDFText_FindClose(search); }
     }
 
-    internal static string ExtractText(string path, string? password, int? pageIndex = null)
+    internal static string ExtractText(string path, string? password = null, int? pageIndex = null)
     {
         lock (Gate)
         {

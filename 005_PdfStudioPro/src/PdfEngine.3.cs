@@ -175,7 +175,7 @@ static partial class PdfEngine
                 if (FPDFPageObj_GetMatrix(item, out var matrix) != 0 && Pdfium.FPDFTextObj_GetFontSize(item, out var glyphSize) != 0)
                 {
                     var fullScaleY = Math.Sqrt(matrix.C * matrix.C + matrix.D * matrix.D);
-                    var visibleSourceRows = ReadStudioValue(ReadStudioBlock(item).Study, "SourceRows", 16) == "1";
+                    var visibleSourceRows = ReadStudioValue(ReadStudioBlock(item).Mark, "SourceRows", 16) == "1";
                     var fullScaleX = Math.Sqrt(matrix.A * matrix.A + matrix.B * matrix.B);
                     // The rendered size is the font size times the vertical scale of the text
                     // matrix, for example a font size of 1 with a scale of 12 gives 12 pt. Blocks
@@ -336,8 +336,7 @@ static partial class PdfEngine
             // returned. This way the returned texts match exactly what is missing from the render.
             foreach (var entry in hidden)
                 if (Pdfium.FPDFPageObj_SetIsActive(entry.Item, 0) != 0) texts.Add(entry.Text);
-            return (RenderPage(document, page, word ? 2.8 : 2.0, word ? 3200 : 2200,
-                skipActiveText: true), texts.ToArray());
+            return (RenderPage(document, page, word ? 2.8 : 2.0, word ? 3200 : 2200, ""), texts.ToArray());
         }
     }
 

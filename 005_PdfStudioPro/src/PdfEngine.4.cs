@@ -93,7 +93,7 @@ internal static partial class PdfEngine
     private static TextTarget CollectStudioBlock(Page page,TextTarget seed,TextTarget[] lines)
     {
         var collected=CollectBlock(seed,lines,ReadPageSize(page).Height);
-        nint mark=ReadStudioBlock(Pdfium.FPDFPage_GetObject(page.Handle,lines[0].Index)).mark;
+        nint mark=ReadStudioBlock(Pdfium.FPDFPage_GetObject(page.Handle,lines[0].Index)).Mark;
         // Blocks written without the studio mark fall back to the geometry read from the page.
         if(mark==0)return collected;
         if(ReadStudioValue(mark,"Content",256*1024) is{Length:>0} content) {

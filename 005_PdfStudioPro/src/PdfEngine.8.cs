@@ -125,8 +125,8 @@ namespace PdfStudioPro
                         area.Width <= 0 || area.Height <= 0 ||
                         OcrImageKind(item) == OcrBackgroundMark) continue;
                     var table = TableMark(item);
-                    var group = table != 0 ? ReadStudioValue(table, "Id") :
-                        type == (int)PageObjectType.Text ? ReadStudioBlock(item).Identity :
+                    var group = table != 0 ? ReadStudioValue(table, "Id", 120) :
+                        type == (int)PageObjectType.Text ? ReadStudioBlock(item).Id :
                         null;
                     // Render modes 3 and 7 draw nothing visible, so those objects are never
                     // treated as flowing rows.

@@ -139,7 +139,7 @@ internal static partial class PdfEngine
             nint mark = TableMark(item);
             bool owned = mark != 0 && ReadStudioValue(mark, "Id", 120) == table.Id;
             bool insideTable = Pdfium.FPDFPageObj_GetType(item) == (int)PageObjectType.Text
-                && ReadStudioBlock(item).Box is { } area
+                && ReadStudioBlock(item).Bounds is { } area
                 && area.Left >= tableBounds.Left - .006 && area.Right <= tableBounds.Right + .002
                 && area.Top >= tableBounds.Top - .005 && area.Bottom <= tableBounds.Bottom + .002;
             if (owned || insideTable)

@@ -277,7 +277,7 @@ static partial class PdfEngine
                 // many glyphs share one object.
                 if(!objectModes.TryGetValue(item,out var mode))
                 {
-                    nint itemText=item==0?0:ReadStudioBlock(item).Block;
+                    nint itemText=item==0?0:ReadStudioBlock(item).Mark;
                     bool scan=itemText!=0&&ReadStudioValue(itemText,"Scan",16)!="1";
                     // Render modes 3 and 7 draw no visible fill or stroke, as used for text laid
                     // over scans.

@@ -237,7 +237,7 @@ internal static class ProfessionalPdf
             // When radios are not in unison, several widgets may share one export value. Setting
             // /AS per widget leaves only the widget that was clicked switched on.
             if (field is PdfRadioButtonGroup && value != null
-                && value != "Off" && (field.Flags & FormFieldFlags.RadiosInUnison) == 0)
+                && value != "Off" && (field.Flags & FieldFlags.RadiosInUnison) == 0)
             {
                 foreach (var item in field.Widgets)
                 {
@@ -425,7 +425,7 @@ internal static class ProfessionalPdf
         // The source bytes are signed as they are, without reopening through Modify.
         var signed = PdfSigner.Sign(File.ReadAllBytes(source), certificate, new PdfSignatureOptions
         {
-            Format = PdfSignatureFormat.PadesB,
+            Format = PdfSignatureFormat.PAdES,
             Reason = reason,
             PageNumber = pageIndex + 1,
             Rectangle = rectangle,
@@ -616,13 +616,13 @@ internal static class ProfessionalPdf
     internal static void Archive(string source, string output, CancellationToken cancellation)
     {
         using var document = PdfDocument.Create();
-        document.Conformance = CydeVan.PdfA.PdfAConformance.A1b;
+        document.Conformance = CydeVan.PdfA.PdfAConformance.PdfA1B;
         var info = PdfEngine.Inspect(source);
         for (var i = 0; i < info.Pages; i++)
         {
             // Cancellation is checked once per page.
             cancellation.ThrowIfCancellationRequested();
-            var page = PdfEngine.Render(source, index: i, scale: 2.5, maxPixels: 3600);
+            var page = PdfEngine.Render(source, null, index: i, scale: 2.5, maxPixels: 3600);
             using var png = new MemoryStream();
             var encoder = new JpegBitmapEncoder { QualityLevel = 94 };
             encoder.Frames.Add(BitmapFrame.Create(page.Bitmap));
@@ -639,7 +639,7 @@ internal static class ProfessionalPdf
         // The saved copy is reopened and checked against PDF/A-1b. The first reported issue
         // becomes the error message.
         using var checkedDocument = PdfDocument.Open(output);
-        var issues = checkedDocument.CheckPdfA(CydeVan.PdfA.PdfAConformance.A1b);
+        var issues = checkedDocument.CheckPdfA(CydeVan.PdfA.PdfAConformance.PdfA1B);
         if (issues.Count > 0)
         {
             throw new IOException("La copia non supera il controllo PDF/A. " + issues[0]);

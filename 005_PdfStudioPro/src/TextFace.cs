@@ -1,7 +1,9 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Windows;
 using System.Windows.Media;
 
 namespace PdfStudioPro;
@@ -19,10 +21,43 @@ internal sealed partial record TextFace(string Family,
 
     /// <summary>PDF font name of the face for the given emphasis; catalogue faces are prefixed
     /// "RGFont:".</summary>
-    internal string PdfName(bool bold, bool italic)
+    internal string PdfName(bool bold, bool italic = false)
         => "RGFont:" + (bold ? (italic ? BoldItalic : Bold) : (italic ? Italic : Regular));
 
     internal static string InstalledFontPath(string name) => Path.Combine(FontsFolder, name + ".ttf");
+
+    /// <summary>The installed TrueType families, Arial first (the default face), then by name; a
+    /// style a family lacks uses its nearest installed style.</summary>
+    static TextFace[] Discover()
+    {
+        var styles = new List<(string Family, bool Bold, bool Italic, string File)>();
+        if (Directory.Exists(FontsFolder))
+            foreach (string file in Directory.EnumerateFiles(FontsFolder, "*.ttf"))
+            {
+                try
+                {
+                    // The Win32 family groups at most the four styles a PDF face needs.
+                    var glyphs = new GlyphTypeface(new Uri(file, UriKind.Absolute));
+                    string? family = glyphs.Win32FamilyNames.TryGetValue(CultureInfo.GetCultureInfo("en-US"), out var english)
+                        ? english : glyphs.Win32FamilyNames.Values.FirstOrDefault();
+                    if (!string.IsNullOrWhiteSpace(family))
+                        styles.Add((family, glyphs.Weight.ToOpenTypeWeight() >= 600, glyphs.Style != FontStyles.Normal, file));
+                }
+                catch (Exception failure) when (failure is IOException or ArgumentException or FormatException
+                    or InvalidOperationException or NotSupportedException or UnauthorizedAccessException) { }
+            }
+        string? Find(IEnumerable<(string Family, bool Bold, bool Italic, string File)> family, bool bold, bool italic) =>
+            family.FirstOrDefault(style => style.Bold == bold && style.Italic == italic).File;
+        return styles.GroupBy(style => style.Family, StringComparer.OrdinalIgnoreCase)
+            .Select(family =>
+            {
+                string regular = Find(family, false, false) ?? family.First().File;
+                return new TextFace(family.Key, regular, Find(family, true, false) ?? regular, Find(family, false, true) ?? regular,
+                    Find(family, true, true) ?? Find(family, true, false) ?? Find(family, false, true) ?? regular);
+            })
+            .OrderBy(face => face.Family.Equals("Arial", StringComparison.OrdinalIgnoreCase) ? 0 : 1)
+            .ThenBy(face => face.Family, StringComparer.OrdinalIgnoreCase).ToArray();
+    }
 
     /// <summary>Index of the catalogue entry for a family string: subset prefixes are stripped,
     /// standard PDF names map to their Windows equivalents, otherwise the longest matching family
@@ -69,7 +104,7 @@ internal sealed partial record TextFace(string Family,
     /// face for the emphasis that does, trying Segoe UI, then Arial, then the rest; throws when
     /// none can.
     /// </summary>
-    internal static string FontForText(string preferred, string[] text, bool bold, bool italic)
+    internal static string FontForText(string preferred, string[] text, bool bold = false, bool italic = false)
     {
         var characters = text.SelectMany(line => line.EnumerateRunes().Select(rune => rune.Value))
             .Distinct().ToArray();
