@@ -702,7 +702,7 @@ public sealed class PdfDocument : IDisposable
             throw new ArgumentException("The options must be for an incremental save.", nameof(options));
         PrepareForSave(options);
         new PdfFileWriter(Store, options, CreateEncryptor(options)) { OmitInfo = OmitsInfo }
-            .WriteIncremental(stream, full: true);
+            .WriteIncremental(stream, updateOnly: true);
     }
 
     private void PrepareForSave(PdfSaveOptions options)

@@ -9,13 +9,14 @@ internal static class PdfAExtensions
     {
         PdfAConformance.PdfA1B => 1,
         PdfAConformance.PdfA2B or PdfAConformance.PdfA2U => 2,
-        PdfAConformance.PdfA3B or PdfAConformance.PdfA3U => 3,
+        PdfAConformance.PdfA3A or PdfAConformance.PdfA3B or PdfAConformance.PdfA3U => 3,
         _ => 4
     };
 
     public static string Level(this PdfAConformance c) => c switch
     {
         PdfAConformance.PdfA2U or PdfAConformance.PdfA3U => "U",
+        PdfAConformance.PdfA3A => "A",
         PdfAConformance.PdfA4 => "",
         PdfAConformance.PdfA4F => "F",
         _ => "B"

@@ -19,6 +19,7 @@ public sealed record PdfAIdentification(int Part, string Conformance)
         (1, "B") => PdfAConformance.PdfA1B,
         (2, "B") => PdfAConformance.PdfA2B,
         (2, "U") => PdfAConformance.PdfA2U,
+        (3, "A") => PdfAConformance.PdfA3A,
         (3, "B") => PdfAConformance.PdfA3B,
         (3, "U") => PdfAConformance.PdfA3U,
         (4, "") => PdfAConformance.PdfA4,

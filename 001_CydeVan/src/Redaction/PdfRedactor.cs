@@ -36,7 +36,7 @@ namespace CydeVan.Redaction
             var newContent = rewriter.Rewrite(page.GetContentBytes(), resources, Matrix.Identity, 0);
             // The rewritten stream replaces the original content entirely, so removed glyphs do
             // not survive in an older stream.
-            page.SetContent(newContent, strip: true);
+            page.SetContent(newContent);
 
             if (options.RemoveAnnotations)
                 RemoveAnnotations(page, boxes, result);
@@ -45,9 +45,9 @@ namespace CydeVan.Redaction
             // redacted.
             if (options.FillColor is { } fill || options.OverlayText != null)
             {
-                // Drawing into a fresh canvas with appendContent false keeps these boxes out of
-                // the stream that was just rewritten.
-                using var canvas = page.GetCanvas(appendContent: false);
+                // Drawing into a fresh canvas, which appends a stream of its own, keeps these boxes
+                // out of the stream that was just rewritten.
+                using var canvas = page.GetCanvas();
                 canvas.SaveState();
                 foreach (var box in boxes)
                 {

@@ -43,7 +43,7 @@ public sealed class LtvOptions
 public sealed class LtvResult
 {
     internal LtvResult(byte[] pdf, int certificates, int ocsps, int crls,
-        bool complete, IReadOnlyList<string> warnings, PadesLevel? level)
+        bool complete, IReadOnlyList<string> warnings, PadesLevel? level = null)
     {
         // The warnings list is stored as given, not copied.
         Pdf = pdf;

@@ -252,9 +252,9 @@ public static class PdfLtv
                                        or TaskCanceledException or IOException)
         {
             warnings.Add($"Document time-stamp failed: {ex.Message}");
-            // If the time-stamp fails, the B LT file is still returned, marked as level BLT.
+            // If the time-stamp fails, the B LT file is still returned, marked as level B-LT.
             return new LtvResult(ltv.Pdf, ltv.CertificatesAdded, ltv.OcspResponsesAdded, ltv.CrlsAdded,
-                ltv.IsComplete, warnings, PadesLevel.BLT);
+                ltv.IsComplete, warnings, PadesLevel.BaselineLT);
         }
 
         // 2. Second DSS revision over the revision of the DocTimeStamp, under its field name.
@@ -278,7 +278,7 @@ public static class PdfLtv
             ltv.OcspResponsesAdded + ltvOverSignature.OcspResponsesAdded,
             ltv.CrlsAdded + ltvOverSignature.CrlsAdded,
             ltv.IsComplete && ltvOverSignature.IsComplete,
-            warnings, PadesLevel.BLTA);
+            warnings, PadesLevel.BaselineLTA);
     }
 
     private static LtvResult AddValidationDataCore(byte[] pdf, LtvOptions options)

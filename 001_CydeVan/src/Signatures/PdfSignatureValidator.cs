@@ -81,10 +81,10 @@ public static class PdfSignatureValidator
 
             // LTA needs both revision data and a covering document time-stamp; a time-stamp alone,
             // embedded or covering, gives T.
-            result.Level = hasRevocationData && timestampCoversIt ? PadesLevel.LTA
-                : hasRevocationData ? PadesLevel.LT
-                : result.HasTimestamp || timestampCoversIt ? PadesLevel.T
-                : PadesLevel.B;
+            result.Level = hasRevocationData && timestampCoversIt ? PadesLevel.BaselineLTA
+                : hasRevocationData ? PadesLevel.BaselineLT
+                : result.HasTimestamp || timestampCoversIt ? PadesLevel.BaselineT
+                : PadesLevel.BaselineB;
         }
 
         EvaluateRevocation(dss, results, options);

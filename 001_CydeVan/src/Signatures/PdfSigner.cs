@@ -96,7 +96,7 @@ public static class PdfSigner
 		// prepared again with the actual size plus margin, so at most three passes are made.
 		for (int attempt = 0; attempt < 3; attempt++)
 		{
-			string subFilter = options.Format == SignatureFormat.Cades ? "ETSI.CAdES.detached" : "adbe.pkcs7.detached";
+			string subFilter = options.Format == PdfSignatureFormat.PAdES ? "ETSI.CAdES.detached" : "adbe.pkcs7.detached";
 			// Preparation is repeated on each pass because the placeholder width, and with it
 			// every later offset, depends on containerSize.
 			var prepared = Prepare(pdf, options, PdfName.Sig, subFilter, containerSize, signer.Certificate, signingTime);
@@ -139,7 +139,7 @@ public static class PdfSigner
 		options ??= new PdfSignatureOptions();
 		var signingTime = options.SigningTime ?? DateTimeOffset.Now;
 		int containerSize = options.SignatureSize > 0 ? options.SignatureSize : EstimateSize(signer, options);
-		string subFilter = options.Format == SignatureFormat.Cades ? "ETSI.CAdES.detached" : "adbe.pkcs7.detached";
+		string subFilter = options.Format == PdfSignatureFormat.PAdES ? "ETSI.CAdES.detached" : "adbe.pkcs7.detached";
 
 		for (int attempt = 0; attempt < 3; attempt++)
 		{
@@ -227,7 +227,7 @@ public static class PdfSigner
 	public static PreparedSignature PrepareExternalSignature(byte[] pdf, PdfSignatureOptions options,
 		X509Certificate2? certificate = null, int containerSize = 16384)
 	{
-		string subFilter = options.Format == SignatureFormat.Cades ? "ETSI.CAdES.detached" : "adbe.pkcs7.detached";
+		string subFilter = options.Format == PdfSignatureFormat.PAdES ? "ETSI.CAdES.detached" : "adbe.pkcs7.detached";
 		return Prepare(pdf, options, PdfName.Sig, subFilter, containerSize, certificate, options.SigningTime ?? DateTimeOffset.Now);
 	}
 
