@@ -27,7 +27,7 @@ public static class PdfDate
         int pos = 0;
         int Field(int digits, int missing)
         {
-            if (pos + digits > s.Length || !s.AsSpan(pos, digits).ContainsOnlyDigits()) return missing;
+            if (pos + digits > s.Length || s.AsSpan(pos, digits).ContainsAnyExceptInRange('0', '9')) return missing;
             int value = int.Parse(s.AsSpan(pos, digits), CultureInfo.InvariantCulture);
             pos += digits;
             return value;
