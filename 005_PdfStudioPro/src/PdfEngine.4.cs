@@ -87,8 +87,7 @@ internal static partial class PdfEngine
             Paragraph=group.Select(line=>line.Index).ToArray(),Alignment=alignment};
         // Leading is the average top-to-top distance in points; three lines with tops 0.1 and 0.14
         // apart on a 500 pt page give 10 pt.
-        collected.LineHeight=(group[^1].Bounds.Top-group[0].Bounds.Top)*pageHeight/(group.Length-1);
-        return collected;
+        return collected with{LineHeight=(group[^1].Bounds.Top-group[0].Bounds.Top)*pageHeight/(group.Length-1)};
     }
     private static TextTarget CollectStudioBlock(Page page,TextTarget seed,TextTarget[] lines)
     {
@@ -228,7 +227,23 @@ internal static partial class PdfEngine
             } finally {if(text!=0)Pdfium.FPDFPageObj_Destroy(text);}
         }
         FinishTextEdit();
+
+        // Each original is removed from the page before it is destroyed, and the content is
+        // regenerated once, after every removal.
+        void FinishTextEdit()
+        {
+            foreach(var original in originals){Require(Pdfium.FPDFPage_RemoveObject(page.Handle,original));Pdfium.FPDFPageObj_Destroy(original);}
+            if(generate)Require(Pdfium.FPDFPage_GenerateContent(page.Handle));
+        }
     }
+    /// <summary>
+    /// Greatest top-to-top distance, in points, at which two lines still belong to one paragraph:
+    /// 1.6 times the larger size, which admits ordinary leading and stops at paragraph spacing.
+    /// </summary>
+    private static double LineGap(TextTarget upper,TextTarget lower)=>Math.Max(upper.Size,lower.Size)*1.6;
+    /// <summary>Lines of one paragraph share the font family and the ink.</summary>
+    private static bool SameWritingFlow(TextTarget line,TextTarget seed)
+        =>TextFace.Match(line.FontName)==TextFace.Match(seed.FontName)&&line.R==seed.R&&line.G==seed.G&&line.B==seed.B;
     private static string EncodeTextBounds(Rect area)
         =>FormattableString.Invariant($"{area.X:R}|{area.Y:R}|{area.Width:R}|{area.Height:R}");
 }

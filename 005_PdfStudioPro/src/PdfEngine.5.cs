@@ -393,7 +393,9 @@ static partial class PdfEngine
         var paper = new ScanPixels(content.Source.Pixels);
         var size = ReadPageSize(page);
         ImageRecognition.TextLine[] lines = content.Paragraphs.SelectMany(paragraph => paragraph).ToArray();
-        System.Windows.Media.Color[] colors = content.Paragraphs.Select(paragraph => PaperColor(content.Source.Pixels, paragraph)).ToArray();
+        // Each paragraph's ink is sampled under its widest line, which gives the most pixels to
+        // read, before the text is cleared from the paper.
+        System.Windows.Media.Color[] colors = content.Paragraphs.Select(paragraph => paper.ReadInk(paragraph.MaxBy(row => row.Bounds.Width)!.Bounds)).ToArray();
         foreach (ImageRecognition.TextLine line in lines)
         {
             // Text and table areas are painted over with fill 1 and recorded as masks, so the old
@@ -443,8 +445,8 @@ static partial class PdfEngine
         {
             token.ThrowIfCancellationRequested();
             var rows = content.Paragraphs[paragraphIndex]
-                .Select(line => new ImageRecognition.TextLine(ImageArea(line.Bounds), line.Baseline,
-                                                              line.Text, line.Bold, line.Italic))
+                .Select(line => line with { Bounds = ImageArea(line.Bounds),
+                                            Baseline = content.Source.Field.Top + line.Baseline * content.Source.Field.Height })
                 .OrderBy(line => line.Baseline).ToArray();
             var bounds = rows.Select(line => line.Bounds).Aggregate(System.Windows.Rect.Union);
             // Leading is the median row height in points, clamped to the range 5 to 96. For

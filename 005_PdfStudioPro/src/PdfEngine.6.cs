@@ -326,24 +326,38 @@ internal static partial class PdfEngine {
     internal static InlineRow[] LayoutInline(InlineParagraph[] paragraphs,double width,InlineFont defaultFont) {
         const double space=2.4;
         var rows=new List<InlineRow>();
-        var measures=new Dictionary<(InlineFont Font,string Text),(double Width,double Ascent,double Descent)>();
-        (double Width,double Ascent,double Descent) Measure(InlineFont font,string text) {
+        var measures=new Dictionary<(InlineFont Font,string Text),(double Width,double Height,double Baseline)>();
+        // Results are cached per font and text. Unknown families fall back to Arial, and empty
+        // text is measured as one space so that height and baseline stay meaningful.
+        (double Width,double Height,double Baseline) Measure(InlineFont font,string text) {
             var key=(font,text);
             if(!measures.TryGetValue(key,out var value)) {
-                var measured=MeasureLine(text,font.Family,font.Points,FontStyleOf(new InlineRun(text,font)));
-                value=(measured.Width,measured.Ascent,measured.Descent);measures[key]=value;
+                int face=TextFace.Match(font.Family);
+                var typeface=new Typeface(new FontFamily(face>=0?TextFace.All[face].Family:"Arial"),
+                    font.Italic?FontStyles.Italic:FontStyles.Normal,font.Bold?FontWeights.Bold:FontWeights.Normal,FontStretches.Normal);
+                var measured=new FormattedText(text.Length==0?" ":text,System.Globalization.CultureInfo.CurrentCulture,
+                    FlowDirection.LeftToRight,typeface,font.Points,Brushes.Black,1);
+                // The width includes trailing whitespace, so spaces between runs take room on the row.
+                value=(measured.WidthIncludingTrailingWhitespace,measured.Height,measured.Baseline);measures[key]=value;
             }
             return value;
         }
         void Flush(ref int paragraphIndex,ref List<InlinePiece> pieces,ref double used,ref bool first) {
             var paragraph=paragraphs[paragraphIndex];
-            // Empty rows use 75 and 25 percent of the default size, so blank lines still take
-            // height.
-            double ascent=pieces.Count==0?defaultFont.Points*.75:pieces.Max(piece=>piece.Ascent);
-            double descent=pieces.Count==0?defaultFont.Points*.25:pieces.Max(piece=>piece.Descent);
-            // The first row of a paragraph gets no gap; only later rows carry it.
-            rows.Add(new InlineRow(pieces.ToArray(),ascent,descent,paragraph.Alignment,first?0:paragraph.Gap,
-                paragraph.Leading));
+            // "Hg" has an ascender and a descender, so each font of the row gives a full line
+            // height and baseline; an empty row takes the paragraph's first font.
+            var metrics=pieces.Select(piece=>piece.Run.Font).Distinct()
+                .DefaultIfEmpty(paragraph.Runs.FirstOrDefault()?.Font??defaultFont).Select(font=>Measure(font,"Hg")).ToArray();
+            // Leading kept from the source is used as it is; otherwise it is raised to the tallest
+            // font of the row.
+            double leading=paragraph.PreserveLeading&&paragraph.Leading>0?paragraph.Leading
+                :Math.Max(paragraph.Leading,metrics.Max(metric=>metric.Height));
+            // Overfull rows are never shifted left; centre takes half the free room, right all of it.
+            double free=Math.Max(0,width-used);
+            double indent=paragraph.Alignment switch{BoxAlignment.Center=>free/2,BoxAlignment.Right=>free,_=>0};
+            // The paragraph gap goes before its first row only.
+            rows.Add(new InlineRow(pieces.ToArray(),leading,metrics.Max(metric=>metric.Baseline),first?paragraph.Gap:0,
+                indent,paragraph.Alignment,paragraphIndex));
             pieces=[];used=0;first=false;
         }
         for(int paragraphIndex=0;paragraphIndex<paragraphs.Length;paragraphIndex++) {
@@ -358,12 +372,11 @@ internal static partial class PdfEngine {
                     // precedes them.
                     if(used>0&&used+measured>width&&!string.IsNullOrWhiteSpace(raw))Flush(ref paragraphIndex,ref pieces,ref used,ref first);
                     if(measured<=width||string.IsNullOrWhiteSpace(raw)) {
-                        var size=Measure(run.Font,raw);
-                        pieces.Add(new InlinePiece(raw,run.Font,size.Width,size.Ascent,size.Descent));used+=size.Width;
+                        pieces.Add(new InlinePiece(new InlineRun(raw,run.Font),measured));used+=measured;
                     } else foreach(string part in MainWindow.WrapLines(raw,width,text=>Measure(run.Font,text).Width)) {
                         if(used>0)Flush(ref paragraphIndex,ref pieces,ref used,ref first);
-                        var size=Measure(run.Font,part);
-                        pieces.Add(new InlinePiece(part,run.Font,size.Width,size.Ascent,size.Descent));used=size.Width;
+                        double size=Measure(run.Font,part).Width;
+                        pieces.Add(new InlinePiece(new InlineRun(part,run.Font),size));used=size;
                     }
                 }
             }

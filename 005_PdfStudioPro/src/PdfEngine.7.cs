@@ -711,8 +711,7 @@ internal static partial class PdfEngine
             // Every table object is tagged with the table id and the content-tool markers, so the
             // whole table can be located and removed by id.
             var mark = Require(FPDFPageObj_AddMark(obj, ContentMark));
-            Require(FPDFPageObjMark_SetStringParam(
-                document.Handle, obj, mark, "StudioId", replace ?? Guid.NewGuid().ToString("N")));
+            Require(FPDFPageObjMark_SetStringParam(document.Handle, obj, mark, "Id", id));
             string? data = ReadStudioValue(mark, "Data", 2_000_000) is { } value
                 ? (string.IsNullOrWhiteSpace(value) ? null : value) + "\n" : null;
             Require(FPDFPageObjMark_SetStringParam(

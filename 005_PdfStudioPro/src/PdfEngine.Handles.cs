@@ -161,6 +161,15 @@ internal static partial class PdfEngine
     /// <summary>A watermark, header, footer or page number object and its text.</summary>
     private sealed record Decoration(nint Object, string Kind, string Text);
 
+    /// <summary>The mark that tags every object of a recognised table (see TableMark).</summary>
+    private const string ContentMark = "SelneRaTable";
+
+    /// <summary>The tool recorded on the content it wrote.</summary>
+    private enum EditTool
+    {
+        Atlas
+    }
+
     private enum PageObjectType
     {
         Text = 1,
