@@ -318,7 +318,8 @@ static partial class PdfEngine
     {
         using var work=new WorkFolder();
         string first=work.NewPath(".pdf");
-        ProfessionalPdf.InsertImage(source,first,index,bounds,pixels,angle,ifMissing:true);
+        // A line shape fills its bounds exactly, so its ends stay where they were drawn.
+        ProfessionalPdf.InsertImage(source,first,index,bounds,pixels,angle,stretch:true);
         Edit(first,output,(_,page)=>
         {
             // The inserted image is taken to be the last object on the page; any other type aborts
@@ -364,19 +365,32 @@ static partial class PdfEngine
     {
         if(image.ScanRegion is {} region)
         {
-            var paper=new ScanPixels(CopyImage(source,null,pageIndex,image with{ScanRegion=null},withHighlights:true));
-            var figure=new System.Windows.Media.Imaging.CroppedBitmap(paper.Source,paper.PixelBounds(region));
+            // A figure lives in the pixels of the scan background: it is cut out of them, the
+            // background keeps the paper tone in its place, and the figure becomes an image of its
+            // own unless it is removed.
+            var pixels=CopyImage(source,null,pageIndex,image with{ScanRegion=null},originalPixels:true);
+            var paper=new ScanPixels(pixels);
+            var figure=new System.Windows.Media.Imaging.CroppedBitmap(pixels,paper.PixelBounds(region,0));
             figure.Freeze();paper.Clear(region);
-            Edit(source,output,(doc,page)=>{ImageTarget top=new(pageIndex,region,null,false,default);
-                ProfessionalPdf.InsertImage(source,output,pageIndex,destination,figure,angle,false,top,image.BeforeOcr);},pageIndex);
+            Edit(source,output,(doc,page)=>
+            {
+                nint background=Require(Pdfium.FPDFPage_GetObject(page.Handle,image.Index));
+                SetImageBitmap(background,paper.ToBitmap());
+                SaveScanIllustrations(doc,background,ReadScanIllustrations(ScanImageMark(background)).Where(area=>area!=region).ToArray());
+                if(!remove)InsertPageImage(doc,page,figure,destination,OcrIllustrationMark,angle);
+                Require(Pdfium.FPDFPage_GenerateContent(page.Handle));
+            },pageIndex);
             return;
         }
         Edit(source,output,(doc,page)=>
         {
             // The edit stops if the object at the saved index no longer lies within the picked
             // bounds, since the page has changed since it was picked.
-            if(!GetPageBounds(page,image.Index,out var bounds)||!image.Bounds.Contains(bounds))throw new InvalidOperationException(UiText.Get("The scanned object has changed; open it again."));
-            if(remove)Require(Pdfium.FPDFPage_RemoveObject(page.Handle,Pdfium.FPDFPage_GetObject(page.Handle,image.Index)));else Require(Pdfium.FPDFPage_RemoveObject(page.Handle,Pdfium.FPDFPage_RemoveObject(page.Handle,Pdfium.FPDFPage_GetObject(page.Handle,image.Index+1))));
+            nint item=Require(Pdfium.FPDFPage_GetObject(page.Handle,image.Index));
+            if(!GetPageBounds(page,item,out var bounds))throw new InvalidOperationException(UiText.Get("The scanned object has changed; open it again."));
+            bounds.Intersect(new Rect(0,0,1,1));
+            if(!image.Bounds.Contains(bounds))throw new InvalidOperationException(UiText.Get("The scanned object has changed; open it again."));
+            if(remove)Remove(item,page);else PlaceImage(page,item,new ImageFrame(destination,angle));
             Require(Pdfium.FPDFPage_GenerateContent(page.Handle));
         },pageIndex);
     }
