@@ -65,7 +65,7 @@ public sealed class Paragraph : LayoutElement {
     public IHyphenator? Hyphenator { get; set; }
 
     /// <summary>Marks this paragraph as a heading of the given level (1-6) for tagging.</summary>
-    public Paragraph AsHeading(int level) {
+    public Paragraph AsHeading(int level = 1) {
         StructureType = CydeVan.Tagging.StructureType.Heading(level);
         return this;
     }

@@ -654,10 +654,10 @@ public sealed class Table : LayoutElement
             double bottom = top - height;
             // The fill is drawn before the border so the border line stays visible on top of it.
             if (background is { } fill)
-                canvas.DrawRectangle(left, bottom, cell.Width, height, fillColor: fill);
+                canvas.DrawRectangle(left, bottom, cell.Width, height, fill: fill);
             if (borderWidth > 0)
                 canvas.DrawRectangle(left, bottom, cell.Width, height,
-                    strokeColor: cell.Cell.BorderColor ?? _table.BorderColor,
+                    stroke: cell.Cell.BorderColor ?? _table.BorderColor,
                     lineWidth: borderWidth);
 
             if (tagged)

@@ -65,7 +65,7 @@ namespace CydeVan.Redaction
                                 x: box.Left + box.Width / 2,
                                 y: box.Bottom + (box.Height - options.OverlayFont.CapHeight * size / 1000) / 2,
                                 color: options.OverlayTextColor,
-                                align: TextAlignment.Center);
+                                alignment: TextAlignment.Center);
                     }
                 }
                 canvas.RestoreState();

@@ -19,7 +19,7 @@ internal static class ColumnLayout
     public static List<List<(TextGlyph Item1, bool Item2)>> Order(List<List<(TextGlyph Item1, bool Item2)>> lines)
         => OrderWithRegions(lines).Select(l => l.Item1).ToList();
 
-    public static List<(List<(TextGlyph Item1, bool Item2)> Item1, int Item2)> OrderWithRegions(List<List<(TextGlyph Item1, bool Item2)>> lines)
+    public static List<(List<(TextGlyph glyph, bool hidden)> line, int region)> OrderWithRegions(List<List<(TextGlyph Item1, bool Item2)>> lines)
     {
         var result = new List<(List<(TextGlyph Item1, bool Item2)> Item1, int Item2)>();
         int region = 0;

@@ -59,7 +59,7 @@ public static class PdfLayoutAnalyzer
         // escaping as an unhandled exception.
         try
         {
-        var glyphs = new GlyphCollector(options, withDrawings: false).Collect(page);
+        var glyphs = new GlyphCollector(options, inkBounds: false).Collect(page);
         // Each group of lines is assigned to its ink region in reading order
         var lines = LineBuilder.BuildGlyphLines(glyphs, true, false);
         var ordered = options.DetectColumns ? ColumnLayout.OrderWithRegions(lines)
