@@ -42,7 +42,7 @@ await Edit(UiText.Get(remove?"Filigrana eliminata.":"Filigrana applicata."),Page
 async void HeaderFooter(object sender,RoutedEventArgs e){
 Revision? source=PagesEditable?Current:null;if(source is null)return;var index=PageIndex;
 (string Header,string Footer)? existing=null;
-await Run(UiText.Get("Lettura di intestazione e piè di pagina…"),async token=>{existing=await Task.Run(()=>PdfEngine.ReadHeaderFooter(source.Path,token),token);},false);
+await Run(UiText.Get("Lettura di intestazione e piè di pagina…"),async token=>{existing=await Task.Run(()=>PdfEngine.ReadHeaderFooter(source.Path,index),token);},false);
 // A null result means the read was cancelled or failed.
 if(existing is null||Current!=source)return;
 var dialog=new StudioDialog(this,"Intestazione e piè di pagina","Usa {pagina} per il numero attuale e {totale} per il totale. Scegli l’allineamento oppure elimina.",
@@ -58,7 +58,7 @@ var alignment=input[^1] switch{
 // A blank field means every page; otherwise the range is parsed against the page count.
 int[] pages=string.IsNullOrWhiteSpace(input[2])?Enumerable.Range(0,Count).ToArray():PrintPageRange.Parse(input[2],Count);
 await Edit(UiText.Get(removing?"Intestazione e piè di pagina eliminati.":"Intestazione e piè di pagina applicati."),index,
-output=>PdfEngine.SetPageTexts(source.Path,output,removing?null:input[0],removing?null:input[1],alignment,removing?null:pages),selection:source.Selection);}
+output=>PdfEngine.SetHeaderFooter(source.Path,output,removing?"":input[0],removing?"":input[1],alignment,removing?Enumerable.Range(0,Count).ToArray():pages),selection:source.Selection);}
 
 async void PageNumbers(object sender,RoutedEventArgs e){
 Revision? source=PagesEditable?Current:null;
@@ -279,9 +279,9 @@ async void EditSelectedLines(object sender,RoutedEventArgs? e){
 if(!HasReadingSelection||!CanEdit||operation is not null)return;
 var source=Current;if(source is null)return;
 var rows=PdfEngine.HighlightAreas(readingGlyphs,selectionAnchor,selectionEnd);
-int page=PageIndex;PdfEngine.ImageTarget? target=null;
+int page=PageIndex;PdfEngine.TextTarget? target=null;
 await Run(UiText.Get("Lettura delle righe selezionate…"),async token=>target=await Task.Run(()=>
-PdfEngine.ReadParagraph(source.Path,page,paragraphPoint,password,token,rows),token),false);
+PdfEngine.PickText(source.Path,page,paragraphPoint,true,rows),token),false);
 // A null target means no editable text was found, which is typical of a scanned page.
 if(target is not null&&Current==source&&PageIndex==page)
 {ClearReadingSelection();paragraphPoint=rows[0].TopLeft;await EditTextObject(target,source.Path,page,false);}
@@ -308,7 +308,7 @@ async Task<BitmapSource?> ReadContextImage()
 if(!license.CanEdit||Current is not{}source||contextImage is not{}target||operation is not null)return null;
 int page=PageIndex;string? secret=password;BitmapSource? result=null;
 await Run(UiText.Get("Lettura immagine…"),async token=>result=await Task.Run(
-()=>PdfEngine.RenderTarget(source.Path,target,secret),token),false);return result;
+()=>PdfEngine.CopyImage(source.Path,secret,page,target),token),false);return result;
 }
 void SetClipboard(Action copy){
 // Clipboard is single-threaded and may be briefly owned by another process.

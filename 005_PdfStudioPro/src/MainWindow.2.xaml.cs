@@ -392,7 +392,7 @@ public partial class MainWindow : Window
 			var interactions = await Task.Run(() => (
 				InteractivePdf.Notes(source.Path, secret).Where(note => note.Page == page).ToArray(),
 				ProfessionalPdf.ReadWidgets(source.Path, secret).Where(widget => widget.Page == page).ToArray(),
-				PdfEngine.Highlights(source.Path, page)));
+				PdfEngine.ReadHighlights(source.Path, secret, page)));
 			// Results from an older render or a closed window are dropped, so hotspots never land
 			// on a different page.
 			if (closed || renderVersion != version) return;
@@ -405,7 +405,7 @@ public partial class MainWindow : Window
 				hotspot.Background = new SolidColorBrush(WinRgbColor.FromArgb(34, 255, 215, 72));
 				WpfAutomationProperties.SetName(hotspot, UiText.Get("Apri nota"));
 				hotspot.Click += (_, _) => ShowNoteEditor(this, ref operation, source.Path,
-					source.Info.UsesSecretKey, page, note.Bounds, note.Title, note.Text,
+					source.Info.Protected, page, note.Bounds, note.Title, note.Text,
 					(path, text) => Edit(UiText.Get("Commento aggiornato."), page,
 						output => InteractivePdf.UpdateNote(path, output, note.Index, text),
 						"Aggiornamento del commento…", source.Selection));

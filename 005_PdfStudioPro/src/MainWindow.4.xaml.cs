@@ -280,7 +280,7 @@ namespace PdfStudioPro
             if (!CanEdit || operation is not null || image is null || Current is not { } source) return;
             var page = PageIndex;
             PdfEngine.TextTarget target = null;
-            await Run(UiText.Get("Individuazione del paragrafo…"), _ => System.Windows.Application.Current.Dispatcher.InvokeAsync(() => target = PdfEngine.TextObjects.TargetAt(source.Path, page, paragraphPoint.X, paragraphPoint.Y)).Task);
+            await Run(UiText.Get("Individuazione del paragrafo…"), _ => System.Windows.Application.Current.Dispatcher.InvokeAsync(() => target = PdfEngine.PickText(source.Path, page, paragraphPoint, true)).Task);
             // Stops if the user switched document or page while the target was being located.
             if (Current != source || PageIndex != page) return;
             if (target is null) { Status.Text = UiText.Get("Per modificare il testo di una scansione, usa prima il pulsante OCR."); return; }
@@ -294,8 +294,8 @@ namespace PdfStudioPro
             PdfEngine.TextFlow flow = null;
             await Run(UiText.Get("Preparazione del testo…"), _ => System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
             {
-                flow = PdfEngine.TextObjects.Flow(source, page, location.X, location.Y, XmlMapping.Paragraphs(activeTab.Structured?.MarkupXml), loadingDraft || change is not null ? originalDraft : null);
-                BeginInlineEdit(PdfEngine.TextFlow.Region(flow), flow, move ? location : null);
+                flow = PdfEngine.ReadEditableBand(source, page, target);
+                BeginInlineEdit(flow.Column, flow, move ? location : null);
             }).Task.Unwrap());
         }
 

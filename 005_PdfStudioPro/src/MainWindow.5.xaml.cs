@@ -282,8 +282,8 @@ namespace PdfStudioPro
                 {
                     PdfEngine.Info info = await Task.Run(() =>
                     {
-                        var ocr = new Ocr();
-                        PdfEngine.AddOcr(source.Path, path, page, ocr.Words(source.Path, page), null);
+                        if (PdfEngine.ConvertScans(source.Path, path, [page], null, cancellation) == 0)
+                            throw new InvalidOperationException(UiText.Get("Nessun contenuto scansionato da convertire nelle pagine scelte."));
                         cancellation.ThrowIfCancellationRequested();
                         return PdfEngine.Inspect(path);
                     }, cancellation);

@@ -262,7 +262,7 @@ public partial class MainWindow
 		PdfEngine.TextTarget? found = null;
 		await Run(UiText.Get("Individuazione del paragrafo…"), async cancellation =>
 		{
-			found = await Task.Run(() => PdfEngine.FindTextObject(revision.Path, page, point.X, point.Y), cancellation);
+			found = await Task.Run(() => PdfEngine.PickText(revision.Path, page, point, true), cancellation);
 		});
 		// The document, page or draft may have changed while the search was running. In that case
 		// the result is dropped.

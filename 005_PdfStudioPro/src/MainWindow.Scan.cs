@@ -140,10 +140,12 @@ public partial class MainWindow
             int changed;
             try
             {
+                // Progress created here posts each page report back to the status line.
+                var progress = new Progress<string>(message => Status.Text = message);
                 (changed, PdfEngine.Info inspected) = await Task.Run(() =>
                 {
-                    int count = PdfEngine.Redact(source.Path, output, page, normalized, token);
-                    return (count, PdfEngine.Inspect(output));
+                    PdfEngine.RedactRaster(source.Path, output, page, normalized, progress, token);
+                    return (1, PdfEngine.Inspect(output));
                 }, token);
                 // Task.Run does not stop a delegate that is already running, so cancellation is
                 // checked again before committing.
@@ -382,7 +384,7 @@ public partial class MainWindow
             {
                 // Only the first selected page is previewed, and its adjustment is applied to
                 // every selected page.
-                var bitmap = PdfEngine.RenderForManipulation(current.Path, pages[0], 1_400, cancellation);
+                var bitmap = PdfEngine.Render(current.Path, null, pages[0], 4, 1_400).Bitmap;
                 return new StraightenPreview(bitmap, ScanRestoration.Detect(bitmap, cancellation));
             }, cancellation);
         });

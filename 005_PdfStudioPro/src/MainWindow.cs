@@ -63,7 +63,7 @@ public partial class MainWindow
         var page = PageIndex;
         await Run(UiText.Get("Lettura del testo…"), async _ =>
         {
-            var glyphs = await PdfEngine.TextLayer.Load(source.Path, page);
+            var glyphs = await Task.Run(() => PdfEngine.ReadGlyphs(source.Path, page));
             // Glyphs arrive off the UI thread and are stored and acted on through the dispatcher,
             // because the status text and the markup mode touch WPF elements.
             Dispatcher.Invoke(() =>
@@ -332,29 +332,9 @@ public partial class MainWindow
         // it to the UI thread.
         var existing = current.Bitmap.IsFrozen ? current.Bitmap
             : (System.Windows.Media.Imaging.BitmapSource)current.Bitmap.GetAsFrozen();
-        await Run(UiText.Get("Lettura dell’immagine…"), _ =>
-        {
-            // Of the resources under the point, the largest area wins. Among equal areas,
-            // line-shaped items come first.
-            var resource = PdfEngine.Analyze(source)
-                .Where(item => item.Page == page && item.Bounds.Contains(point))
-                .OrderByDescending(item => item.Bounds.Width * item.Bounds.Height)
-                .ThenBy(item => PdfEngine.IsLineShape(item.Bounds, existing.PixelWidth, existing.PixelHeight)
-                    ? 0 : 1)
-                .FirstOrDefault();
-            if (resource is null) return Task.CompletedTask;
-            foreach (var found in LoadImage(source))
-            {
-                var stretch = PdfEngine.IsLineShape(resource.Bounds, existing.PixelWidth, existing.PixelHeight);
-                BeginImageInsertion(resource.Bounds.TopLeft, found);
-                // These are set after BeginImageInsertion, whose ResetPlacement would otherwise
-                // clear them.
-                pendingShape = stretch;
-                imageTarget = resource.Bounds;
-                break;
-            }
-            return Task.CompletedTask;
-        });
+        // The topmost image under the point opens as an image draft; a line shape keeps its kind.
+        await Run(UiText.Get("Lettura dell’immagine…"), cancellation =>
+            BeginImageEditAsync(source, page, point, existing, cancellation));
     }
 
     private async Task EditRecognizedTable(RecognizedTable layout, string id, string source, int page)
