@@ -23,8 +23,8 @@ internal static class FormPreparation
             token.ThrowIfCancellationRequested();
             progress?.Report(UiText.Format($"Riconoscimento modulo · pagina {index + 1} di {info.Pages}"));
             // Each page is rendered at 2.8x, capped at 2500, for recognition.
-            byte[] png = PdfEngine.Render(source, null, index, 2.8, 2500, "");
-            var fields = FormRecognition.Detect(png, PdfEngine.ReadGlyphs(source, index), token, native.GetPage(index + 1));
+            var rendered = PdfEngine.Render(source, null, index, 2.8, 2500, "");
+            var fields = FormRecognition.Detect(rendered, PdfEngine.ReadGlyphs(source, index), token, native.GetPage(index + 1));
             if (fields.Length != 0) pages.Add((index, fields));
         }
         int total = pages.Sum(page => page.Fields.Length);

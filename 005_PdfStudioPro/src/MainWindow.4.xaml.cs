@@ -428,7 +428,7 @@ namespace PdfStudioPro
                 // Margin and line height are divided back by draftScale into page units. A NaN
                 // LineHeight becomes 0, meaning "unset", which mirrors the Leading > 0 check used
                 // when loading.
-                return new InlineParagraph(runs.Count == 0 ? new[] { new InlineRun("", CurrentInlineFont()) } : (IReadOnlyList<InlineRun>)runs, alignment, paragraph.Margin.Top / draftScale, double.IsNaN(paragraph.LineHeight) ? 0d : paragraph.LineHeight / draftScale);
+                return new InlineParagraph(runs.Count == 0 ? new[] { new InlineRun("", CurrentInlineFont()) } : runs.ToArray(), alignment, paragraph.Margin.Top / draftScale, double.IsNaN(paragraph.LineHeight) ? 0d : paragraph.LineHeight / draftScale);
             }).ToArray();
 
         private InlineFont InlineStyle(TextElement element)

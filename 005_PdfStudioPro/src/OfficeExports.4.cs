@@ -54,7 +54,7 @@ static partial class OfficeExports
                     return null;
                 // Rendering happens at most once per page and is shared with PageRaster, and only
                 // when a highlight or a raster fallback actually needs it.
-                raster ??= PdfEngine.RenderPage(source, null, index, 220, false);
+                raster ??= PdfEngine.Render(source, null, index, 220 / 72d, 3600).Bitmap;
                 int width = raster.PixelWidth, height = raster.PixelHeight;
                 var pixels = new byte[width * height * 4];
                 raster.CopyPixels(pixels, width * 4, 0);
@@ -63,7 +63,7 @@ static partial class OfficeExports
             }
             BitmapSource PageRaster()
             {
-                raster ??= PdfEngine.RenderPage(source, null, index, 220, false);
+                raster ??= PdfEngine.Render(source, null, index, 220 / 72d, 3600).Bitmap;
                 var image = new WriteableBitmap(raster);
                 image.Freeze();
                 return image;

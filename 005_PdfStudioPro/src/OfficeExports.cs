@@ -103,7 +103,7 @@ internal static partial class OfficeExports
             group.Add(new XElement(p+"pic",new XElement(p+"nvPicPr",new XElement(p+"cNvPr",new XAttribute("id",2),new XAttribute("name",$"Pagina {page}")),new XElement(p+"cNvPicPr"),new XElement(p+"nvPr")),new XElement(p+"blipFill",new XElement(a+"blip",new XAttribute(R+"embed","rId2")),new XElement(a+"stretch",new XElement(a+"fillRect"))),new XElement(p+"spPr",new XElement(a+"xfrm",Point(a+"off",(width-imageWidth)/2,(height-imageHeight)/2),Extent(a+"ext",imageWidth,imageHeight)),new XElement(a+"prstGeom",new XAttribute("prst","rect"),new XElement(a+"avLst")))));
             // Shape ids start at 3 because 1 is the group and 2 is the page picture, and each id
             // must be unique within the slide.
-            int id=3;var textBoxes=texts.Concat(lines.Select(line=>new PdfEngine.TextTarget(0,line.Text,line.Bounds,Math.Clamp(line.Bounds.Height*render.Height*1.04,4,100),"Arial",24,24,24,null,0,PdfEngine.BoxAlignment.Start,null,null,line.Bold)));
+            int id=3;var textBoxes=texts.Concat(lines.Select(line=>new PdfEngine.TextTarget(0,line.Text,line.Bounds,Math.Clamp(line.Bounds.Height*render.Height*1.04,4,100),"Arial",24,24,24,null,0,PdfEngine.BoxAlignment.Left,null,null,line.Bold)));
             foreach(var text in textBoxes)
             {
                 long x=(width-imageWidth)/2+(long)(text.Bounds.Left*imageWidth),y=(height-imageHeight)/2+(long)(text.Bounds.Top*imageHeight);

@@ -25,7 +25,7 @@ internal static partial class PdfEngine
     {
         private readonly Document document;
 
-        internal PrintSource(string path, string password)
+        internal PrintSource(string path, string? password = null)
         {
             // Opening runs under the shared Gate like every other call on this document, so no two
             // callers touch the native library at once.
