@@ -38,8 +38,8 @@ internal sealed class PathCollector
                 }
         return collector._paths;
     }
-    private static Matrix FormMatrix(PdfStream form)=>form.GetArray(PdfName.Get("Matrix")) is{Count:6} m?new Matrix(m.GetDouble(0,0),m.GetDouble(1,0),m.GetDouble(2,0),m.GetDouble(3,0),m.GetDouble(4,0),m.GetDouble(5,0)):Matrix.Identity;
-    private static PdfRectangle Transformed(PdfRectangle r,Matrix m){var p=new[]{m.Transform(r.Left,r.Bottom),m.Transform(r.Right,r.Bottom),m.Transform(r.Right,r.Top),m.Transform(r.Left,r.Top)};return new PdfRectangle(p.Min(c=>c.X),p.Min(c=>c.Y),p.Max(c=>c.X),p.Max(c=>c.Y));}
+    internal static Matrix FormMatrix(PdfStream form)=>form.GetArray(PdfName.Get("Matrix")) is{Count:6} m?new Matrix(m.GetDouble(0,0),m.GetDouble(1,0),m.GetDouble(2,0),m.GetDouble(3,0),m.GetDouble(4,0),m.GetDouble(5,0)):Matrix.Identity;
+    internal static PdfRectangle Transformed(PdfRectangle r,Matrix m){var p=new[]{m.Transform(r.Left,r.Bottom),m.Transform(r.Right,r.Bottom),m.Transform(r.Right,r.Top),m.Transform(r.Left,r.Top)};return new PdfRectangle(p.Min(c=>c.X),p.Min(c=>c.Y),p.Max(c=>c.X),p.Max(c=>c.Y));}
     private bool IsHidden(PdfDictionary dict)=>!_options.IncludeHiddenLayers&&_document is not null&&_document.IsHiddenContent(dict[PdfName.Get("OC")]);
 
     private void Process(byte[] content,PdfDictionary? resources,State initial,int depth)
