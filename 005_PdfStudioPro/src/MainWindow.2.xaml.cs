@@ -361,7 +361,7 @@ public partial class MainWindow : Window
 				// The draft closes only after the new file is written and inspected; on failure it
 				// stays open and the partial output is removed.
 				CloseFormDraft();
-				Commit(new(output, info, page, source.Selection), advanceStep: true, selectAll: true);
+				Commit(new(output, info, page, source.Selection), remember: true, undoStep: true);
 				Status.Text = widget is null ? UiText.Get("Campo aggiunto.") : UiText.Get("Campo aggiornato.");
 			}
 			catch

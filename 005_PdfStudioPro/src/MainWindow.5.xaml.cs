@@ -455,7 +455,7 @@ namespace PdfStudioPro
                     var revision = new Revision(path, info, page, selection);
                     // Without a name the result becomes an unsaved revision of the current tab.
                     // With a name it opens as a new document.
-                    if (name == null) Commit(revision, saved: false);
+                    if (name == null) Commit(revision);
                     else Start(revision, name);
                     Status.Text = message;
                 }
