@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using System.Windows.Media;
@@ -69,39 +67,6 @@ internal readonly record struct ScanTone(double Brightness, double Contrast, dou
         result.Freeze();
         return result;
     }
-}
-
-/// <summary>PaddleOCR reading of a page, word by word, for its searchable text layer.</summary>
-internal sealed class Ocr
-{
-    // The quality chosen in the OCR settings is read when the reader is created.
-    private readonly ImageRecognition recognition = new();
-
-    /// <summary>
-    /// The words in reading order, with bounds as fractions of the page as displayed (0 to 1 from
-    /// the top left, rotation applied).
-    /// </summary>
-    internal Word[] Words(string path, int page)
-    {
-        // 300 dpi, with the long side capped at that of A4 at 300 dpi.
-        var bitmap = PdfEngine.Render(path, null, page, 300 / 72d, 3_508).Bitmap;
-        var lines = recognition.Read(bitmap, CancellationToken.None)?.Layout ?? [];
-        return [.. lines.SelectMany(Split)];
-    }
-
-    /// <summary>
-    /// The reader gives one box per line, so each word gets the share of its width that its
-    /// characters take in the line.
-    /// </summary>
-    private static IEnumerable<Word> Split(ImageRecognition.TextLine line)
-    {
-        var area = line.Bounds;
-        double share = area.Width / line.Text.Length;
-        foreach (Match word in Regex.Matches(line.Text, @"\S+"))
-            yield return new(word.Value, new Rect(area.Left + word.Index * share, area.Top, word.Length * share, area.Height));
-    }
-
-    internal readonly record struct Word(string Text, Rect Bounds);
 }
 
 /// <summary>The OCR quality setting, kept for the user with the app's local data.</summary>
