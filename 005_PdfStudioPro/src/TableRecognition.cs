@@ -16,7 +16,7 @@ internal sealed record RecognizedTable(
   /// <summary>
   /// Top-left is the first edges, bottom-right the last, so edges are expected in rising order.
   /// </summary>
-  internal Rect Bounds => new(new(X[0], Y[0]), new(X[^1], Y[^1]));
+  internal Rect Bounds => new(new Point(X[0], Y[0]), new Point(X[^1], Y[^1]));
 
   /// <summary>
   /// Each row must match the column count; text is up to 500 characters with no control characters
