@@ -195,7 +195,7 @@ internal abstract partial class ColorSpace
     /// <summary>CIE L*a*b* colour space with a range for the a* and b* components.</summary>
     private sealed class Lab(PdfArray? rangeValue) : ColorSpace
     {
-        private readonly double[] _range = [-100, 100, -100, 100];
+        private readonly double[] _range = rangeValue is { Count: >= 4 } ? [rangeValue.GetDouble(0), rangeValue.GetDouble(1), rangeValue.GetDouble(2), rangeValue.GetDouble(3)] : [-100, 100, -100, 100];
 
         public override int Components => 3;
         /// <summary>
