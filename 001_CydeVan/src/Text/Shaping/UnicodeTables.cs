@@ -1,0 +1,356 @@
+using System.Globalization;
+
+namespace CydeVan.Text.Shaping;
+
+/// <summary>
+/// The Unicode properties the shaper and the bidi algorithm read, from the Unicode Character
+/// Database: bidi classes, paired brackets and mirrored glyphs, marks, and for the nine Indic
+/// scripts the syllabic categories, positions, combining classes and canonical (de)compositions.
+/// </summary>
+internal static class UnicodeTables
+{
+    private static readonly int[] BidiStarts;
+    private static readonly BidiClass[] BidiClasses;
+    private static readonly Dictionary<int, (int Canonical, bool IsOpen)> Brackets = new();
+    private static readonly Dictionary<int, int> Mirrors = new();
+    private static readonly Dictionary<int, (IndicCategory, IndicPosition)> Indic = new();
+    private static readonly Dictionary<int, int> CombiningClasses = new();
+    private static readonly Dictionary<int, (int Left, int Right)> Decompositions = new();
+    private static readonly Dictionary<(int, int), int> Compositions = new();
+    private static readonly Dictionary<int, char> JoiningTypes = new();
+
+    static UnicodeTables()
+    {
+        string[] bidi = Items(BidiData);
+        BidiStarts = new int[bidi.Length / 2];
+        BidiClasses = new BidiClass[bidi.Length / 2];
+        for (int i = 0; i < BidiStarts.Length; i++)
+        {
+            BidiStarts[i] = Hex(bidi[2 * i]);
+            BidiClasses[i] = Enum.Parse<BidiClass>(bidi[2 * i + 1]);
+        }
+        string[] brackets = Items(BracketData);
+        for (int i = 0; i + 2 < brackets.Length; i += 3)
+        {
+            Brackets[Hex(brackets[i])] = (Hex(brackets[i + 1]), brackets[i + 2] == "o");
+        }
+        string[] mirrors = Items(MirrorData);
+        for (int i = 0; i + 1 < mirrors.Length; i += 2)
+        {
+            Mirrors[Hex(mirrors[i])] = Hex(mirrors[i + 1]);
+            Mirrors.TryAdd(Hex(mirrors[i + 1]), Hex(mirrors[i]));
+        }
+        string[] indic = Items(IndicData);
+        for (int i = 0; i + 3 < indic.Length; i += 4)
+        {
+            var info = (Enum.Parse<IndicCategory>(indic[i + 2]), Enum.Parse<IndicPosition>(indic[i + 3]));
+            for (int cp = Hex(indic[i]); cp <= Hex(indic[i + 1]); cp++)
+            {
+                Indic[cp] = info;
+            }
+        }
+        string[] classes = Items(CombiningClassData);
+        for (int i = 0; i + 2 < classes.Length; i += 3)
+        {
+            for (int cp = Hex(classes[i]); cp <= Hex(classes[i + 1]); cp++)
+            {
+                CombiningClasses[cp] = int.Parse(classes[i + 2], CultureInfo.InvariantCulture);
+            }
+        }
+        string[] decompositions = Items(DecompositionData);
+        for (int i = 0; i + 2 < decompositions.Length; i += 3)
+        {
+            // A composite marked ! is excluded from composition.
+            bool excluded = decompositions[i][0] == '!';
+            int composite = Hex(decompositions[i].TrimStart('!'));
+            var parts = (Hex(decompositions[i + 1]), Hex(decompositions[i + 2]));
+            Decompositions[composite] = parts;
+            if (!excluded)
+            {
+                Compositions[parts] = composite;
+            }
+        }
+        string[] joining = Items(JoiningData);
+        for (int i = 0; i + 2 < joining.Length; i += 3)
+        {
+            for (int cp = Hex(joining[i]); cp <= Hex(joining[i + 1]); cp++)
+            {
+                JoiningTypes[cp] = joining[i + 2][0];
+            }
+        }
+    }
+
+    private static string[] Items(string data) => data.Split((char[])[' ', '\n', '\r'], StringSplitOptions.RemoveEmptyEntries);
+
+    private static int Hex(string s) => int.Parse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+
+    public static BidiClass BidiClassOf(int codePoint)
+    {
+        if (codePoint is < 0 or > 0x10FFFF)
+        {
+            return BidiClass.L;
+        }
+        int i = Array.BinarySearch(BidiStarts, codePoint);
+        return BidiClasses[i >= 0 ? i : ~i - 1];
+    }
+
+    /// <summary>General category Mn, Mc or Me.</summary>
+    public static bool IsMark(int codePoint) => codePoint is >= 0 and <= 0x10FFFF
+        && CharUnicodeInfo.GetUnicodeCategory(codePoint) is UnicodeCategory.NonSpacingMark
+            or UnicodeCategory.SpacingCombiningMark or UnicodeCategory.EnclosingMark;
+
+    /// <summary>A paired bracket (BidiBrackets.txt): its counterpart and whether it opens.</summary>
+    public static (int Canonical, bool IsOpen)? Bracket(int codePoint) =>
+        Brackets.TryGetValue(codePoint, out var bracket) ? bracket : null;
+
+    /// <summary>The mirrored glyph's character (BidiMirroring.txt), or the character itself.</summary>
+    public static int Mirror(int codePoint) => Mirrors.TryGetValue(codePoint, out int mirror) ? mirror : codePoint;
+
+    /// <summary>Canonical combining class of a mark of the Indic blocks, Vedic extensions or combining diacritics; 0 elsewhere.</summary>
+    public static int IndicCombiningClass(int codePoint) => CombiningClasses.GetValueOrDefault(codePoint);
+
+    /// <summary>The canonical composite of two characters of the Indic blocks, 0 when there is none.</summary>
+    public static int IndicComposition(int first, int second) => Compositions.GetValueOrDefault((first, second));
+
+    /// <summary>The canonical two-part decomposition of a character of the Indic blocks.</summary>
+    public static (int Left, int Right)? IndicDecomposition(int codePoint) =>
+        Decompositions.TryGetValue(codePoint, out var parts) ? parts : null;
+
+    /// <summary>Indic syllabic category and position as the Indic shaper uses them; (X, End) outside the Indic scripts.</summary>
+    public static (IndicCategory Category, IndicPosition Position) IndicInfo(int codePoint) =>
+        Indic.TryGetValue(codePoint, out var info) ? info : (IndicCategory.X, IndicPosition.End);
+
+    /// <summary>
+    /// Arabic joining type (ArabicShaping.txt): R, L, D or C (join causing); T (transparent) for
+    /// the marks and format characters not listed; U (non-joining) for the rest.
+    /// </summary>
+    public static char JoiningType(int codePoint) =>
+        JoiningTypes.TryGetValue(codePoint, out char type) ? type
+        : codePoint is >= 0 and <= 0x10FFFF && CharUnicodeInfo.GetUnicodeCategory(codePoint) is UnicodeCategory.NonSpacingMark
+            or UnicodeCategory.EnclosingMark or UnicodeCategory.Format ? 'T' : 'U';
+
+    // Start of each run of one bidi class, and the class (DerivedBidiClass.txt, unassigned code points included).
+    private const string BidiData = """
+        0 BN 9 S A B B S C WS D B E BN 1C B 1F S 20 WS 21 ON 23 ET 26 ON 2B ES 2C CS 2D ES 2E CS 30 EN 3A CS 3B ON
+        41 L 5B ON 61 L 7B ON 7F BN 85 B 86 BN A0 CS A1 ON A2 ET A6 ON AA L AB ON AD BN AE ON B0 ET B2 EN B4 ON B5 L
+        B6 ON B9 EN BA L BB ON C0 L D7 ON D8 L F7 ON F8 L 2B9 ON 2BB L 2C2 ON 2D0 L 2D2 ON 2E0 L 2E5 ON 2EE L 2EF ON
+        300 NSM 370 L 374 ON 376 L 37E ON 37F L 384 ON 386 L 387 ON 388 L 3F6 ON 3F7 L 483 NSM 48A L 58A ON 58B L
+        58D ON 58F ET 590 L 591 NSM 5BE R 5BF NSM 5C0 R 5C1 NSM 5C3 R 5C4 NSM 5C6 R 5C7 NSM 5C8 L 5D0 R 5EB L 5EF R
+        5F5 L 600 AN 606 ON 608 AL 609 ET 60B AL 60C CS 60D AL 60E ON 610 NSM 61B AL 64B NSM 660 AN 66A ET 66B AN
+        66D AL 670 NSM 671 AL 6D6 NSM 6DD AN 6DE ON 6DF NSM 6E5 AL 6E7 NSM 6E9 ON 6EA NSM 6EE AL 6F0 EN 6FA AL 70E L
+        70F AL 711 NSM 712 AL 730 NSM 74B L 74D AL 7A6 NSM 7B1 AL 7B2 L 7C0 R 7EB NSM 7F4 R 7F6 ON 7FA R 7FB L 7FD NSM
+        7FE R 816 NSM 81A R 81B NSM 824 R 825 NSM 828 R 829 NSM 82E L 830 R 83F L 840 R 859 NSM 85C L 85E R 85F L
+        860 AL 86B L 870 AL 88F L 890 AN 892 L 898 NSM 8A0 AL 8CA NSM 8E2 AN 8E3 NSM 903 L 93A NSM 93B L 93C NSM 93D L
+        941 NSM 949 L 94D NSM 94E L 951 NSM 958 L 962 NSM 964 L 981 NSM 982 L 9BC NSM 9BD L 9C1 NSM 9C5 L 9CD NSM
+        9CE L 9E2 NSM 9E4 L 9F2 ET 9F4 L 9FB ET 9FC L 9FE NSM 9FF L A01 NSM A03 L A3C NSM A3D L A41 NSM A43 L A47 NSM
+        A49 L A4B NSM A4E L A51 NSM A52 L A70 NSM A72 L A75 NSM A76 L A81 NSM A83 L ABC NSM ABD L AC1 NSM AC6 L
+        AC7 NSM AC9 L ACD NSM ACE L AE2 NSM AE4 L AF1 ET AF2 L AFA NSM B00 L B01 NSM B02 L B3C NSM B3D L B3F NSM B40 L
+        B41 NSM B45 L B4D NSM B4E L B55 NSM B57 L B62 NSM B64 L B82 NSM B83 L BC0 NSM BC1 L BCD NSM BCE L BF3 ON
+        BF9 ET BFA ON BFB L C00 NSM C01 L C04 NSM C05 L C3C NSM C3D L C3E NSM C41 L C46 NSM C49 L C4A NSM C4E L
+        C55 NSM C57 L C62 NSM C64 L C78 ON C7F L C81 NSM C82 L CBC NSM CBD L CCC NSM CCE L CE2 NSM CE4 L D00 NSM D02 L
+        D3B NSM D3D L D41 NSM D45 L D4D NSM D4E L D62 NSM D64 L D81 NSM D82 L DCA NSM DCB L DD2 NSM DD5 L DD6 NSM
+        DD7 L E31 NSM E32 L E34 NSM E3B L E3F ET E40 L E47 NSM E4F L EB1 NSM EB2 L EB4 NSM EBD L EC8 NSM ECF L F18 NSM
+        F1A L F35 NSM F36 L F37 NSM F38 L F39 NSM F3A ON F3E L F71 NSM F7F L F80 NSM F85 L F86 NSM F88 L F8D NSM F98 L
+        F99 NSM FBD L FC6 NSM FC7 L 102D NSM 1031 L 1032 NSM 1038 L 1039 NSM 103B L 103D NSM 103F L 1058 NSM 105A L
+        105E NSM 1061 L 1071 NSM 1075 L 1082 NSM 1083 L 1085 NSM 1087 L 108D NSM 108E L 109D NSM 109E L 135D NSM
+        1360 L 1390 ON 139A L 1400 ON 1401 L 1680 WS 1681 L 169B ON 169D L 1712 NSM 1715 L 1732 NSM 1734 L 1752 NSM
+        1754 L 1772 NSM 1774 L 17B4 NSM 17B6 L 17B7 NSM 17BE L 17C6 NSM 17C7 L 17C9 NSM 17D4 L 17DB ET 17DC L 17DD NSM
+        17DE L 17F0 ON 17FA L 1800 ON 180B NSM 180E BN 180F NSM 1810 L 1885 NSM 1887 L 18A9 NSM 18AA L 1920 NSM 1923 L
+        1927 NSM 1929 L 1932 NSM 1933 L 1939 NSM 193C L 1940 ON 1941 L 1944 ON 1946 L 19DE ON 1A00 L 1A17 NSM 1A19 L
+        1A1B NSM 1A1C L 1A56 NSM 1A57 L 1A58 NSM 1A5F L 1A60 NSM 1A61 L 1A62 NSM 1A63 L 1A65 NSM 1A6D L 1A73 NSM
+        1A7D L 1A7F NSM 1A80 L 1AB0 NSM 1ACF L 1B00 NSM 1B04 L 1B34 NSM 1B35 L 1B36 NSM 1B3B L 1B3C NSM 1B3D L
+        1B42 NSM 1B43 L 1B6B NSM 1B74 L 1B80 NSM 1B82 L 1BA2 NSM 1BA6 L 1BA8 NSM 1BAA L 1BAB NSM 1BAE L 1BE6 NSM
+        1BE7 L 1BE8 NSM 1BEA L 1BED NSM 1BEE L 1BEF NSM 1BF2 L 1C2C NSM 1C34 L 1C36 NSM 1C38 L 1CD0 NSM 1CD3 L
+        1CD4 NSM 1CE1 L 1CE2 NSM 1CE9 L 1CED NSM 1CEE L 1CF4 NSM 1CF5 L 1CF8 NSM 1CFA L 1DC0 NSM 1E00 L 1FBD ON 1FBE L
+        1FBF ON 1FC2 L 1FCD ON 1FD0 L 1FDD ON 1FE0 L 1FED ON 1FF0 L 1FFD ON 1FFF L 2000 WS 200B BN 200E L 200F R
+        2010 ON 2028 WS 2029 B 202A LRE 202B RLE 202C PDF 202D LRO 202E RLO 202F CS 2030 ET 2035 ON 2044 CS 2045 ON
+        205F WS 2060 BN 2066 LRI 2067 RLI 2068 FSI 2069 PDI 206A BN 2070 EN 2071 L 2074 EN 207A ES 207C ON 207F L
+        2080 EN 208A ES 208C ON 208F L 20A0 ET 20C1 L 20D0 NSM 20F1 L 2100 ON 2102 L 2103 ON 2107 L 2108 ON 210A L
+        2114 ON 2115 L 2116 ON 2119 L 211E ON 2124 L 2125 ON 2126 L 2127 ON 2128 L 2129 ON 212A L 212E ET 212F L
+        213A ON 213C L 2140 ON 2145 L 214A ON 214E L 2150 ON 2160 L 2189 ON 218C L 2190 ON 2212 ES 2213 ET 2214 ON
+        2336 L 237B ON 2395 L 2396 ON 2427 L 2440 ON 244B L 2460 ON 2488 EN 249C L 24EA ON 26AC L 26AD ON 2800 L
+        2900 ON 2B74 L 2B76 ON 2B96 L 2B97 ON 2C00 L 2CE5 ON 2CEB L 2CEF NSM 2CF2 L 2CF9 ON 2D00 L 2D7F NSM 2D80 L
+        2DE0 NSM 2E00 ON 2E5E L 2E80 ON 2E9A L 2E9B ON 2EF4 L 2F00 ON 2FD6 L 2FF0 ON 2FFC L 3000 WS 3001 ON 3005 L
+        3008 ON 3021 L 302A NSM 302E L 3030 ON 3031 L 3036 ON 3038 L 303D ON 3040 L 3099 NSM 309B ON 309D L 30A0 ON
+        30A1 L 30FB ON 30FC L 31C0 ON 31E4 L 321D ON 321F L 3250 ON 3260 L 327C ON 327F L 32B1 ON 32C0 L 32CC ON
+        32D0 L 3377 ON 337B L 33DE ON 33E0 L 33FF ON 3400 L 4DC0 ON 4E00 L A490 ON A4C7 L A60D ON A610 L A66F NSM
+        A673 ON A674 NSM A67E ON A680 L A69E NSM A6A0 L A6F0 NSM A6F2 L A700 ON A722 L A788 ON A789 L A802 NSM A803 L
+        A806 NSM A807 L A80B NSM A80C L A825 NSM A827 L A828 ON A82C NSM A82D L A838 ET A83A L A874 ON A878 L A8C4 NSM
+        A8C6 L A8E0 NSM A8F2 L A8FF NSM A900 L A926 NSM A92E L A947 NSM A952 L A980 NSM A983 L A9B3 NSM A9B4 L
+        A9B6 NSM A9BA L A9BC NSM A9BE L A9E5 NSM A9E6 L AA29 NSM AA2F L AA31 NSM AA33 L AA35 NSM AA37 L AA43 NSM
+        AA44 L AA4C NSM AA4D L AA7C NSM AA7D L AAB0 NSM AAB1 L AAB2 NSM AAB5 L AAB7 NSM AAB9 L AABE NSM AAC0 L
+        AAC1 NSM AAC2 L AAEC NSM AAEE L AAF6 NSM AAF7 L AB6A ON AB6C L ABE5 NSM ABE6 L ABE8 NSM ABE9 L ABED NSM ABEE L
+        FB1D R FB1E NSM FB1F R FB29 ES FB2A R FB37 L FB38 R FB3D L FB3E R FB3F L FB40 R FB42 L FB43 R FB45 L FB46 R
+        FB50 AL FBC3 L FBD3 AL FD3E ON FD50 AL FD90 L FD92 AL FDC8 L FDCF ON FDD0 BN FDF0 AL FDFD ON FE00 NSM FE10 ON
+        FE1A L FE20 NSM FE30 ON FE50 CS FE51 ON FE52 CS FE53 L FE54 ON FE55 CS FE56 ON FE5F ET FE60 ON FE62 ES FE64 ON
+        FE67 L FE68 ON FE69 ET FE6B ON FE6C L FE70 AL FE75 L FE76 AL FEFD L FEFF BN FF00 L FF01 ON FF03 ET FF06 ON
+        FF0B ES FF0C CS FF0D ES FF0E CS FF10 EN FF1A CS FF1B ON FF21 L FF3B ON FF41 L FF5B ON FF66 L FFE0 ET FFE2 ON
+        FFE5 ET FFE7 L FFE8 ON FFEF L FFF0 BN FFF9 ON FFFE BN 10000 L 10101 ON 10102 L 10140 ON 1018D L 10190 ON
+        1019D L 101A0 ON 101A1 L 101FD NSM 101FE L 102E0 NSM 102E1 EN 102FC L 10376 NSM 1037B L 10800 R 10806 L
+        10808 R 10809 L 1080A R 10836 L 10837 R 10839 L 1083C R 1083D L 1083F R 10856 L 10857 R 1089F L 108A7 R
+        108B0 L 108E0 R 108F3 L 108F4 R 108F6 L 108FB R 1091C L 1091F ON 10920 R 1093A L 1093F R 10940 L 10980 R
+        109B8 L 109BC R 109D0 L 109D2 R 10A01 NSM 10A04 L 10A05 NSM 10A07 L 10A0C NSM 10A10 R 10A14 L 10A15 R 10A18 L
+        10A19 R 10A36 L 10A38 NSM 10A3B L 10A3F NSM 10A40 R 10A49 L 10A50 R 10A59 L 10A60 R 10AA0 L 10AC0 R 10AE5 NSM
+        10AE7 L 10AEB R 10AF7 L 10B00 R 10B36 L 10B39 ON 10B40 R 10B56 L 10B58 R 10B73 L 10B78 R 10B92 L 10B99 R
+        10B9D L 10BA9 R 10BB0 L 10C00 R 10C49 L 10C80 R 10CB3 L 10CC0 R 10CF3 L 10CFA R 10D00 AL 10D24 NSM 10D28 L
+        10D30 AN 10D3A L 10E60 AN 10E7F L 10E80 R 10EAA L 10EAB NSM 10EAD R 10EAE L 10EB0 R 10EB2 L 10EFD NSM 10F00 R
+        10F28 L 10F30 AL 10F46 NSM 10F51 AL 10F5A L 10F70 R 10F82 NSM 10F86 R 10F8A L 10FB0 R 10FCC L 10FE0 R 10FF7 L
+        11001 NSM 11002 L 11038 NSM 11047 L 11052 ON 11066 L 11070 NSM 11071 L 11073 NSM 11075 L 1107F NSM 11082 L
+        110B3 NSM 110B7 L 110B9 NSM 110BB L 110C2 NSM 110C3 L 11100 NSM 11103 L 11127 NSM 1112C L 1112D NSM 11135 L
+        11173 NSM 11174 L 11180 NSM 11182 L 111B6 NSM 111BF L 111C9 NSM 111CD L 111CF NSM 111D0 L 1122F NSM 11232 L
+        11234 NSM 11235 L 11236 NSM 11238 L 1123E NSM 1123F L 11241 NSM 11242 L 112DF NSM 112E0 L 112E3 NSM 112EB L
+        11300 NSM 11302 L 1133B NSM 1133D L 11340 NSM 11341 L 11366 NSM 1136D L 11370 NSM 11375 L 11438 NSM 11440 L
+        11442 NSM 11445 L 11446 NSM 11447 L 1145E NSM 1145F L 114B3 NSM 114B9 L 114BA NSM 114BB L 114BF NSM 114C1 L
+        114C2 NSM 114C4 L 115B2 NSM 115B6 L 115BC NSM 115BE L 115BF NSM 115C1 L 115DC NSM 115DE L 11633 NSM 1163B L
+        1163D NSM 1163E L 1163F NSM 11641 L 11660 ON 1166D L 116AB NSM 116AC L 116AD NSM 116AE L 116B0 NSM 116B6 L
+        116B7 NSM 116B8 L 1171D NSM 11720 L 11722 NSM 11726 L 11727 NSM 1172C L 1182F NSM 11838 L 11839 NSM 1183B L
+        1193B NSM 1193D L 1193E NSM 1193F L 11943 NSM 11944 L 119D4 NSM 119D8 L 119DA NSM 119DC L 119E0 NSM 119E1 L
+        11A01 NSM 11A07 L 11A09 NSM 11A0B L 11A33 NSM 11A39 L 11A3B NSM 11A3F L 11A47 NSM 11A48 L 11A51 NSM 11A57 L
+        11A59 NSM 11A5C L 11A8A NSM 11A97 L 11A98 NSM 11A9A L 11C30 NSM 11C37 L 11C38 NSM 11C3E L 11C92 NSM 11CA8 L
+        11CAA NSM 11CB1 L 11CB2 NSM 11CB4 L 11CB5 NSM 11CB7 L 11D31 NSM 11D37 L 11D3A NSM 11D3B L 11D3C NSM 11D3E L
+        11D3F NSM 11D46 L 11D47 NSM 11D48 L 11D90 NSM 11D92 L 11D95 NSM 11D96 L 11D97 NSM 11D98 L 11EF3 NSM 11EF5 L
+        11F00 NSM 11F02 L 11F36 NSM 11F3B L 11F40 NSM 11F41 L 11F42 NSM 11F43 L 11FD5 ON 11FDD ET 11FE1 ON 11FF2 L
+        13440 NSM 13441 L 13447 NSM 13456 L 16AF0 NSM 16AF5 L 16B30 NSM 16B37 L 16F4F NSM 16F50 L 16F8F NSM 16F93 L
+        16FE2 ON 16FE3 L 16FE4 NSM 16FE5 L 1BC9D NSM 1BC9F L 1BCA0 BN 1BCA4 L 1CF00 NSM 1CF2E L 1CF30 NSM 1CF47 L
+        1D167 NSM 1D16A L 1D173 BN 1D17B NSM 1D183 L 1D185 NSM 1D18C L 1D1AA NSM 1D1AE L 1D1E9 ON 1D1EB L 1D200 ON
+        1D242 NSM 1D245 ON 1D246 L 1D300 ON 1D357 L 1D6DB ON 1D6DC L 1D715 ON 1D716 L 1D74F ON 1D750 L 1D789 ON
+        1D78A L 1D7C3 ON 1D7C4 L 1D7CE EN 1D800 L 1DA00 NSM 1DA37 L 1DA3B NSM 1DA6D L 1DA75 NSM 1DA76 L 1DA84 NSM
+        1DA85 L 1DA9B NSM 1DAA0 L 1DAA1 NSM 1DAB0 L 1E000 NSM 1E007 L 1E008 NSM 1E019 L 1E01B NSM 1E022 L 1E023 NSM
+        1E025 L 1E026 NSM 1E02B L 1E08F NSM 1E090 L 1E130 NSM 1E137 L 1E2AE NSM 1E2AF L 1E2EC NSM 1E2F0 L 1E2FF ET
+        1E300 L 1E4EC NSM 1E4F0 L 1E800 R 1E8C5 L 1E8C7 R 1E8D0 NSM 1E8D7 L 1E900 R 1E944 NSM 1E94B R 1E94C L 1E950 R
+        1E95A L 1E95E R 1E960 L 1EC71 AL 1ECB5 L 1ED01 AL 1ED3E L 1EE00 AL 1EE04 L 1EE05 AL 1EE20 L 1EE21 AL 1EE23 L
+        1EE24 AL 1EE25 L 1EE27 AL 1EE28 L 1EE29 AL 1EE33 L 1EE34 AL 1EE38 L 1EE39 AL 1EE3A L 1EE3B AL 1EE3C L 1EE42 AL
+        1EE43 L 1EE47 AL 1EE48 L 1EE49 AL 1EE4A L 1EE4B AL 1EE4C L 1EE4D AL 1EE50 L 1EE51 AL 1EE53 L 1EE54 AL 1EE55 L
+        1EE57 AL 1EE58 L 1EE59 AL 1EE5A L 1EE5B AL 1EE5C L 1EE5D AL 1EE5E L 1EE5F AL 1EE60 L 1EE61 AL 1EE63 L 1EE64 AL
+        1EE65 L 1EE67 AL 1EE6B L 1EE6C AL 1EE73 L 1EE74 AL 1EE78 L 1EE79 AL 1EE7D L 1EE7E AL 1EE7F L 1EE80 AL 1EE8A L
+        1EE8B AL 1EE9C L 1EEA1 AL 1EEA4 L 1EEA5 AL 1EEAA L 1EEAB AL 1EEBC L 1EEF0 ON 1EEF2 L 1F000 ON 1F02C L 1F030 ON
+        1F094 L 1F0A0 ON 1F0AF L 1F0B1 ON 1F0C0 L 1F0C1 ON 1F0D0 L 1F0D1 ON 1F0F6 L 1F100 EN 1F10B ON 1F110 L 1F12F ON
+        1F130 L 1F16A ON 1F170 L 1F1AD ON 1F1AE L 1F260 ON 1F266 L 1F300 ON 1F6D8 L 1F6DC ON 1F6ED L 1F6F0 ON 1F6FD L
+        1F700 ON 1F777 L 1F77B ON 1F7DA L 1F7E0 ON 1F7EC L 1F7F0 ON 1F7F1 L 1F800 ON 1F80C L 1F810 ON 1F848 L 1F850 ON
+        1F85A L 1F860 ON 1F888 L 1F890 ON 1F8AE L 1F8B0 ON 1F8B2 L 1F900 ON 1FA54 L 1FA60 ON 1FA6E L 1FA70 ON 1FA7D L
+        1FA80 ON 1FA89 L 1FA90 ON 1FABE L 1FABF ON 1FAC6 L 1FACE ON 1FADC L 1FAE0 ON 1FAE9 L 1FAF0 ON 1FAF9 L 1FB00 ON
+        1FB93 L 1FB94 ON 1FBCB L 1FBF0 EN 1FBFA L 1FFFE BN 20000 L 2FFFE BN 30000 L 3FFFE BN 40000 L 4FFFE BN 50000 L
+        5FFFE BN 60000 L 6FFFE BN 70000 L 7FFFE BN 80000 L 8FFFE BN 90000 L 9FFFE BN A0000 L AFFFE BN B0000 L BFFFE BN
+        C0000 L CFFFE BN D0000 L DFFFE BN E0100 NSM E01F0 BN E1000 L EFFFE BN F0000 L FFFFE BN 100000 L 10FFFE BN
+        """;
+
+    // Bracket, its pair, o(pen) or c(lose).
+    private const string BracketData = """
+        28 29 o 29 28 c 5B 5D o 5D 5B c 7B 7D o 7D 7B c F3A F3B o F3B F3A c F3C F3D o F3D F3C c 169B 169C o
+        169C 169B c 2045 2046 o 2046 2045 c 207D 207E o 207E 207D c 208D 208E o 208E 208D c 2308 2309 o 2309 2308 c
+        230A 230B o 230B 230A c 2329 232A o 232A 2329 c 2768 2769 o 2769 2768 c 276A 276B o 276B 276A c 276C 276D o
+        276D 276C c 276E 276F o 276F 276E c 2770 2771 o 2771 2770 c 2772 2773 o 2773 2772 c 2774 2775 o 2775 2774 c
+        27C5 27C6 o 27C6 27C5 c 27E6 27E7 o 27E7 27E6 c 27E8 27E9 o 27E9 27E8 c 27EA 27EB o 27EB 27EA c 27EC 27ED o
+        27ED 27EC c 27EE 27EF o 27EF 27EE c 2983 2984 o 2984 2983 c 2985 2986 o 2986 2985 c 2987 2988 o 2988 2987 c
+        2989 298A o 298A 2989 c 298B 298C o 298C 298B c 298D 2990 o 298E 298F c 298F 298E o 2990 298D c 2991 2992 o
+        2992 2991 c 2993 2994 o 2994 2993 c 2995 2996 o 2996 2995 c 2997 2998 o 2998 2997 c 29D8 29D9 o 29D9 29D8 c
+        29DA 29DB o 29DB 29DA c 29FC 29FD o 29FD 29FC c 2E22 2E23 o 2E23 2E22 c 2E24 2E25 o 2E25 2E24 c 2E26 2E27 o
+        2E27 2E26 c 2E28 2E29 o 2E29 2E28 c 2E55 2E56 o 2E56 2E55 c 2E57 2E58 o 2E58 2E57 c 2E59 2E5A o 2E5A 2E59 c
+        2E5B 2E5C o 2E5C 2E5B c 3008 3009 o 3009 3008 c 300A 300B o 300B 300A c 300C 300D o 300D 300C c 300E 300F o
+        300F 300E c 3010 3011 o 3011 3010 c 3014 3015 o 3015 3014 c 3016 3017 o 3017 3016 c 3018 3019 o 3019 3018 c
+        301A 301B o 301B 301A c FE59 FE5A o FE5A FE59 c FE5B FE5C o FE5C FE5B c FE5D FE5E o FE5E FE5D c FF08 FF09 o
+        FF09 FF08 c FF3B FF3D o FF3D FF3B c FF5B FF5D o FF5D FF5B c FF5F FF60 o FF60 FF5F c FF62 FF63 o FF63 FF62 c
+        """;
+
+    // Pairs of mirrored characters.
+    private const string MirrorData = """
+        28 29 3C 3E 5B 5D 7B 7D AB BB F3A F3B F3C F3D 169B 169C 2039 203A 2045 2046 207D 207E 208D 208E 2208 220B
+        2209 220C 220A 220D 2215 29F5 221F 2BFE 2220 29A3 2221 299B 2222 29A0 2224 2AEE 223C 223D 2243 22CD 2245 224C
+        2252 2253 2254 2255 2264 2265 2266 2267 2268 2269 226A 226B 226E 226F 2270 2271 2272 2273 2274 2275 2276 2277
+        2278 2279 227A 227B 227C 227D 227E 227F 2280 2281 2282 2283 2284 2285 2286 2287 2288 2289 228A 228B 228F 2290
+        2291 2292 2298 29B8 22A2 22A3 22A6 2ADE 22A8 2AE4 22A9 2AE3 22AB 2AE5 22B0 22B1 22B2 22B3 22B4 22B5 22B6 22B7
+        22B8 27DC 22C9 22CA 22CB 22CC 22D0 22D1 22D6 22D7 22D8 22D9 22DA 22DB 22DC 22DD 22DE 22DF 22E0 22E1 22E2 22E3
+        22E4 22E5 22E6 22E7 22E8 22E9 22EA 22EB 22EC 22ED 22F0 22F1 22F2 22FA 22F3 22FB 22F4 22FC 22F6 22FD 22F7 22FE
+        2308 2309 230A 230B 2329 232A 2768 2769 276A 276B 276C 276D 276E 276F 2770 2771 2772 2773 2774 2775 27C3 27C4
+        27C5 27C6 27C8 27C9 27CB 27CD 27D5 27D6 27DD 27DE 27E2 27E3 27E4 27E5 27E6 27E7 27E8 27E9 27EA 27EB 27EC 27ED
+        27EE 27EF 2983 2984 2985 2986 2987 2988 2989 298A 298B 298C 298D 2990 298E 298F 2991 2992 2993 2994 2995 2996
+        2997 2998 29A4 29A5 29A8 29A9 29AA 29AB 29AC 29AD 29AE 29AF 29C0 29C1 29C4 29C5 29CF 29D0 29D1 29D2 29D4 29D5
+        29D8 29D9 29DA 29DB 29E8 29E9 29F8 29F9 29FC 29FD 2A2B 2A2C 2A2D 2A2E 2A34 2A35 2A3C 2A3D 2A64 2A65 2A79 2A7A
+        2A7B 2A7C 2A7D 2A7E 2A7F 2A80 2A81 2A82 2A83 2A84 2A85 2A86 2A87 2A88 2A89 2A8A 2A8B 2A8C 2A8D 2A8E 2A8F 2A90
+        2A91 2A92 2A93 2A94 2A95 2A96 2A97 2A98 2A99 2A9A 2A9B 2A9C 2A9D 2A9E 2A9F 2AA0 2AA1 2AA2 2AA6 2AA7 2AA8 2AA9
+        2AAA 2AAB 2AAC 2AAD 2AAF 2AB0 2AB1 2AB2 2AB3 2AB4 2AB5 2AB6 2AB7 2AB8 2AB9 2ABA 2ABB 2ABC 2ABD 2ABE 2ABF 2AC0
+        2AC1 2AC2 2AC3 2AC4 2AC5 2AC6 2AC7 2AC8 2AC9 2ACA 2ACB 2ACC 2ACD 2ACE 2ACF 2AD0 2AD1 2AD2 2AD3 2AD4 2AD5 2AD6
+        2AEC 2AED 2AF7 2AF8 2AF9 2AFA 2E02 2E03 2E04 2E05 2E09 2E0A 2E0C 2E0D 2E1C 2E1D 2E20 2E21 2E22 2E23 2E24 2E25
+        2E26 2E27 2E28 2E29 2E55 2E56 2E57 2E58 2E59 2E5A 2E5B 2E5C 3008 3009 300A 300B 300C 300D 300E 300F 3010 3011
+        3014 3015 3016 3017 3018 3019 301A 301B FE59 FE5A FE5B FE5C FE5D FE5E FE64 FE65 FF08 FF09 FF1C FF1E FF3B FF3D
+        FF5B FF5D FF5F FF60 FF62 FF63
+        """;
+
+    // First, last, category, position.
+    private const string IndicData = """
+        A0 A0 Placeholder BaseC B2 B3 SM Smvd D7 D7 Placeholder BaseC 900 903 SM Smvd 904 914 V BaseC 915 92F C BaseC
+        930 930 Ra BaseC 931 939 C BaseC 93A 93B M AfterSub 93C 93C N End 93D 93D Symbol Smvd 93E 93E M AfterSub
+        93F 93F M PreM 940 94C M AfterSub 94D 94D H BelowC 94E 94E M PreM 94F 94F M AfterSub 951 952 A Smvd
+        953 954 SM Smvd 955 957 M AfterSub 958 95F C BaseC 960 961 V BaseC 962 963 M AfterSub
+        966 96F Placeholder BaseC 972 977 V BaseC 978 97F C BaseC 980 980 Placeholder BaseC 981 983 SM Smvd
+        985 98C V BaseC 98F 990 V BaseC 993 994 V BaseC 995 9A8 C BaseC 9AA 9AF C BaseC 9B0 9B0 Ra BaseC
+        9B2 9B2 C BaseC 9B6 9B9 C BaseC 9BC 9BC N End 9BD 9BD Symbol Smvd 9BE 9BE M AfterPost 9BF 9BF M PreM
+        9C0 9C0 M AfterPost 9C1 9C4 M AfterSub 9C7 9C8 M PreM 9CB 9CC M AfterPost 9CD 9CD H BelowC 9CE 9CE C BaseC
+        9D7 9D7 M AfterPost 9DC 9DD C BaseC 9DF 9DF C BaseC 9E0 9E1 V BaseC 9E2 9E3 M AfterSub
+        9E6 9EF Placeholder BaseC 9F0 9F0 Ra BaseC 9F1 9F1 C BaseC 9FC 9FC SM Smvd 9FE 9FE SM Smvd A01 A03 SM Smvd
+        A05 A0A V BaseC A0F A10 V BaseC A13 A14 V BaseC A15 A28 C BaseC A2A A2F C BaseC A30 A30 Ra BaseC
+        A32 A33 C BaseC A35 A36 C BaseC A38 A39 C BaseC A3C A3C N End A3E A3E M AfterPost A3F A3F M PreM
+        A40 A42 M AfterPost A47 A48 M AfterPost A4B A4C M AfterPost A4D A4D H BelowC A51 A51 A BelowC A59 A5C C BaseC
+        A5E A5E C BaseC A66 A6F Placeholder BaseC A70 A71 SM Smvd A72 A73 C BaseC A75 A75 CM BaseC A81 A83 SM Smvd
+        A85 A8D V BaseC A8F A91 V BaseC A93 A94 V BaseC A95 AA8 C BaseC AAA AAF C BaseC AB0 AB0 Ra BaseC
+        AB2 AB3 C BaseC AB5 AB9 C BaseC ABC ABC N End ABD ABD Symbol Smvd ABE ABE M AfterPost ABF ABF M PreM
+        AC0 AC4 M AfterPost AC5 AC5 M AfterSub AC7 AC8 M AfterSub AC9 AC9 M AfterPost ACB ACC M AfterPost
+        ACD ACD H BelowC AE0 AE1 V BaseC AE2 AE3 M AfterPost AE6 AEF Placeholder BaseC AF9 AF9 C BaseC AFA AFA A Smvd
+        AFB AFB SM Smvd AFC AFC A Smvd AFD AFF N End B01 B01 SM BeforeSub B02 B03 SM Smvd B05 B0C V BaseC
+        B0F B10 V BaseC B13 B14 V BaseC B15 B28 C BaseC B2A B2F C BaseC B30 B30 Ra BaseC B32 B33 C BaseC
+        B35 B39 C BaseC B3C B3C N End B3D B3D Symbol Smvd B3E B3E M AfterPost B3F B3F M AfterMain B40 B40 M AfterPost
+        B41 B44 M AfterSub B47 B47 M PreM B48 B48 M AfterMain B4B B4C M AfterPost B4D B4D H BelowC B55 B56 M AfterMain
+        B57 B57 M AfterPost B5C B5D C BaseC B5F B5F C BaseC B60 B61 V BaseC B62 B63 M AfterSub
+        B66 B6F Placeholder BaseC B71 B71 C BaseC B82 B82 SM Smvd B85 B8A V BaseC B8E B90 V BaseC B92 B94 V BaseC
+        B95 B95 C BaseC B99 B9A C BaseC B9C B9C C BaseC B9E B9F C BaseC BA3 BA4 C BaseC BA8 BAA C BaseC
+        BAE BAF C BaseC BB0 BB0 Ra BaseC BB1 BB9 C BaseC BBE BBF M AfterPost BC0 BC0 M AfterSub BC1 BC2 M AfterPost
+        BC6 BC8 M PreM BCA BCC M AfterPost BCD BCD H AboveC BD7 BD7 M AfterPost BE6 BEF Placeholder BaseC
+        C00 C04 SM Smvd C05 C0C V BaseC C0E C10 V BaseC C12 C14 V BaseC C15 C28 C BaseC C2A C2F C BaseC
+        C30 C30 Ra BaseC C31 C39 C BaseC C3C C3C N End C3D C3D Symbol Smvd C3E C42 M BeforeSub C43 C44 M AfterSub
+        C46 C48 M BeforeSub C4A C4C M BeforeSub C4D C4D H AboveC C55 C56 M BeforeSub C58 C5A C BaseC C5D C5D C BaseC
+        C60 C61 V BaseC C62 C63 M BeforeSub C66 C6F Placeholder BaseC C80 C83 SM Smvd C85 C8C V BaseC C8E C90 V BaseC
+        C92 C94 V BaseC C95 CA8 C BaseC CAA CAF C BaseC CB0 CB0 Ra BaseC CB1 CB3 C BaseC CB5 CB9 C BaseC CBC CBC N End
+        CBD CBD Symbol Smvd CBE CC2 M BeforeSub CC3 CC4 M AfterSub CC6 CC6 M BeforeSub CC7 CC8 M AfterSub
+        CCA CCB M AfterSub CCC CCC M BeforeSub CCD CCD H AboveC CD5 CD6 M AfterSub CDD CDE C BaseC CE0 CE1 V BaseC
+        CE2 CE3 M BeforeSub CE6 CEF Placeholder BaseC CF1 CF2 CS BaseC CF3 CF3 SM Smvd D00 D04 SM Smvd D05 D0C V BaseC
+        D0E D10 V BaseC D12 D14 V BaseC D15 D2F C BaseC D30 D30 Ra BaseC D31 D3A C BaseC D3B D3C M AfterSub
+        D3D D3D Symbol Smvd D3E D44 M AfterPost D46 D48 M PreM D4A D4C M AfterPost D4D D4D H AboveC D4E D4E Repha End
+        D54 D56 C BaseC D57 D57 M AfterPost D5F D61 V BaseC D62 D63 M AfterPost D66 D6F Placeholder BaseC
+        D7A D7F C BaseC 1CD0 1CD2 A Smvd 1CD4 1CE8 A Smvd 1CE9 1CEC Symbol Smvd 1CED 1CED A Smvd 1CEE 1CF1 Symbol Smvd
+        1CF2 1CF3 C BaseC 1CF4 1CF4 A Smvd 1CF5 1CF6 C BaseC 1CF7 1CF9 A Smvd 1CFA 1CFA Placeholder BaseC
+        200C 200C ZWNJ End 200D 200D ZWJ End 2010 2015 Placeholder BaseC 2022 2022 Placeholder BaseC 2074 2074 SM Smvd
+        2082 2084 SM Smvd 25CC 25CC DottedCircle BaseC 25FB 25FE Placeholder BaseC A8E0 A8F1 A Smvd
+        A8F2 A8F7 Symbol Smvd A8FE A8FE V BaseC A8FF A8FF M AfterSub
+        """;
+
+    // First, last, canonical combining class.
+    private const string CombiningClassData = """
+        300 314 230 315 315 232 316 319 220 31A 31A 232 31B 31B 216 31C 320 220 321 322 202 323 326 220 327 328 202
+        329 333 220 334 338 1 339 33C 220 33D 344 230 345 345 240 346 346 230 347 349 220 34A 34C 230 34D 34E 220
+        350 352 230 353 356 220 357 357 230 358 358 232 359 35A 220 35B 35B 230 35C 35C 233 35D 35E 234 35F 35F 233
+        360 361 234 362 362 233 363 36F 230 93C 93C 7 94D 94D 9 951 951 230 952 952 220 953 954 230 9BC 9BC 7
+        9CD 9CD 9 9FE 9FE 230 A3C A3C 7 A4D A4D 9 ABC ABC 7 ACD ACD 9 B3C B3C 7 B4D B4D 9 BCD BCD 9 C3C C3C 7
+        C4D C4D 9 C55 C55 84 C56 C56 91 CBC CBC 7 CCD CCD 9 D3B D3C 9 D4D D4D 9 1CD0 1CD2 230 1CD4 1CD4 1
+        1CD5 1CD9 220 1CDA 1CDB 230 1CDC 1CDF 220 1CE0 1CE0 230 1CE2 1CE8 1 1CED 1CED 220 1CF4 1CF4 230 1CF8 1CF9 230
+        A8E0 A8F1 230
+        """;
+
+    // First, last, joining type of the Arabic blocks and the joiners.
+    private const string JoiningData = """
+        620 620 D 622 625 R 626 626 D 627 627 R 628 628 D 629 629 R 62A 62E D 62F 632 R 633 63F D 640 640 C 641 647 D
+        648 648 R 649 64A D 66E 66F D 671 673 R 675 677 R 678 687 D 688 699 R 69A 6BF D 6C0 6C0 R 6C1 6C2 D 6C3 6CB R
+        6CC 6CC D 6CD 6CD R 6CE 6CE D 6CF 6CF R 6D0 6D1 D 6D2 6D3 R 6D5 6D5 R 6EE 6EF R 6FA 6FC D 6FF 6FF D 750 758 D
+        759 75B R 75C 76A D 76B 76C R 76D 770 D 771 771 R 772 772 D 773 774 R 775 777 D 778 779 R 77A 77F D 870 882 R
+        883 885 C 886 886 D 889 88D D 88E 88E R 8A0 8A9 D 8AA 8AC R 8AE 8AE R 8AF 8B0 D 8B1 8B2 R 8B3 8B8 D 8B9 8B9 R
+        8BA 8C8 D 200D 200D C
+        """;
+
+    // Composite, left, right.
+    private const string DecompositionData = """
+        929 928 93C 931 930 93C 934 933 93C !958 915 93C !959 916 93C !95A 917 93C !95B 91C 93C !95C 921 93C
+        !95D 922 93C !95E 92B 93C !95F 92F 93C 9CB 9C7 9BE 9CC 9C7 9D7 !9DC 9A1 9BC !9DD 9A2 9BC !9DF 9AF 9BC
+        !A33 A32 A3C !A36 A38 A3C !A59 A16 A3C !A5A A17 A3C !A5B A1C A3C !A5E A2B A3C B48 B47 B56 B4B B47 B3E
+        B4C B47 B57 !B5C B21 B3C !B5D B22 B3C B94 B92 BD7 BCA BC6 BBE BCB BC7 BBE BCC BC6 BD7 C48 C46 C56 CC0 CBF CD5
+        CC7 CC6 CD5 CC8 CC6 CD6 CCA CC6 CC2 CCB CCA CD5 D4A D46 D3E D4B D47 D3E D4C D46 D57
+        """;
+}
