@@ -3,6 +3,7 @@ namespace CydeVan.Barcodes;
 /// <summary>
 /// The bar/space patterns of the 929 PDF417 codewords (ISO/IEC 15438) for the clusters 0, 3 and 6,
 /// indexed by row % 3. Each pattern is 17 modules, most significant bit first, 1 for a bar.
+/// Generated from the data of the ZXing.Net 0.16.11 package (Apache-2.0).
 /// </summary>
 internal static class Pdf417Patterns
 {
