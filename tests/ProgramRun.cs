@@ -7,12 +7,15 @@ internal static class ProgramRun
 {
     internal static readonly string Root = FindRoot();
 
-    static string FindRoot()
+    static string FindRoot() => FindRoot(AppContext.BaseDirectory) ?? FindRoot(Directory.GetCurrentDirectory())
+        ?? throw new InvalidOperationException("Product.slnx not found");
+
+    static string? FindRoot(string start)
     {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        var dir = new DirectoryInfo(start);
         while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Product.slnx")))
             dir = dir.Parent;
-        return dir?.FullName ?? throw new InvalidOperationException("Product.slnx not found");
+        return dir?.FullName;
     }
 
     internal static (int ExitCode, string Output) Run(string fileName, params string[] args)

@@ -4,13 +4,7 @@ namespace Tests.SetupLauncherPart;
 
 public class SetupLauncherTests
 {
-    static readonly string Launcher = Path.Combine(ProgramRun.Root, "004_part", "bin",
-#if DEBUG
-        "Debug",
-#else
-        "Release",
-#endif
-        "net48", "SetupLauncher.exe");
+    static readonly string Launcher = Path.Combine(AppContext.BaseDirectory, "SetupLauncher.exe");
 
     [Fact]
     public void QuietRunWithLanguageForwardsArgumentsToTheBundle()
