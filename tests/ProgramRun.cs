@@ -1,22 +1,14 @@
 using System.Diagnostics;
+using System.Reflection;
 
 namespace Tests;
 
 /// <summary>Runs a built program of the solution as a process and captures what it prints.</summary>
 internal static class ProgramRun
 {
-    internal static readonly string Root = FindRoot();
-
-    static string FindRoot() => FindRoot(AppContext.BaseDirectory) ?? FindRoot(Directory.GetCurrentDirectory())
-        ?? throw new InvalidOperationException("Product.slnx not found");
-
-    static string? FindRoot(string start)
-    {
-        var dir = new DirectoryInfo(start);
-        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Product.slnx")))
-            dir = dir.Parent;
-        return dir?.FullName;
-    }
+    /// <summary>The repository's folder, recorded when the tests are built.</summary>
+    internal static readonly string Root = typeof(ProgramRun).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+        .Single(attribute => attribute.Key == "RepositoryRoot").Value!;
 
     internal static (int ExitCode, string Output) Run(string fileName, params string[] args)
     {
