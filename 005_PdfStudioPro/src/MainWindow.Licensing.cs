@@ -121,6 +121,17 @@ public partial class MainWindow
         Status.Text = UiText.Get("Modalità lettura: puoi aprire e leggere i documenti.");
     }
 
+    /// <summary>A message to RG-Tech through the support endpoint; the dialog stays open until it is accepted.</summary>
+    private void ShowFeedback(object sender, RoutedEventArgs e)
+    {
+        var dialog = new StudioDialog(this, "Segnala un problema o suggerisci una funzione",
+            "Scrivi un messaggio a RG-Tech dall’app. Puoi lasciare il tuo nominativo e un recapito per ricevere una risposta.",
+            [("Messaggio", ""), ("Nominativo (facoltativo)", ""), ("Recapito (facoltativo)", "")],
+            validate: values => string.IsNullOrWhiteSpace(values[0]) ? "Scrivi il messaggio." : null,
+            primary: "Invia", commit: SubmitSupportRequestAsync);
+        if (dialog.ShowDialog() == true) Status.Text = UiText.Get("Messaggio inviato a RG-Tech.");
+    }
+
     private void ShowGuide(object sender, RoutedEventArgs e) => new GuideWindow(this).ShowDialog();
 
     private void ShowAbout(object sender, RoutedEventArgs e) => MessageBox.Show(this,
