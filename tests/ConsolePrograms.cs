@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using CydeVan;
 
 namespace Tests;
@@ -13,20 +12,9 @@ public abstract class ConsoleProgramTest : IDisposable
 
     public void Dispose() => Directory.Delete(Folder, true);
 
-    /// <summary>Runs name.dll (a referenced program, built beside the tests); stdout and stderr stay apart, colours come out as ANSI codes.</summary>
-    protected static (int Exit, string Out, string Err) RunProgram(string name, params string[] args)
-    {
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, name + ".dll"));
-        foreach (var arg in args)
-            info.ArgumentList.Add(arg);
-        info.Environment["DOTNET_SYSTEM_CONSOLE_ALLOW_ANSI_COLOR_REDIRECTION"] = "1";
-        using var process = Process.Start(info)!;
-        var error = process.StandardError.ReadToEndAsync();
-        string output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return (process.ExitCode, output, error.Result);
-    }
+    /// <summary>Runs name.dll (a referenced program, built beside the tests).</summary>
+    protected static (int Exit, string Out, string Err) RunProgram(string name, params string[] args) =>
+        ProgramRun.Run("dotnet", [Path.Combine(AppContext.BaseDirectory, name + ".dll"), .. args]);
 
     /// <summary>Saves a one-page PDF in the folder, after <paramref name="build"/> has added to it.</summary>
     protected string SavePdf(string name, Action<PdfDocument, PdfPage>? build = null)

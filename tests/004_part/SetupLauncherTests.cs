@@ -9,7 +9,7 @@ public class SetupLauncherTests
     [Fact]
     public void QuietRunWithLanguageForwardsArgumentsToTheBundle()
     {
-        var (exit, output) = ProgramRun.Run("mono", Launcher, "/quiet", "-lang", "de", "/no-pdf-printer", @"C:\dir\", "a\"b");
+        var (exit, output, _) = ProgramRun.Run("mono", Launcher, "/quiet", "-lang", "de", "/no-pdf-printer", @"C:\dir\", "a\"b");
 
         Assert.Equal(0, exit);
         var received = output.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith('[')).ToArray();
@@ -22,7 +22,7 @@ public class SetupLauncherTests
     public void UnknownOrMissingLanguageReturns87(string? code)
     {
         var args = code == null ? new[] { Launcher, "/quiet", "-lang" } : new[] { Launcher, "/quiet", "-lang", code };
-        var (exit, output) = ProgramRun.Run("mono", args);
+        var (exit, output, _) = ProgramRun.Run("mono", args);
 
         Assert.Equal(87, exit);
         Assert.DoesNotContain("stand-in", output);
