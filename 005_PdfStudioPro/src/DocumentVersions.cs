@@ -56,7 +56,9 @@ internal sealed partial class DocumentVersions
     /// Day limits run from 1 to 3650 and count limits from 1 to 999; both reading and writing
     /// settings enforce this range.
     /// </summary>
-    internal static bool ValidLimit(bool byDays, int limit) => limit >= 1 && limit <= (byDays ? 3650 : 999);
+    internal static bool ValidLimit(bool byDays, int limit) => limit >= 1 && limit <= (byDays ? MaximumDays : MaximumVersions);
+
+    internal const int MaximumDays = 3650, MaximumVersions = 999;
 
     internal Options ReadOptions()
     {
@@ -106,7 +108,7 @@ internal sealed partial class DocumentVersions
         WriteOptions(ReadOptions() with { NoticeSeen = true });
     }
 
-    internal bool Save(string destination, Action<string> write, string? expectedHash, bool restoring = false)
+    internal bool Save(string destination, Action<string> write, string? expectedHash = null, bool restoring = false)
     {
         var target = Path.GetFullPath(destination);
         // The temporary file sits beside the target so the final move stays on the same volume.
@@ -309,6 +311,28 @@ internal sealed partial class DocumentVersions
     {
         using var input = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete);
         return Convert.ToHexString(SHA256.HashData(input));
+    }
+
+    /// <summary>
+    /// Holds the store for one read or change at a time, across threads and running copies of the
+    /// app; disposing releases it. The lock is named after the store's folder.
+    /// </summary>
+    private IDisposable Enter()
+    {
+        var mutex = new Mutex(false, @"Local\RG-PdfPro-versions-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(root.ToUpperInvariant()))));
+        // A holder that ended without releasing leaves the mutex abandoned; it is then ours.
+        try { mutex.WaitOne(); }
+        catch (AbandonedMutexException) { }
+        return new Held(mutex);
+    }
+
+    private sealed class Held(Mutex mutex) : IDisposable
+    {
+        public void Dispose()
+        {
+            mutex.ReleaseMutex();
+            mutex.Dispose();
+        }
     }
 
     private static IOException FileChanged() => new(UiText.Get("Il file è stato modificato da un altro programma. Usa Salva con nome per salvare in un nuovo file."));

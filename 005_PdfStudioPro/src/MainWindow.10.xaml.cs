@@ -212,29 +212,23 @@ namespace PdfStudioPro
             // version check can refuse to overwrite it if it changed on disk. A new target gets
             // null and no check.
             string? expected = string.Equals(target, filePath, StringComparison.OrdinalIgnoreCase) ? fileFingerprint : null;
-            await Run(busyMessage, async _ =>
-            { (string staging, bool overwrote) = await Task.Run(() => DocumentVersions.Stage(target, Path.GetExtension(target)));
-                action((staging, _));
-                savedOutput = File.Exists(staging);
-                await Task.Run(() =>
-                {
-                    if (savedOutput)
-                    {
-                        // IO and argument failures are swallowed here. savedOutput stays true, so
-                        // the document state below is still updated even if the versioned copy
-                        // failed.
-                        try { if (versionHistory.Save(target, path => File.Copy(staging, path),
-                            maximumVersions: versionLimit, expectedFingerprint: expected, overwrote: overwrote)) versionHistory.ResetPage(); }
-                        catch (IOException) { }
-                        catch (ArgumentException) { }
-                    }
-                });
-                if (savedOutput && pdf)
+            await Run(busyMessage, async cancellation =>
+            {
+                // The output is staged in the work area; the version store then copies it over the
+                // target and keeps the file it replaces. A failed store leaves the document state
+                // as it was, and Run reports the failure.
+                string staging = work.NewPath(Path.GetExtension(target));
+                action((staging, cancellation));
+                if (!File.Exists(staging)) return;
+                bool cleaned = await Task.Run(() => versionHistory.Save(target, path => File.Copy(staging, path), expected));
+                savedOutput = true;
+                if (pdf)
                 {
                     // The fingerprint is read back from the target so the next save compares
                     // against what is now on disk.
                     saved = Current!.Path; filePath = target; documentName = Path.GetFileNameWithoutExtension(target); fileFingerprint = DocumentVersions.HashFile(target); RecordRecent(target);
                 }
+                Status.Text = SavedVersionStatus(target, cleaned);
             }, true);
             if (savedOutput && openResult && !closed)
             {

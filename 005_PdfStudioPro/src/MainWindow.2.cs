@@ -162,7 +162,7 @@ await Edit(UiText.Get("Segnalibro aggiunto."),page,output=>ProfessionalPdf.AddBo
 async void ShowProperties(object sender,RoutedEventArgs e){
 var source=Current;if(source is null)return;
 ProfessionalPdf.DocumentProperties? properties=null;var secret=password;
-await Run(UiText.Get("Analisi PDF…"),async token=>properties=await Task.Run(()=>ProfessionalPdf.Properties(source.Path,secret,token),token),false);
+await Run(UiText.Get("Analisi PDF…"),async token=>properties=await Task.Run(()=>ProfessionalPdf.Properties(source.Path,secret),token),false);
 if(properties is null||Current!=source)return;
 // A read-only document only shows the metadata next to the report.
 if(!PagesEditable){
@@ -176,7 +176,7 @@ Keywords=dialog.Values[3].Trim()};
 // The record compares by value, so an unchanged form writes nothing.
 if(updated==properties)return;
 await Edit(UiText.Get("Proprietà PDF aggiornate."),PageIndex,output=>
-ProfessionalPdf.SetProperties(source.Path,output,updated.Title,updated.Author,updated.Subject,updated.Keywords),selection:source.Selection);}
+ProfessionalPdf.SetProperties(source.Path,output,updated),selection:source.Selection);}
 async void ExportArchive(object sender,RoutedEventArgs e){
 var source=Current!;
 if(MessageBox.Show(this,UiText.Get("Crea una copia visiva PDF/A-2b. Il testo selezionabile e gli elementi interattivi vengono appiattiti."),

@@ -405,7 +405,20 @@ public partial class MainWindow
         if (!PagesEditable) return;
         var menu = new ContextMenu { PlacementTarget = ReviewStampButton, Placement = PlacementMode.Bottom };
         var load = new MenuItem { Header = UiText.Get("Registra timbro da immagine…"), Icon = MenuIcon("\uE710") };
-        load.Click += (_, _) => Open();
+        load.Click += async (_, _) =>
+        {
+            var bitmap = await ChooseImage();
+            // The document or page may have changed while the picker was open.
+            if (bitmap is null || !PagesEditable || image is null) return;
+            BeginImageInsertion(new Point(0.32, 0.25), bitmap);
+            registeringStamp = true;
+            // Fill lets the ghost take the width and height the user sets, so the stored stamp
+            // keeps exactly those proportions.
+            ImageGhost.Stretch = Stretch.Fill;
+            ImageDraftTitle.Text = UiText.Get("Registra timbro");
+            ApplyImageButton.Content = UiText.Get("Memorizza timbro");
+            Status.Text = UiText.Get("Regola dimensioni e rotazione, poi fai clic su Memorizza timbro.");
+        };
         menu.Items.Add(load);
         var savedStamps = new MenuItem { Header = UiText.Get("Timbri di testo…"), Icon = CreateStampIcon() };
         savedStamps.Click += InsertReviewStamp;

@@ -50,7 +50,7 @@ namespace PdfStudioPro
             // The write runs on the dispatcher because it also updates Status.
             await Run(UiText.Get("Estrazione del documento…"), _ => System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
             {
-                File.WriteAllBytes(path, item.Bytes);
+                File.WriteAllBytes(path, item.Content);
                 Status.Text = UiText.Get("Documento estratto dalla busta P7M.");
             }).Task);
         }

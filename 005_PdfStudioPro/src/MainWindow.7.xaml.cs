@@ -159,8 +159,8 @@ public partial class MainWindow : Window
             Envelope = envelope;
             ContentType = contentType;
             // The starting view is the richest form available: the official form, then the compact
-            // one, and raw Base64 when neither was parsed.
-            Mode = xml?.Official is not null ? StructuredMode.Unified : xml?.Compact is not null ? StructuredMode.Compact : StructuredMode.Base64;
+            // one, and the XML source when neither was parsed.
+            Mode = xml?.Official is not null ? StructuredMode.Official : xml?.Compact is not null ? StructuredMode.Compact : StructuredMode.Source;
         }
 
         internal StructuredXml? Xml { get; }

@@ -143,7 +143,7 @@ public partial class MainWindow
     {
         await Task.Run(() => versionHistory.Copy(path, selected, copy));
     }
-    private async Task<bool> RestoreVersionAsync(string path, string copy, string? secret, string expected, CancellationToken cancellation)
+    private async Task<bool> RestoreVersionAsync(string path, string copy, string? secret, string? expected, CancellationToken cancellation)
     {
         PdfEngine.Info info;
         try

@@ -25,25 +25,14 @@ public partial class MainWindow
         var available = false;
         var repair = false;
         // The history is read off the UI thread. Settings that cannot be read open the dialog in
-        // repair mode, using the values currently held in memory, so the user can save settings
-        // that replace them.
-        await Run(UiText.Get("Lettura della cronologia…"), async _ =>
+        // repair mode, starting from the default values, so the user can save settings that
+        // replace them.
+        await Run(UiText.Get("Lettura della cronologia…"), async cancellation =>
         {
-            (options, repair) = await Task.Run(() =>
-            {
-                DocumentVersions.Options current;
-                try
-                {
-                    current = versionHistory.Current();
-                }
-                catch (InvalidDataException)
-                {
-                    return (new DocumentVersions.Options(versionHistory.Enabled, versionHistory.ByDays, versionHistory.Limit, true), true);
-                }
-                versionHistory.Copy(current);
-                return (current, false);
-            });
-            summary = await Task.Run(() => versionHistory.Summarize());
+            var read = await ReadHistorySettingsAsync(cancellation);
+            if (read.Options is { } current) options = current;
+            summary = read.Summary ?? default;
+            repair = read.Repair;
             available = true;
         }, allowCancel: false);
         // The dialog is not shown if reading failed or the window closed while waiting.
@@ -94,8 +83,7 @@ public partial class MainWindow
             // at that moment.
             var validation = updateLimit(_);
             if (validation.Length != 0) return validation;
-            await Task.Run(() => versionHistory.Save(options));
-            return "";
+            return await SaveHistorySettingsAsync(enabled, days, amount) ?? "";
         }
     }
 
@@ -107,9 +95,9 @@ public partial class MainWindow
         // The password is captured before the await, so the history window uses the value in force
         // when it was opened.
         var secret = password;
-        await Run(UiText.Get("Lettura della cronologia…"), async _ =>
+        await Run(UiText.Get("Lettura della cronologia…"), async cancellation =>
         {
-            entries = await Task.Run(() => versionHistory.Get(path));
+            entries = await ListVersionsAsync(path, cancellation);
             loaded = true;
         }, allowCancel: false);
         if (!loaded || closed) return;
@@ -158,7 +146,7 @@ public partial class MainWindow
         var committed = false;
         try
         {
-            await Run(UiText.Get("Lettura della cronologia…"), _ => Task.Run(() => versionHistory.Copy(path, selected, copy)), allowCancel: false);
+            await Run(UiText.Get("Lettura della cronologia…"), cancellation => CopyVersionAsync(path, selected, copy, cancellation), allowCancel: false);
             // Nothing is restored if the copy was not produced or the user declines to replace the
             // file.
             if (!File.Exists(copy) || !await ConfirmReplace()) return;
@@ -169,9 +157,9 @@ public partial class MainWindow
             // which are also taken at this point.
             var expected = fileFingerprint;
             var secret = password;
-            await Run(UiText.Get("Ripristino della versione…"), async _ =>
+            await Run(UiText.Get("Ripristino della versione…"), async cancellation =>
             {
-                committed = await Task.Run(() => versionHistory.Restore(path, expected, copy, secret));
+                committed = await RestoreVersionAsync(path, copy, secret, expected, cancellation);
             }, allowCancel: false);
         }
         finally { if (!committed) TryDelete(copy); }

@@ -679,6 +679,23 @@ internal static class ProfessionalPdf
         }
     }
 
+    /// <summary>The document's bookmarks in outline order; Page is one-based.</summary>
+    internal static Outline[] Read(string source, CancellationToken cancellation)
+    {
+        using var document = PdfDocument.Open(source);
+        var entries = new List<Outline>();
+        foreach (var entry in EnumerateBookmarks(document))
+        {
+            cancellation.ThrowIfCancellationRequested();
+            entries.Add(entry);
+        }
+        return entries.ToArray();
+    }
+
+    /// <summary>Appends a top-level bookmark to the zero-based page.</summary>
+    internal static void AddBookmark(string source, string output, int page, string title)
+        => Modify(source, output, document => document.Outlines.AddChild(title, document.GetPage(page + 1)));
+
     internal static void RedactText(string source, string output, string query)
     {
         Modify(source, output, document =>
