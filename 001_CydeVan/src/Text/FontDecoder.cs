@@ -112,6 +112,9 @@ internal sealed class FontDecoder
                 int cidUni = ZapfDingbatsUnicode(code); // Annex D
                 if (cidUni > 0) _simpleUnicode[code] = ((char)cidUni).ToString();
             }
+        else if (useBuiltIn && StandardFontMetrics.GetGlyphBoxes("Symbol") is { } symbol)
+            for (int code = 0; code < 256; code++)
+                if (symbol.BuiltIn[code] is { } name && GlyphNames.ToUnicode(name) is { } text) _simpleUnicode[code] = text;
 
         if (differences is not null)
         {
