@@ -56,7 +56,8 @@ var alignment=input[^1] switch{
 "Allinea a sinistra"=>PdfEngine.PageTextAlignment.Left,
 "Allinea a destra"=>PdfEngine.PageTextAlignment.Right,_=>PdfEngine.PageTextAlignment.Center};
 // A blank field means every page; otherwise the range is parsed against the page count.
-int[] pages=string.IsNullOrWhiteSpace(input[2])?Enumerable.Range(0,Count).ToArray():PrintPageRange.Parse(input[2],Count);
+int[]? pages=string.IsNullOrWhiteSpace(input[2])?Enumerable.Range(0,Count).ToArray():PrintPageRange.Parse(input[2],Count);
+if(pages is null&&!removing){Status.Text=UiText.Format($"Usa numeri e intervalli da 1 a {Count}, separati da virgole.");return;}
 await Edit(UiText.Get(removing?"Intestazione e piè di pagina eliminati.":"Intestazione e piè di pagina applicati."),index,
 output=>PdfEngine.SetHeaderFooter(source.Path,output,removing?"":input[0],removing?"":input[1],alignment,removing?Enumerable.Range(0,Count).ToArray():pages),selection:source.Selection);}
 

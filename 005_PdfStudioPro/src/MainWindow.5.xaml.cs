@@ -416,7 +416,7 @@ namespace PdfStudioPro
                 }
                 await ExportAdvanced(pdf.Destination, UiText.Get("Preparazione della stampa in PDF…"), stage =>
                     PdfEngine.WritePrintedPdf(
-                        source.Path, secret, stage.Target, pdf, stage.Cancellation), false);
+                        source.Path, secret, stage.Target, pdf, stage.Token), false);
                 return;
             }
             if (dialog.Job is not WindowsPrinting.Job printing) return;

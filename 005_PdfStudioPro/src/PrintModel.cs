@@ -156,3 +156,84 @@ internal sealed class PrintImposition
         return drawing;
     }
 }
+
+internal static class PrintPageRange
+{
+    /// <summary>
+    /// Pages as typed, "1-3, 5" (one-based, from 1 to count), to zero-based indexes in the order
+    /// given, each once. Null when a part is not a page or an ascending range, or nothing is given.
+    /// </summary>
+    internal static int[]? Parse(string text, int count)
+    {
+        var pages = new List<int>();
+        foreach (var part in text.Split([',', ';'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
+        {
+            var ends = part.Split('-', StringSplitOptions.TrimEntries);
+            if (ends.Length > 2 || !Page(ends[0], out int first)) return null;
+            int last = first;
+            if (ends.Length == 2 && (!Page(ends[1], out last) || last < first)) return null;
+            for (int page = first; page <= last; page++)
+                if (!pages.Contains(page - 1)) pages.Add(page - 1);
+        }
+        return pages.Count > 0 ? [.. pages] : null;
+
+        bool Page(string value, out int page) =>
+            int.TryParse(value, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out page) && page >= 1 && page <= count;
+    }
+}
+
+/// <summary>
+/// The sheets of a print job for the XPS writer: each side drawn from its pages rendered at 300
+/// dpi for their slots, the whole set once per copy. With duplex and an odd number of sides, a
+/// blank side follows each copy but the last, so every copy starts on the front of a sheet.
+/// </summary>
+internal sealed class PdfPrintPaginator : System.Windows.Documents.DocumentPaginator, IDisposable
+{
+    private readonly PdfEngine.PrintSource source;
+    private readonly PrintImposition plan;
+    private readonly PdfPrintLayout layout;
+    private readonly PdfPrintScale scale;
+    private readonly CancellationToken cancellation;
+    private readonly IReadOnlyDictionary<int, PrintFrame>? frames;
+    private readonly int copies;
+    private readonly int sides;
+
+    internal PdfPrintPaginator(string path, string? password, int[] pages, int copies, PdfPrintLayout layout,
+        PdfPrintScale scale, CancellationToken cancellation, PrintArrangement arrangement, bool duplex,
+        IReadOnlyDictionary<int, PrintFrame>? frames)
+    {
+        source = new PdfEngine.PrintSource(path, password);
+        plan = new PrintImposition(pages, arrangement);
+        this.layout = layout;
+        this.scale = scale;
+        this.cancellation = cancellation;
+        this.frames = frames;
+        this.copies = copies;
+        sides = plan.Sheets.Length + (duplex && plan.Sheets.Length % 2 != 0 ? 1 : 0);
+        PageSize = layout.Paper;
+    }
+
+    public override bool IsPageCountValid => true;
+
+    public override int PageCount => sides * copies - (sides > plan.Sheets.Length ? 1 : 0);
+
+    public override Size PageSize { get; set; }
+
+    public override System.Windows.Documents.IDocumentPaginatorSource? Source => null;
+
+    public override System.Windows.Documents.DocumentPage GetPage(int pageNumber)
+    {
+        cancellation.ThrowIfCancellationRequested();
+        int sheet = pageNumber % sides;
+        var framed = frames?.TryGetValue(sheet, out var frame) == true ? layout with { Framing = frame } : layout;
+        PdfEngine.PageImage?[] images = sheet < plan.Sheets.Length
+            ? [.. plan.Sheets[sheet].Select((page, slot) => page < 0 ? null : source.Render(page, plan.Slot(framed, slot), scale))]
+            : [];
+        var visual = new DrawingVisual();
+        using (var context = visual.RenderOpen())
+            context.DrawDrawing(plan.Draw(framed, images, scale));
+        return new System.Windows.Documents.DocumentPage(visual, PageSize, new Rect(PageSize), new Rect(PageSize));
+    }
+
+    public void Dispose() => source.Dispose();
+}
