@@ -86,9 +86,8 @@ internal static class PublicKeySecurity
         var key = FileKey(content.AsSpan(0, 20), recipients, encryptMetadata,
             stream == StandardSecurityHandler.Cipher.Aes256 || strings == StandardSecurityHandler.Cipher.Aes256, keyLength);
         int revision = stream == StandardSecurityHandler.Cipher.Aes256 ? 6 : 4;
-        // A recipient granted every permission has full (owner) access.
-        bool owner = (permissions & (int)PdfPermissions.All) == (int)PdfPermissions.All;
-        return new StandardSecurityHandler(key, stream, strings, encryptMetadata, revision, permissions, owner);
+        // Recipient permissions are recipient-specific: public-key decryption never grants owner access.
+        return new StandardSecurityHandler(key, stream, strings, encryptMetadata, revision, permissions, ownerAccess: false);
     }
 
     /// <summary>Derives an encrypting handler plus the /Encrypt dictionary (adbe.pkcs7.s5) for the options' recipients.</summary>
