@@ -1,6 +1,7 @@
 using System.Security.Cryptography.X509Certificates;
 using System.Windows;
 using System.Windows.Media.Imaging;
+using System.Xml.Linq;
 using CydeVan;
 using CydeVan.Forms;
 using CydeVan.Graphics;
