@@ -102,24 +102,20 @@ public partial class MainWindow
         if (WidgetEntryOpen && !await ApplyWidgetEntry()) return false;
         if (Current is not { } current || operation is not null) return false;
         // A structured tab's file is the XML or P7M it came from, never a save target.
-        string? target = saveAs || activeTab?.Structured is not null ? null : filePath;
-        if (target is not null)
-            await Run(UiText.Get("Salvataggio in corso…"), _ => WriteCurrentRevisionAsync(current, target, fileFingerprint));
-        else
+        if (!saveAs && activeTab?.Structured is null && filePath is { } file)
         {
-            target = Destination("Documento PDF (*.pdf)|*.pdf", documentName + ".pdf");
-            if (target is null) return false;
-            if (DestinationOpenInAnotherTab(target))
-            {
-                Status.Text = UiText.Get("Il file di destinazione è già aperto in DalteLix.");
-                return false;
-            }
-            await SaveAsAsync(stage => File.Copy(current.Path, stage.Item1), target);
+            await Run(UiText.Get("Salvataggio in corso…"), _ => WriteCurrentRevisionAsync(current, file, fileFingerprint));
+            return saved == current.Path && filePath == file;
         }
-        bool stored = saved == current.Path && string.Equals(filePath, target, StringComparison.OrdinalIgnoreCase);
-        // The tab takes the new name and loses its unsaved mark.
-        if (stored) CaptureDocument();
-        return stored;
+        string? target = Destination("Documento PDF (*.pdf)|*.pdf", documentName + ".pdf");
+        if (target is null) return false;
+        if (DestinationOpenInAnotherTab(target))
+        {
+            Status.Text = UiText.Get("Il file di destinazione è già aperto in DalteLix.");
+            return false;
+        }
+        await SaveAsAsync(stage => File.Copy(current.Path, stage.Item1), target);
+        return saved == current.Path && filePath == target;
     }
 
     private void RecordRecent(string path)
