@@ -24,7 +24,7 @@ namespace PdfStudioPro
 {
     public partial class MainWindow : Window
     {
-        async Task ApplyWidgetEntryAsync(Revision source, int page, WriteableBitmap preview, ProfessionalPdf.Widget widget, ProfessionalPdf.Widget[] previous, string value, double width, double height, ThumbnailTargets thumbnailTargets, CancellationToken cancellation)
+        async Task ApplyWidgetEntryAsync(Revision source, int page, WriteableBitmap preview, ProfessionalPdf.Widget widget, ProfessionalPdf.Widget[] previous, string value, int width, int height, ThumbnailTargets thumbnailTargets, CancellationToken cancellation)
         {
             // The output path is deleted on any failure and then the exception is rethrown, so no
             // partial files are left behind.
@@ -34,7 +34,7 @@ namespace PdfStudioPro
                 var fresh = await Task.Run(() =>
                 {
                     var regions = ProfessionalPdf.SetWidgetValue(source.Path, path, page, widget, value);
-                    var updated = ProfessionalPdf.ReadWidgets(path, page);
+                    var updated = ProfessionalPdf.ReadWidgets(path, page, null);
                     // Repaint the old bounds, the new bounds of every widget sharing the field's
                     // name, and the edited widget itself, with duplicates removed. Widgets that
                     // share a name show the same value, so all of them can change with one edit.

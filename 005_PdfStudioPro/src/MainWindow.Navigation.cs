@@ -43,7 +43,7 @@ public partial class MainWindow
     /// <summary>
     /// Saves the open image draft, or removes the image when remove is true.
     /// </summary>
-    private async Task PersistImageEditCoreAsync(bool remove)
+    private async Task SaveImageChange(bool remove)
     {
         if(operation!=null||!ImageDraftOpen||registeringStamp)return;
         Revision? source=Current;if(source==null||!CanEdit)return;

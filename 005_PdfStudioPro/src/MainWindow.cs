@@ -61,20 +61,7 @@ public partial class MainWindow
         if (!PagesEditable || image is null || Current is not { } source) return;
         ResetPlacement();
         var page = PageIndex;
-        await Run(UiText.Get("Lettura del testo…"), async _ =>
-        {
-            var glyphs = await Task.Run(() => PdfEngine.ReadGlyphs(source.Path, page));
-            // Glyphs arrive off the UI thread and are stored and acted on through the dispatcher,
-            // because the status text and the markup mode touch WPF elements.
-            Dispatcher.Invoke(() =>
-            {
-                textGlyphs = glyphs;
-                if (textGlyphs.Length == 0)
-                    Status.Text = UiText.Get("Questa pagina non contiene testo selezionabile.");
-                else
-                    BeginMarkupMode(type);
-            });
-        });
+        await Run(UiText.Get("Lettura del testo…"), _ => BeginInteractiveMarkupAsync(source, page, type));
     }
 
     private void StartTextHighlight(MouseButtonEventArgs e)
@@ -260,11 +247,7 @@ public partial class MainWindow
         };
         if (file.ShowDialog(this) != true) return null;
         System.Windows.Media.Imaging.BitmapSource? loaded = null;
-        await Run(UiText.Get("Lettura dell’immagine…"), _ =>
-        {
-            loaded = First(LoadImage(file.FileName));
-            return Task.CompletedTask;
-        });
+        await Run(UiText.Get("Lettura dell’immagine…"), async _ => loaded = await LoadImageFileAsync(file));
         return loaded;
     }
 
