@@ -16,7 +16,7 @@ public partial class MainWindow : Window
     /// Splits the current document so that a new file begins at each selected page; nothing happens
     /// unless pages are editable and a document is open.
     /// </summary>
-    async void organizePages(object sender, RoutedEventArgs e)
+    async void SplitPages(object sender, RoutedEventArgs e)
     {
         if (!PagesEditable || Current is not { } document) return;
         // Page 0 is dropped because a split before the first page would create an empty leading

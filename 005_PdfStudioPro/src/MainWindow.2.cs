@@ -219,7 +219,7 @@ convertedOcrPage=data.Item4?(source.Path,page):null;
 OcrButton.IsEnabled=PagesEditable&&!CurrentPageHasOcr;
 // OpenCV must not run on the WPF dispatcher.
 if(analyze&&await Task.Run(()=>FormRecognition.LikelyForm(
-FormRecognition.Detect(drawn,data.glyphs)))&&version==renderVersion&&!closed)
+FormRecognition.Detect(drawn,data.glyphs,CancellationToken.None)))&&version==renderVersion&&!closed)
 {recognizedFormSource=source.Path;UpdateFormRecognitionControls();}}
 catch(Exception ex) when(ex is IOException or InvalidOperationException or OpenCvSharp.OpenCVException)
 {if(version==renderVersion&&!closed)Status.Text=ex.Message;}}

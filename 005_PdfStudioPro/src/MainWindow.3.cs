@@ -25,7 +25,7 @@ public partial class MainWindow
 
         BitmapSource bitmap = null; await Run(UiText.Get("Preparazione della divisione…"), async t =>
         {
-            bitmap = await Task.Run(() => EmbeddedImageSplitter.Read(source.Bytes, pageIndex), t);
+            bitmap = await Task.Run(() => PdfEngine.Render(source.Path, null, pageIndex, 1d, 1000, "").Bitmap, t);
         }, false);
         // Both awaits can outlive the document or the edit mode, so the split is dropped if
         // another document became current or pages stopped being editable while the bitmap was
@@ -119,7 +119,7 @@ public partial class MainWindow
         // two halves are selected + 0 and selected + 1.
         int selected = all ? pageIndex * 2 : pageIndex;
         await Edit(PageText(indexes.Length, "Pagina divisa.", "Pagine divise."), selected,
-            (path, t) => EmbeddedImageSplitter.Split(path, indexes, splitVertically, t),
+            (path, t) => PdfEngine.SplitScanPages(source.Path, path, indexes, splitVertically, t),
             null, [selected, selected + 1], true);
     }
 

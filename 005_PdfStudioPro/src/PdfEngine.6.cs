@@ -31,7 +31,7 @@ internal static partial class PdfEngine {
         return gap-pages.Count(page=>page<gap);
     }
 
-    internal static void AlterPages(string path,string output,int[] pages,int? rotation) {
+    internal static void AlterPages(string path,string output,int[] pages,int? rotation=null) {
         lock (Gate) {
             using var document=new Document(path,null);document.RequireEditable();ValidateSelection(pages,document.Count);
             if(rotation.HasValue) {
