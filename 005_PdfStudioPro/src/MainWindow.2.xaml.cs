@@ -390,8 +390,8 @@ public partial class MainWindow : Window
 		try
 		{
 			var interactions = await Task.Run(() => (
-				InteractivePdf.Notes(source.Path, secret).Where(note => note.Page == page).ToArray(),
-				ProfessionalPdf.ReadWidgets(source.Path, secret).Where(widget => widget.Page == page).ToArray(),
+				PdfEngine.GetNotes(source.Path, secret, page),
+				ProfessionalPdf.ReadWidgets(source.Path, page, secret),
 				PdfEngine.ReadHighlights(source.Path, secret, page)));
 			// Results from an older render or a closed window are dropped, so hotspots never land
 			// on a different page.
@@ -407,8 +407,8 @@ public partial class MainWindow : Window
 				hotspot.Click += (_, _) => ShowNoteEditor(this, ref operation, source.Path,
 					source.Info.Protected, page, note.Bounds, note.Title, note.Text,
 					(path, text) => Edit(UiText.Get("Commento aggiornato."), page,
-						output => InteractivePdf.UpdateNote(path, output, note.Index, text),
-						"Aggiornamento del commento…", source.Selection));
+						output => PdfEngine.UpdateNote(path, output, page, note.Index, text),
+						selection: source.Selection));
 				// Notes are marked Editable, which gives them a 14-pixel minimum size below; field
 				// hotspots keep a 1-pixel minimum and follow their real bounds.
 				hotspots.Add((hotspot, note.Bounds, true));
@@ -434,7 +434,8 @@ public partial class MainWindow : Window
 				{
 					var edit = new System.Windows.Controls.MenuItem {
 						Header = UiText.Get("Modifica campo…"), Icon = MenuIcon("\uE70F") };
-					edit.Click += (_, _) => _ = ShowFieldEditor(widget);
+					// The menu moves or resizes the field in the field draft; a click on the field fills it.
+					edit.Click += (_, _) => { if (PagesEditable) BeginFormBox(widget.Bounds.TopLeft, widget); };
 					hotspot.ContextMenu = new System.Windows.Controls.ContextMenu();
 					hotspot.ContextMenu.Items.Add(edit);
 				}

@@ -426,7 +426,7 @@ public partial class MainWindow
         StampMenuEntry[] stamps = [];
         await Run(UiText.Get("Lettura dei timbri…"), async operation =>
         {
-            stamps = await Task.Run(ControlStore.Stamps, operation);
+            stamps = await Task.Run(ReadPersonalStamps, operation);
         }, false);
         // Reading the stamps is awaited, so edit mode is checked again before the menu is shown.
         if (!PagesEditable) return;

@@ -96,7 +96,7 @@ public partial class MainWindow
                 // rather than overwriting if the name already exists.
                 var temporaryPath = Path.Combine(StampDirectory, $"{id}.new");
                 using (var stream = new FileStream(temporaryPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-                    new PngBitmapEncoder { Interlace = PngInterlaceOption.Off }.Save(stream, bitmap);
+                    new PngBitmapEncoder { Interlace = PngInterlaceOption.Off, Frames = { BitmapFrame.Create(bitmap) } }.Save(stream);
                 var bytes = File.ReadAllBytes(temporaryPath);
                 File.Delete(temporaryPath);
                 var stamp = new PersonalStamp

@@ -93,7 +93,7 @@ public partial class MainWindow : Window
         if (source?.Info is not { Xfa: true, Protected: false, Signatures: 0 } || !license.CanEdit || operation != null) return;
         int page = PageIndex;
         (int Type, string Value) field = (-1, "");
-        await Run(UiText.Get("Lettura del campo XFA…"), cancel => Task.Run(() => { field = source.Doc.XfaFormField(page, location.X, location.Y); }, cancel));
+        await Run(UiText.Get("Lettura del campo XFA…"), async _ => field = await ReadXfaFieldAsync(source, page, location));
         if (field.Type is not (6 or 9 or 13 or 15)) { Status.Text = UiText.Get("Fai clic su un campo di testo, una casella di spunta o un pulsante XFA."); return; }
         string text = null;
         // Types 6 and 15 take a typed value; the others are applied with a null text.
@@ -103,7 +103,7 @@ public partial class MainWindow : Window
             if (input.ShowDialog() != true) return;
             text = input.Values[0];
         }
-        await Edit(UiText.Get("Campo XFA aggiornato."), page, edit => edit.SetXfaField(page, location.X, location.Y, text));
+        await Edit(UiText.Get("Campo XFA aggiornato."), page, edit => WriteXfaField(source, edit, page, location, text));
     }
 
     private async void ConfigureOcr(object sender, RoutedEventArgs e)

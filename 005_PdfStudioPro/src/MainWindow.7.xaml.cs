@@ -87,7 +87,14 @@ public partial class MainWindow : Window
         ("Ellisse", "M 6,20 A 26,16 0 1 1 58,20 A 26,16 0 1 1 6,20", false), ("Triangolo", "M 32,4 L 58,36 H 6 Z", false), ("Rombo", "M 32,4 L 58,20 L 32,36 L 6,20 Z", false),
     };
     static readonly string StampDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RG-Tech", "PdfStudioPro", "Stamps");
-    private sealed record PersonalStamp(string Name, double Width, double Height, double Angle, byte[] Png);
+    /// <summary>A saved image stamp: its size in page units, its angle and its PNG. The stored JSON
+    /// also carries the format version and when it was saved.</summary>
+    private sealed record PersonalStamp(string Name, double Width, double Height, double Angle, byte[] Png)
+    {
+        public PersonalStamp() : this("", 0, 0, 0, []) { }
+        public int Version { get; init; }
+        public DateTimeOffset CreatedUtc { get; init; }
+    }
     private sealed record StampMenuEntry(PersonalStamp Stamp, BitmapSource Preview);
     private InlineParagraph Payload(Paragraph paragraph)
     {

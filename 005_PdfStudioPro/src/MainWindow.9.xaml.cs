@@ -46,7 +46,7 @@ public partial class MainWindow
     private async Task VerifySignaturesAsync(Revision source, CancellationToken cancellation)
     {
         var report = await Task.Run(() => ProfessionalPdf.Verify(source.Path, password));
-        new StudioDialog(this, UiText.Get("Verifica firme"), UiText.Get("Integrità della firma, revisione coperta e attendibilità nell'archivio certificati locale."), null, false, null, report, -1, null, null, null, null, "Annulla", null, null).ShowDialog();
+        new StudioDialog(this, UiText.Get("Verifica firme"), UiText.Get("Integrità della firma, revisione coperta e attendibilità nell'archivio certificati locale."), null, false, null, report.Text, -1, null, null, null, null, "Annulla", null, null).ShowDialog();
         Status.Text = UiText.Get("Verifica completata.");
     }
     private static bool LacksThumbnail(PageTile[] target, int index) => target[index].Thumbnail is null;

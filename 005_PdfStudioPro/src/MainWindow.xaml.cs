@@ -378,24 +378,27 @@ namespace PdfStudioPro
             var page = PageIndex;
             await Run(UiText.Get("Riconoscimento modulo…"), async cancellation =>
             {
-                var regions = await Task.Run(() => FormRecognition.Detect(source.Path, page, cancellation), cancellation);
-                // A cancel that arrives after detection finishes is honoured here, before anything
-                // is created or the user is asked.
-                cancellation.ThrowIfCancellationRequested();
-                var fields = FormRecognition.Create(regions);
-                // Having regions is not enough: if none of them became a field, the document is
-                // left untouched.
-                if (regions.Count == 0 || fields.Count == 0)
-                    throw new InvalidOperationException(UiText.Get("Non ho riconosciuto caselle di compilazione affidabili. Il documento non è stato modificato."));
-                var answer = MessageBox.Show(this, UiText.Format($"Sono stati riconosciuti {regions.Count} campi compilabili. Aggiungerli alla copia di lavoro?"), UiText.Get("Moduli compilabili"), MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
-                if (answer != MessageBoxResult.Yes) { Status.Text = UiText.Get("Riconoscimento completato. Il documento non è stato modificato."); return; }
-                await Edit(UiText.Format($"Aggiunti {fields.Count} campi modulo alla copia di lavoro."), page, output => ProfessionalPdf.Modify(source.Path, output, document =>
+                string path = work.NewPath(".pdf");
+                try
                 {
-                    // Any existing form is flattened into page content before the new form is
-                    // created, so old fields cannot clash with the added ones.
-                    document.GetForm()?.Flatten();
-                    document.CreateForm().Add(fields);
-                }));
+                    var progress = new Progress<string>(message => Status.Text = message);
+                    var (count, info) = await Task.Run(() =>
+                    {
+                        int prepared = FormPreparation.Prepare(source.Path, path, progress, cancellation);
+                        // No field means no output file and nothing to inspect.
+                        return (prepared, prepared == 0 ? null : PdfEngine.Inspect(path));
+                    }, cancellation);
+                    // A cancel that arrives after detection finishes is honoured here, before the
+                    // user is asked.
+                    cancellation.ThrowIfCancellationRequested();
+                    if (info is null)
+                        throw new InvalidOperationException(UiText.Get("Non ho riconosciuto caselle di compilazione affidabili. Il documento non è stato modificato."));
+                    var answer = MessageBox.Show(this, UiText.Format($"Sono stati riconosciuti {count} campi compilabili. Aggiungerli alla copia di lavoro?"), UiText.Get("Moduli compilabili"), MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
+                    if (answer != MessageBoxResult.Yes) { TryDelete(path); Status.Text = UiText.Get("Riconoscimento completato. Il documento non è stato modificato."); return; }
+                    Commit(new Revision(path, info, page, source.Selection));
+                    Status.Text = UiText.Format($"Aggiunti {count} campi modulo alla copia di lavoro.");
+                }
+                catch { TryDelete(path); throw; }
             }, true);
         }
 
@@ -435,11 +438,11 @@ namespace PdfStudioPro
             var source = Current!;
             await Run(UiText.Get("Verifica firme…"), async cancellation =>
             {
-                var result = await Task.Run(() => ProfessionalPdf.Verify(source.Path)!, cancellation);
+                var result = await Task.Run(() => ProfessionalPdf.Verify(source.Path, password), cancellation);
                 var valid = result.AllValid;
                 // With no signatures an empty byte array is inspected, so the call still returns a
                 // result whose SignerMessage is left unused.
-                var certificate = await TrustedSignatureStore.InspectAsync(result.Signatures.Count > 0 ? result.Signatures[0].Pkcs7 : Array.Empty<byte>(), cancellation);
+                var certificate = await TrustedSignatureStore.InspectAsync(result.Signatures.Count > 0 ? result.Signatures[0].Cms ?? [] : Array.Empty<byte>(), cancellation);
                 cancellation.ThrowIfCancellationRequested();
                 Status.Text = result.Signatures.Count == 0 ? UiText.Get("Questo documento non contiene firme digitali.")
                     : valid ? UiText.Format($"{result.Signatures.Count} firme verificate. Revisioni firmate: {result.Revisions}.{certificate.SignerMessage}")

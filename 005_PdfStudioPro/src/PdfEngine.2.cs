@@ -624,8 +624,13 @@ internal static partial class PdfEngine
                 var buffer = new byte[(int)required];
                 if (required > sizeof(ushort))
                     FPDFAnnot_GetStringValue(annotation, "Contents", buffer, required);
+                // The label is read the same way; one over 1 KiB is left out.
+                uint labelSize = FPDFAnnot_GetStringValue(annotation, "T", null, 0);
+                var label = new byte[labelSize is > sizeof(ushort) and <= 1024 ? (int)labelSize : 0];
+                if (label.Length > 0) FPDFAnnot_GetStringValue(annotation, "T", label, labelSize);
                 notes.Add(new(pageIndex + 1,
-                    Encoding.Unicode.GetString(buffer).TrimEnd('\0'), bounds, index));
+                    Encoding.Unicode.GetString(buffer).TrimEnd('\0'), bounds, index,
+                    Encoding.Unicode.GetString(label).TrimEnd('\0')));
             }
             finally { FPDFPage_CloseAnnot(annotation); }
         }

@@ -152,8 +152,9 @@ internal static partial class PdfEngine
         internal bool IsIn(Rect cell) => cell.Contains(new Point(Area.Left + Area.Width / 2, Area.Top + Area.Height / 2));
     }
 
-    /// <summary>A note annotation: Page counts from 1, Index is its annotation index on the page.</summary>
-    internal sealed record Note(int Page, string Text, Rect Bounds, int Index);
+    /// <summary>A note annotation: Page counts from 1, Index is its annotation index on the page,
+    /// Title is the label of its pop-up (/T).</summary>
+    internal sealed record Note(int Page, string Text, Rect Bounds, int Index, string Title = "");
 
     /// <summary>The Bgr32 pixels of one repainted area of a rendered page.</summary>
     internal sealed record WidgetPixels(Int32Rect Area, byte[] Pixels);

@@ -111,7 +111,7 @@ internal static class ProfessionalPdf
         {
             PdfCheckBox checkbox => new[] { "Off", checkbox.OnValue },
             PdfRadioButtonGroup group => group.Options.ToArray(),
-            PdfChoiceField choice when !choice.IsEditable => choice.Options.Select(option => option.Value).ToArray(),
+            PdfChoiceField choice when !choice.IsEditable => choice.Options.Select(option => option.Export).ToArray(),
             _ => null,
         };
         // Field types other than text, checkbox, radio group and choice are reported as read-only,
@@ -437,7 +437,20 @@ internal static class ProfessionalPdf
         stream.Write(signed);
     }
 
-    internal static string Verify(string source, string? secret)
+    /// <summary>
+    /// The signatures of a document and the report on them. A signature is valid when the signed
+    /// bytes are intact and no disallowed change followed; trust in its certificate is reported
+    /// apart. Revisions counts the distinct signed revisions.
+    /// </summary>
+    internal sealed record SignatureReport(IReadOnlyList<SignatureValidationResult> Signatures, string Text)
+    {
+        internal bool AllValid => Signatures.All(Valid);
+        internal int Revisions => Signatures.Select(s => s.SignedRevisionLength).Distinct().Count();
+        internal string? FirstError => Signatures.Where(s => !Valid(s)).SelectMany(s => s.Errors).FirstOrDefault();
+        private static bool Valid(SignatureValidationResult s) => s.IsIntegrityValid && !s.HasDisallowedChanges;
+    }
+
+    internal static SignatureReport Verify(string source, string? secret)
     {
         var results = PdfSignatureValidator.Validate(source, new SignatureValidationOptions
         {
@@ -446,17 +459,17 @@ internal static class ProfessionalPdf
         }, secret);
         if (results.Count == 0)
         {
-            return "Il documento non contiene firme digitali.";
+            return new(results, "Il documento non contiene firme digitali.");
         }
 
-        return string.Join("\n\n", results.Select(s =>
+        return new(results, string.Join("\n\n", results.Select(s =>
             $"{s.FieldName} · {s.Level?.ToString() ?? s.SubFilter}\n" +
             $"Firmatario: {s.SignerName ?? s.SignerCertificate?.Subject ?? "non indicato"}\n" +
             $"Integrità: {(s.IsIntegrityValid ? "verificata" : "non valida")}\n" +
             $"Copre la revisione corrente: {(s.CoversWholeDocument ? "sì" : "no")}\n" +
             $"Catena attendibile nell'archivio locale: {(s.IsCertificateTrusted == true ? "sì" : "non confermata")}\n" +
             (s.HasDisallowedChanges ? "Sono presenti modifiche non consentite.\n" : "")
-            + string.Join("\n", s.Errors)));
+            + string.Join("\n", s.Errors))));
     }
 
     internal sealed record DocumentProperties(
