@@ -114,6 +114,9 @@ public partial class MainWindow
                 using var file = new FileStream(Path.Combine(StampDirectory, id + ".json"), FileMode.CreateNew, FileAccess.Write, FileShare.None);
                 JsonSerializer.Serialize(file, stamp, new JsonSerializerOptions { WriteIndented = true });
             }, token);
+            // The stamp is stored; its draft closes and the stamp menu lists it from now on.
+            CloseImageDraft();
+            Status.Text = UiText.Get("Timbro memorizzato.");
         }, false);
     }
 

@@ -10,12 +10,14 @@ public partial class MainWindow
 {
     /// <summary>
     /// Shows a note. Where the document may be changed the text can be edited, and a changed text
-    /// is handed to save with the document's path. Nothing opens while an operation runs.
+    /// is handed to save with the path of the revision shown, which may be newer than the one the
+    /// note was read from (a field filled meanwhile). Nothing opens while an operation runs or once
+    /// another document is shown.
     /// </summary>
     private static void ShowNoteEditor(MainWindow owner, ref CancellationTokenSource? running, string path, bool locked,
         int page, Rect bounds, string title, string text, Func<string, string, Task> save)
     {
-        if (running is not null || owner.Current?.Path != path) return;
+        if (running is not null || !owner.ShowsRevision(path)) return;
         string heading = string.IsNullOrWhiteSpace(title) ? "Nota" : title;
         if (locked || !owner.CanEdit)
         {
@@ -30,10 +32,13 @@ public partial class MainWindow
         var dialog = new StudioDialog(owner, heading, UiText.Format($"Nota a pagina {page + 1}"), primary: "Salva nota", content: editor,
             validate: _ => string.IsNullOrWhiteSpace(editor.Text) ? "Scrivi il testo della nota." : null);
         // The document may have changed or a task started while the dialog was open.
-        if (dialog.ShowDialog() != true || running is not null || owner.Current?.Path != path) return;
+        if (dialog.ShowDialog() != true || running is not null || !owner.ShowsRevision(path)) return;
         string value = editor.Text.Trim();
-        if (value != text) _ = save(path, value);
+        if (value != text) _ = save(owner.Current!.Path, value);
     }
+
+    /// <summary>True while the path is a revision in the history of the document shown.</summary>
+    private bool ShowsRevision(string path) => Current is not null && history.Any(revision => revision.Path == path);
 
     /// <summary>Readies a saved stamp for placement: the next click on the page puts it there at its
     /// stored size and angle.</summary>
