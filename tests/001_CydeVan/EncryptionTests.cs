@@ -40,6 +40,20 @@ public class EncryptionTests
         Assert.Equal(["secret"], Texts(plain));
     }
 
+    [Fact]
+    public void UnencryptedMetadataStaysReadableAndNeedsRevision4()
+    {
+        using var document = WithPages("body");
+        document.SetXmpMetadata("<x:xmpmeta xmlns:x='adobe:ns:meta/'>plain xmp</x:xmpmeta>"u8.ToArray());
+        document.Encrypt(new PdfEncryptionOptions { UserPassword = "u", Algorithm = PdfEncryptionAlgorithm.Rc4128, EncryptMetadata = false });
+        byte[] encrypted = document.ToArray();
+        Assert.Contains("plain xmp", System.Text.Encoding.Latin1.GetString(encrypted));
+        using var opened = PdfDocument.Open(encrypted, "u");
+        // Revision 3 has no crypt filters, so readers would decrypt the plain metadata stream.
+        Assert.Equal((4, "body"), (opened.EncryptionRevision, Texts(opened)[0]));
+        Assert.Contains("plain xmp", System.Text.Encoding.UTF8.GetString(opened.GetXmpMetadata()!));
+    }
+
     private static X509Certificate2 Recipient(string name)
     {
         using var key = RSA.Create(2048);

@@ -252,7 +252,8 @@ internal sealed class StandardSecurityHandler : IObjectDecryptor, IObjectEncrypt
         }
 
         var aes128 = options.Algorithm == PdfEncryptionAlgorithm.Aes128;
-        var r = aes128 ? 4 : 3;
+        // Unencrypted metadata needs revision 4 (crypt filters); revision 3 readers decrypt every stream.
+        var r = aes128 || !options.EncryptMetadata ? 4 : 3;
         var pwd = Latin1Password(owner);
         var userPwd = Latin1Password(options.UserPassword);
 
@@ -276,14 +277,14 @@ internal sealed class StandardSecurityHandler : IObjectDecryptor, IObjectEncrypt
             uValue = [.. rc4, .. new byte[16]];
         }
 
-        encrypt.Set(PdfName.V, aes128 ? 4 : 2);
+        encrypt.Set(PdfName.V, r == 4 ? 4 : 2);
         encrypt.Set(PdfName.Get("R"), r);
         encrypt.Set(PdfName.Length, 128);
         encrypt[PdfName.Get("O")] = new PdfString(oValue, hex: true);
         encrypt[PdfName.Get("U")] = new PdfString(uValue, hex: true);
-        if (aes128)
+        if (r == 4)
         {
-            AddCryptFilter(encrypt, "AESV2", 16);
+            AddCryptFilter(encrypt, aes128 ? "AESV2" : "V2", 16);
         }
 
         var cipher = aes128 ? Cipher.Aes128 : Cipher.Rc4;
