@@ -22,7 +22,7 @@ namespace PdfStudioPro
             fields.Length >= 4 && fields.Any(field => field.Slots > 0) && fields.Any(field => field.CheckBox) ||
             fields.Count(field => field.CheckBox) >= 5;
 
-        internal static Field[] Detect(PageImage page, TextGlyph[] glyphs, CancellationToken token = default, PdfPage pdf = null)
+        internal static Field[] Detect(PageImage page, TextGlyph[] glyphs, CancellationToken token, PdfPage pdf = null)
         {
             // Underscores and vertical strokes are drawing marks, not words, so they are kept out
             // of label search and of the table and tick-box text tests.
