@@ -110,7 +110,7 @@ internal static partial class OfficeExports
                 if (rows.Length < 2 || columns.Length < 2 || rows.Length * (columns.Length - 1) > 750000)
                 {
                     yield return (UiText.Format($"Pagina {pageIndex + 1}"),
-                        Sheet(cells.Select(item => new ExportCell(item.Area, item.Text, false, item.Area.Top <= rows[0] + .02, item.Bold)), size, new Rect(0, 0, size.Width, size.Height), styles));
+                        Sheet(cells.Select(item => new ExportCell(item.Area, item.Text, false, item.Area.Top <= rows[0] + .02, item.Bold)).ToArray(), size, new Rect(0, 0, size.Width, size.Height), styles));
                     continue;
                 }
 
@@ -316,15 +316,10 @@ internal static partial class OfficeExports
                     Extent(a + "ext", (long)(grid.Bounds.Width * width), (long)(grid.Bounds.Height * height))),
                 new XElement(a + "graphic", new XElement(a + "graphicData", new XAttribute("uri", "http://schemas.openxmlformats.org/drawingml/2006/table"),
                     new XElement(a + "tbl", new XElement(a + "tblPr"), new XElement(a + "tblGrid", Enumerable.Range(1, grid.X.Length - 1)
-                        .Select(_ => new XElement(a + "gridCol", new XAttribute("w", Math.Max(1, width / (grid.X.Length - 1)))))),
+                        .Select(column => new XElement(a + "gridCol", new XAttribute("w", Math.Max(1L, (long)((grid.X[column] - grid.X[column - 1]) * width)))))),
                     Enumerable.Range(0, grid.Cells.Length).Select(row => new XElement(a + "tr",
-                        new XAttribute("h", Math.Max(1, height / grid.Y.Length)),
-                        Enumerable.Range(0, grid.Cells[row].Length).Where(column => spans.Length == 0 || spans[row][column] > 0)
-                            .Select(column => new XElement(a + "tc", new XAttribute("gridSpan", spans.Length == 0 ? 1 : spans[row][column]),
-                                new XElement(a + "txBody", new XElement(a + "bodyPr"), new XElement(a + "lstStyle"),
-                                    new XElement(a + "p", new XElement(a + "r", new XElement(a + "rPr", new XAttribute("lang", "it-IT")),
-                                        new XElement(a + "t", Clean(grid.Cells[row][column]))))),
-                                new XElement(a + "tcPr")))))))));
+                        new XAttribute("h", Math.Max(1L, (long)((grid.Y[row + 1] - grid.Y[row]) * height))),
+                        Enumerable.Range(0, grid.Cells[row].Length).Select(column => SlideTableCell(grid, spans, row, column, height, a))))))));
         }
         private static XElement PresentationTheme(XNamespace a)
         {

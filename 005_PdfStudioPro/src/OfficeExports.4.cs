@@ -22,6 +22,13 @@ static partial class OfficeExports
         };
         var numbering = new WordLists();
         int imageId = 0;
+        // A picture stored in the package: its relationship id and a drawing number unique in the document.
+        (string Id, int Index) EmbeddedImage(int id, BitmapSource image)
+        {
+            SavePng(zip, $"word/media/image{id}.png", image);
+            links.Add(($"rIdImage{id}", "image", $"media/image{id}.png"));
+            return ($"rIdImage{id}", id + 1);
+        }
         for (int index = 0; index < document.PageCount; index++)
         {
             cancellation.ThrowIfCancellationRequested();
@@ -40,8 +47,7 @@ static partial class OfficeExports
                 {
                     // Block bounds are normalized to 0–1 page fractions and clipped to the page,
                     // so all later thresholds are page-relative.
-                    var area = new Rect(block.Bounds.Left / physical.Width, block.Bounds.Top / physical.Height,
-                        block.Bounds.Width / physical.Width, block.Bounds.Height / physical.Height);
+                    var area = ProfessionalPdf.ViewRect(page, block.Bounds);
                     area.Intersect(whole);
                     return (block, area);
                 })
@@ -99,7 +105,7 @@ static partial class OfficeExports
             }
             var nativeWords = blocks.Where(item => item.block.Table is null)
                 .SelectMany(item => WordBoxes(item.block.Text).Select(text => (
-                    WordBoundingBox(item.block, text, item.area, physical), Key(text))))
+                    WordBoundingBox(item.block, text, item.area, physical), WordTokens(text))))
                 .Where(item => item.Item2.Count > 0 && !item.Item1.IsEmpty).ToArray();
             var images = PdfEngine.ReadImages(source, null, index, true, true);
             bool scanPage = blocks.Length == 0;
@@ -182,13 +188,78 @@ static partial class OfficeExports
                     body.Add(flowingSection);
                 else body.Add(new XElement(W + "p", new XElement(W + "pPr", WordSpacing(1), flowingSection)));
             }
+
+            XElement ParagraphXml(LayoutBlock block, Rect fragment, WordInk blockInk, bool latin) =>
+                BlockParagraph(block, fragment, blockInk, latin, size, shrink, numbering, bounds => ProfessionalPdf.ViewRect(page, bounds));
+            // A picture goes in as it is, unless it carries text: a scan whose text the page already
+            // holds invisibly has that text erased and lies behind it; otherwise recognised
+            // paragraphs and tables (not already native text) become Word text over the picture,
+            // erased from it.
+            void AddImage(BitmapSource image, Rect area)
+            {
+                var place = new Rect(area.X * size.Width, area.Y * size.Height, area.Width * size.Width, area.Height * size.Height);
+                if (hasHiddenText)
+                {
+                    var (hidden, hiddenIndex) = EmbeddedImage(imageId++, EraseBitmapRegions(image,
+                        nativeWords.Where(word => word.Item1.IntersectsWith(area)).Select(word => Within(area, word.Item1))));
+                    body.Add(PictureParagraph(hidden, hiddenIndex, place, 0, true));
+                    return;
+                }
+                var scan = area.Width * area.Height >= .016 && image.PixelWidth >= 32 && image.PixelHeight >= 24
+                    ? recognizer.ReadLayout(image, cancellation, 53f, true) : null;
+                var grids = scan?.Tables.Where(table => table.IsValid).ToArray() ?? [];
+                var paragraphs = scan?.Paragraphs.Select(lines => lines.Where(line =>
+                        !grids.Any(table => Overlap(table.Bounds, line.Bounds) > .6) && !scan.Images.Any(figure => Overlap(figure, line.Bounds) > .7) &&
+                        !WordTokens(line.Text).All(token => nativeWords.Any(word => word.Item2.Contains(token) && word.Item1.IntersectsWith(PlaceIn(area, line.Bounds)))))
+                    .ToArray()).Where(lines => lines.Length > 0).ToArray() ?? [];
+                if (grids.Length + paragraphs.Length == 0)
+                {
+                    var (id, index) = EmbeddedImage(imageId++, image);
+                    pieces.Add(new WordPiece(area, fragment => PictureParagraph(id, index, place, fragment.Y, false)));
+                    return;
+                }
+                var scanInk = ink.WithScan(image, area);
+                foreach (var grid in grids)
+                {
+                    var table = OcrTable(grid, area, physical);
+                    pieces.Add(new WordPiece(table.Area, _ => TableXml(table, scanInk, latinPage, picture => EmbeddedImage(imageId++, picture)), false, true));
+                }
+                foreach (var lines in paragraphs)
+                {
+                    var placed = lines.Select(line => new WordLine(line.Text, PlaceIn(area, line.Bounds),
+                        Math.Clamp(line.Bounds.Height * area.Height * size.Height * .85, 4, 72), "Arial", line.Bold, line.Italic)).ToArray();
+                    pieces.Add(new WordPiece(placed.Select(line => line.Area).Aggregate(Rect.Union),
+                        fragment => LinesParagraph(placed, fragment, scanInk, latinPage, size, null, 0), false, true));
+                }
+                var (erased, erasedIndex) = EmbeddedImage(imageId++, EraseBitmapRegions(image,
+                    paragraphs.SelectMany(lines => lines).Select(line => line.Bounds).Concat(grids.Select(table => table.Bounds))));
+                body.Add(PictureParagraph(erased, erasedIndex, place, 0, true));
+            }
+            // The pieces of one column top to bottom: each keeps its distance from the one above
+            // (tables through a spacer) and its indent from the column edge.
+            void AddColumn(IEnumerable<WordPiece> column, Rect region, double top)
+            {
+                double cursor = top;
+                foreach (var piece in column.OrderBy(piece => piece.Area.Top).ThenBy(piece => piece.Area.Left))
+                {
+                    var fragment = new Rect(Math.Max(0, piece.Area.Left - region.Left) * size.Width, Math.Max(0, piece.Area.Top - cursor) * size.Height,
+                        piece.Area.Width * size.Width, piece.Area.Height * size.Height);
+                    var element = piece.Element(fragment);
+                    if (element.Name != W + "p" && fragment.Y >= 1) body.Add(ScanWordSpacer(fragment.Y));
+                    body.Add(element);
+                    cursor = Math.Max(cursor, piece.Area.Bottom);
+                }
+            }
         }
         AddTypes(zip, new[] {
             ("word/document.xml", "application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml"),
             ("word/numbering.xml", "application/vnd.openxmlformats-officedocument.wordprocessingml.numbering+xml")
         }, true);
-        AddRels(zip, "_rels/.rels", ("rId1", "officeDocument", "word/document.xml"));
-        Xml(zip, "word/document.xml", new XElement(W + "document", new XAttribute(XNamespace.Xmlns + "w", W), body));
+        AddRels(zip, "_rels/.rels", [("rId1", "officeDocument", "word/document.xml")]);
+        Xml(zip, "word/document.xml", new XElement(W + "document", new XAttribute(XNamespace.Xmlns + "w", W), new XAttribute(XNamespace.Xmlns + "r", R),
+            new XAttribute(XNamespace.Xmlns + "wp", "http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing"),
+            new XAttribute(XNamespace.Xmlns + "a", "http://schemas.openxmlformats.org/drawingml/2006/main"),
+            new XAttribute(XNamespace.Xmlns + "pic", "http://schemas.openxmlformats.org/drawingml/2006/picture"), body));
         Xml(zip, "word/numbering.xml", numbering.Xml());
         AddRels(zip, "word/_rels/document.xml.rels", links);
     }

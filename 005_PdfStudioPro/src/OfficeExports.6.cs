@@ -55,7 +55,7 @@ internal static partial class OfficeExports
                 .Select(item => new XElement(
                     W + "num",
                     WA("numId", item.Id),
-                    new XElement(W + "abstractNumId", WA("val", item.Id)),
+                    new XElement(W + "abstractNumId", WA("val", item.Numbering is null ? 0 : 1)),
                     item.Numbering is null ? null : new XElement(W + "lvlOverride", WA("ilvl", 0), new XElement(W + "startOverride", WA("val", item.Numbering))))));
 
         /// <summary>
@@ -112,7 +112,7 @@ internal static partial class OfficeExports
         /// </summary>
         internal PdfEngine.TextGlyph[] GlyphsIn(Rect area) => [.. glyphs.Value.Where(item => area.Contains(new Point(item.Bounds.X + item.Bounds.Width / 2, item.Bounds.Y + item.Bounds.Height / 2))).OrderBy(item => item.Bounds.Left)];
 
-        internal void Write(XElement paragraph, string text, Rect area, double points, string family, bool bold, bool italic, int stretch = 100)
+        internal void Write(XElement paragraph, string text, Rect area, double points, string family, bool bold, bool italic = false, int stretch = 100)
         {
             var colored = area.IsEmpty || area.Width <= 0 || area.Height <= 0
                 ? Array.Empty<(Rect Area, System.Windows.Media.Color Color)>()
