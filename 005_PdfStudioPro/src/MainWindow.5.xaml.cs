@@ -57,7 +57,7 @@ namespace PdfStudioPro
                         // rejected.
                         var dialog = new StudioDialog(
                             this, UiText.Get("Password del PDF"),
-                            label + "\n" + (secret == null
+                            label + "\n" + UiText.Get(secret == null
                                 ? "Inserisci la password per includere il PDF."
                                 : "Password errata o permessi insufficienti. Riprova con la password autorizzata."),
                             new (string Label, string Value)[] { ("Password", "") }, required: true,
