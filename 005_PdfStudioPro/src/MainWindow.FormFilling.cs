@@ -22,10 +22,10 @@ public partial class MainWindow
     /// </summary>
     private async Task ShowFieldEditor(ProfessionalPdf.Widget widget)
     {
-        if (!CanEdit || operation is not null || Current is not { } source) return;
+        if (!CanEdit || operation is not null) return;
         // An open entry is applied first; a failed apply keeps it open.
         if (WidgetEntryOpen && !await ApplyWidgetEntry()) return;
-        if (DraftInProgress || Current != source) return;
+        if (DraftInProgress || !CanEdit || Current is not { } source) return;
         // After a value was written the page holds newer widget records than the hotspots.
         widget = activeWidgets.FirstOrDefault(item => item.AnnotationIndex == widget.AnnotationIndex) ?? widget;
         if (widget.Field.ReadOnly) { Status.Text = UiText.Get("Il campo è di sola lettura."); return; }
