@@ -117,7 +117,7 @@ static partial class OfficeExports
                 catch (InvalidOperationException) { crop = CropBitmap(PageRaster(), image.Bounds); }
                 AddImage(crop, image.Bounds);
             }
-            // A page with no text or table pieces still produces its full-page image.
+            // A page with no text, table or picture pieces still produces its full-page image.
             if (pieces.Count == 0) AddImage(PageRaster(), whole);
             // Margins follow the outermost content but are clamped to fixed page fractions, so a
             // stray mark near the edge cannot collapse or widen the Word margins. The defaults
@@ -214,8 +214,9 @@ static partial class OfficeExports
                     .ToArray()).Where(lines => lines.Length > 0).ToArray() ?? [];
                 if (grids.Length + paragraphs.Length == 0)
                 {
+                    // A picture taller than most text areas lies behind the text instead of taking its height.
                     var (id, index) = EmbeddedImage(imageId++, image);
-                    pieces.Add(new WordPiece(area, fragment => PictureParagraph(id, index, place, fragment.Y, false)));
+                    pieces.Add(new WordPiece(area, fragment => PictureParagraph(id, index, place, fragment.Y, area.Height >= .7)));
                     return;
                 }
                 var scanInk = ink.WithScan(image, area);
