@@ -33,9 +33,13 @@ public class DocumentTests
             using (var lazy = PdfDocument.Open(path, new PdfOpenOptions { ReadFromFile = true }))
             {
                 Assert.Equal(["alpha", "beta"], Texts(lazy));
-                Assert.True(lazy.IsOpenedFromFile);
+                // Saving over the file that is still being read lazily.
+                lazy.RemovePage(0);
+                lazy.Save(path);
+                Assert.Equal(["beta"], Texts(lazy));
             }
-            using (var stream = File.OpenRead(path))
+            using (var resaved = PdfDocument.Open(path)) Assert.Equal(["beta"], Texts(resaved));
+            var stream = new MemoryStream([.. "junk"u8, .. bytes]) { Position = 4 };
             using (var fromStream = PdfDocument.Open(stream)) Assert.Equal(["alpha", "beta"], Texts(fromStream));
             using (var fromBytes = PdfDocument.Open(bytes)) Assert.False(fromBytes.WasRepaired);
         }
@@ -52,6 +56,11 @@ public class DocumentTests
         Assert.Contains(reported, d => d.Code == "XrefRepaired" && d.Severity == PdfDiagnosticSeverity.Warning);
         Assert.Equal(reported, repaired.Diagnostics);
         Assert.Throws<PdfParseException>(() => PdfDocument.Open("not a pdf at all"u8.ToArray()));
+
+        // A page object that is not where the table says is read as null and reported with its number.
+        using var broken = PdfDocument.Open(System.Text.Encoding.Latin1.GetBytes(text.Replace("\n4 0 obj", "\n4 0 xbj")));
+        Assert.Equal(["beta"], Texts(broken));
+        Assert.Contains(broken.Diagnostics, d => d.Code == "ObjectUnreadable" && d.ObjectNumber == 4);
     }
 
     [Fact]
