@@ -30,6 +30,8 @@ public class EncryptionTests
             Assert.Equal(["secret"], Texts(user));
             Assert.Equal((true, false, PdfPermissions.Print, revision), (user.IsEncrypted, user.IsOwnerAccess, user.Permissions, user.EncryptionRevision));
             Assert.Throws<PdfException>(user.RemoveEncryption);
+            using var extracted = user.ExtractPages([1]);
+            Assert.Equal(["secret"], Texts(PdfDocument.Open(extracted.ToArray())));
         }
         using var owner = PdfDocument.Open(encrypted, "owner");
         Assert.Equal((true, PdfPermissions.All), (owner.IsOwnerAccess, owner.Permissions));

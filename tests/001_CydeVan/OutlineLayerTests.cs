@@ -28,18 +28,24 @@ public class OutlineLayerTests
         Assert.Equal(4, root.Dictionary.GetInt(PdfName.Count));
         one.IsOpen = false;
         Assert.Equal((-2, 2), (one.Dictionary.GetInt(PdfName.Count), root.Dictionary.GetInt(PdfName.Count)));
+        // Named destinations: a string through a GoTo action and the /Names tree, a name through /Dests.
+        var named = root.AddChild("Named", null);
+        named.Dictionary[PdfName.Get("A")] = new PdfDictionary { [PdfName.S] = PdfName.Get("GoTo"), [PdfName.Get("D")] = new PdfString("there") };
+        var leaf = new PdfDictionary { [PdfName.Get("Names")] = new PdfArray(new PdfString("there"), new PdfArray(document.GetPage(3).Reference!, PdfName.Get("Fit"))) };
+        document.Catalog[PdfName.Get("Names")] = new PdfDictionary { [PdfName.Dests] = new PdfDictionary { [PdfName.Kids] = new PdfArray(document.AddObject(leaf)) } };
+        root.AddChild("Legacy", null).Dictionary[PdfName.Dest] = PdfName.Get("old");
+        document.Catalog[PdfName.Dests] = new PdfDictionary { [PdfName.Get("old")] = new PdfDictionary { [PdfName.Get("D")] = new PdfArray(document.GetPage(2).Reference!, PdfName.Get("Fit")) } };
         document.MovePage(2, 0);
 
         using var saved = PdfDocument.Open(document.ToArray());
         Assert.Equal(PdfPageMode.UseOutlines, saved.PageMode);
         var top = saved.Outlines.Children;
-        Assert.Equal(["One", "Two"], top.Select(o => o.Title));
-        Assert.Equal([2, 1], top.Select(o => o.PageNumber));
+        Assert.Equal(["One", "Two", "Named", "Legacy"], top.Select(o => o.Title));
+        Assert.Equal([2, 1, 1, 3], top.Select(o => o.PageNumber));
         Assert.Equal([("One.a", (int?)3), ("One.b", null)], top[0].Children.Select(o => (o.Title, o.PageNumber)));
         Assert.Equal((false, true, false, 1.0, 0.0), (top[0].IsOpen, top[1].Bold, top[1].Italic, top[1].Color!.Value.C1, top[1].Color!.Value.C2));
 
-        top[0].Remove();
-        top[1].Remove();
+        foreach (var item in top) item.Remove();
         Assert.False(saved.HasOutlines);
         Assert.False(saved.Outlines.Dictionary.ContainsKey(PdfName.Count));
     }
