@@ -29,6 +29,16 @@ namespace PDFSecurityEngine
         /// </summary>
         public static bool HasLaunchAction(PdfDocument document)
         {
+            return AnyDictionary(document, dictionary =>
+                dictionary.Get(ActionTypeKey) is PdfName actionType &&
+                actionType.Equals(LaunchActionName));
+        }
+
+        /// <summary>
+        /// Determines whether any dictionary in the document's object graph matches.
+        /// </summary>
+        internal static bool AnyDictionary(PdfDocument document, Func<PdfDictionary, bool> matches)
+        {
             if (document == null)
             {
                 throw new ArgumentNullException(nameof(document));
@@ -72,7 +82,7 @@ namespace PDFSecurityEngine
                 }
 
                 // Going over the limit throws instead of returning false. A document too large to
-                // check is never reported as free of Launch actions.
+                // check is never reported as free of what is looked for.
                 if (visited.Count > MaxVisitedObjects)
                 {
                     throw new InvalidDataException(
@@ -81,10 +91,9 @@ namespace PDFSecurityEngine
 
                 if (current is PdfDictionary dictionary)
                 {
-                    // Returns on the first Launch action found, and the rest of the graph is not
+                    // Returns on the first match found, and the rest of the graph is not
                     // walked.
-                    if (dictionary.Get(ActionTypeKey) is PdfName actionType &&
-                        actionType.Equals(LaunchActionName))
+                    if (matches(dictionary))
                     {
                         return true;
                     }
