@@ -10,7 +10,7 @@ public sealed class PdfOpenOptions
     /// <summary>Optional recipient certificate with its private key for public-key decryption.</summary>
     public X509Certificate2? Certificate { get; set; }
     /// <summary>
-    /// Undocumented: the flag is only stored here.
+    /// Opening from a path, reads the file lazily (objects and streams on demand) instead of into memory.
     /// </summary>
     public bool ReadFromFile { get; set; }
     /// <summary>Callback for recoverable parser diagnostics.</summary>
