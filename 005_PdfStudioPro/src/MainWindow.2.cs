@@ -136,9 +136,9 @@ page.AddLink(ProfessionalPdf.Position(page,part),address.AbsoluteUri);}),selecti
 static Uri? LinkAddress(string value)=>Uri.TryCreate(value.Trim(),UriKind.Absolute,out var address)&&
 address.Scheme is "http" or "https"&&!string.IsNullOrWhiteSpace(address.Host)?address:null;
 async void Bookmarks(object sender,RoutedEventArgs e){
-var source=Current;var entries=Array.Empty<ProfessionalPdf.Outline>();
+var source=Current;var secret=password;var entries=Array.Empty<ProfessionalPdf.Outline>();
 await Run(UiText.Get("Lettura segnalibri…"),async token=>{
-entries=await Task.Run(()=>ProfessionalPdf.Read(source.Path,token),token);},false);
+entries=await Task.Run(()=>ProfessionalPdf.Read(source.Path,secret,token),token);},false);
 // Entries without a page number cannot be navigated to and are left out of the list.
 var readable=entries.Where(entry=>entry.Page is not null).ToArray();
 bool add=CanEdit;
@@ -187,11 +187,14 @@ var destination=Destination("Documento PDF (*.pdf)|*.pdf",documentName+"-archivi
 if(destination is not null)await ExportAdvanced(destination,UiText.Get("Esportazione PDF/A…"),
 output=>ProfessionalPdf.Archive(source.Path,output.Target,output.Token),true);}
 async Task ExportAdvanced(string target,string busyMessage,Action<(string Target,CancellationToken Token)> action,bool openResult=false){
+bool written=false;
 await Run(busyMessage,async token=>{
 // Writing goes to a temporary file that then replaces the target, so a failed or cancelled export
 // never leaves a partial file; the temporary file is always deleted afterwards.
 await Task.Run(()=>{var temporary=TemporaryPath(target);try{action((temporary,token));FileWriting.Replace(temporary,target,FileMode.Create);}
-finally{try{FileWriting.Delete(temporary);}catch(IOException) {}}},token);},false);
+finally{try{FileWriting.Delete(temporary);}catch(IOException) {}}},token);written=true;},false);
+// A failed, cancelled or refused run keeps the status Run left and opens nothing.
+if(!written)return;
 Status.Text=UiText.Get("Esportazione completata.");
 if(openResult)StartDetached(new ProcessStartInfo{FileName=target,UseShellExecute=true});}
 bool CurrentPageHasOcr=>Current is {} stableSource&&convertedOcrPage is {} stablePage&&stablePage.Item1==stableSource.Path&&stablePage.Item2==PageIndex;

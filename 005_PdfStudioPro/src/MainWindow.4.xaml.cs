@@ -291,12 +291,8 @@ namespace PdfStudioPro
         {
             if (image is null) return;
             var location = paragraphPoint;
-            PdfEngine.TextFlow flow = null;
-            await Run(UiText.Get("Preparazione del testo…"), _ => System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
-            {
-                flow = PdfEngine.ReadEditableBand(source, page, target);
-                BeginInlineEdit(flow.Column, flow, move ? location : null);
-            }).Task.Unwrap());
+            // The page is shown without the edited objects under the draft; move starts moving it.
+            await Run(UiText.Get("Preparazione del testo…"), cancellation => OpenTextEditorAsync(source, page, target, location, move, cancellation));
         }
 
         private void BeginInlineEdit(Rect region, PdfEngine.TextFlow flow, System.Windows.Point? focus)

@@ -48,13 +48,25 @@ static partial class PdfEngine
         var selected=pages.ToHashSet();
         string template=header.Length+footer.Length>0?TextFace.FontForText(TextFace.All[0].PdfName(false),[header,footer,"0123456789"])
             :null;
-        ModifyDecorations(source,output,HeaderMark,(doc,page,target,found,font)=>
+        ModifyDecorations(source,output,HeaderMark,(doc,page,index,found,font)=>
         {
             // Empty header and footer only clears both kinds from the selected pages.
             if(header.Length+footer.Length==0)return false;
-            AddDecoration(doc,page,HeaderMark,header,10,font,28/842.0,0,0,127,3,0,alignment);
-            AddDecoration(doc,page,FooterMark,footer,10,font,814/842.0,0,0,127,3,0,alignment);
+            // Headers sit at 4.75% of the page height and footers at 95.5%.
+            AddLine(HeaderMark,header,.0475);
+            AddLine(FooterMark,footer,.955);
             return true;
+            void AddLine(string kind,string line,double y)
+            {
+                if(line.Length==0)return;
+                // {pagina} and {totale} (any case) become the one-based page number and the page
+                // count; the mark keeps the line as typed, so it reads back for editing.
+                string text=line.Replace("{pagina}",(index+1).ToString(CultureInfo.InvariantCulture),StringComparison.OrdinalIgnoreCase)
+                    .Replace("{totale}",doc.Count.ToString(CultureInfo.InvariantCulture),StringComparison.OrdinalIgnoreCase);
+                // Left and right text is inset 7% from each edge; the default is centred.
+                double x=alignment switch{PageTextAlignment.Left=>.07,PageTextAlignment.Right=>.93,_=>.5};
+                AddDecoration(doc,page,kind,text,10,font,y,0,0,255,-3,x,alignment,line,.86);
+            }
         },template,selected,FooterMark);
     }
     internal static PageDecorations ReadPageDecorations(string path)

@@ -694,9 +694,9 @@ internal static class ProfessionalPdf
     }
 
     /// <summary>The document's bookmarks in outline order; Page is one-based.</summary>
-    internal static Outline[] Read(string source, CancellationToken cancellation)
+    internal static Outline[] Read(string source, string? secret, CancellationToken cancellation)
     {
-        using var document = PdfDocument.Open(source);
+        using var document = PdfDocument.Open(source, secret);
         var entries = new List<Outline>();
         foreach (var entry in EnumerateBookmarks(document))
         {
