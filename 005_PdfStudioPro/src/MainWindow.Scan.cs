@@ -396,7 +396,9 @@ public partial class MainWindow
         string label = pages.Length == 1
             ? UiText.Format($"Raddrizza pagina {pages[0] + 1}")
             : UiText.Format($"Raddrizza {pages.Length} pagine · anteprima della prima selezionata");
-        var dialog = new StraightenWindow(this, preview.Bitmap, label);
+        // The window starts at the skew detection found in the text lines; it is zero when the
+        // sheet's edges were found instead.
+        var dialog = new StraightenWindow(this, preview.Bitmap, label, new Straightening(preview.Detected.Tilt));
         if (dialog.ShowDialog() != true || !PagesEditable)
         {
             return;
