@@ -48,4 +48,16 @@ public class CanvasTests
         Assert.Contains(gs.Select(e => (PdfDictionary)e.Value.Resolve()!), d => Math.Abs(d.GetDouble(PdfName.Get("ca")) - 0.4) < 1e-9);
         Assert.False(saved.Layers.Single().IsVisible);
     }
+
+    [Fact]
+    public void TextBoxWrapsAlignsAndDrawsOnlyTheLinesThatFit()
+    {
+        using var doc = PdfDocument.Create();
+        var page = doc.AddPage();
+        using (var canvas = page.GetCanvas())
+            canvas.DrawTextBox("one two three four five six seven eight", PdfStandardFont.Helvetica, 10, new PdfRectangle(100, 700, 160, 735), TextAlignment.Right);
+        var lines = PdfTextExtractor.ExtractLetters(page).GroupBy(l => l.BaselineStart.Y).ToList();
+        Assert.Equal(["one two", "three four", "five six"], lines.Select(l => string.Concat(l.Select(c => c.Text)).Trim()));
+        Assert.All(lines, line => Assert.Equal(160, line.Max(c => c.Bounds.Right), 2));
+    }
 }
