@@ -513,6 +513,7 @@ namespace PdfStudioPro
             catch (Exception failure) when (
                 failure is System.Net.Http.HttpRequestException ||
                 failure is IOException ||
+                failure is InvalidDataException ||
                 failure is System.Text.Json.JsonException ||
                 failure is OperationCanceledException)
             {

@@ -566,7 +566,7 @@ internal partial class PrintPreviewWindow : Window
             return null;
         }
         if (layout.WithOptions(new Thickness(left, top, right, bottom), gap, customScale,
-            (PrintColor)Math.Max(0, ColorPick.SelectedIndex)) is not { } laid || !imposed.Fits(laid))
+            ColorPick.SelectedIndex == 1 ? PrintColor.Grayscale : PrintColor.Color) is not { } laid || !imposed.Fits(laid))
         {
             layoutError = UiText.Get("Margini o distanza troppo grandi per il foglio selezionato.");
             return null;
