@@ -116,9 +116,14 @@ public class SignatureTests
         Assert.Equal((PadesLevel.BaselineLTA, RevocationStatus.Good), (signature.Level!.Value, signature.Revocation!.Value));
         Assert.False(signature.HasDisallowedChanges);
 
-        // the signer's certificate revoked: the validation data now says so
+        // the signer's certificate revoked an hour ago: judged at the signature's time-stamp, so a
+        // signature stamped two hours ago stays good
+        pki.TimestampAge = TimeSpan.FromHours(2);
+        byte[] early = PdfSigner.Sign(FormPdf(), signer, new PdfSignatureOptions { TimestampClient = pki }, [pki.Root]);
         pki.Revoked.Add(new System.Numerics.BigInteger(signer.SerialNumberBytes.Span, isBigEndian: true));
-        var lt = PdfLtv.AddValidationData(signed, new LtvOptions { RevocationSource = pki.RevocationSource(), UseOcsp = false });
-        Assert.Equal(RevocationStatus.Revoked, Assert.Single(PdfSignatureValidator.Validate(lt.Pdf, options)).Revocation);
+        RevocationStatus? Revocation(byte[] pdf) => Assert.Single(PdfSignatureValidator.Validate(
+            PdfLtv.AddValidationData(pdf, new LtvOptions { RevocationSource = pki.RevocationSource(), UseOcsp = false }).Pdf, options)).Revocation;
+        Assert.Equal(RevocationStatus.Revoked, Revocation(signed));
+        Assert.Equal(RevocationStatus.Good, Revocation(early));
     }
 }

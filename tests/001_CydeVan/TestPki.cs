@@ -18,6 +18,8 @@ internal sealed class TestPki : ITimestampClient, IDisposable
     private readonly HttpListener? _listener;
     public readonly string? BaseUrl;
     private long _serial = 100;
+    /// <summary>How far the time-stamps' time lies before now.</summary>
+    public TimeSpan TimestampAge;
 
     /// <summary>With <paramref name="serve"/>, a loopback server answers /crl and /ocsp for the root.</summary>
     public TestPki(bool serve = false)
@@ -128,7 +130,7 @@ internal sealed class TestPki : ITimestampClient, IDisposable
     public byte[] GetTimestampToken(byte[] imprint, HashAlgorithmName hashAlgorithm)
     {
         var info = new Rfc3161TimestampTokenInfo(new Oid("1.2.3.4.1"), new Oid(CryptoConfig.MapNameToOID(hashAlgorithm.Name!)!), imprint,
-            BitConverter.GetBytes(++_serial), DateTimeOffset.UtcNow);
+            BitConverter.GetBytes(++_serial), DateTimeOffset.UtcNow - TimestampAge);
         var cms = new SignedCms(new ContentInfo(new Oid("1.2.840.113549.1.9.16.1.4"), info.Encode()));
         var signer = new CmsSigner(Tsa) { IncludeOption = X509IncludeOption.EndCertOnly, Certificates = { Root } };
         var essCertId = new AsnWriter(AsnEncodingRules.DER);
