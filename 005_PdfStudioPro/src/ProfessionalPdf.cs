@@ -630,7 +630,7 @@ internal static class ProfessionalPdf
     internal static void Archive(string source, string output, CancellationToken cancellation)
     {
         using var document = PdfDocument.Create();
-        document.Conformance = CydeVan.PdfA.PdfAConformance.PdfA1B;
+        document.Conformance = CydeVan.PdfA.PdfAConformance.PdfA2B;
         var info = PdfEngine.Inspect(source);
         for (var i = 0; i < info.Pages; i++)
         {
@@ -650,10 +650,10 @@ internal static class ProfessionalPdf
             document.Save(target);
         }
 
-        // The saved copy is reopened and checked against PDF/A-1b. The first reported issue
+        // The saved copy is reopened and checked against PDF/A-2b. The first reported issue
         // becomes the error message.
         using var checkedDocument = PdfDocument.Open(output);
-        var issues = checkedDocument.CheckPdfA(CydeVan.PdfA.PdfAConformance.PdfA1B);
+        var issues = checkedDocument.CheckPdfA(CydeVan.PdfA.PdfAConformance.PdfA2B);
         if (issues.Count > 0)
         {
             throw new IOException("La copia non supera il controllo PDF/A. " + issues[0]);
