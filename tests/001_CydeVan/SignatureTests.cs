@@ -101,14 +101,15 @@ public class SignatureTests
     {
         using var pki = new TestPki(serve: true);
         var signer = pki.Issue("CN=Carol Signer");
-        byte[] signed = PdfSigner.Sign(FormPdf(), signer, new PdfSignatureOptions { TimestampClient = pki }, [pki.Root]);
+        // signed without the root: the validation data fetch it through the certificate's issuer URL
+        byte[] signed = PdfSigner.Sign(FormPdf(), signer, new PdfSignatureOptions { TimestampClient = pki });
         var options = new SignatureValidationOptions();
         options.TrustedRoots.Add(pki.Root);
         Assert.Equal(PadesLevel.BaselineT, Assert.Single(PdfSignatureValidator.Validate(signed, options)).Level);
 
         var lta = PdfLtv.MakeLta(signed, pki, new LtvOptions { RevocationSource = pki.RevocationSource(), IncludeCrlsWithOcsp = true });
         Assert.True(lta.IsComplete, string.Join("; ", lta.Warnings));
-        Assert.Equal((PadesLevel.BaselineLTA, 2, 1), (lta.Level!.Value, lta.OcspResponsesAdded, lta.CrlsAdded));
+        Assert.Equal((PadesLevel.BaselineLTA, 3, 2, 1), (lta.Level!.Value, lta.CertificatesAdded, lta.OcspResponsesAdded, lta.CrlsAdded));
         var results = PdfSignatureValidator.Validate(lta.Pdf, options);
         var signature = results.Single(r => !r.IsDocumentTimestamp);
         var timestamp = results.Single(r => r.IsDocumentTimestamp);

@@ -21,7 +21,7 @@ internal sealed class TestPki : ITimestampClient, IDisposable
     /// <summary>How far the time-stamps' time lies before now.</summary>
     public TimeSpan TimestampAge;
 
-    /// <summary>With <paramref name="serve"/>, a loopback server answers /crl and /ocsp for the root.</summary>
+    /// <summary>With <paramref name="serve"/>, a loopback server answers /crl, /ocsp and /root.cer for the root.</summary>
     public TestPki(bool serve = false)
     {
         var key = RSA.Create(2048);
@@ -54,7 +54,7 @@ internal sealed class TestPki : ITimestampClient, IDisposable
         request.CertificateExtensions.Add(X509AuthorityKeyIdentifierExtension.CreateFromCertificate(Root, true, false));
         if (BaseUrl != null)
         {
-            request.CertificateExtensions.Add(new X509AuthorityInformationAccessExtension(new[] { BaseUrl + "ocsp" }, null));
+            request.CertificateExtensions.Add(new X509AuthorityInformationAccessExtension(new[] { BaseUrl + "ocsp" }, new[] { BaseUrl + "root.cer" }));
             request.CertificateExtensions.Add(CertificateRevocationListBuilder.BuildCrlDistributionPointExtension(new[] { BaseUrl + "crl" }));
         }
         foreach (var extension in extensions)
@@ -132,7 +132,7 @@ internal sealed class TestPki : ITimestampClient, IDisposable
         var info = new Rfc3161TimestampTokenInfo(new Oid("1.2.3.4.1"), new Oid(CryptoConfig.MapNameToOID(hashAlgorithm.Name!)!), imprint,
             BitConverter.GetBytes(++_serial), DateTimeOffset.UtcNow - TimestampAge);
         var cms = new SignedCms(new ContentInfo(new Oid("1.2.840.113549.1.9.16.1.4"), info.Encode()));
-        var signer = new CmsSigner(Tsa) { IncludeOption = X509IncludeOption.EndCertOnly, Certificates = { Root } };
+        var signer = new CmsSigner(Tsa) { IncludeOption = X509IncludeOption.EndCertOnly };
         var essCertId = new AsnWriter(AsnEncodingRules.DER);
         using (essCertId.PushSequence())
         using (essCertId.PushSequence())
@@ -152,7 +152,7 @@ internal sealed class TestPki : ITimestampClient, IDisposable
             catch (Exception) { return; }
             using var input = new MemoryStream();
             context.Request.InputStream.CopyTo(input);
-            byte[] body = context.Request.Url!.AbsolutePath == "/ocsp" ? Ocsp(input.ToArray()) : Crl();
+            byte[] body = context.Request.Url!.AbsolutePath switch { "/ocsp" => Ocsp(input.ToArray()), "/root.cer" => Root.RawData, _ => Crl() };
             context.Response.ContentLength64 = body.Length;
             context.Response.OutputStream.Write(body);
             context.Response.Close();
