@@ -32,6 +32,10 @@ public class ImageExtractionTests
     private static readonly byte[] Jbig2 = [.. Segment(0, 48, [.. BigEndian(8), .. BigEndian(4), .. new byte[11]]),
         .. Segment(1, 38, [.. BigEndian(8), .. BigEndian(4), .. new byte[9], 1, .. G4])];
 
+    /// <summary>Again, arithmetically coded (template 0, the default adaptive pixels; MQ-coded by a T.88 encoder, checked with jbig2dec).</summary>
+    private static readonly byte[] Jbig2Arithmetic = [.. Jbig2[..30],
+        .. Segment(1, 38, [.. BigEndian(8), .. BigEndian(4), .. new byte[9], 0, 3, 0xFF, 0xFD, 0xFF, 2, 0xFE, 0xFE, 0xFE, 0xFC, 0x00, 0xC8, 0xBF, 0xFF, 0xAC])];
+
     [Fact]
     public void ExtractsImagesOfEveryFilterAndDecodesTheirPixels()
     {
@@ -53,16 +57,17 @@ public class ImageExtractionTests
             var xobjects = page.Resources.GetDictionary(PdfName.XObject)!;
             xobjects[PdfName.Get("Jpx")] = Image(Jpx, "JPXDecode", 4, 4, 8, null);
             xobjects[PdfName.Get("Jb2")] = Image(Jbig2, "JBIG2Decode", 8, 4, 1, "DeviceGray");
+            xobjects[PdfName.Get("Mq")] = Image(Jbig2Arithmetic, "JBIG2Decode", 8, 4, 1, "DeviceGray");
             page.AppendContent([.. Encoding.Latin1.GetBytes("q 40 0 0 40 150 700 cm /Jpx Do Q q 80 0 0 40 200 700 cm /Jb2 Do Q q 80 0 0 40 300 700 cm "
-                + "BI /W 8 /H 4 /BPC 1 /CS /G /F /CCF /DP << /K -1 /Columns 8 /Rows 4 >> ID "), .. G4, .. " EI Q"u8]);
+                + "BI /W 8 /H 4 /BPC 1 /CS /G /F /CCF /DP << /K -1 /Columns 8 /Rows 4 >> ID "), .. G4, .. " EI Q q 80 0 0 40 400 700 cm /Mq Do Q"u8]);
             pdf = document.ToArray();
         }
 
         using var saved = PdfDocument.Open(pdf);
         var images = saved.GetPage(1).ExtractImages();
-        Assert.Equal(["FlateDecode", "DCTDecode", "JPXDecode", "JBIG2Decode", "CCF"], images.Select(i => ((PdfName)i.Stream.Get(PdfName.Filter)!).Value));
-        Assert.Equal([50.0, 100, 150, 200, 300], images.Select(i => i.Bounds.Left));
-        Assert.Equal([false, false, false, false, true], images.Select(i => i.IsInline));
+        Assert.Equal(["FlateDecode", "DCTDecode", "JPXDecode", "JBIG2Decode", "CCF", "JBIG2Decode"], images.Select(i => ((PdfName)i.Stream.Get(PdfName.Filter)!).Value));
+        Assert.Equal([50.0, 100, 150, 200, 300, 400], images.Select(i => i.Bounds.Left));
+        Assert.Equal([false, false, false, false, true, false], images.Select(i => i.IsInline));
         Assert.Equal([255, 0, 0, 0, 0, 255], Pixels(images[0]));
         Assert.All(Pixels(images[1]).Chunk(3), p => Assert.Equal([218, 82, 128], p));
         byte[] jpx = Pixels(images[2]);
@@ -70,6 +75,7 @@ public class ImageExtractionTests
         byte[] halfBlack = [.. Enumerable.Range(0, 32).SelectMany(i => Enumerable.Repeat((byte)(i % 8 < 4 ? 0 : 255), 3))];
         Assert.Equal(halfBlack, Pixels(images[3]));
         Assert.Equal(halfBlack, Pixels(images[4]));
+        Assert.Equal(halfBlack, Pixels(images[5]));
     }
 
     /// <summary>The image's pixels as 8-bit RGB: exported as PNG, then decoded by the library's own PNG import.</summary>
