@@ -32,14 +32,17 @@ internal sealed class TestPki : ITimestampClient, IDisposable
         Root = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-2), DateTimeOffset.UtcNow.AddYears(1));
         if (serve)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            BaseUrl = $"http://127.0.0.1:{port}/";
-            _listener = new HttpListener();
-            _listener.Prefixes.Add(BaseUrl);
-            _listener.Start();
+            // a free port, found by a listener on port 0; taken again should another process get it first
+            for (int attempt = 0; _listener == null; attempt++)
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                BaseUrl = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+                probe.Stop();
+                var listener = new HttpListener { Prefixes = { BaseUrl } };
+                try { listener.Start(); _listener = listener; }
+                catch (HttpListenerException) when (attempt < 5) { }
+            }
             _ = Task.Run(Serve);
         }
         Tsa = Issue("CN=Test TSA", new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.8") }, true));
