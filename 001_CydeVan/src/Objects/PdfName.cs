@@ -12,7 +12,7 @@ public sealed class PdfName : PdfObject
     /// <summary>The name without the leading '/', #xx escapes decoded.</summary>
     public string Value { get; }
 
-    public static PdfName Get(string value) => Names.TryGetValue(value, out var name) ? name : Names.GetOrAdd(value, v => new PdfName(v));
+    public static PdfName Get(string value) => Names.GetOrAdd(value, v => new PdfName(v));
 
     public override PdfObjectType ObjectType => PdfObjectType.Name;
 
