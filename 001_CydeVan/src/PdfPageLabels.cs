@@ -1,4 +1,3 @@
-using System.Text;
 using CydeVan.Objects;
 
 namespace CydeVan;
@@ -31,8 +30,8 @@ public sealed class PdfPageLabels
         return prefix + (label.GetName(PdfName.S)?.Value switch
         {
             "D" => number.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            "R" => Roman(number),
-            "r" => Roman(number).ToLowerInvariant(),
+            "R" => Layout.ListElement.Roman(number),
+            "r" => Layout.ListElement.Roman(number).ToLowerInvariant(),
             "A" => Letters(number),
             "a" => Letters(number).ToLowerInvariant(),
             _ => "",
@@ -49,17 +48,6 @@ public sealed class PdfPageLabels
         if (node.GetArray(PdfName.Kids) is { } kids)
             foreach (var kid in kids)
                 if (kid.Resolve() is PdfDictionary child) Collect(child, ranges, visited, depth + 1);
-    }
-
-    private static string Roman(int n)
-    {
-        if (n < 1) return n.ToString(System.Globalization.CultureInfo.InvariantCulture);
-        var sb = new StringBuilder();
-        ReadOnlySpan<int> values = [1000, 900, 500, 400, 100, 90, 50, 40, 10, 9, 5, 4, 1];
-        string[] symbols = ["M", "CM", "D", "CD", "C", "XC", "L", "XL", "X", "IX", "V", "IV", "I"];
-        for (int i = 0; i < values.Length; i++)
-            for (; n >= values[i]; n -= values[i]) sb.Append(symbols[i]);
-        return sb.ToString();
     }
 
     // A..Z, then AA..ZZ, AAA.. (the letter repeated, ISO 32000-1 table 159).

@@ -100,7 +100,7 @@ public sealed class ListElement : LayoutElement {
         return s;
     }
 
-    private static string Roman(int n) {
+    internal static string Roman(int n) {
         // Roman numerals have no zero or negatives, and this table cannot form 4000 or more, so
         // those numbers fall back to decimal digits.
         if (n <= 0 || n >= 4000) {
