@@ -6,7 +6,7 @@ namespace CydeVan.Content;
 /// <summary>
 /// Walks a content stream with its transformation state and reports what it draws: each image
 /// (XObject or inline) with the matrix that maps its unit square onto the page, and the page-space
-/// bounds of each painted path. Form XObjects are entered.
+/// bounds of each painted path (as <see cref="PathCollector"/> finds them). Form XObjects are entered.
 /// </summary>
 internal sealed class GraphicsWalker
 {
@@ -19,22 +19,18 @@ internal sealed class GraphicsWalker
     /// <summary>Called with the bounds of each stroked or filled path.</summary>
     public Action<PdfRectangle>? Path { get; set; }
 
-    public void Walk(byte[] content, PdfDictionary? resources) => Walk(content, resources, Matrix.Identity, 0);
+    public void Walk(byte[] content, PdfDictionary? resources)
+    {
+        Walk(content, resources, Matrix.Identity, 0);
+        if (Path != null)
+            foreach (var path in PathCollector.Painted(content, resources))
+                Path(path.Bounds);
+    }
 
     private void Walk(byte[] content, PdfDictionary? resources, Matrix ctm, int depth)
     {
         if (depth > MaxDepth) return;
         var saved = new Stack<Matrix>();
-        double left = double.MaxValue, bottom = double.MaxValue, right = double.MinValue, top = double.MinValue;
-        // Curves count with their control points, whose hull always contains the curve.
-        void Include(double x, double y)
-        {
-            var (px, py) = ctm.Transform(x, y);
-            left = Math.Min(left, px); right = Math.Max(right, px);
-            bottom = Math.Min(bottom, py); top = Math.Max(top, py);
-        }
-        void Reset() => (left, bottom, right, top) = (double.MaxValue, double.MaxValue, double.MinValue, double.MinValue);
-
         foreach (var op in ContentParser.Parse(content, false))
         {
             var o = op.Operands;
@@ -45,19 +41,6 @@ internal sealed class GraphicsWalker
                 // An unmatched "Q" is ignored.
                 case "Q": if (saved.Count > 0) ctm = saved.Pop(); break;
                 case "cm": if (o.Count >= 6) ctm = new Matrix(N(0), N(1), N(2), N(3), N(4), N(5)).Multiply(ctm); break;
-                case "m" or "l": Include(N(0), N(1)); break;
-                case "c": Include(N(0), N(1)); Include(N(2), N(3)); Include(N(4), N(5)); break;
-                case "v" or "y": Include(N(0), N(1)); Include(N(2), N(3)); break;
-                case "re":
-                    Include(N(0), N(1)); Include(N(0) + N(2), N(1));
-                    Include(N(0), N(1) + N(3)); Include(N(0) + N(2), N(1) + N(3));
-                    break;
-                case "S" or "s" or "f" or "F" or "f*" or "B" or "B*" or "b" or "b*":
-                    if (left <= right) Path?.Invoke(new PdfRectangle(left, bottom, right, top));
-                    Reset();
-                    break;
-                // "n" ends a path without painting it (a clip only).
-                case "n": Reset(); break;
                 case "BI": if (op.InlineImage is { } inline) Image?.Invoke(inline, ctm, resources); break;
                 case "Do":
                     if (o.Count < 1 || o[0] is not PdfName name || resources?.GetDictionary(PdfName.XObject)?.GetStream(name) is not { } xobject)

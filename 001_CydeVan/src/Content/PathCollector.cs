@@ -11,11 +11,16 @@ internal sealed class PathCollector
     private PathCollector(PdfDocument? document,PathExtractionOptions options){_document=document;_options=options;}
     public static PdfRectangle? PaintedBounds(byte[] content,PdfDictionary? resources)
     {
+        var paths=Painted(content,resources);
+        // Returns null when nothing is painted; otherwise it returns the union of all path bounds.
+        return paths.Count==0?null:PdfTextExtractor.Union(paths.Select(p=>p.Bounds));
+    }
+    internal static List<PdfPath> Painted(byte[] content,PdfDictionary? resources)
+    {
         // No document is given here, so optional content is never treated as hidden.
         var collector=new PathCollector(null,new PathExtractionOptions());
         collector.Process(content,resources,new State(),1);
-        // Returns null when nothing is painted; otherwise it returns the union of all path bounds.
-        return collector._paths.Count==0?null:PdfTextExtractor.Union(collector._paths.Select(p=>p.Bounds));
+        return collector._paths;
     }
 
     public static List<PdfPath> Collect(PdfPage page,PathExtractionOptions options)
