@@ -13,14 +13,13 @@ namespace CydeVan.Fonts.Programs;
 internal sealed class SfntFont
 {
     private readonly TrueTypeFont _font;
-    private readonly byte[] _cmap, _glyf, _loca, _post;
+    private readonly byte[] _glyf, _loca, _post;
     private readonly Dictionary<(int Platform, int Encoding), Dictionary<int, int>?> _cmaps = new();
     private Dictionary<string, int>? _names;
 
     public SfntFont(byte[] data, int collectionIndex)
     {
         _font = new TrueTypeFont(data, collectionIndex);
-        _cmap = _font.GetTable("cmap").ToArray();
         _glyf = _font.GetTable("glyf").ToArray();
         _loca = _font.GetTable("loca").ToArray();
         _post = _font.GetTable("post").ToArray();
@@ -73,14 +72,15 @@ internal sealed class SfntFont
             return map;
         }
         map = null;
-        if (_cmap.Length >= 4)
+        int cmap = _font.Offset("cmap");
+        if (cmap >= 0)
         {
-            for (int i = 0, n = U16(_cmap, 2); i < n && map == null; i++)
+            for (int i = 0, n = _font.U16(cmap + 2); i < n && map == null; i++)
             {
-                int record = 4 + 8 * i;
-                if (U16(_cmap, record) == platformId && U16(_cmap, record + 2) == encodingId)
+                int record = cmap + 4 + 8 * i;
+                if (_font.U16(record) == platformId && _font.U16(record + 2) == encodingId)
                 {
-                    map = ReadSubtable((int)U32(_cmap, record + 4));
+                    map = ReadSubtable(cmap + (int)_font.U32(record + 4));
                 }
             }
         }
@@ -88,53 +88,30 @@ internal sealed class SfntFont
         return map;
     }
 
-    // Formats 0, 4, 6 and 12; null for a format that is not read.
+    // Formats 0, 4, 6 and 12 (4 and 12 as TrueTypeFont reads them); null for a format that is not read.
     private Dictionary<int, int>? ReadSubtable(int t)
     {
         var map = new Dictionary<int, int>();
-        switch (U16(_cmap, t))
+        switch (_font.U16(t))
         {
             case 0:
                 for (int c = 0; c < 256; c++)
                 {
-                    map[c] = _cmap[t + 6 + c];
+                    map[c] = _font.Data[t + 6 + c];
                 }
                 break;
             case 4:
-                int segments = U16(_cmap, t + 6) / 2;
-                int ends = t + 14, starts = ends + 2 * segments + 2, deltas = starts + 2 * segments, ranges = deltas + 2 * segments;
-                for (int s = 0; s < segments; s++)
-                {
-                    int end = U16(_cmap, ends + 2 * s), start = U16(_cmap, starts + 2 * s);
-                    int delta = S16(_cmap, deltas + 2 * s), rangeAt = ranges + 2 * s, range = U16(_cmap, rangeAt);
-                    for (int c = start; c <= end && c != 0xFFFF; c++)
-                    {
-                        int gid = range == 0 ? (c + delta) & 0xFFFF : U16(_cmap, rangeAt + range + 2 * (c - start));
-                        if (range != 0 && gid != 0)
-                        {
-                            gid = (gid + delta) & 0xFFFF;
-                        }
-                        map.TryAdd(c, gid);
-                    }
-                }
+                _font.ReadCmapFormat4(t, map);
                 break;
             case 6:
-                int first = U16(_cmap, t + 6), count = U16(_cmap, t + 8);
+                int first = _font.U16(t + 6), count = _font.U16(t + 8);
                 for (int i = 0; i < count; i++)
                 {
-                    map[first + i] = U16(_cmap, t + 10 + 2 * i);
+                    map[first + i] = _font.U16(t + 10 + 2 * i);
                 }
                 break;
             case 12:
-                for (uint g = 0, groups = U32(_cmap, t + 12); g < groups; g++)
-                {
-                    int at = t + 16 + 12 * (int)g;
-                    uint start = U32(_cmap, at), end = Math.Min(U32(_cmap, at + 4), 0x10FFFF), gid = U32(_cmap, at + 8);
-                    for (uint c = start; c <= end; c++)
-                    {
-                        map.TryAdd((int)c, (int)(gid + c - start));
-                    }
-                }
+                _font.ReadCmapFormat12(t, map);
                 break;
             default:
                 return null;

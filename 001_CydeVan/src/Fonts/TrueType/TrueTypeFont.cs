@@ -213,13 +213,13 @@ internal sealed class TrueTypeFont
         IsSymbolic = symbol;
         switch (U16(bestOffset))
         {
-            case 4: ReadCmapFormat4(bestOffset); break;
-            case 12: ReadCmapFormat12(bestOffset); break;
+            case 4: ReadCmapFormat4(bestOffset, _cmap); break;
+            case 12: ReadCmapFormat12(bestOffset, _cmap); break;
             case 0: for (int c = 0; c < 256; c++) _cmap[c] = _data[bestOffset + 6 + c]; break;
         }
     }
 
-    private void ReadCmapFormat4(int t)
+    internal void ReadCmapFormat4(int t, Dictionary<int, int> map)
     {
         int segCountX2 = U16(t + 6);
         int seg = segCountX2 / 2;
@@ -246,12 +246,12 @@ internal sealed class TrueTypeFont
                     gid = U16(gi);
                     if (gid != 0) gid = (gid + delta) & 0xFFFF;
                 }
-                if (gid != 0 && (gid < NumGlyphs || NumGlyphs == 0)) _cmap.TryAdd(cp, gid);
+                if (gid != 0 && (gid < NumGlyphs || NumGlyphs == 0)) map.TryAdd(cp, gid);
             }
         }
     }
 
-    private void ReadCmapFormat12(int t)
+    internal void ReadCmapFormat12(int t, Dictionary<int, int> map)
     {
         uint groups = U32(t + 12);
         // Groups are sorted by code and do not overlap; only Unicode code points are mapped, each at most once.
@@ -265,7 +265,7 @@ internal sealed class TrueTypeFont
             if (end > 0x10FFFF) end = 0x10FFFF;
             uint first = Math.Max(start, nextCode);
             if (first > end) continue;
-            for (uint cp = first; cp <= end; cp++) _cmap.TryAdd((int)cp, (int)(startGid + (cp - start)));
+            for (uint cp = first; cp <= end; cp++) map.TryAdd((int)cp, (int)(startGid + (cp - start)));
             nextCode = end + 1;
         }
     }
