@@ -32,19 +32,20 @@ internal sealed class PathCollector
             foreach(var annotation in page.Annotations)
                 if(annotation.Dictionary.GetDictionary(PdfName.AP)?.Get(PdfName.N) is PdfStream appearance
                    && !collector.IsHidden(annotation.Dictionary)&&(annotation.Dictionary.GetInt(PdfName.Get("F"),0)&2)==0)
-                {
-                    // The appearance BBox is mapped through the form Matrix and then stretched
-                    // onto the annotation Rect; with BBox width 50 and Rect width 100, sx is 2. A
-                    // zero-width or zero-height box keeps a scale of 1.
-                    var matrix=FormMatrix(appearance);var box=Transformed(appearance.GetRectangle(PdfName.BBox)??annotation.Rect,matrix);
-                    var dest=annotation.Rect;var sx=box.Width>0?dest.Width/box.Width:1;var sy=box.Height>0?dest.Height/box.Height:1;
-                    var map=new Matrix(sx,0,0,sy,dest.Left-box.Left*sx,dest.Bottom-box.Bottom*sy);
-                    collector.Process(appearance.GetBytes(),appearance.GetDictionary(PdfName.Resources)??resources,new State{Ctm=matrix.Multiply(map)},1);
-                }
+                    collector.Process(appearance.GetBytes(),appearance.GetDictionary(PdfName.Resources)??resources,new State{Ctm=AppearanceMatrix(appearance,annotation.Rect)},1);
         return collector._paths;
     }
+    internal static Matrix AppearanceMatrix(PdfStream appearance,PdfRectangle dest)
+    {
+        // The appearance BBox is mapped through the form Matrix and then stretched
+        // onto the annotation Rect; with BBox width 50 and Rect width 100, sx is 2. A
+        // zero-width or zero-height box keeps a scale of 1.
+        var matrix=FormMatrix(appearance);var box=Transformed(appearance.GetRectangle(PdfName.BBox)??dest,matrix);
+        var sx=box.Width>0?dest.Width/box.Width:1;var sy=box.Height>0?dest.Height/box.Height:1;
+        return matrix.Multiply(new Matrix(sx,0,0,sy,dest.Left-box.Left*sx,dest.Bottom-box.Bottom*sy));
+    }
     internal static Matrix FormMatrix(PdfStream form)=>form.GetArray(PdfName.Get("Matrix")) is{Count:6} m?new Matrix(m.GetDouble(0,0),m.GetDouble(1,0),m.GetDouble(2,0),m.GetDouble(3,0),m.GetDouble(4,0),m.GetDouble(5,0)):Matrix.Identity;
-    internal static PdfRectangle Transformed(PdfRectangle r,Matrix m){var p=new[]{m.Transform(r.Left,r.Bottom),m.Transform(r.Right,r.Bottom),m.Transform(r.Right,r.Top),m.Transform(r.Left,r.Top)};return new PdfRectangle(p.Min(c=>c.X),p.Min(c=>c.Y),p.Max(c=>c.X),p.Max(c=>c.Y));}
+    private static PdfRectangle Transformed(PdfRectangle r,Matrix m){var p=new[]{m.Transform(r.Left,r.Bottom),m.Transform(r.Right,r.Bottom),m.Transform(r.Right,r.Top),m.Transform(r.Left,r.Top)};return new PdfRectangle(p.Min(c=>c.X),p.Min(c=>c.Y),p.Max(c=>c.X),p.Max(c=>c.Y));}
     private bool IsHidden(PdfDictionary dict)=>!_options.IncludeHiddenLayers&&_document is not null&&_document.IsHiddenContent(dict[PdfName.Get("OC")]);
 
     private void Process(byte[] content,PdfDictionary? resources,State initial,int depth)

@@ -43,16 +43,8 @@ internal static class PdfImageExtractor
             foreach (var appearance in streams)
             {
                 if (!seen.Add(appearance)) continue;
-                // The BBox, mapped through the form Matrix, is stretched onto the Rect; without a
-                // Rect the appearance stays where its Matrix puts it.
-                var matrix = PathCollector.FormMatrix(appearance);
-                if (rect is { } dest)
-                {
-                    var box = PathCollector.Transformed(appearance.GetRectangle(PdfName.BBox) ?? dest, matrix);
-                    var sx = box.Width > 0 ? dest.Width / box.Width : 1;
-                    var sy = box.Height > 0 ? dest.Height / box.Height : 1;
-                    matrix = matrix.Multiply(new Matrix(sx, 0, 0, sy, dest.Left - box.Left * sx, dest.Bottom - box.Bottom * sy));
-                }
+                // Without a Rect the appearance stays where its Matrix puts it.
+                var matrix = rect is { } dest ? PathCollector.AppearanceMatrix(appearance, dest) : PathCollector.FormMatrix(appearance);
                 Walk(images, appearance.GetBytes(), appearance.GetDictionary(PdfName.Resources), matrix);
             }
         }
