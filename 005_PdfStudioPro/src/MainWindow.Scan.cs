@@ -137,21 +137,20 @@ public partial class MainWindow
         await Run(UiText.Get("Oscuramento…"), async token =>
         {
             string output = work.NewPath(".pdf");
-            int changed;
             try
             {
                 // Progress created here posts each page report back to the status line.
                 var progress = new Progress<string>(message => Status.Text = message);
-                (changed, PdfEngine.Info inspected) = await Task.Run(() =>
+                PdfEngine.Info inspected = await Task.Run(() =>
                 {
                     PdfEngine.RedactRaster(source.Path, output, page, normalized, progress, token);
-                    return (1, PdfEngine.Inspect(output));
+                    return PdfEngine.Inspect(output);
                 }, token);
                 // Task.Run does not stop a delegate that is already running, so cancellation is
                 // checked again before committing.
                 token.ThrowIfCancellationRequested();
                 Commit(new(output, inspected, page, source.Selection));
-                Status.Text = changed == 1 ? UiText.Get("1 area oscurata.") : UiText.Format($"{changed} aree oscurate.");
+                Status.Text = UiText.Get("1 area oscurata.");
             }
             catch { TryDelete(output); throw; }
         });
