@@ -12,9 +12,6 @@ static partial class OfficeExports
     internal sealed partial record ExportCell(Rect Area, string Text, bool Bordered, bool Header, bool Bold,
         uint? Ink = null, uint? Fill = null, bool InTable = false)
     {
-        public uint? Ink { get; init; } = Ink;
-        public uint? Fill { get; init; } = Fill;
-        public bool InTable { get; init; } = InTable;
         public bool Italic { get; init; }
     }
 
