@@ -28,14 +28,7 @@ namespace PDFSecurityEngine
                 throw new ArgumentNullException(nameof(document));
             }
 
-            var acroFormObject = document.Catalog.Get(AcroFormKey);
-
-            if (acroFormObject is PdfReference reference)
-            {
-                acroFormObject = reference.Resolve();
-            }
-
-            return acroFormObject is PdfDictionary;
+            return document.Catalog.Get(AcroFormKey) is PdfDictionary;
         }
     }
 }

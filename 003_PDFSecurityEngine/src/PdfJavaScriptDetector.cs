@@ -16,11 +16,6 @@ namespace PDFSecurityEngine
     /// </summary>
     public sealed class PdfJavaScriptDetector
     {
-        /// <summary>
-        /// This is the same cap as the Launch action walk.
-        /// </summary>
-        private const int MaxVisitedObjects = 250000;
-
         private static readonly PdfName ActionTypeKey = PdfName.Get("S");
         private static readonly PdfName JavaScriptName = PdfName.Get("JavaScript");
         private static readonly PdfName CodeKey = PdfName.Get("JS");
@@ -79,7 +74,7 @@ namespace PDFSecurityEngine
                 }
             }
 
-            AddUnlisted(catalog, scripts, seen);
+            AddUnlisted(document, scripts, seen);
 
             return scripts;
         }
@@ -177,77 +172,20 @@ namespace PDFSecurityEngine
         }
 
         /// <summary>
-        /// Walks the whole graph, like the Launch action walk, for JavaScript actions in places
+        /// Walks the whole graph with the Launch action walk, for JavaScript actions in places
         /// the passes above do not look (outlines, form fields without a widget, and so on).
         /// </summary>
-        private static void AddUnlisted(PdfDictionary catalog, List<PdfJavaScriptInfo> scripts, HashSet<PdfObject> seen)
+        private static void AddUnlisted(PdfDocument document, List<PdfJavaScriptInfo> scripts, HashSet<PdfObject> seen)
         {
-            var stack = new Stack<PdfObject>();
-            var visited = new HashSet<PdfObject>(ReferenceEqualityComparer.Instance);
-
-            stack.Push(catalog);
-
-            while (stack.Count > 0)
+            PdfLaunchActionDetector.AnyDictionary(document, dictionary =>
             {
-                var current = stack.Pop();
-
-                if (current == null)
+                if (IsJavaScriptAction(dictionary) && seen.Add(dictionary))
                 {
-                    continue;
+                    scripts.Add(Describe(dictionary, "Unknown", string.Empty));
                 }
 
-                if (current is PdfReference reference)
-                {
-                    var resolved = reference.Resolve();
-
-                    if (resolved != null)
-                    {
-                        stack.Push(resolved);
-                    }
-
-                    continue;
-                }
-
-                if (!visited.Add(current))
-                {
-                    continue;
-                }
-
-                if (visited.Count > MaxVisitedObjects)
-                {
-                    throw new InvalidDataException(
-                        "The PDF object graph exceeds the preflight limit.");
-                }
-
-                if (current is PdfDictionary dictionary)
-                {
-                    if (IsJavaScriptAction(dictionary) && seen.Add(dictionary))
-                    {
-                        scripts.Add(Describe(dictionary, "Unknown", string.Empty));
-                    }
-
-                    foreach (var pair in dictionary)
-                    {
-                        if (pair.Value != null)
-                        {
-                            stack.Push(pair.Value);
-                        }
-                    }
-
-                    continue;
-                }
-
-                if (current is PdfArray array)
-                {
-                    foreach (var item in array)
-                    {
-                        if (item != null)
-                        {
-                            stack.Push(item);
-                        }
-                    }
-                }
-            }
+                return false;
+            });
         }
 
         private static bool IsJavaScriptAction(PdfDictionary dictionary)

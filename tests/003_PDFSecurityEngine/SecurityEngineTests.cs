@@ -22,7 +22,7 @@ public class SecurityEngineTests : ConsoleProgramTest
 
     /// <summary>
     /// Document-level JavaScript (a stream using eval and atob), a JavaScript OpenAction whose /Next
-    /// is a Launch action, a page /AA script, a URI link, an attachment and a form with XFA.
+    /// is a Launch action, a page /AA script, a bookmark's script, a URI link, an attachment and a form with XFA.
     /// </summary>
     string SaveRiskyPdf() => SavePdf("risky.pdf", (document, page) =>
     {
@@ -37,6 +37,7 @@ public class SecurityEngineTests : ConsoleProgramTest
         open[N("Next")] = Action("Launch", "F", new PdfString("calc.exe"));
         document.Catalog[N("OpenAction")] = document.AddObject(open);
         page.Dictionary[N("AA")] = new PdfDictionary { [N("O")] = Action("JavaScript", "JS", new PdfString("this.print();")) };
+        document.Outlines.AddChild("Start", page).Dictionary[N("A")] = Action("JavaScript", "JS", new PdfString("app.beep();"));
     });
 
     [Theory]
@@ -59,10 +60,10 @@ public class SecurityEngineTests : ConsoleProgramTest
         var (exit, output, _) = Run(SaveRiskyPdf());
 
         Assert.Equal(0, exit);
-        foreach (string line in new[] { "JavaScript: DETECTED (3)", "OpenAction: DETECTED", "Additional Actions: DETECTED",
+        foreach (string line in new[] { "JavaScript: DETECTED (4)", "OpenAction: DETECTED", "Additional Actions: DETECTED",
                      "Launch Action: DETECTED", "Embedded Files: DETECTED (1)", "XFA: DETECTED", "AcroForm: DETECTED", "External URLs: 1",
                      "Trigger: Document-Level JavaScript", "Event: init", "Storage: Stream", "eval(): DETECTED", "atob(): DETECTED",
-                     "Trigger: OpenAction", "Trigger: Page Additional Action", "Event: O", "this.print();",
+                     "Trigger: OpenAction", "Trigger: Page Additional Action", "Event: O", "this.print();", "Trigger: Unknown", "app.beep();",
                      "File: payload.exe", "MIME/Subtype: application/octet-stream", "URL: https://example.com/landing", RedResult })
             Assert.Contains(line, output);
 
@@ -85,7 +86,7 @@ public class SecurityEngineTests : ConsoleProgramTest
         Assert.Equal("1.0", response.GetProperty("schemaVersion").GetString());
         var result = response.GetProperty("result");
         Assert.True(result.GetProperty("hasRisk").GetBoolean());
-        Assert.Equal(3, result.GetProperty("javaScriptCount").GetInt32());
+        Assert.Equal(4, result.GetProperty("javaScriptCount").GetInt32());
         Assert.True(result.GetProperty("hasLaunchAction").GetBoolean());
         var file = result.GetProperty("embeddedFiles")[0];
         Assert.Equal(Payload.Length, file.GetProperty("sizeBytes").GetInt64());
