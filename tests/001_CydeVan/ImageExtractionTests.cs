@@ -3,6 +3,7 @@ using CydeVan;
 using CydeVan.Images;
 using CydeVan.Objects;
 using Xunit;
+using static Tests.CydeVanLibrary.ImageTests;
 
 namespace Tests.CydeVanLibrary;
 
@@ -23,8 +24,6 @@ public class ImageExtractionTests
 
     /// <summary>8 × 4 pixels, left half black, in T.6 (G4): row 1 horizontal mode (white 0, black 4) then V0, rows 2-4 three V0 each, then EOFB.</summary>
     private static readonly byte[] G4 = [0x26, 0xAF, 0xFF, 0x00, 0x10, 0x01];
-
-    private static byte[] BigEndian(int value) => [(byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value];
 
     private static byte[] Segment(int number, int type, byte[] data) => [.. BigEndian(number), (byte)type, 0, 1, .. BigEndian(data.Length), .. data];
 
@@ -76,14 +75,5 @@ public class ImageExtractionTests
         Assert.Equal(halfBlack, Pixels(images[3]));
         Assert.Equal(halfBlack, Pixels(images[4]));
         Assert.Equal(halfBlack, Pixels(images[5]));
-    }
-
-    /// <summary>The image's pixels as 8-bit RGB: exported as PNG, then decoded by the library's own PNG import.</summary>
-    private static byte[] Pixels(PdfExtractedImage image)
-    {
-        using var document = PdfDocument.Create();
-        using (var canvas = document.AddPage().GetCanvas())
-            canvas.DrawImage(PdfImage.FromBytes(image.ToPng()!), 0, 0, 10, 10);
-        return document.GetPage(1).ExtractImages()[0].Stream.GetBytes();
     }
 }

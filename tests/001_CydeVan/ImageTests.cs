@@ -125,15 +125,10 @@ public class ImageTests
         return png.ToArray();
     }
 
-    private static byte[] BigEndian(int value) => [(byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value];
+    internal static byte[] BigEndian(int value) => [(byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value];
 
     /// <summary>The image's pixels as 8-bit RGB, decoded by the library (PNG export, then PNG import).</summary>
-    private static byte[] Pixels(PdfExtractedImage image)
-    {
-        using var doc = PdfDocument.Create();
-        using (var canvas = doc.AddPage().GetCanvas()) canvas.DrawImage(PdfImage.FromBytes(image.ToPng()!), 0, 0, 10, 10);
-        return doc.GetPage(1).ExtractImages()[0].Stream.GetBytes();
-    }
+    internal static byte[] Pixels(PdfExtractedImage image) => Embedded(image.ToPng()!).GetBytes();
 
     /// <summary>A 16 × 8 grayscale baseline JPEG of two flat blocks, 64 and 192: only DC coefficients, quantiser 1.</summary>
     private static byte[] GrayJpeg() => Convert.FromHexString(
