@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using CydeVan;
 using CydeVan.Security;
@@ -56,19 +55,11 @@ public class EncryptionTests
         Assert.Contains("plain xmp", System.Text.Encoding.UTF8.GetString(opened.GetXmpMetadata()!));
     }
 
-    private static X509Certificate2 Recipient(string name)
-    {
-        using var key = RSA.Create(2048);
-        var request = new CertificateRequest($"CN={name}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyEncipherment, false));
-        return request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
-    }
-
     [Fact]
     public void CertificateEncryptionOpensOnlyForTheRecipient()
     {
-        using var recipient = Recipient("recipient");
-        using var stranger = Recipient("stranger");
+        using var recipient = TestPki.SelfSigned("recipient");
+        using var stranger = TestPki.SelfSigned("stranger");
         byte[] encrypted;
         using (var document = WithPages("for your eyes"))
         {

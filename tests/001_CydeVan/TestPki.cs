@@ -48,6 +48,14 @@ internal sealed class TestPki : ITimestampClient, IDisposable
         Tsa = Issue("CN=Test TSA", new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.8") }, true));
     }
 
+    /// <summary>A self-signed RSA certificate with its key, outside the PKI.</summary>
+    public static X509Certificate2 SelfSigned(string name)
+    {
+        using var key = RSA.Create(2048);
+        return new CertificateRequest($"CN={name}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+    }
+
     /// <summary>A certificate with key issued by the root; with the server running it names the server's OCSP and CRL URLs.</summary>
     public X509Certificate2 Issue(string subject, params X509Extension[] extensions)
     {

@@ -1,7 +1,7 @@
-using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using PdfStudioPro;
+using Tests.CydeVanLibrary;
 using Xunit;
 
 namespace Tests.StudioPro;
@@ -15,19 +15,12 @@ public class SignedEnvelopeTests
         return cms.Encode();
     }
 
-    static X509Certificate2 Certificate(string name)
-    {
-        using var key = RSA.Create(2048);
-        var request = new CertificateRequest($"CN={name}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-    }
-
     [Fact]
     public void NestedEnvelopeUnwrapsToTheDocumentAndEachLayerIsVerified()
     {
         byte[] pdf = "%PDF-1.7 signed twice"u8.ToArray();
-        using var first = Certificate("First Signer");
-        using var second = Certificate("Second Signer");
+        using var first = TestPki.SelfSigned("First Signer");
+        using var second = TestPki.SelfSigned("Second Signer");
         byte[] envelope = Sign(Sign(pdf, first), second);
 
         var read = SignedEnvelope.Read(envelope, "invoice.pdf.p7m.p7m");
@@ -42,7 +35,7 @@ public class SignedEnvelopeTests
     [Fact]
     public void AlteredContentFailsItsSignatureAndDetachedOrPlainFilesAreRefused()
     {
-        using var signer = Certificate("Signer");
+        using var signer = TestPki.SelfSigned("Signer");
         byte[] envelope = Sign("%PDF-1.7 original"u8.ToArray(), signer);
         int at = envelope.AsSpan().IndexOf("original"u8);
         envelope[at] = (byte)'O';
