@@ -11,7 +11,7 @@ namespace NAPS2.Images
     {
     }
 
-    public enum ImageFileFormat { Unknown, Bmp, Png, Jpeg, Tiff }
+    public enum ImageFileFormat { Unknown, Png }
 
     public interface IMemoryImage : IDisposable
     {
@@ -43,11 +43,11 @@ namespace NAPS2.Images.Wpf
 
 namespace NAPS2.Scan
 {
-    public enum Driver { Default, Wia, Twain, Sane, Escl, Apple }
+    public enum Driver { Default, Twain }
 
     public enum TwainDsm { New, NewX64, Old }
 
-    public enum PaperSource { Auto, Flatbed, Feeder, Duplex }
+    public enum PaperSource { Flatbed, Feeder, Duplex }
 
     public enum BitDepth { Color, Grayscale, BlackAndWhite }
 
@@ -61,7 +61,7 @@ namespace NAPS2.Scan
         public static PageSize A4 { get; } = new(210, 297, PageSizeUnit.Millimetre);
     }
 
-    public enum PageSizeUnit { Inch, Centimetre, Millimetre }
+    public enum PageSizeUnit { Millimetre }
 
     public sealed record ScanDevice(Driver Driver, string ID, string Name);
 
@@ -90,9 +90,9 @@ namespace NAPS2.Scan
     /// worker process that reaches 32-bit TWAIN drivers.</summary>
     public sealed class ScanningContext : IDisposable
     {
-        public ScanningContext(ImageContext imageContext) => ImageContext = imageContext;
-
-        public ImageContext ImageContext { get; }
+        public ScanningContext(ImageContext imageContext)
+        {
+        }
 
         /// <summary>The stand-in has no worker executable to start.</summary>
         public void SetUpWin32Worker()
