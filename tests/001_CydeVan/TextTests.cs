@@ -45,6 +45,17 @@ public class TextTests
         Assert.Equal(90, letters.First(l => l.Text == "U").Angle);
         Assert.False(letters.First(l => l.Text == "I").IsVisible);
         Assert.Equal(["Left", "0", "of", "the", "column", "Left"], PdfTextExtractor.ExtractWords(page).Take(6).Select(w => w.Text));
+
+        // Gaps made with character spacing after each word's last letter, as Ghostscript writes them.
+        using var spaced = PdfDocument.Create();
+        using (var canvas = spaced.AddPage().GetCanvas())
+        {
+            canvas.BeginText().SetFont(PdfStandardFont.TimesRoman, 10).SetTextPosition(72, 700);
+            foreach (var (body, last) in new[] { ("Th", "e"), ("quic", "k"), ("brow", "n") })
+                canvas.ShowText(body).SetCharacterSpacing(2.75).ShowText(last).SetCharacterSpacing(0);
+            canvas.ShowText("fox").EndText();
+        }
+        Assert.Equal("The quick brown fox", spaced.GetPage(1).ExtractText());
     }
 
     [Fact]

@@ -591,7 +591,8 @@ internal sealed class GlyphCollector
 
             var s = trm.Transform(0, 0);
 
-            var end = Matrix.Translate(width, 0)
+            // The box ends at the glyph's own width; the advance also holds Tc and Tw.
+            var end = Matrix.Translate(glyph.Width * gs.FontSize * gs.HorizontalScale, 0)
                 .Multiply(tm)
                 .Multiply(gs.Ctm)
                 .Transform(0, gs.Rise);
