@@ -1,9 +1,10 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
-using static PdfStudioPro.ProfessionalPdf;
-using static PdfStudioPro.PdfEngine;
+using ProfessionalPdf;
+using PdfEngine;
 using PdfStudioPro.Licensing;
+using PdfStudioPro.StudioOffice;
 using WpfRect=System.Windows.Rect;
 using WpfPoint=System.Windows.Point;
 

@@ -91,14 +91,7 @@ public partial class MainWindow
         // the user chose to keep reading.
         bool locked = !license.CanEdit;
         LicenseBanner.Visibility = locked && open && !readingOnly ? Visibility.Visible : Visibility.Collapsed;
-        LicenseBannerTitle.Text = UiText.Get(state.Phase switch
-        {
-            LicensePhase.TrialEnded => "Prova terminata",
-            LicensePhase.AnnualEnded => "Licenza annuale scaduta",
-            LicensePhase.VerifyOnline => "Verifica online richiesta",
-            LicensePhase.ActivationEnded => "Attivazione non più valida",
-            _ => "Licenza da attivare"
-        });
+        LicenseBannerTitle.Text = UiText.Get(LicenseTitle(state, license.Receipt));
         LicenseBannerDetail.Text = UiText.Get("Puoi continuare a leggere i documenti. Per modificarli attiva una licenza o verifica quella che hai.");
         LicenseBannerPrimary.Content = UiText.Get("Verifica licenza online");
         LicenseBannerSecondary.Content = UiText.Get("Attiva con il codice");

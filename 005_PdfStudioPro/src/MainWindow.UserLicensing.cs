@@ -7,6 +7,16 @@ namespace PdfStudioPro;
 
 public partial class MainWindow
 {
+    /// <summary>The title of a licence state, as the licence dialog and the licence banner show it.</summary>
+    private static string LicenseTitle(LicenseState state,Entitlement? display)=>state.Phase switch{
+            LicensePhase.Licensed=>display?.Plan=="perpetua"?"Licenza perpetua attiva":"Licenza annuale attiva",
+            LicensePhase.Trial=>"Prova gratuita attiva",
+            LicensePhase.TrialEnded=>"Prova terminata",
+            LicensePhase.AnnualEnded=>"Licenza annuale scaduta",
+            LicensePhase.VerifyOnline=>"Verifica online richiesta",
+            LicensePhase.ActivationEnded=>"Attivazione non più valida",
+            _=>"Licenza da attivare"};
+
     /// <summary>
     /// Shows the licence dialog and runs whichever action the user picks; every action string
     /// doubles as the identifier matched after the dialog closes, so the text must stay identical
@@ -18,14 +28,7 @@ public partial class MainWindow
         // information box is shown.
         if(!license.IsConfigured){MessageBox.Show(this,UiText.Get("Versione di collaudo. Configura l’endpoint licenze e la chiave pubblica per provare l’attivazione."),UiText.Get("Licenza"),MessageBoxButton.OK,MessageBoxImage.Information);return;}
         Entitlement? display=license.Receipt;var state=license.DisplayState();
-        string title=state.Phase switch{
-            LicensePhase.Licensed=>display?.Plan=="perpetua"?"Licenza perpetua attiva":"Licenza annuale attiva",
-            LicensePhase.Trial=>"Prova gratuita attiva",
-            LicensePhase.TrialEnded=>"Prova terminata",
-            LicensePhase.AnnualEnded=>"Licenza annuale scaduta",
-            LicensePhase.VerifyOnline=>"Verifica online richiesta",
-            LicensePhase.ActivationEnded=>"Attivazione non più valida",
-            _=>"Licenza da attivare"};
+        string title=LicenseTitle(state,display);
         // Only a running licence or trial counts as active; this picks the panel background and
         // the action set.
         bool active=state.Phase is LicensePhase.Licensed or LicensePhase.Trial;

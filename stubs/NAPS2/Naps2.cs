@@ -43,7 +43,7 @@ namespace NAPS2.Images.Wpf
 
 namespace NAPS2.Scan
 {
-    public enum Driver { Default, Twain }
+    public enum Driver { Twain }
 
     public enum TwainDsm { New, NewX64, Old }
 
@@ -56,14 +56,12 @@ namespace NAPS2.Scan
         public TwainDsm Dsm { get; set; }
     }
 
-    public sealed record PageSize(decimal Width, decimal Height, PageSizeUnit Unit)
+    public sealed record PageSize
     {
-        public static PageSize A4 { get; } = new(210, 297, PageSizeUnit.Millimetre);
+        public static PageSize A4 { get; } = new();
     }
 
-    public enum PageSizeUnit { Millimetre }
-
-    public sealed record ScanDevice(Driver Driver, string ID, string Name);
+    public sealed record ScanDevice(string ID, string Name);
 
     public sealed class ScanOptions
     {

@@ -115,10 +115,10 @@ public static class TextLayout
                 }
 
                 // Only a line that already holds visible content is closed here; a word that
-                // doesn't fit on an empty line is split below instead.
+                // doesn't fit on an empty line is split by characters below instead.
                 bool fresh = current.Pieces.Count > 0 && ContentWidth(current) > 0;
                 // When this is false, the line is empty or holds only spaces, so no break is made
-                // before the word and the word goes straight to the splitting below.
+                // before the word and the word goes straight to character splitting.
                 if (fresh)
                 {
                     if (TryHyphenate(p, piece, space - present, out TextPiece head))
@@ -134,19 +134,11 @@ public static class TextLayout
                     space = measureWidth - current.Indent;
                 }
 
-                // Oversized token: break it at its hyphenation points, else character by character,
+                // Oversized token: break it character by character,
                 // fitting as many characters per line as the space allows.  `space` is
                 // recomputed because Finish() applies the new line's indent.
                 while (piece.Width > space && piece.Text.Length > 1)
                 {
-                    if (TryHyphenate(p, piece, space, out TextPiece wholeLineHead))
-                    {
-                        current.Pieces.Add(wholeLineHead);
-                        piece.Width = font.GetTextWidth(piece.Text, size, p.Kerning);
-                        Finish(false);
-                        space = measureWidth - current.Indent;
-                        continue;
-                    }
                     // FitCharacters returns at least one unit, so each pass shortens the text and
                     // the loop ends. The Length > 1 guard leaves a single too-wide character on
                     // its own line.
