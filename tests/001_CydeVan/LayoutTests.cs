@@ -50,7 +50,7 @@ public class LayoutTests
     }
 
     [Fact]
-    public void LinesBreakAtSoftHyphensHyphensAndPatternsBeforeSplittingWords()
+    public void LinesBreakAtHyphensAndPatternsBeforeSplittingWords()
     {
         var font = PdfStandardFont.Helvetica;
         Assert.Equal(["a word-with-", "hyphen-insid", "e"], TextLayout.BreakLines("a word-with-hyphen-inside", font, 10, 60));

@@ -637,7 +637,7 @@ internal sealed class GlyphCollector
                 var perpendicularY = horizontalX * fontSize;
 
                 // The glyph box reaches 0.2 of the font size below the
-                // baseline and 0.8 above it, at both ends of the advance.
+                // baseline and 0.8 above it, at both ends of the glyph.
                 var blParaX = s.X - perpendicularX * 0.2;
                 var blParaY = end.X - perpendicularX * 0.2;
                 var brParaX = s.X + perpendicularX * 0.8;
