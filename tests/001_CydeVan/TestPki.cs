@@ -20,6 +20,8 @@ internal sealed class TestPki : ITimestampClient, IDisposable
     private long _serial = 100;
     /// <summary>How far the time-stamps' time lies before now.</summary>
     public TimeSpan TimestampAge;
+    /// <summary>The OCSP answers' time, taken once so that equal questions get byte-equal answers.</summary>
+    private readonly DateTimeOffset _ocspTime = DateTimeOffset.UtcNow.AddMinutes(-1);
 
     /// <summary>With <paramref name="serve"/>, a loopback server answers /crl, /ocsp and /root.cer for the root.</summary>
     public TestPki(bool serve = false)
@@ -93,17 +95,17 @@ internal sealed class TestPki : ITimestampClient, IDisposable
         {
             using (tbs.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 1, true)))
                 tbs.WriteEncodedValue(Root.SubjectName.RawData);
-            tbs.WriteGeneralizedTime(DateTimeOffset.UtcNow, omitFractionalSeconds: true);
+            tbs.WriteGeneralizedTime(_ocspTime, omitFractionalSeconds: true);
             using (tbs.PushSequence())
             using (tbs.PushSequence())
             {
                 tbs.WriteEncodedValue(certId.Span);
                 if (Revoked.Contains(serial))
                     using (tbs.PushSequence(new Asn1Tag(TagClass.ContextSpecific, 1, true)))
-                        tbs.WriteGeneralizedTime(DateTimeOffset.UtcNow.AddHours(-1), omitFractionalSeconds: true);
+                        tbs.WriteGeneralizedTime(_ocspTime.AddHours(-1), omitFractionalSeconds: true);
                 else
                     tbs.WriteNull(new Asn1Tag(TagClass.ContextSpecific, 0));
-                tbs.WriteGeneralizedTime(DateTimeOffset.UtcNow, omitFractionalSeconds: true);
+                tbs.WriteGeneralizedTime(_ocspTime, omitFractionalSeconds: true);
             }
         }
         byte[] tbsBytes = tbs.Encode();
