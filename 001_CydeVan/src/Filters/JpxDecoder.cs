@@ -146,7 +146,7 @@ internal static class JpxDecoder
                         // been seen it updates that tile's own copy.
                         if(pending==null)ReadCod(b,ref _style,ref _progression,ref _layers,ref _mct,_componentStyles); else ReadCod(b,ref pending.Style,ref pending.Progression,ref pending.Layers,ref pending.Mct,pending.ComponentStyles);break;
                     case 0xff53:ReadCoc(b,pending?.Style??_style,pending?.ComponentStyles??_componentStyles);break;
-                    case 0xff5c:if(pending==null){_quantization=ReadQuantization(b,b+l-2);Array.Clear(_componentQuantization);}else{pending.Quantization=ReadQuantization(b,b+l-2);Array.Clear(pending.ComponentQuantization);}break;
+                    case 0xff5c:if(pending==null){_quantization=ReadQuantization(b,b+l-2);}else{pending.Quantization=ReadQuantization(b,b+l-2);Array.Clear(pending.ComponentQuantization);}break;
                     case 0xff5d:{int c=_components.Length<257?_d[b]:U16(b);int p=b+(_components.Length<257?1:2);(pending?.ComponentQuantization??_componentQuantization)[c]=ReadQuantization(p,b+l-2);break;}
                     case 0xff5e:{int c=_components.Length<257?_d[b]:U16(b);int p=b+(_components.Length<257?1:2);(pending?.RoiShift??_roiShift)[c]=_d[p+1];break;}
                     // A component end of zero in a progression change stands for 256 components.
