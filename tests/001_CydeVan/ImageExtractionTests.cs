@@ -75,5 +75,19 @@ public class ImageExtractionTests
         Assert.Equal(halfBlack, Pixels(images[3]));
         Assert.Equal(halfBlack, Pixels(images[4]));
         Assert.Equal(halfBlack, Pixels(images[5]));
+
+        // A spot colour whose tint transform has its Domain from 1 down to 0: full tint is black.
+        var tint = new PdfDictionary { [PdfName.Get("Domain")] = new PdfArray(new PdfNumber(1), new PdfNumber(0)),
+            [PdfName.Get("C0")] = new PdfArray(new PdfNumber(1)), [PdfName.Get("C1")] = new PdfArray(new PdfNumber(0)) };
+        tint.Set(PdfName.Get("FunctionType"), 2);
+        tint.Set(PdfName.N, 1);
+        var spot = new PdfDictionary(PdfName.Get("XObject")) { [PdfName.Subtype] = PdfName.Image,
+            [PdfName.ColorSpace] = new PdfArray(PdfName.Get("Separation"), PdfName.Get("Ink"), PdfName.Get("DeviceGray"), tint) };
+        spot.Set(PdfName.Get("Width"), 1);
+        spot.Set(PdfName.Get("Height"), 1);
+        spot.Set(PdfName.Get("BitsPerComponent"), 8);
+        saved.GetPage(1).Resources.GetDictionary(PdfName.XObject)![PdfName.Get("Spot")] = saved.AddObject(new PdfStream(spot, [255]));
+        saved.GetPage(1).AppendContent("q 10 0 0 10 500 700 cm /Spot Do Q"u8.ToArray());
+        Assert.Equal([0, 0, 0], Pixels(saved.GetPage(1).ExtractImages()[^1]));
     }
 }

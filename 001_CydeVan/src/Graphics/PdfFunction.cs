@@ -29,14 +29,14 @@ internal abstract class PdfFunction
     public void Evaluate(ReadOnlySpan<double> input, Span<double> output)
     {
         // The buffer always has at least one element, so the stackalloc size is never zero.
-        Span<double> x = stackalloc double[System.Math.Max(1, Inputs)];
+        Span<double> x = Inputs <= 64 ? stackalloc double[System.Math.Max(1, Inputs)] : new double[Inputs];
 
         for (var i = 0; i < Inputs; i++)
         {
             var value = i < input.Length ? input[i] : 0.0;
             // A non-finite input is replaced by the interval's lower bound before clamping, so NaN
             // never reaches Compute.
-            x[i] = System.Math.Clamp(double.IsFinite(value) ? value : Domain[2 * i], Domain[2 * i], Domain[2 * i + 1]);
+            x[i] = System.Math.Clamp(double.IsFinite(value) ? value : Domain[2 * i], System.Math.Min(Domain[2 * i], Domain[2 * i + 1]), System.Math.Max(Domain[2 * i], Domain[2 * i + 1]));
         }
 
         Compute(x[.. Inputs], output);
@@ -47,7 +47,7 @@ internal abstract class PdfFunction
             // clamped.
             for (var i = 0; i < output.Length && 2 * i + 1 < Range.Length; i++)
             {
-                output[i] = System.Math.Clamp(double.IsFinite(output[i]) ? output[i] : Range[2 * i], Range[2 * i], Range[2 * i + 1]);
+                output[i] = System.Math.Clamp(double.IsFinite(output[i]) ? output[i] : Range[2 * i], System.Math.Min(Range[2 * i], Range[2 * i + 1]), System.Math.Max(Range[2 * i], Range[2 * i + 1]));
             }
         }
     }
@@ -466,6 +466,8 @@ internal abstract class PdfFunction
         private int _outputs;
 
         public override int Outputs => _outputs;
+
+        protected override bool Validate() => base.Validate() && Inputs <= MaxStack;
 
         public static Calculator? Create(PdfStream stream)
         {
