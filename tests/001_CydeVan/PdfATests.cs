@@ -1,6 +1,7 @@
 using System.Text;
 using CydeVan;
 using CydeVan.Fonts;
+using CydeVan.Images;
 using CydeVan.Objects;
 using CydeVan.PdfA;
 using Xunit;
@@ -41,6 +42,12 @@ public class PdfATests
                 canvas.SetOpacity(0.5).DrawText("Standard", PdfStandardFont.Helvetica, 12, 72, 700);
             Assert.Equal(["page 1: font Helvetica is not embedded."], saved.CheckPdfA(PdfAConformance.PdfA2U));
             Assert.Contains("page 1: transparency is not allowed in PDF/A-1.", saved.CheckPdfA(PdfAConformance.PdfA1B));
+
+            // a DeviceCMYK image needs a four-component output intent
+            saved.GetPage(1).GetCanvas().DrawImage(PdfImage.FromPixels(1, 1, [0, 0, 0, 255], 4), 72, 600, 10, 10).Flush();
+            Assert.Contains("page 1: DeviceCMYK image requires a CMYK output intent or DefaultCMYK.", saved.CheckPdfA(PdfAConformance.PdfA2U));
+            intent.GetStream(PdfName.Get("DestOutputProfile"))!.Set(PdfName.N, 4);
+            Assert.Equal(["page 1: font Helvetica is not embedded."], saved.CheckPdfA(PdfAConformance.PdfA2U));
         }
     }
 }

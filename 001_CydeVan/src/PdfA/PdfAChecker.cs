@@ -39,7 +39,7 @@ public static class PdfAChecker
             // Resources may be inherited from a parent page-tree node, so the page's own
             // dictionary is not enough.
             if (page.GetInheritable(PdfName.Resources) is PdfDictionary resources)
-                CheckResources(resources, where, conformance, issues, fonts, visited);
+                CheckResources(resources, where, conformance, cmykIntent, issues, fonts, visited);
 
             CheckContent(page.GetContentBytes(), where, cmykIntent, issues);
 
@@ -76,7 +76,7 @@ public static class PdfAChecker
                 // states the cast yields null and nothing is checked.
                 var appearance = annot.Dictionary.GetDictionary(PdfName.AP)?.Get(PdfName.N) as PdfStream;
                 if (appearance?.GetDictionary(PdfName.Resources) is { } apResources)
-                    CheckResources(apResources, where + " annotation", conformance, issues, fonts, visited);
+                    CheckResources(apResources, where + " annotation", conformance, cmykIntent, issues, fonts, visited);
             }
         }
 
@@ -143,7 +143,7 @@ public static class PdfAChecker
         return issues;
     }
 
-    private static void CheckResources(PdfDictionary resources, string where, PdfAConformance conformance,
+    private static void CheckResources(PdfDictionary resources, string where, PdfAConformance conformance, bool cmykIntent,
         List<string> issues, HashSet<PdfDictionary> fonts, HashSet<PdfDictionary> visited)
     {
         // Stops recursion on resource dictionaries already seen, which also prevents endless loops
@@ -198,14 +198,12 @@ public static class PdfAChecker
                 {
                     if (conformance.Part() == 1 && obj.ContainsKey(PdfName.SMask))
                         issues.Add($"{where}: image soft masks are not allowed in PDF/A-1.");
-                    // Reported even when a CMYK output intent exists, since the intent flag is not
-                    // passed into this method.
-                    if (obj.GetName(PdfName.ColorSpace) == PdfName.DeviceCMYK)
+                    if (!cmykIntent && obj.GetName(PdfName.ColorSpace) == PdfName.DeviceCMYK)
                         issues.Add($"{where}: DeviceCMYK image requires a CMYK output intent or DefaultCMYK.");
                 }
                 else if (obj.GetDictionary(PdfName.Resources) is { } formResources)
                 {
-                    CheckResources(formResources, where, conformance, issues, fonts, visited);
+                    CheckResources(formResources, where, conformance, cmykIntent, issues, fonts, visited);
                 }
             }
         }
