@@ -284,11 +284,12 @@ public sealed class PdfPage : IResourceContainer
         switch (contents)
         {
             case PdfArray a:
-                // A /Contents entry that is a reference to an array is replaced by the array
-                // itself. Inserts then change the page's own entry rather than an array object
+                // A /Contents entry that is a reference to an array is replaced by a copy of the
+                // array. Inserts then change the page's own entry rather than an array object
                 // that other pages may also refer to.
                 if (Dictionary[PdfName.Contents] is PdfReference)
                 {
+                    a = (PdfArray)a.Clone();
                     Dictionary[PdfName.Contents] = a;
                 }
                 return a;

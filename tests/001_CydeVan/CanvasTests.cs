@@ -47,6 +47,14 @@ public class CanvasTests
         var gs = p.Resources.GetDictionary(PdfName.ExtGState)!;
         Assert.Contains(gs.Select(e => (PdfDictionary)e.Value.Resolve()!), d => Math.Abs(d.GetDouble(PdfName.Get("ca")) - 0.4) < 1e-9);
         Assert.False(saved.Layers.Single().IsVisible);
+
+        // A content array that two pages share: drawing on one of them leaves the other as it was.
+        var twin = saved.AddPage(PageSize.A4);
+        twin.Dictionary[PdfName.Contents] = p.Dictionary[PdfName.Contents] = saved.AddObject(p.Dictionary[PdfName.Contents]!);
+        byte[] shared = p.GetContentBytes();
+        p.GetCanvas().DrawText("Added", PdfStandardFont.Helvetica, 12, 72, 500).Flush();
+        Assert.Contains("Added", p.ExtractText());
+        Assert.Equal(shared, twin.GetContentBytes());
     }
 
     [Fact]
