@@ -120,8 +120,8 @@ internal static class ChangeAnalyzer
             {
                 stack.Push(start);
             }
-            // When the visit budget runs out, the walk stops silently and returns whatever it has
-            // found so far. The budget is shared by every Reach call in this analysis, so later
+            // When the visit budget runs out, the walk stops and reports the objects it could not
+            // examine as changed. The budget is shared by every Reach call in this analysis, so later
             // steps may examine fewer objects.
             while (stack.Count > 0 && _visits++ < MaxVisits)
             {
@@ -165,7 +165,7 @@ internal static class ChangeAnalyzer
                         break;
                 }
             }
-            return changed;
+            return changed || stack.Count > 0;
         }
 
         private bool Claim(PdfObject? obj) => obj is PdfReference reference && _assigned.Add(reference.ObjectNumber) && Changed(reference.ObjectNumber);
