@@ -268,7 +268,7 @@ internal static class StructureImporter
                     continue;
                 if (kidDictionary.GetName(PdfName.Type)?.Value == "MCR")
                 {
-                    var page = MapPage(kidDictionary.GetDictionary(Pg), pageMap, target) ?? MapPage(element.GetDictionary(Pg), pageMap, target);
+                    var page = MapPage(kidDictionary.GetDictionary(Pg) ?? element.GetDictionary(Pg), pageMap, target);
                     // Marked content in form XObject streams (/Stm) is dropped, as is content on
                     // pages that were not imported; a missing MCID becomes 0.
                     if (!kidDictionary.ContainsKey(Stm) && page != null)
