@@ -79,7 +79,7 @@ internal sealed class FontDecoder
         PdfDictionary desc2 = font.GetDictionary(PdfName.FontDescriptor);
         // Flags bit 3 (value 4) marks the font as symbolic. With no descriptor the font is treated
         // as nonsymbolic, which enables the code-as-character fallback below.
-        bool nonsymbolic = desc2 is not null ? (desc2.GetInt(PdfName.Get("Flags"), 0) & 4) != 0 : true;
+        bool nonsymbolic = desc2 is not null ? (desc2.GetInt(PdfName.Get("Flags"), 0) & 4) == 0 : true;
 
         // Encoding: name, or dictionary with BaseEncoding + Differences (§9.6.6.1).
         string baseEncoding = null;
@@ -97,7 +97,7 @@ internal sealed class FontDecoder
         bool useBuiltIn = baseEncoding is null
             && (baseNonSubsetted.StartsWith("Symbol", StringComparison.Ordinal)
                 || baseNonSubsetted.StartsWith("ZapfDingbats", StringComparison.Ordinal));
-        if (baseEncoding is null && subtype == "TrueType" && !nonsymbolic) baseEncoding = "WinAnsiEncoding"; // §9.6.6.1
+        if (baseEncoding is null && subtype == "TrueType" && nonsymbolic) baseEncoding = "WinAnsiEncoding"; // §9.6.6.1
         for (int code = 0; code < 256; code++)
         {
             char c = useBuiltIn ? '\0' : GlyphNames.Decode(baseEncoding, code);
