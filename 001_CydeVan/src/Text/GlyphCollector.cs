@@ -208,6 +208,7 @@ internal sealed class GlyphCollector
 
         var stack = new Stack<State>();
         var layers = new Stack<(bool Hidden, string? ActualText, int Start, int MarkId)>();
+        var outerMcid = _mcid;
 
         var state = initial;
         var textMatrix = Matrix.Identity;
@@ -285,8 +286,9 @@ internal sealed class GlyphCollector
                     }
 
                     // Stack enumeration starts at the top, so this picks the innermost open
-                    // sequence that carries an MCID, or -1 when none does.
-                    _mcid = layers.Any(l => l.MarkId >= 0) ? layers.First(l => l.MarkId >= 0).MarkId : -1;
+                    // sequence that carries an MCID, or the id in force when this stream began
+                    // when none does.
+                    _mcid = layers.Any(l => l.MarkId >= 0) ? layers.First(l => l.MarkId >= 0).MarkId : outerMcid;
                     break;
                 }
 
@@ -303,7 +305,7 @@ internal sealed class GlyphCollector
                             _hidden--;
                         }
 
-                        _mcid = layers.Any(l => l.MarkId >= 0) ? layers.First(l => l.MarkId >= 0).MarkId : -1;
+                        _mcid = layers.Any(l => l.MarkId >= 0) ? layers.First(l => l.MarkId >= 0).MarkId : outerMcid;
 
                         if (actual is not null)
                         {
