@@ -571,6 +571,7 @@ public static partial class PdfLayoutExport
         int lineNumber = 0;
         foreach (var (_, words) in lines)
         {
+            if (words.Count == 0) continue;
             string lineId = $"{id}_l{++lineNumber}";
             // The box is built from the words passed in rather than line.Bounds, so a line inside
             // a table cell fits only that cell's words.
