@@ -177,9 +177,9 @@ internal static class CommandHelp
         // here.
         var matches = Topics.Where(topic => topic.Aliases.Split('|', StringSplitOptions.RemoveEmptyEntries).Any(alias => alias == command.Name || alias == label)).ToArray();
         // When several topics share an alias, the order of Topics decides the result. Inside the
-        // print preview window the last match wins; everywhere else the first one does. Moving an
+        // print preview window the first match wins; everywhere else the last one does. Moving an
         // entry in the array can therefore change which help text a control shows.
-        var selected = matches.Length > 1 && Window.GetWindow(command) is PrintPreviewWindow ? matches.Last() : matches.FirstOrDefault();
+        var selected = matches.Length > 1 && Window.GetWindow(command) is not PrintPreviewWindow ? matches.Last() : matches.FirstOrDefault();
         // This is a fallback match on the translated title. Trailing ellipses and periods are
         // trimmed from the label first, so a caption "Salva…" still finds the topic titled
         // "Salva".
