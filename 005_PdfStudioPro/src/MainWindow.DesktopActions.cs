@@ -54,7 +54,7 @@ public partial class MainWindow
                     Widget? replacement=matches.OrderBy(widget=>Math.Abs(widget.FieldOccurrence-wanted)).FirstOrDefault();
                     if(replacement!=null)activeWidgets=[..activeWidgets.Where(item=>item!=search),replacement];
                 }
-                PageIndex=0;
+                PageIndex=page;
                 PageImage rendered=await Task.Run(()=>engine.RenderPage(source.Path,page,info,password,500),ct);
                 // The user may have switched document or the operation ended while rendering; then
                 // the result is dropped.
@@ -69,11 +69,11 @@ public partial class MainWindow
                         .ContinueWith(task=>
                         {
                             // Text data applies only while the same document is still current on
-                            // page 0 and the operation was not cancelled.
-                            if(ct.IsCancellationRequested||operation==null||!ReferenceEquals(Current,source)||PageIndex!=0)return;
+                            // the committed page and the operation was not cancelled.
+                            if(ct.IsCancellationRequested||operation==null||!ReferenceEquals(Current,source)||PageIndex!=page)return;
                             pageTextData=task.Result;pageEditor.ClearCache();
-                            if(PageElementMode==ProfessionalPdfCode.PageElementSelectionMode&&pageLayerPage==0)BuildPageElements();
-                        },ct));
+                            if(PageElementMode==ProfessionalPdfCode.PageElementSelectionMode&&pageLayerPage==page)BuildPageElements();
+                        },ct,TaskContinuationOptions.None,TaskScheduler.FromCurrentSynchronizationContext()));
                 savedValue=true;
             }
             catch when(ct.IsCancellationRequested){}
