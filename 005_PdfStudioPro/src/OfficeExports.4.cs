@@ -147,8 +147,8 @@ static partial class OfficeExports
                 var header = pieces.Where(piece => piece.Area.Bottom < contentRegion.Top + .006).ToArray();
                 var footer = pieces.Where(piece => piece.Area.Top > contentRegion.Bottom - .055).ToArray();
                 if (header.Length > 0) wordLayoutSections.Add((header, null));
-                wordLayoutSections.Add((pieces.Where(piece => piece.Area.Top >= contentRegion.Top + .006 &&
-                    piece.Area.Bottom <= contentRegion.Bottom - .055).ToArray(), pageColumns));
+                wordLayoutSections.Add((pieces.Where(piece => piece.Area.Bottom >= contentRegion.Top + .006 &&
+                    piece.Area.Top <= contentRegion.Bottom - .055).ToArray(), pageColumns));
                 if (footer.Length > 0) wordLayoutSections.Add((footer, null));
             }
             else wordLayoutSections.Add((pieces.ToArray(), null));
