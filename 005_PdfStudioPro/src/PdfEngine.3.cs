@@ -113,7 +113,7 @@ static partial class PdfEngine
             using var text = new TextPage(page);
             var picked = paragraph ? PickTable(path, index, normalized) : null;
             var cell = picked?.Layout.Regions()
-                .FirstOrDefault(region => region.Bounds.Contains(normalized)).Bounds;
+                .Where(region => region.Bounds.Contains(normalized)).Select(region => (Rect?)region.Bounds).FirstOrDefault();
             if (paragraph && cell == null) cell = OfficeExports.NativeCellAt(path, index, normalized);
             var mapped = ReadObjectUnicode(text);
             var cellGlyphs = cell != null && picked == null ? ReadCellGlyphs(page, text) : null;
