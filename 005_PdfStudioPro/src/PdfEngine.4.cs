@@ -56,9 +56,9 @@ internal static partial class PdfEngine
     }
     private static TextTarget ExpandParagraph(TextTarget seed,List<TextTarget> candidates,double pageHeight)
     {
-        // The tolerance is the seed size scaled down to page units, yet comparisons below multiply
-        // offsets back up by the page height, so they are measured in points against this value.
-        double Tolerance=seed.Size*0.6/pageHeight;
+        // The tolerance is a share of the seed size in points, and comparisons below multiply
+        // offsets by the page height, so they are measured in points against this value.
+        double Tolerance=seed.Size*0.6;
         var lines=candidates.Where(c=>Math.Abs(c.Bounds.Height-seed.Bounds.Height)<=seed.Bounds.Height*0.45&&SameWritingFlow(c,seed)&&Math.Abs(c.Size-seed.Size)<=Math.Max(.8,seed.Size*.18)&&(Math.Abs(c.Bounds.Left-seed.Bounds.Left)*pageHeight<=Tolerance||
             Math.Abs(c.Bounds.Right-seed.Bounds.Right)*pageHeight<=Tolerance||Math.Abs((c.Bounds.Left+c.Bounds.Right)/2-(seed.Bounds.Left+seed.Bounds.Right)/2)*pageHeight<=Tolerance)).OrderBy(c=>c.Bounds.Top).ToArray();
         // The seed is always among the candidates that pass its own filters, so the walk outward
