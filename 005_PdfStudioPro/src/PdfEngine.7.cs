@@ -691,6 +691,8 @@ internal static partial class PdfEngine
             {
                 Require(Pdfium.FPDFPath_LineTo(path, (float)textWidth, 0));
                 Require(Pdfium.FPDFPath_LineTo(path, (float)textWidth, (float)(textHeight * 1.0015)));
+                Require(Pdfium.FPDFPath_LineTo(path, 0, (float)(textHeight * 1.0015)));
+                Require(Pdfium.FPDFPath_LineTo(path, 0, 0));
                 var point = DevicePoint(page, rect.Left, rect.Top);
                 Pdfium.FPDFPageObj_Transform(path, Math.Cos(rotation), Math.Sin(rotation),
                     -Math.Sin(rotation), Math.Cos(rotation), point.X, point.Y);
