@@ -104,7 +104,7 @@ sealed record StructuredXml(string Source,string Tree,string? Official,string? C
             var transform=CompiledStyles.GetOrAdd(format,LoadStyle);
             using(var writer=XmlWriter.Create(output,transform.OutputSettings))transform.Transform(reader,arguments:null,results:writer,documentResolver:null);
             return output.ToString();
-        }catch(Exception ex)when(ex is IOException or HttpRequestException or OperationCanceledException or XmlException or XsltException){
+        }catch(Exception ex)when(ex is IOException or InvalidDataException or HttpRequestException or OperationCanceledException or XmlException or XsltException){
             return null;
         }
     }
