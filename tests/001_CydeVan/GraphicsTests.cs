@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests.CydeVanLibrary;
 
-/// <summary>Vector graphics analysis and free space (issue 7, job 25).</summary>
+/// <summary>Vector graphics analysis and free space.</summary>
 public class GraphicsTests
 {
     [Fact]

@@ -7,7 +7,7 @@ using static Tests.CydeVanLibrary.ImageTests;
 
 namespace Tests.CydeVanLibrary;
 
-/// <summary>Image extraction (issue 7, job 24): one image per decoder, each built in code or from a few bytes.</summary>
+/// <summary>Image extraction: one image per decoder, each built in code or from a few bytes.</summary>
 public class ImageExtractionTests
 {
     /// <summary>An 8 × 8 YCbCr baseline JPEG, DC only with quantiser 1: Y 128, Cb 128, Cr 192, which is RGB (218, 82, 128).</summary>

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests.CydeVanLibrary;
 
-/// <summary>Attachments and Factur-X / ZUGFeRD invoices (issue 7, job 26).</summary>
+/// <summary>Attachments and Factur-X / ZUGFeRD invoices.</summary>
 public class InvoiceTests
 {
     private const string Xml = """

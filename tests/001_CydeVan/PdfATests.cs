@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests.CydeVanLibrary;
 
-/// <summary>PDF/A (issue 7, job 20): the claim, its metadata and output intent, and the check.</summary>
+/// <summary>PDF/A: the claim, its metadata and output intent, and the check.</summary>
 public class PdfATests
 {
     [Fact]

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests.CydeVanLibrary;
 
-/// <summary>Redaction (issue 7, job 19): the content goes, not only the look of it.</summary>
+/// <summary>Redaction: the content goes, not only the look of it.</summary>
 public class RedactionTests
 {
     [Fact]

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests.CydeVanLibrary;
 
-/// <summary>Signing, validating and long-term validation (issue 7, jobs 16-18) with a test PKI built in code.</summary>
+/// <summary>Signing, validating and long-term validation with a test PKI built in code.</summary>
 public class SignatureTests
 {
     /// <summary>An external signer that signs with an ECDSA key the library never sees.</summary>

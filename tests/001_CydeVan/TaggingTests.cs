@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests.CydeVanLibrary;
 
-/// <summary>Tagging and PDF/UA (issue 7, job 21).</summary>
+/// <summary>Tagging and PDF/UA.</summary>
 public class TaggingTests
 {
     [Fact]

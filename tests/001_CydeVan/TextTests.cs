@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests.CydeVanLibrary;
 
-/// <summary>Text extraction and search (issue 7, job 22), layout analysis and its exports (job 23).</summary>
+/// <summary>Text extraction and search, layout analysis and its exports.</summary>
 public class TextTests
 {
     private static readonly PdfStandardFont Regular = PdfStandardFont.Helvetica, Bold = PdfStandardFont.HelveticaBold;
