@@ -1232,10 +1232,10 @@ internal static class Jbig2Decoder
                 Bitmap bitplane;
                 if (mmr)
                 {
-                    bitplane = new Bitmap(gridWidth, gridHeight, CcittFaxDecoder.DecodeMmr(d, p, end - p, gridWidth, gridHeight, out int consumed));
-                    // In MMR mode the consumed byte count from the decoder becomes the start of
-                    // the next plane.
-                    p = consumed;
+                    bitplane = new Bitmap(gridWidth, gridHeight, CcittFaxDecoder.DecodeMmr(d, p, end - p, gridWidth, gridHeight, out int planeEnd));
+                    // In MMR mode the offset after the plane's data, as the decoder reports it,
+                    // becomes the start of the next plane.
+                    p = planeEnd;
                 }
                 else
                 {
