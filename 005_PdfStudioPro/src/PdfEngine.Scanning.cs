@@ -72,8 +72,8 @@ internal static partial class PdfEngine
                 using var page = new Page(document, index);
                 var size = ReadPageSize(page);
                 var area = layout.Place(size, scaling);
-                // Assuming area is in points, 3.125 points to 300 dpi pixels per point (300 / 96
-                // is 3.125); e.g. a 612-wide page placed 612 wide gives zoom 3.125.
+                // The area is in 96-per-inch units and the page size in points, so 300 / 96 = 3.125
+                // gives 300 dpi; e.g. a 612-point page placed 816 wide gives zoom 4.17.
                 double zoom = 3.125 * area.Width / size.Width;
                 return RenderPage(document, page, zoom, 5000, "", true);
             }

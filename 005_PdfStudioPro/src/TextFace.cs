@@ -142,8 +142,8 @@ internal sealed partial record TextFace(string Family,
         if (font.StartsWith("RGFont:", StringComparison.Ordinal))
         {
             string faceName = font["RGFont:".Length..];
-            // Only file names listed in the catalogue resolve; the bare name is returned, not a
-            // path under the fonts folder.
+            // Only font files listed in the catalogue resolve; the catalogue holds their full
+            // paths, so the name is returned as it is.
             if (All.Any(face => faceName == face.Regular || faceName == face.Bold
                 || faceName == face.Italic || faceName == face.BoldItalic)) return faceName;
             throw new ArgumentException(UiText.Get("Carattere non disponibile."));
