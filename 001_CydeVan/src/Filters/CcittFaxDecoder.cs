@@ -28,49 +28,49 @@ internal static class CcittFaxDecoder
 
         public int PeekBits(int count)
         {
-            int num = 0;
+            int value = 0;
             for (int i = 0; i < count; i++)
             {
-                int num2 = PeekAt(i);
-                if (num2 < 0)
+                int bit = PeekAt(i);
+                if (bit < 0)
                 {
                     return -1;
                 }
 
-                num = (num << 1) | num2;
+                value = (value << 1) | bit;
             }
 
-            return num;
+            return value;
         }
 
         public int PeekAt(int offset)
         {
-            long num = _position + offset;
-            if (num >= _data.Length * 8L)
+            long bitIndex = _position + offset;
+            if (bitIndex >= _data.Length * 8L)
             {
                 return -1;
             }
 
             // Bit 0 of each byte is its high bit, so offset 0 shifts right by 7 and offset 7 by 0.
-            return (_data[num >> 3] >> 7 - (int)(num & 7L)) & 1;
+            return (_data[bitIndex >> 3] >> 7 - (int)(bitIndex & 7L)) & 1;
         }
 
         public int Read(int count)
         {
-            int num = 0;
+            int value = 0;
             for (int i = 0; i < count; i++)
             {
-                int num2 = PeekAt(0);
-                if (num2 < 0)
+                int bit = PeekAt(0);
+                if (bit < 0)
                 {
                     return -1;
                 }
 
-                num = (num << 1) | num2;
+                value = (value << 1) | bit;
                 _position++;
             }
 
-            return num;
+            return value;
         }
 
         public void AlignToByte()
@@ -178,70 +178,70 @@ internal static class CcittFaxDecoder
     /// </summary>
     private static Dictionary<(int, int), int> Table(string codes)
     {
-        Dictionary<(int, int), int> dictionary = new Dictionary<(int, int), int>();
-        string[] array = (codes + " " + CommonCodes).Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        for (int i = 0; i < array.Length; i++)
+        Dictionary<(int, int), int> codeTable = new Dictionary<(int, int), int>();
+        string[] entries = (codes + " " + CommonCodes).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        for (int i = 0; i < entries.Length; i++)
         {
-            string[] array2 = array[i].Split(':');
+            string[] codeAndRun = entries[i].Split(':');
             // Codes are keyed by (length, value) because leading zeros matter: "0111" and "111"
             // must not collide.
-            dictionary[(array2[0].Length, Convert.ToInt32(array2[0], 2))] = int.Parse(array2[1]);
+            codeTable[(codeAndRun[0].Length, Convert.ToInt32(codeAndRun[0], 2))] = int.Parse(codeAndRun[1]);
         }
 
-        return dictionary;
+        return codeTable;
     }
 
     public static byte[] Decode(byte[] data, PdfDictionary? parms)
     {
         // K < 0 means pure 2D coding, K = 0 pure 1D, and K > 0 lets a tag bit after each line
         // choose.
-        int num = parms?.GetInt(PdfName.Get("K"), 0) ?? 0;
-        int num2 = parms?.GetInt(PdfName.Get("Columns"), 1728) ?? 1728;
-        int num3 = Math.Max(0, parms?.GetInt(PdfName.Get("Rows"), 0) ?? 0);
-        bool flag = parms?.GetBool(PdfName.Get("EncodedByteAlign"), defaultValue: false) ?? false;
-        bool flag2 = parms?.GetBool(PdfName.Get("BlackIs1"), defaultValue: false) ?? false;
-        if (num2 <= 0 || num2 > 1000000)
+        int k = parms?.GetInt(PdfName.Get("K"), 0) ?? 0;
+        int columns = parms?.GetInt(PdfName.Get("Columns"), 1728) ?? 1728;
+        int rows = Math.Max(0, parms?.GetInt(PdfName.Get("Rows"), 0) ?? 0);
+        bool encodedByteAlign = parms?.GetBool(PdfName.Get("EncodedByteAlign"), defaultValue: false) ?? false;
+        bool blackIs1 = parms?.GetBool(PdfName.Get("BlackIs1"), defaultValue: false) ?? false;
+        if (columns <= 0 || columns > 1000000)
         {
-            throw new PdfException($"Invalid CCITT /Columns {num2}.");
+            throw new PdfException($"Invalid CCITT /Columns {columns}.");
         }
 
         // Bytes per packed row, e.g. 1728 columns give 216 bytes and 10 columns give 2.
-        int num4 = (num2 + 7) / 8;
-        if (num3 > 0)
+        int rowBytes = (columns + 7) / 8;
+        if (rows > 0)
         {
-            PdfLimits.Current.CheckDecodedSize((long)num3 * (long)num4);
+            PdfLimits.Current.CheckDecodedSize((long)rows * (long)rowBytes);
         }
 
         BitReader bitReader = new BitReader(data);
-        List<byte[]> list = new List<byte[]>();
-        List<int> list2 = new List<int>();
-        List<int> list3 = new List<int>();
+        List<byte[]> decodedRows = new List<byte[]>();
+        List<int> referenceChanges = new List<int>();
+        List<int> codingChanges = new List<int>();
         // With Rows = 0 decoding runs until the data or an end-of-block marker stops it.
-        while (num3 == 0 || list.Count < num3)
+        while (rows == 0 || decodedRows.Count < rows)
         {
-            bool flag3 = num < 0;
-            if (num >= 0)
+            bool twoDimensional = k < 0;
+            if (k >= 0)
             {
-                bool flag4 = SkipEndOfLine(bitReader);
+                bool foundEndOfLine = SkipEndOfLine(bitReader);
                 // Two end-of-line codes in a row end the block.
-                if (flag4 && IsEndOfLine(bitReader))
+                if (foundEndOfLine && IsEndOfLine(bitReader))
                 {
                     break;
                 }
 
-                if (!flag4 && flag)
+                if (!foundEndOfLine && encodedByteAlign)
                 {
                     bitReader.AlignToByte();
                 }
 
-                if (num > 0)
+                if (k > 0)
                 {
                     // In mixed mode a 0 tag bit marks the next line as 2D-coded against the
                     // previous one.
-                    flag3 = bitReader.Read(1) == 0;
+                    twoDimensional = bitReader.Read(1) == 0;
                 }
             }
-            else if (flag)
+            else if (encodedByteAlign)
             {
                 bitReader.AlignToByte();
             }
@@ -251,36 +251,36 @@ internal static class CcittFaxDecoder
                 break;
             }
 
-            list3.Clear();
+            codingChanges.Clear();
             // A line that fails to decode ends the image; the rows already decoded are kept.
-            if (!(flag3
-                ? DecodeTwoDimensional(bitReader, list2, list3, num2)
-                : DecodeOneDimensional(bitReader, list3, num2)))
+            if (!(twoDimensional
+                ? DecodeTwoDimensional(bitReader, referenceChanges, codingChanges, columns)
+                : DecodeOneDimensional(bitReader, codingChanges, columns)))
             {
                 break;
             }
 
-            list.Add(Pixels(list3, num2, num4, flag2));
-            PdfLimits.Current.CheckDecodedSize((long)list.Count * (long)num4);
-            (list2, list3) = (list3, list2);
+            decodedRows.Add(Pixels(codingChanges, columns, rowBytes, blackIs1));
+            PdfLimits.Current.CheckDecodedSize((long)decodedRows.Count * (long)rowBytes);
+            (referenceChanges, codingChanges) = (codingChanges, referenceChanges);
         }
 
         // When Rows was given, missing rows are padded as white so the output always has the
         // declared size.
-        int num5 = ((num3 > 0) ? num3 : list.Count);
-        byte[] array = new byte[(long)num5 * (long)num4];
-        if (!flag2)
+        int rowCount = ((rows > 0) ? rows : decodedRows.Count);
+        byte[] output = new byte[(long)rowCount * (long)rowBytes];
+        if (!blackIs1)
         {
             // Without BlackIs1 a 1 bit means white, so blank padding is 0xFF.
-            Array.Fill(array, (byte)255);
+            Array.Fill(output, (byte)255);
         }
 
-        for (int i = 0; i < list.Count && i < num5; i++)
+        for (int i = 0; i < decodedRows.Count && i < rowCount; i++)
         {
-            list[i].CopyTo(array, i * num4);
+            decodedRows[i].CopyTo(output, i * rowBytes);
         }
 
-        return array;
+        return output;
     }
 
     /// <summary>
@@ -295,30 +295,30 @@ internal static class CcittFaxDecoder
         }
 
         PdfLimits.Current.CheckDecodedSize((long)columns * (long)rows);
-        byte[] array = new byte[(long)columns * (long)rows];
+        byte[] bitmap = new byte[(long)columns * (long)rows];
         // The slice is clamped to the data, so an oversized length reads only what is present.
         BitReader bitReader = new BitReader(data.AsSpan(offset, Math.Max(0, Math.Min(length, data.Length - offset))).ToArray());
-        List<int> list = new List<int>();
-        List<int> list2 = new List<int>();
+        List<int> referenceChanges = new List<int>();
+        List<int> codingChanges = new List<int>();
         for (int i = 0; i < rows; i++)
         {
-            list2.Clear();
-            if (!DecodeTwoDimensional(bitReader, list, list2, columns))
+            codingChanges.Clear();
+            if (!DecodeTwoDimensional(bitReader, referenceChanges, codingChanges, columns))
             {
                 break;
             }
 
-            for (int j = 0; j < list2.Count; j += 2)
+            for (int j = 0; j < codingChanges.Count; j += 2)
             {
-                int num = list2[j];
-                int num2 = ((j + 1 < list2.Count) ? list2[j + 1] : columns);
-                for (int k = Math.Max(0, num); k < Math.Min(columns, num2); k++)
+                int runStart = codingChanges[j];
+                int runEnd = ((j + 1 < codingChanges.Count) ? codingChanges[j + 1] : columns);
+                for (int k = Math.Max(0, runStart); k < Math.Min(columns, runEnd); k++)
                 {
-                    array[(long)i * (long)columns + k] = 1;
+                    bitmap[(long)i * (long)columns + k] = 1;
                 }
             }
 
-            (list, list2) = (list2, list);
+            (referenceChanges, codingChanges) = (codingChanges, referenceChanges);
         }
 
         // Consumes a trailing end-of-block pattern when present, so end points past it.
@@ -328,7 +328,7 @@ internal static class CcittFaxDecoder
         }
 
         end = offset + (int)((bitReader.Position + 7) / 8L);
-        return array;
+        return bitmap;
     }
 
     /// <summary>
@@ -337,31 +337,31 @@ internal static class CcittFaxDecoder
     /// </summary>
     private static byte[] Pixels(List<int> changes, int columns, int rowBytes, bool blackIs1)
     {
-        byte[] array = new byte[rowBytes];
+        byte[] row = new byte[rowBytes];
         if (!blackIs1)
         {
-            Array.Fill(array, (byte)255);
+            Array.Fill(row, (byte)255);
         }
 
         for (int i = 0; i < changes.Count; i += 2)
         {
-            int num = changes[i];
-            int num2 = ((i + 1 < changes.Count) ? changes[i + 1] : columns);
-            for (int j = num; j < num2; j++)
+            int runStart = changes[i];
+            int runEnd = ((i + 1 < changes.Count) ? changes[i + 1] : columns);
+            for (int j = runStart; j < runEnd; j++)
             {
-                byte b = (byte)(128 >> (j & 7));
+                byte mask = (byte)(128 >> (j & 7));
                 if (blackIs1)
                 {
-                    array[j >> 3] |= b;
+                    row[j >> 3] |= mask;
                 }
                 else
                 {
-                    array[j >> 3] &= (byte)(~b);
+                    row[j >> 3] &= (byte)(~mask);
                 }
             }
         }
 
-        return array;
+        return row;
     }
 
     private static void AddChange(List<int> changes, int position, int columns)
@@ -378,20 +378,20 @@ internal static class CcittFaxDecoder
 
     private static bool DecodeOneDimensional(BitReader reader, List<int> coding, int columns)
     {
-        int num = 0;
-        int num2 = 0;
-        while (num < columns)
+        int position = 0;
+        int color = 0;
+        while (position < columns)
         {
-            int num3 = ReadRun(reader, num2);
-            if (num3 < 0)
+            int runLength = ReadRun(reader, color);
+            if (runLength < 0)
             {
                 return false;
             }
 
-            num += num3;
-            AddChange(coding, num, columns);
+            position += runLength;
+            AddChange(coding, position, columns);
             // Runs alternate colour, starting with white even when the first run is zero long.
-            num2 ^= 1;
+            color ^= 1;
         }
 
         return true;
@@ -400,11 +400,11 @@ internal static class CcittFaxDecoder
     private static bool DecodeTwoDimensional(BitReader reader, List<int> reference, List<int> coding, int columns)
     {
         // The coding position a0 starts before the first pixel at -1, as the 2D scheme requires.
-        int num = -1;
-        int num2 = 0;
-        int num3 = 0;
+        int a0 = -1;
+        int color = 0;
+        int referenceIndex = 0;
         int count = 0;
-        while (num < columns)
+        while (a0 < columns)
         {
             // Caps mode codes per line; pass modes that do not advance could otherwise loop
             // forever on damaged input.
@@ -414,47 +414,47 @@ internal static class CcittFaxDecoder
             }
 
             var (mode, offset) = ReadMode(reader);
-            while (num3 < reference.Count && reference[num3] <= num)
+            while (referenceIndex < reference.Count && reference[referenceIndex] <= a0)
             {
-                num3++;
+                referenceIndex++;
             }
 
             // Finds b1, the first change on the reference line to the right of a0 whose colour is
             // opposite to the current colour; b2 is the change after it.
-            int num4 = ((num3 < reference.Count && (num3 & 1) != num2) ? (num3 + 1) : num3);
-            int num5 = ((num4 < reference.Count) ? reference[num4] : columns);
-            int num6 = ((num4 + 1 < reference.Count) ? reference[num4 + 1] : columns);
+            int b1Index = ((referenceIndex < reference.Count && (referenceIndex & 1) != color) ? (referenceIndex + 1) : referenceIndex);
+            int b1 = ((b1Index < reference.Count) ? reference[b1Index] : columns);
+            int b2 = ((b1Index + 1 < reference.Count) ? reference[b1Index + 1] : columns);
             switch (mode)
             {
                 case Mode.Pass:
                     // Pass mode skips to b2 without changing colour or recording a change.
-                    num = num6;
+                    a0 = b2;
                     break;
                 case Mode.Horizontal:
                     {
                         // Horizontal mode reads two runs, current colour then the other, from a0
                         // taken as at least 0.
-                        int num7 = Math.Max(num, 0);
-                        int num8 = ReadRun(reader, num2);
-                        int num9 = ((num8 < 0) ? (-1) : ReadRun(reader, num2 ^ 1));
-                        if (num9 < 0)
+                        int start = Math.Max(a0, 0);
+                        int firstRun = ReadRun(reader, color);
+                        int secondRun = ((firstRun < 0) ? (-1) : ReadRun(reader, color ^ 1));
+                        if (secondRun < 0)
                         {
                             return false;
                         }
 
-                        AddChange(coding, num7 + num8, columns);
-                        AddChange(coding, num7 + num8 + num9, columns);
-                        num = num7 + num8 + num9;
+                        AddChange(coding, start + firstRun, columns);
+                        AddChange(coding, start + firstRun + secondRun, columns);
+                        a0 = start + firstRun + secondRun;
                         break;
                     }
                 case Mode.Vertical:
                     {
                         // Vertical mode places a1 at b1 plus the offset, clamped so it never moves
                         // left of a0 nor past the row.
-                        int num11 = Math.Clamp(num5 + offset, Math.Max(num, 0), columns);
-                        AddChange(coding, num11, columns);
-                        num = num11;
-                        num2 ^= 1;
+                        int a1 = Math.Clamp(b1 + offset, Math.Max(a0, 0), columns);
+                        AddChange(coding, a1, columns);
+                        a0 = a1;
+                        color ^= 1;
                         break;
                     }
                 default:
@@ -469,18 +469,18 @@ internal static class CcittFaxDecoder
 
     private static (Mode Mode, int Offset) ReadMode(BitReader reader)
     {
-        int num = 0;
+        int code = 0;
         // Mode codes are at most 7 bits; an unmatched or truncated prefix is reported as End.
         for (int i = 1; i <= 7; i++)
         {
-            int num2 = reader.Read(1);
-            if (num2 < 0)
+            int bit = reader.Read(1);
+            if (bit < 0)
             {
                 return (Mode: Mode.End, Offset: 0);
             }
 
-            num = (num << 1) | num2;
-            if (ModeCodes.TryGetValue((i, num), out var value))
+            code = (code << 1) | bit;
+            if (ModeCodes.TryGetValue((i, code), out var value))
             {
                 return value;
             }
@@ -491,38 +491,38 @@ internal static class CcittFaxDecoder
 
     private static int ReadRun(BitReader reader, int color)
     {
-        int num = 0;
+        int runLength = 0;
         // Makeup codes of 64 or more are summed until a terminating code under 64 ends the run;
         // the 1000 cap bounds runaway input.
         for (int i = 0; i < 1000; i++)
         {
-            int num2 = 0;
-            int num3 = -1;
+            int code = 0;
+            int codeRunLength = -1;
             // Run codes are 2 to 13 bits long; the first match by (length, value) wins.
-            for (int j = 1; j <= 13 && num3 < 0; j++)
+            for (int j = 1; j <= 13 && codeRunLength < 0; j++)
             {
-                int num4 = reader.Read(1);
-                if (num4 < 0)
+                int bit = reader.Read(1);
+                if (bit < 0)
                 {
                     return -1;
                 }
 
-                num2 = (num2 << 1) | num4;
-                if (j >= 2 && RunCodes[color].TryGetValue((j, num2), out var value))
+                code = (code << 1) | bit;
+                if (j >= 2 && RunCodes[color].TryGetValue((j, code), out var value))
                 {
-                    num3 = value;
+                    codeRunLength = value;
                 }
             }
 
-            if (num3 < 0)
+            if (codeRunLength < 0)
             {
                 return -1;
             }
 
-            num += num3;
-            if (num3 < 64)
+            runLength += codeRunLength;
+            if (codeRunLength < 64)
             {
-                return num;
+                return runLength;
             }
         }
 
@@ -553,10 +553,10 @@ internal static class CcittFaxDecoder
         // fill.
         for (int i = 0; i < 64; i++)
         {
-            int num = reader.PeekAt(i);
-            if (num != 0)
+            int bit = reader.PeekAt(i);
+            if (bit != 0)
             {
-                if (num == 1)
+                if (bit == 1)
                 {
                     return i >= 11;
                 }
