@@ -4,61 +4,61 @@ internal static class AsciiHexFilter
 {
     public static byte[] Decode(byte[] data)
     {
-        MemoryStream memoryStream = new MemoryStream(data.Length / 2 + 1);
-        int num = -1;
+        MemoryStream output = new MemoryStream(data.Length / 2 + 1);
+        int highNibble = -1;
         // Whitespace and any non-hex byte are skipped; ">" ends the data.
-        foreach (byte b in data)
+        foreach (byte inputByte in data)
         {
-            if (b == 62)
+            if (inputByte == 62)
             {
                 break;
             }
 
-            int num2 = HexValue(b);
-            if (num2 >= 0)
+            int nibble = HexValue(inputByte);
+            if (nibble >= 0)
             {
-                if (num < 0)
+                if (highNibble < 0)
                 {
-                    num = num2;
+                    highNibble = nibble;
                 }
                 else
                 {
-                    memoryStream.WriteByte((byte)((num << 4) | num2));
-                    num = -1;
+                    output.WriteByte((byte)((highNibble << 4) | nibble));
+                    highNibble = -1;
                 }
             }
         }
 
         // An odd last digit is taken as the high nibble, as if followed by 0.
-        if (num >= 0)
+        if (highNibble >= 0)
         {
-            memoryStream.WriteByte((byte)(num << 4));
+            output.WriteByte((byte)(highNibble << 4));
         }
 
-        return memoryStream.ToArray();
+        return output.ToArray();
     }
 
     public static byte[] Encode(byte[] data)
     {
-        string s = Convert.ToHexString(data) + ">";
-        return System.Text.Encoding.ASCII.GetBytes(s);
+        string hex = Convert.ToHexString(data) + ">";
+        return System.Text.Encoding.ASCII.GetBytes(hex);
     }
 
-    internal static int HexValue(int c)
+    internal static int HexValue(int character)
     {
-        if (c is >= 48 and <= 57)
+        if (character is >= 48 and <= 57)
         {
-            return c - 48;
+            return character - 48;
         }
 
-        if (c is >= 97 and <= 102)
+        if (character is >= 97 and <= 102)
         {
-            return c - 97 + 10;
+            return character - 97 + 10;
         }
 
-        if (c is >= 65 and <= 70)
+        if (character is >= 65 and <= 70)
         {
-            return c - 65 + 10;
+            return character - 65 + 10;
         }
 
         return -1;

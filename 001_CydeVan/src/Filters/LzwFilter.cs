@@ -7,79 +7,79 @@ internal static class LzwFilter
     /// </summary>
     public static byte[] Decode(byte[] data, int earlyChange = 1)
     {
-        MemoryStream memoryStream = new MemoryStream(data.Length * 3);
-        PdfLimits current = PdfLimits.Current;
+        MemoryStream output = new MemoryStream(data.Length * 3);
+        PdfLimits limits = PdfLimits.Current;
         List<byte[]> table = new List<byte[]>(4096);
         Reset();
-        int num = 9;
-        long num2 = 0L;
-        int num3 = 0;
-        byte[] array = null;
-        byte[] array2 = data;
-        foreach (byte b in array2)
+        int codeLength = 9;
+        long bitBuffer = 0L;
+        int bitCount = 0;
+        byte[] previousEntry = null;
+        byte[] input = data;
+        foreach (byte inputByte in input)
         {
-            num2 = (num2 << 8) | b;
-            num3 += 8;
-            while (num3 >= num)
+            bitBuffer = (bitBuffer << 8) | inputByte;
+            bitCount += 8;
+            while (bitCount >= codeLength)
             {
                 // Codes are read most-significant first from the bit buffer.
-                int num4 = (int)((num2 >> num3 - num) & ((1 << num) - 1));
-                num3 -= num;
+                int code = (int)((bitBuffer >> bitCount - codeLength) & ((1 << codeLength) - 1));
+                bitCount -= codeLength;
                 // Code 256 clears the table and returns to 9-bit codes.
-                if (num4 == 256)
+                if (code == 256)
                 {
                     Reset();
-                    num = 9;
-                    array = null;
+                    codeLength = 9;
+                    previousEntry = null;
                     continue;
                 }
 
-                if (num4 == 257)
+                if (code == 257)
                 {
-                    return memoryStream.ToArray();
+                    return output.ToArray();
                 }
 
-                byte[] array3;
-                if (num4 < table.Count)
+                byte[] entry;
+                if (code < table.Count)
                 {
-                    array3 = table[num4];
+                    entry = table[code];
                 }
                 else
                 {
                     // A code that is neither known nor the next to be made is damage; output so
                     // far is returned.
-                    if (array == null || num4 != table.Count)
+                    if (previousEntry == null || code != table.Count)
                     {
-                        return memoryStream.ToArray();
+                        return output.ToArray();
                     }
 
                     // The code being defined right now decodes to the previous string plus its own
                     // first byte.
-                    array3 = array.Concat(array.AsSpan(0, 1).ToArray()).ToArray();
+                    entry = previousEntry.Concat(previousEntry.AsSpan(0, 1).ToArray()).ToArray();
                 }
 
-                memoryStream.Write(array3);
-                current.CheckDecodedSize(memoryStream.Length);
-                if (array != null && table.Count < 4096)
+                output.Write(entry);
+                limits.CheckDecodedSize(output.Length);
+                if (previousEntry != null && table.Count < 4096)
                 {
-                    table.Add(array.Concat(array3.AsSpan(0, 1).ToArray()).ToArray());
+                    table.Add(previousEntry.Concat(entry.AsSpan(0, 1).ToArray()).ToArray());
                 }
 
-                array = array3;
-                int num5 = table.Count + earlyChange;
+                previousEntry = entry;
+                int nextCode = table.Count + earlyChange;
                 // The width grows from 9 to 12 bits and stays at 12 once the table is full at
                 // 4096.
-                num = ((num5 >= 2048) ? 12 : ((num5 >= 1024) ? 11 : ((num5 >= 512) ? 10 : 9)));
+                codeLength = ((nextCode >= 2048) ? 12 : ((nextCode >= 1024) ? 11 : ((nextCode >= 512) ? 10 : 9)));
             }
         }
 
-        return memoryStream.ToArray();
+        return output.ToArray();
         void Reset()
         {
             table.Clear();
-            for (int j = 0; j < 256; j++)
+            for (int byteValue = 0; byteValue < 256; byteValue++)
             {
-                table.Add(new byte[1] { (byte)j });
+                table.Add(new byte[1] { (byte)byteValue });
             }
 
             // Entries 256 and 257 reserve the clear and end-of-data codes so new entries start at

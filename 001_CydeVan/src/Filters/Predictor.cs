@@ -11,60 +11,60 @@ internal static class Predictor
             return data;
         }
 
-        int @int = parms.GetInt(PdfName.Predictor, 1);
-        if (@int <= 1)
+        int predictor = parms.GetInt(PdfName.Predictor, 1);
+        if (predictor <= 1)
         {
             return data;
         }
 
         // Parameters are clamped into usable ranges so a bad dictionary cannot cause overflow or a
         // zero row size.
-        long num = Math.Clamp(parms.GetLong(PdfName.Colors, 1L), 1L, 32L);
-        long num2 = Math.Clamp(parms.GetLong(PdfName.BitsPerComponent, 8L), 1L, 16L);
-        long num3 = Math.Max(1L, parms.GetLong(PdfName.Columns, 1L));
+        long colors = Math.Clamp(parms.GetLong(PdfName.Colors, 1L), 1L, 32L);
+        long bitsPerComponent = Math.Clamp(parms.GetLong(PdfName.BitsPerComponent, 8L), 1L, 16L);
+        long columns = Math.Max(1L, parms.GetLong(PdfName.Columns, 1L));
         // Row length in bytes, e.g. 3 colours × 8 bits × 100 columns gives 300.
-        long num4 = (num * num2 * Math.Min(num3, int.MaxValue) + 7) / 8;
+        long rowLength = (colors * bitsPerComponent * Math.Min(columns, int.MaxValue) + 7) / 8;
         // Data shorter than one row is returned as it is.
-        if (num4 > data.Length)
+        if (rowLength > data.Length)
         {
             return data;
         }
 
         // Bytes per pixel, at least 1, e.g. 3 colours × 16 bits gives 6.
-        int num5 = (int)Math.Max(1L, (num * num2 + 7) / 8);
+        int bytesPerPixel = (int)Math.Max(1L, (colors * bitsPerComponent + 7) / 8);
         // Any Predictor other than 2 (10 to 15) is treated as PNG, where each row carries its own
         // filter type byte.
-        if (@int != 2)
+        if (predictor != 2)
         {
-            return Png(data, (int)num4, num5);
+            return Png(data, (int)rowLength, bytesPerPixel);
         }
 
-        return Tiff(data, (int)num4, num5, (int)num2);
+        return Tiff(data, (int)rowLength, bytesPerPixel, (int)bitsPerComponent);
     }
 
-    private static byte[] Png(byte[] data, int rowLength, int bpp)
+    private static byte[] Png(byte[] data, int rowLength, int bytesPerPixel)
     {
         // Each row takes one filter byte plus rowLength data bytes; a trailing partial row is
         // dropped.
-        int num = data.Length / (rowLength + 1);
-        byte[] array = new byte[num * rowLength];
-        byte[] array2 = new byte[rowLength];
-        int num2 = 0;
-        for (int i = 0; i < num; i++)
+        int rowCount = data.Length / (rowLength + 1);
+        byte[] output = new byte[rowCount * rowLength];
+        byte[] previousRow = new byte[rowLength];
+        int inputOffset = 0;
+        for (int rowIndex = 0; rowIndex < rowCount; rowIndex++)
         {
-            int num3 = data[num2++];
-            Span<byte> span = array.AsSpan(i * rowLength, rowLength);
-            data.AsSpan(num2, rowLength).CopyTo(span);
-            num2 += rowLength;
+            int filterType = data[inputOffset++];
+            Span<byte> row = output.AsSpan(rowIndex * rowLength, rowLength);
+            data.AsSpan(inputOffset, rowLength).CopyTo(row);
+            inputOffset += rowLength;
             // Unknown filter types leave the row as copied; byte arithmetic wraps modulo 256 as
             // PNG needs.
-            switch (num3)
+            switch (filterType)
             {
                 case 1:
                     {
-                        for (int k = bpp; k < rowLength; k++)
+                        for (int x = bytesPerPixel; x < rowLength; x++)
                         {
-                            span[k] += span[k - bpp];
+                            row[x] += row[x - bytesPerPixel];
                         }
 
                         break;
@@ -72,9 +72,9 @@ internal static class Predictor
 
                 case 2:
                     {
-                        for (int j = 0; j < rowLength; j++)
+                        for (int x = 0; x < rowLength; x++)
                         {
-                            span[j] += array2[j];
+                            row[x] += previousRow[x];
                         }
 
                         break;
@@ -82,10 +82,9 @@ internal static class Predictor
 
                 case 3:
                     {
-                        for (int l = 0; l < rowLength; l++)
+                        for (int x = 0; x < rowLength; x++)
                         {
-                            ref byte reference = ref span[l];
-                            reference += (byte)((((l >= bpp) ? span[l - bpp] : 0) + array2[l]) / 2);
+                            row[x] += (byte)((((x >= bytesPerPixel) ? row[x - bytesPerPixel] : 0) + previousRow[x]) / 2);
                         }
 
                         break;
@@ -93,13 +92,12 @@ internal static class Predictor
 
                 case 4:
                     {
-                        for (int m = 0; m < rowLength; m++)
+                        for (int x = 0; x < rowLength; x++)
                         {
-                            int num4 = ((m >= bpp) ? span[m - bpp] : 0);
-                            int num5 = array2[m];
-                            int num6 = ((m >= bpp) ? array2[m - bpp] : 0);
-                            ref byte reference2 = ref span[m];
-                            reference2 = (byte)(reference2 + (byte)Paeth(num4, num5, num6));
+                            int left = ((x >= bytesPerPixel) ? row[x - bytesPerPixel] : 0);
+                            int up = previousRow[x];
+                            int upperLeft = ((x >= bytesPerPixel) ? previousRow[x - bytesPerPixel] : 0);
+                            row[x] += (byte)Paeth(left, up, upperLeft);
                         }
 
                         break;
@@ -108,49 +106,49 @@ internal static class Predictor
 
             // The decoded row becomes the "up" row for the next; for the first row it is all
             // zeros.
-            span.CopyTo(array2);
+            row.CopyTo(previousRow);
         }
 
-        return array;
+        return output;
     }
 
     /// <summary>
-    /// Picks whichever of left, up and upper-left is nearest to a + b - c, breaking ties in that
-    /// order.
+    /// Picks whichever of left, up and upper-left is nearest to left + up - upperLeft, breaking
+    /// ties in that order.
     /// </summary>
-    internal static int Paeth(int a, int b, int c)
+    internal static int Paeth(int left, int up, int upperLeft)
     {
-        int num = a + b - c;
-        int num2 = Math.Abs(num - a);
-        int num3 = Math.Abs(num - b);
-        int num4 = Math.Abs(num - c);
-        if (num2 <= num3 && num2 <= num4)
+        int estimate = left + up - upperLeft;
+        int leftDistance = Math.Abs(estimate - left);
+        int upDistance = Math.Abs(estimate - up);
+        int upperLeftDistance = Math.Abs(estimate - upperLeft);
+        if (leftDistance <= upDistance && leftDistance <= upperLeftDistance)
         {
-            return a;
+            return left;
         }
 
-        if (num3 <= num4)
+        if (upDistance <= upperLeftDistance)
         {
-            return b;
+            return up;
         }
 
-        return c;
+        return upperLeft;
     }
 
-    private static byte[] Tiff(byte[] data, int rowLength, int bpp, int bpc)
+    private static byte[] Tiff(byte[] data, int rowLength, int bytesPerPixel, int bitsPerComponent)
     {
         // Only 8-bit components are undone; other depths are returned unchanged.
-        if (bpc != 8)
+        if (bitsPerComponent != 8)
         {
             return data;
         }
 
         byte[] result = (byte[])data.Clone();
-        for (int i = 0; i + rowLength <= result.Length; i += rowLength)
+        for (int rowStart = 0; rowStart + rowLength <= result.Length; rowStart += rowLength)
         {
-            for (int j = bpp; j < rowLength; j++)
+            for (int x = bytesPerPixel; x < rowLength; x++)
             {
-                result[i + j] += result[i + j - bpp];
+                result[rowStart + x] += result[rowStart + x - bytesPerPixel];
             }
         }
 

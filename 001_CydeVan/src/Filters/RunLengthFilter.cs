@@ -4,41 +4,41 @@ internal static class RunLengthFilter
 {
     public static byte[] Decode(byte[] data)
     {
-        MemoryStream memoryStream = new MemoryStream(data.Length * 2);
-        PdfLimits current = PdfLimits.Current;
-        int num = 0;
-        while (num < data.Length)
+        MemoryStream output = new MemoryStream(data.Length * 2);
+        PdfLimits limits = PdfLimits.Current;
+        int position = 0;
+        while (position < data.Length)
         {
-            current.CheckDecodedSize(memoryStream.Length);
+            limits.CheckDecodedSize(output.Length);
             // Length byte 0 to 127 copies the next n + 1 bytes, 129 to 255 repeats the next byte
             // 257 - n times, and 128 ends the data.
-            int num2 = data[num++];
-            if (num2 == 128)
+            int lengthByte = data[position++];
+            if (lengthByte == 128)
             {
                 break;
             }
 
-            if (num2 < 128)
+            if (lengthByte < 128)
             {
                 // A copy cut short by the end of the data takes only what remains.
-                int num3 = Math.Min(num2 + 1, data.Length - num);
-                memoryStream.Write(data, num, num3);
-                num += num3;
+                int copyLength = Math.Min(lengthByte + 1, data.Length - position);
+                output.Write(data, position, copyLength);
+                position += copyLength;
                 continue;
             }
 
-            if (num >= data.Length)
+            if (position >= data.Length)
             {
                 break;
             }
 
-            byte value = data[num++];
-            for (int i = 0; i < 257 - num2; i++)
+            byte value = data[position++];
+            for (int i = 0; i < 257 - lengthByte; i++)
             {
-                memoryStream.WriteByte(value);
+                output.WriteByte(value);
             }
         }
 
-        return memoryStream.ToArray();
+        return output.ToArray();
     }
 }
