@@ -1,7 +1,0 @@
-using System.Windows;
-
-namespace PdfStudioPro;
-
-public partial class MainWindow : Window
-{
-}
