@@ -209,7 +209,7 @@ internal static class CcittFaxDecoder
         int rowBytes = (columns + 7) / 8;
         if (rows > 0)
         {
-            PdfLimits.Current.CheckDecodedSize((long)rows * (long)rowBytes);
+            PdfLimits.Current.CheckDecodedSize((long)rows * rowBytes);
         }
 
         BitReader bitReader = new BitReader(data);
@@ -261,14 +261,14 @@ internal static class CcittFaxDecoder
             }
 
             decodedRows.Add(Pixels(codingChanges, columns, rowBytes, blackIs1));
-            PdfLimits.Current.CheckDecodedSize((long)decodedRows.Count * (long)rowBytes);
+            PdfLimits.Current.CheckDecodedSize((long)decodedRows.Count * rowBytes);
             (referenceChanges, codingChanges) = (codingChanges, referenceChanges);
         }
 
         // When Rows was given, missing rows are padded as white so the output always has the
         // declared size.
         int rowCount = ((rows > 0) ? rows : decodedRows.Count);
-        byte[] output = new byte[(long)rowCount * (long)rowBytes];
+        byte[] output = new byte[(long)rowCount * rowBytes];
         if (!blackIs1)
         {
             // Without BlackIs1 a 1 bit means white, so blank padding is 0xFF.
@@ -294,8 +294,8 @@ internal static class CcittFaxDecoder
             throw new PdfException("Invalid MMR bitmap size.");
         }
 
-        PdfLimits.Current.CheckDecodedSize((long)columns * (long)rows);
-        byte[] bitmap = new byte[(long)columns * (long)rows];
+        PdfLimits.Current.CheckDecodedSize((long)columns * rows);
+        byte[] bitmap = new byte[(long)columns * rows];
         // The slice is clamped to the data, so an oversized length reads only what is present.
         BitReader bitReader = new BitReader(data.AsSpan(offset, Math.Max(0, Math.Min(length, data.Length - offset))).ToArray());
         List<int> referenceChanges = new List<int>();
@@ -314,7 +314,7 @@ internal static class CcittFaxDecoder
                 int runEnd = ((j + 1 < codingChanges.Count) ? codingChanges[j + 1] : columns);
                 for (int k = Math.Max(0, runStart); k < Math.Min(columns, runEnd); k++)
                 {
-                    bitmap[(long)i * (long)columns + k] = 1;
+                    bitmap[(long)i * columns + k] = 1;
                 }
             }
 
