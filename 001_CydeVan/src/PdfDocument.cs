@@ -107,8 +107,8 @@ public sealed class PdfDocument : IDisposable
                     // reference, and popups are left untagged.
                     if (annotation.Dictionary.ContainsKey(PdfName.Get("StructParent"))) continue;
                     if (annotation.Reference == null) continue;
-                    // Hidden annotations (flag bit 2) are not tagged.
-                    bool hidden = (annotation.Dictionary.GetInt(PdfName.F, 0) & 2) != 0;
+                    // Hidden annotations are not tagged.
+                    bool hidden = (annotation.Flags & AnnotationFlags.Hidden) != 0;
                     if (hidden) continue;
                     string tag = annotation.Subtype switch { "Link" => "Link", "Widget" => "Form", _ => "Annot" };
                     // A link without /Contents receives its URI as its text alternative.

@@ -921,7 +921,7 @@ public sealed class PdfPage : IResourceContainer
             }
             // Annotations with any of these flags are still removed and counted, but they are not
             // drawn.
-            if ((annotation.Dictionary.GetInt(PdfName.F, 0) & (1 | 2 | 32)) == 0 // Invisible | Hidden | NoView
+            if ((annotation.Flags & (AnnotationFlags.Invisible | AnnotationFlags.Hidden | AnnotationFlags.NoView)) == 0
                 && annotation.Subtype is not ("Popup" or "Link"))
             {
                 PdfAcroForm.DrawAppearance(this, annotation.Dictionary);

@@ -67,7 +67,7 @@ public static class PdfUAChecker
             foreach (var annot in annots)
             {
                 // Popups and annotations with the Hidden flag (bit 2 of /F) are skipped entirely.
-                if (annot.Subtype == "Popup" || (annot.Dictionary.GetInt(PdfName.F) & 2) != 0) continue;
+                if (annot.Subtype == "Popup" || (annot.Flags & AnnotationFlags.Hidden) != 0) continue;
                 var appearance = annot.Dictionary.GetDictionary(PdfName.AP)?.Get(PdfName.N);
                 // /N can be a single stream or a dictionary of appearance states, and each state
                 // stream is checked.
