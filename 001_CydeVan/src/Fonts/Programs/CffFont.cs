@@ -507,15 +507,15 @@ sealed class CffFont
                     else Width(s, false);
                     if (stack.Count >= 4)
                     {
-                        // [achar bchar adx ady] endchar (Type 1C standard
+                        // [adx ady bchar achar] endchar (Type 1C standard
                         // accent encoding): the charstring is derived from the
                         // CharStrings of the two standard-encoded glyphs.
                         double adx = stack[^4];
                         double ady = stack[^3];
-                        int achar = (int)stack[^2];
-                        int bchar = (int)stack[^1];
+                        int baseCode = (int)stack[^2];
+                        int accentCode = (int)stack[^1];
                         stack.Clear();
-                        Compose(s, achar, bchar, adx, ady);
+                        Compose(s, baseCode, accentCode, adx, ady);
                     }
                     if (s.Open) s.Path.Close();
                     s.Open = false;

@@ -213,22 +213,22 @@ internal sealed class Type1Font
             case 6:
                 if(stack.Count>=5)
                 {
-                    double sbx=stack[0],wx=stack[1],wy=stack[2];
+                    double asb=stack[0],adx=stack[1],ady=stack[2];
                     string? bchar=CffStandardStrings.StandardEncoding((int)stack[3]), achar=CffStandardStrings.StandardEncoding((int)stack[4]);
                     // Composite parts are looked up by standard-encoding code, and GetOutline
                     // refuses depth above 2, which stops composites nesting without limit.
-                    if(bchar is not null&&GetOutline(bchar,depth+1) is { } bs)CffFont.Append(s.Path,bs,0,0);
+                    if(bchar is not null&&GetOutline(bchar,depth+1) is { } basePath)CffFont.Append(s.Path,basePath,0,0);
                     // The accent is placed relative to the base: its offset adds the difference
-                    // between this glyph's side bearing and the given sbx to the accent's x
+                    // between this glyph's side bearing and the given asb to the accent's x
                     // offset.
-                    if(achar is not null&&GetOutline(achar,depth+1) is { } @as)CffFont.Append(s.Path,@as,s.SideBearingX-sbx+wx,wy);
+                    if(achar is not null&&GetOutline(achar,depth+1) is { } accentPath)CffFont.Append(s.Path,accentPath,s.SideBearingX-asb+adx,ady);
                 }
                 stack.Clear();s.Ended=true;break;
             case 7 when stack.Count>=4: s.SideBearingX=stack[0];s.X=stack[0];s.Y=stack[1];stack.Clear();break;
             case 12:
                 // div leaves the second-to-top divided by the top; dividing by zero yields 0
                 // instead of infinity.
-                if(stack.Count>=2){double num=stack[^1],den=stack[^2];stack.RemoveRange(stack.Count-2,2);stack.Add(num!=0?den/num:0);}
+                if(stack.Count>=2){double divisor=stack[^1],dividend=stack[^2];stack.RemoveRange(stack.Count-2,2);stack.Add(divisor!=0?dividend/divisor:0);}
                 break;
             case 16:
                 if(stack.Count<2){stack.Clear();break;}
