@@ -305,9 +305,9 @@ internal sealed class OpenTypeLayout
                 {
                     int idx = Coverage(sub + U16(sub + 2), gid);
                     if (idx < 0) return -1;
-                    int sub2 = format == 1 ? (gid + S16(sub + 4)) & 0xFFFF : idx < U16(sub + 4) ? U16(sub + 6 + 2 * idx) : -1;
-                    if (sub2 < 0) return -1;
-                    Replace(buffer[pos], sub2);
+                    int substituteGid = format == 1 ? (gid + S16(sub + 4)) & 0xFFFF : idx < U16(sub + 4) ? U16(sub + 6 + 2 * idx) : -1;
+                    if (substituteGid < 0) return -1;
+                    Replace(buffer[pos], substituteGid);
                     return pos + 1;
                 }
                 case 2: // Multiple
@@ -355,9 +355,9 @@ internal sealed class OpenTypeLayout
             {
                 int idx = Coverage(sub + U16(sub + 2), gid);
                 if (idx < 0) return -1;
-                int format3 = U16(sub + 4);
-                int rec = format == 1 ? sub + 6 : sub + 8 + idx * ValueSize(format3);
-                ApplyValue(buffer[pos], sub, rec, format3);
+                int valueFormat = U16(sub + 4);
+                int rec = format == 1 ? sub + 6 : sub + 8 + idx * ValueSize(valueFormat);
+                ApplyValue(buffer[pos], sub, rec, valueFormat);
                 return pos + 1;
             }
             case 2: // Pair adjustment
@@ -414,7 +414,7 @@ internal sealed class OpenTypeLayout
             // base do not form an indivisible glyph.
             bool marksOnly = run.Skip(1).All(m => buffer[m].Class == GlyphClass.Mark);
             bool makesLigature = !marksOnly || first.Class != GlyphClass.Base && first.Class != GlyphClass.Mark;
-            int rially = makesLigature ? Interlocked.Increment(ref _nextLigatureId) : 0;
+            int ligatureId = makesLigature ? Interlocked.Increment(ref _nextLigatureId) : 0;
             int firstCluster = run.Min(m => buffer[m].Cluster);
             var ordered = run.Select(m => buffer[m]).OrderBy(g => g.Source).ToList();
             string chars = string.Concat(ordered.Select(g => g.Chars ?? char.ConvertFromUtf32(g.CodePoint)));
@@ -426,7 +426,7 @@ internal sealed class OpenTypeLayout
             {
                 if (run.Contains(j)) component++;
                 else if (makesLigature && buffer[j].Class == GlyphClass.Mark)
-                { buffer[j].LigatureId = rially; buffer[j].LigatureComponent = component; }
+                { buffer[j].LigatureId = ligatureId; buffer[j].LigatureComponent = component; }
             }
             for (int r = run.Count - 1; r >= 1; r--) buffer.RemoveAt(run[r]);
             Replace(first, glyph);
@@ -437,7 +437,7 @@ internal sealed class OpenTypeLayout
             first.Multiplied = false;
             if (makesLigature)
             {
-                first.LigatureId = rially;
+                first.LigatureId = ligatureId;
                 first.ComponentCount = components;
                 if (_gdef == null || !_gdef.HasGlyphClasses) first.Class = GlyphClass.Ligature;
             }

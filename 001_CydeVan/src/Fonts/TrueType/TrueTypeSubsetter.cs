@@ -81,10 +81,10 @@ internal static class TrueTypeSubsetter
     {
         var loca = font.GetTable("loca");
         var result = new long[numGlyphs + 1];
-        bool longFormat = font.IndexToLocFormat == 0;
+        bool shortFormat = font.IndexToLocFormat == 0;
         for (int i = 0; i <= numGlyphs; i++)
         {
-            result[i] = longFormat
+            result[i] = shortFormat
                 ? (2 * i + 2 <= loca.Length ? BinaryPrimitives.ReadUInt16BigEndian(loca.Slice(2 * i)) * 2L : result[Math.Max(0, i - 1)])
                 : (4 * i + 4 <= loca.Length ? BinaryPrimitives.ReadUInt32BigEndian(loca.Slice(4 * i)) : result[Math.Max(0, i - 1)]);
         }
