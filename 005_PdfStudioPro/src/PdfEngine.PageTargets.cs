@@ -9,21 +9,21 @@ internal static partial class PdfEngine
 {
     internal sealed partial record PageDecorations(string Watermark, int WatermarkedPages, int? NumberedFrom, int FirstNumber)
     {
-        private string dkz = Watermark;
-        private int dla = WatermarkedPages;
-        private int? dlb = NumberedFrom;
-        private int dlc = FirstNumber;
+        private string watermark = Watermark;
+        private int watermarkedPages = WatermarkedPages;
+        private int? numberedFrom = NumberedFrom;
+        private int firstNumber = FirstNumber;
 
-        public string Watermark { get => dkz; init => dkz = value; }
+        public string Watermark { get => watermark; init => watermark = value; }
 
-        public int WatermarkedPages { get => dla; init => dla = value; }
+        public int WatermarkedPages { get => watermarkedPages; init => watermarkedPages = value; }
 
         /// <summary>
         /// Null means pages are not numbered; a value gives the page numbering starts on.
         /// </summary>
-        public int? NumberedFrom { get => dlb; init => dlb = value; }
+        public int? NumberedFrom { get => numberedFrom; init => numberedFrom = value; }
 
-        public int FirstNumber { get => dlc; init => dlc = value; }
+        public int FirstNumber { get => firstNumber; init => firstNumber = value; }
 
         /// <summary>
         /// Hand-written deconstructor so positional patterns and tuple assignment still work
