@@ -15,7 +15,7 @@ public partial class MainWindow : Window
         {
             // The output file is created before any work, so every failure path below must remove
             // it; the catch deletes it and rethrows.
-            string output = azo.work.NewPath(".pdf");
+            string output = Owner.work.NewPath(".pdf");
             try
             {
                 Progress<string> progress = new(ReportProgress);
@@ -26,8 +26,8 @@ public partial class MainWindow : Window
                 }, cancellation);
                 // Commit runs back on the calling context after the await, so the revision is only
                 // recorded once the redacted file was written and inspected without error.
-                azo.Commit(new Revision(output, info, page, null), false, true);
-                azo.Status.Text = UiText.Get("Oscuramento applicato. Verifica la zona e salva la copia.");
+                Owner.Commit(new Revision(output, info, page, null), false, true);
+                Owner.Status.Text = UiText.Get("Oscuramento applicato. Verifica la zona e salva la copia.");
             }
             catch
             {
@@ -42,7 +42,7 @@ public partial class MainWindow : Window
         /// </summary>
         internal void ReportProgress(string message)
         {
-            azo.Status.Text = message;
+            Owner.Status.Text = message;
         }
     }
 

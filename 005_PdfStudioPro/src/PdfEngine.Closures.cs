@@ -9,7 +9,7 @@ namespace PdfStudioPro;
 
 internal static partial class PdfEngine
 {
-    private sealed partial class sg
+    private sealed partial class ChosenLinesScope
     {
         /// <summary>
         /// A candidate overlaps a chosen line when its top lies within 0.32 of the larger font size
@@ -404,16 +404,16 @@ internal static partial class PdfEngine
         public string footer;
 
         public PageTextAlignment alignment;
-        internal bool Apply(Document doc, Page page, int index, bool flag, nint face)
+        internal bool Apply(Document doc, Page page, int index, bool found, nint face)
         {
-            PageDecoration local = default(PageDecoration);
-            local.index = index;
-            local.doc = doc;
-            local.page = page;
-            local.face = face;
+            PageDecoration decoration = default(PageDecoration);
+            decoration.index = index;
+            decoration.doc = doc;
+            decoration.page = page;
+            decoration.face = face;
             // Headers sit at 4.75% of page height and footers at 95.5%.
-            AddLine(HeaderMark, header, 0.0475, ref local);
-            AddLine(FooterMark, footer, 0.955, ref local);
+            AddLine(HeaderMark, header, 0.0475, ref decoration);
+            AddLine(FooterMark, footer, 0.955, ref decoration);
             // Returns true when either the header or the footer text is non-empty.
             return header.Length + footer.Length > 0;
         }
