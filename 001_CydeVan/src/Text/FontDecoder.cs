@@ -53,15 +53,15 @@ internal sealed class FontDecoder
             // A parsed Encoding stream with no codespace ranges cannot split bytes into codes, so
             // it is replaced by the two-byte identity map as well.
             if (!_encodingCMap.HasCodeSpaces) _encodingCMap = CMap.Identity2Byte();
-            PdfDictionary desc = font.GetArray(PdfName.DescendantFonts)?.GetDictionary(0);
-            _defaultWidth = desc?.GetDouble(PdfName.Get("DW"), 1000) ?? 1000;
-            PdfArray w = desc?.GetArray(PdfName.W);
+            PdfDictionary descendant = font.GetArray(PdfName.DescendantFonts)?.GetDictionary(0);
+            _defaultWidth = descendant?.GetDouble(PdfName.Get("DW"), 1000) ?? 1000;
+            PdfArray w = descendant?.GetArray(PdfName.W);
             if (w is not null) ReadCidWidths(w);
-            string registry = desc?.GetDictionary(PdfName.CIDSystemInfo)?.GetText(PdfName.Get("Ordering"));
+            string ordering = descendant?.GetDictionary(PdfName.CIDSystemInfo)?.GetText(PdfName.Get("Ordering"));
             // Ordering is treated as null, Identity or UCS for the fallback; only then is the
             // embedded cmap assumed to map Unicode to CIDs that equal glyph ids.
-            _identityUnicodeFallback = registry is null or "Identity" or "UCS";
-            _embeddedTrueType = desc?.GetDictionary(PdfName.FontDescriptor)
+            _identityUnicodeFallback = ordering is null or "Identity" or "UCS";
+            _embeddedTrueType = descendant?.GetDictionary(PdfName.FontDescriptor)
                 ?.GetStream(PdfName.FontFile2);
             // Composite fonts never use the 256-entry simple tables below, so they stay empty.
             return;
@@ -76,16 +76,16 @@ internal sealed class FontDecoder
         }
         string baseFont = font.GetName(PdfName.BaseFont)?.Value ?? "";
         string baseNonSubsetted = baseFont.Contains('+') ? baseFont[(baseFont.IndexOf('+') + 1)..] : baseFont;
-        PdfDictionary desc2 = font.GetDictionary(PdfName.FontDescriptor);
+        PdfDictionary descriptor = font.GetDictionary(PdfName.FontDescriptor);
         // Flags bit 3 (value 4) marks the font as symbolic. With no descriptor the font is treated
         // as nonsymbolic, which enables the code-as-character fallback below.
-        bool nonsymbolic = desc2 is not null ? (desc2.GetInt(PdfName.Get("Flags"), 0) & 4) == 0 : true;
+        bool nonsymbolic = descriptor is not null ? (descriptor.GetInt(PdfName.Get("Flags"), 0) & 4) == 0 : true;
 
         // Encoding: name, or dictionary with BaseEncoding + Differences (§9.6.6.1).
         string baseEncoding = null;
         PdfArray differences = null;
         PdfObject encObj = font.Get(PdfName.Encoding);
-        if (encObj is PdfName en0) baseEncoding = en0.Value;
+        if (encObj is PdfName encodingName) baseEncoding = encodingName.Value;
         else if (encObj is PdfDictionary enc)
         {
             baseEncoding = enc.GetName(PdfName.BaseEncoding)?.Value;
@@ -109,8 +109,8 @@ internal sealed class FontDecoder
         if (useBuiltIn && baseNonSubsetted.StartsWith("ZapfDingbats", StringComparison.Ordinal))
             for (int code = 0; code < 256; code++)
             {
-                int cidUni = ZapfDingbatsUnicode(code); // Annex D
-                if (cidUni > 0) _simpleUnicode[code] = ((char)cidUni).ToString();
+                int unicode = ZapfDingbatsUnicode(code); // Annex D
+                if (unicode > 0) _simpleUnicode[code] = ((char)unicode).ToString();
             }
         else if (useBuiltIn && StandardFontMetrics.GetGlyphBoxes("Symbol") is { } symbol)
             for (int code = 0; code < 256; code++)
@@ -134,7 +134,7 @@ internal sealed class FontDecoder
             }
         }
 
-        double missingWidth = desc2?.GetDouble(PdfName.Get("MissingWidth"), 0) ?? 0;
+        double missingWidth = descriptor?.GetDouble(PdfName.Get("MissingWidth"), 0) ?? 0;
         PdfArray widths = font.GetArray(PdfName.Widths);
         if (widths is not null)
         {

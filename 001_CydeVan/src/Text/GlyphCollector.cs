@@ -71,7 +71,7 @@ internal sealed class GlyphCollector
         var angle = descriptor?.GetDouble(PdfName.Get("ItalicAngle")) ?? 0;
 
         // Drops the subset tag before the plus sign so the name patterns below see the base name.
-        var subset = name.Contains('+') ? name[(name.IndexOf('+') + 1)..] : name;
+        var baseName = name.Contains('+') ? name[(name.IndexOf('+') + 1)..] : name;
 
         // 0x40000 is the ForceBold descriptor flag; a weight of 600 or more also counts as bold.
         var bold = weight >= 600 || (flags & 0x40000) != 0
@@ -81,7 +81,7 @@ internal sealed class GlyphCollector
             || name.Contains("Semibold", StringComparison.OrdinalIgnoreCase)
             || name.Contains("Demi", StringComparison.OrdinalIgnoreCase)
             || name.Contains("-Medi", StringComparison.Ordinal)
-            || System.Text.RegularExpressions.Regex.IsMatch(subset, @"^(CM|SF|EC|TC|LM|EU)[A-Z]*BX\d");
+            || System.Text.RegularExpressions.Regex.IsMatch(baseName, @"^(CM|SF|EC|TC|LM|EU)[A-Z]*BX\d");
 
         // 1 << 6 is the Italic descriptor flag; an angle above half a degree either way also
         // counts.
@@ -89,7 +89,7 @@ internal sealed class GlyphCollector
             || name.Contains("Italic", StringComparison.OrdinalIgnoreCase)
             || name.Contains("Oblique", StringComparison.OrdinalIgnoreCase)
             || name.Contains("Ital", StringComparison.Ordinal)
-            || System.Text.RegularExpressions.Regex.IsMatch(subset, @"^(CM|SF|EC|TC|LM)(TI|SL|BXTI|BXSL|SSI)\d");
+            || System.Text.RegularExpressions.Regex.IsMatch(baseName, @"^(CM|SF|EC|TC|LM)(TI|SL|BXTI|BXSL|SSI)\d");
 
         // Cached per dictionary so the name matching runs once per font.
         return _styles[font] = (bold, italic);
@@ -464,13 +464,13 @@ internal sealed class GlyphCollector
                     {
                         // The form runs on a copy, so font, colour and CTM changes inside it never
                         // leak back into the calling stream.
-                        var ctm = state.Clone();
+                        var formState = state.Clone();
                         if (form.GetArray(PdfName.Get("Matrix")) is { Count: 6 } fm)
                         {
-                            ctm.Ctm = new Matrix(fm.GetDouble(0), fm.GetDouble(1), fm.GetDouble(2), fm.GetDouble(3), fm.GetDouble(4), fm.GetDouble(5)).Multiply(state.Ctm);
+                            formState.Ctm = new Matrix(fm.GetDouble(0), fm.GetDouble(1), fm.GetDouble(2), fm.GetDouble(3), fm.GetDouble(4), fm.GetDouble(5)).Multiply(state.Ctm);
                         }
 
-                        Process(form.GetBytes(), form.GetDictionary(PdfName.Resources) ?? resources, ctm, depth + 1);
+                        Process(form.GetBytes(), form.GetDictionary(PdfName.Resources) ?? resources, formState, depth + 1);
                     }
                     break;
             }
@@ -505,21 +505,21 @@ internal sealed class GlyphCollector
         // vertical or right-to-left runs give text the true extreme glyphs.
         var first = run[0];
         // The run is reduced to its two extreme glyphs along the reading axis.
-        var start_ = run.MinBy(g => Math.Min(g.ParallelStart, g.ParallelEnd))!;
-        var end = run.MaxBy(g => Math.Max(g.ParallelStart, g.ParallelEnd))!;
+        var startGlyph = run.MinBy(g => Math.Min(g.ParallelStart, g.ParallelEnd))!;
+        var endGlyph = run.MaxBy(g => Math.Max(g.ParallelStart, g.ParallelEnd))!;
         // A glyph whose parallel end precedes its start runs backwards, so its X1/Y1 side is the
         // leading edge.
-        var startForward = start_.ParallelStart <= start_.ParallelEnd;
-        var endForward = end.ParallelEnd >= end.ParallelStart;
+        var startForward = startGlyph.ParallelStart <= startGlyph.ParallelEnd;
+        var endForward = endGlyph.ParallelEnd >= endGlyph.ParallelStart;
 
         _glyphs.Add(new TextGlyph
         {
             Text = text,
 
-            X0 = startForward ? start_.X0 : start_.X1,
-            Y0 = startForward ? start_.Y0 : start_.Y1,
-            X1 = endForward ? end.X1 : end.X0,
-            Y1 = endForward ? end.Y1 : end.Y0,
+            X0 = startForward ? startGlyph.X0 : startGlyph.X1,
+            Y0 = startForward ? startGlyph.Y0 : startGlyph.Y1,
+            X1 = endForward ? endGlyph.X1 : endGlyph.X0,
+            Y1 = endForward ? endGlyph.Y1 : endGlyph.Y0,
             DirX = first.DirX,
             DirY = first.DirY,
             FontSize = first.FontSize,
@@ -640,14 +640,14 @@ internal sealed class GlyphCollector
 
                 // The glyph box reaches 0.2 of the font size below the
                 // baseline and 0.8 above it, at both ends of the glyph.
-                var blParaX = s.X - perpendicularX * 0.2;
-                var blParaY = end.X - perpendicularX * 0.2;
-                var brParaX = s.X + perpendicularX * 0.8;
-                var brParaY = end.X + perpendicularX * 0.8;
-                var tlPerpX = s.Y - perpendicularY * 0.2;
-                var tlPerpY = end.Y - perpendicularY * 0.2;
-                var trPerpX = s.Y + perpendicularY * 0.8;
-                var trPerpY = end.Y + perpendicularY * 0.8;
+                var startBelowX = s.X - perpendicularX * 0.2;
+                var endBelowX = end.X - perpendicularX * 0.2;
+                var startAboveX = s.X + perpendicularX * 0.8;
+                var endAboveX = end.X + perpendicularX * 0.8;
+                var startBelowY = s.Y - perpendicularY * 0.2;
+                var endBelowY = end.Y - perpendicularY * 0.2;
+                var startAboveY = s.Y + perpendicularY * 0.8;
+                var endAboveY = end.Y + perpendicularY * 0.8;
 
                 PdfRectangle? ink = null;
                 // Outline lookups run only when ink bounds are wanted and the glyph is visible.
@@ -675,10 +675,10 @@ internal sealed class GlyphCollector
                         SpaceWidth = decoder.SpaceWidth * fontSize * gs.HorizontalScale,
                         FontName = font,
                         Bounds = new PdfRectangle(
-                            Math.Min(Math.Min(blParaX, blParaY), Math.Min(brParaX, brParaY)),
-                            Math.Min(Math.Min(tlPerpX, tlPerpY), Math.Min(trPerpX, trPerpY)),
-                            Math.Max(Math.Max(blParaX, blParaY), Math.Max(brParaX, brParaY)),
-                            Math.Max(Math.Max(tlPerpX, tlPerpY), Math.Max(trPerpX, trPerpY))),
+                            Math.Min(Math.Min(startBelowX, endBelowX), Math.Min(startAboveX, endAboveX)),
+                            Math.Min(Math.Min(startBelowY, endBelowY), Math.Min(startAboveY, endAboveY)),
+                            Math.Max(Math.Max(startBelowX, endBelowX), Math.Max(startAboveX, endAboveX)),
+                            Math.Max(Math.Max(startBelowY, endBelowY), Math.Max(startAboveY, endAboveY))),
                         Order = _glyphs.Count,
                         Mcid = _mcid,
                         Bold = bold,
