@@ -16,17 +16,17 @@ internal static class ColumnLayout
 {
     private const int MaxDepth = 64;
 
-    public static List<List<(TextGlyph Item1, bool Item2)>> Order(List<List<(TextGlyph Item1, bool Item2)>> lines)
-        => OrderWithRegions(lines).Select(l => l.Item1).ToList();
+    public static List<List<(TextGlyph Glyph, bool Space)>> Order(List<List<(TextGlyph Glyph, bool Space)>> lines)
+        => OrderWithRegions(lines).Select(l => l.line).ToList();
 
-    public static List<(List<(TextGlyph glyph, bool hidden)> line, int region)> OrderWithRegions(List<List<(TextGlyph Item1, bool Item2)>> lines)
+    public static List<(List<(TextGlyph glyph, bool space)> line, int region)> OrderWithRegions(List<List<(TextGlyph Glyph, bool Space)>> lines)
     {
-        var result = new List<(List<(TextGlyph Item1, bool Item2)> Item1, int Item2)>();
+        var result = new List<(List<(TextGlyph Glyph, bool Space)> line, int region)>();
         int region = 0;
 
         // Each orientation is laid out separately, and region numbers keep counting across
         // orientations.
-        foreach (var orientation in lines.GroupBy(l => l[0].Item1.Orientation))
+        foreach (var orientation in lines.GroupBy(l => l[0].Glyph.Orientation))
         {
             foreach (var leaf in Segment([.. orientation.SelectMany(Cut)], 0))
             {
@@ -45,9 +45,9 @@ internal static class ColumnLayout
     /// </summary>
     /// <param name="line">Word-separated line.</param>
     /// <returns>Fragments of the line.</returns>
-    private static IEnumerable<Fragment> Cut(List<(TextGlyph Item1, bool Item2)> line)
+    private static IEnumerable<Fragment> Cut(List<(TextGlyph Glyph, bool Space)> line)
     {
-        var fragment = new List<(TextGlyph Item1, bool Item2)>();
+        var fragment = new List<(TextGlyph Glyph, bool Space)>();
         TextGlyph? last = null;
         foreach (var (glyph, gap) in line)
         {
@@ -72,7 +72,7 @@ internal static class ColumnLayout
 
     private sealed class Fragment
     {
-        public required List<(TextGlyph Item1, bool Item2)> Items;
+        public required List<(TextGlyph Glyph, bool Space)> Items;
         public double X0, X1, Base, Size;
         public int Words;
 
@@ -84,7 +84,7 @@ internal static class ColumnLayout
         public double Bottom => Base - 0.2 * Size;
     }
 
-    private static Fragment Make(List<(TextGlyph Item1, bool Item2)> items)
+    private static Fragment Make(List<(TextGlyph Glyph, bool Space)> items)
     {
         int words = 0;
         bool word = false;
@@ -110,10 +110,10 @@ internal static class ColumnLayout
         return new Fragment
         {
             Items = items,
-            X0 = items.Min(e => Math.Min(e.Item1.ParallelStart, e.Item1.ParallelEnd)),
-            X1 = items.Max(e => Math.Max(e.Item1.ParallelStart, e.Item1.ParallelEnd)),
-            Base = items[0].Item1.Perpendicular,
-            Size = items.Max(e => e.Item1.FontSize),
+            X0 = items.Min(e => Math.Min(e.Glyph.ParallelStart, e.Glyph.ParallelEnd)),
+            X1 = items.Max(e => Math.Max(e.Glyph.ParallelStart, e.Glyph.ParallelEnd)),
+            Base = items[0].Glyph.Perpendicular,
+            Size = items.Max(e => e.Glyph.FontSize),
             Words = words
         };
     }
@@ -457,7 +457,7 @@ internal static class ColumnLayout
     /// <summary>
     /// Arranges the fragments of one region on lines and in reading order.
     /// </summary>
-    private static IEnumerable<List<(TextGlyph Item1, bool Item2)>> Lines(List<Fragment> leaf)
+    private static IEnumerable<List<(TextGlyph Glyph, bool Space)>> Lines(List<Fragment> leaf)
     {
         var lines = new List<List<Fragment>>();
         foreach (var fragment in leaf.OrderByDescending(f => f.Base).ThenBy(f => f.X0))
@@ -472,14 +472,14 @@ internal static class ColumnLayout
 
         foreach (var line in lines)
         {
-            var result = new List<(TextGlyph, bool)>();
+            var result = new List<(TextGlyph Glyph, bool Space)>();
             foreach (var fragment in line.OrderBy(f => f.X0))
                 for (int i = 0; i < fragment.Items.Count; i++)
                 {
-                    var glyph = fragment.Items[i].Item1;
+                    var glyph = fragment.Items[i].Glyph;
                     // at the start of a fragment, a gap is set unless whitespace
                     // already separates it from the preceding glyph
-                    bool gap = i == 0 ? result.Count > 0 && !result[^1].Item1.Text.EndsWith(' ') && !glyph.Text.StartsWith(' ') : fragment.Items[i].Item2;
+                    bool gap = i == 0 ? result.Count > 0 && !result[^1].Glyph.Text.EndsWith(' ') && !glyph.Text.StartsWith(' ') : fragment.Items[i].Space;
                     result.Add((glyph, gap));
                 }
             yield return result;
@@ -493,7 +493,7 @@ internal static class ColumnLayout
         return v.Count == 0 ? 0 : v[v.Count / 2];
     }
 
-    private static string FragmentText(Fragment f) => string.Concat(f.Items.Select(i => i.Item1.Text)).Trim();
+    private static string FragmentText(Fragment f) => string.Concat(f.Items.Select(i => i.Glyph.Text)).Trim();
 
     private static double Width(List<Fragment> p) => p.Count == 0 ? 0 : p.Max(f => f.X1) - p.Min(f => f.X0);
 }

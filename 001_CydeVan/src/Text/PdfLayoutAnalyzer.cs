@@ -4,9 +4,9 @@ using CydeVan.Content;
 namespace CydeVan.Text;
 
 /// Extracts the visible text of a page block by block: grouping of glyphs
-/// into lines, :ref:`block segmentation &lt;layout_blocks&gt;`
+/// into lines, block segmentation
 /// and the page-level measures (body font size, leading). Reading order and
-/// column layout are the same as in :see:`PdfTextAnalyzer`.
+/// column layout are the same as in <see cref="PdfTextExtractor"/>.
 public static class PdfLayoutAnalyzer
 {
     /// Analyzes a single page.
@@ -19,7 +19,7 @@ public static class PdfLayoutAnalyzer
         var layout = new PageLayout(
             page.Document.Pages.ToList().IndexOf(page) + 1,
             page.CropBox,
-            [.. blocks.Select(b => b.Item1)],
+            [.. blocks.Select(b => b.block)],
             body);
         ClassifyMargins([(layout, page, blocks)], singlePage: true);
         RankHeadings([layout]);
@@ -37,11 +37,11 @@ public static class PdfLayoutAnalyzer
         var collected = pages.Select(p => Collect(p, options)).ToList();
         // The body size is a distribution over the whole document
         var body = BodySize(collected.SelectMany(c => c.lines).ToList());
-        var layouts = new List<(PageLayout layout, PdfPage page, List<(LayoutBlock, List<Line>)> blocks)>();
+        var layouts = new List<(PageLayout layout, PdfPage page, List<(LayoutBlock block, List<Line> lines)> blocks)>();
         for (var index = 0; index < pages.Count; index++)
         {
             var blocks = Blocks(collected[index].lines, collected[index].grids, body);
-            layouts.Add((new PageLayout(index + 1, pages[index].CropBox, [.. blocks.Select(b => b.Item1)], body),
+            layouts.Add((new PageLayout(index + 1, pages[index].CropBox, [.. blocks.Select(b => b.block)], body),
                 pages[index], blocks));
         }
         ClassifyMargins(layouts, pages.Count == 1);
@@ -137,10 +137,10 @@ public static class PdfLayoutAnalyzer
 
     /// Starts a new piece of the line wherever it enters or leaves a table
     /// grid, so each piece is either table text or ordinary text.
-    private static IEnumerable<List<(TextGlyph glyph, bool hidden)>> SplitAtGrids(
-        List<(TextGlyph glyph, bool hidden)> line, List<TableDetector.Grid> grids)
+    private static IEnumerable<List<(TextGlyph glyph, bool space)>> SplitAtGrids(
+        List<(TextGlyph glyph, bool space)> line, List<TableDetector.Grid> grids)
     {
-        var current = new List<(TextGlyph glyph, bool hidden)>();
+        var current = new List<(TextGlyph glyph, bool space)>();
         var previous = int.MinValue;
         foreach (var item in line)
         {
@@ -154,8 +154,8 @@ public static class PdfLayoutAnalyzer
                 yield return current;
                 current = [];
             }
-            // The first glyph of every piece is forced to not hidden, so a piece never begins with
-            // a hidden flag carried over from the line it was cut from.
+            // The first glyph of every piece is forced to no space, so a piece never begins with
+            // a space flag carried over from the line it was cut from.
             current.Add(current.Count == 0 ? (item.glyph, false) : item);
             previous = cell;
         }
@@ -218,9 +218,9 @@ public static class PdfLayoutAnalyzer
     /// Splits the lines of a region into blocks. A change of region, a change
     /// of font size or weight, a marker at the beginning of the line, a larger
     /// gap or an indentation starts a new block.
-    private static List<(LayoutBlock, List<Line>)> Blocks(List<Line> lines, List<TableDetector.Grid> grids, double body)
+    private static List<(LayoutBlock block, List<Line> lines)> Blocks(List<Line> lines, List<TableDetector.Grid> grids, double body)
     {
-        var result = new List<(LayoutBlock, List<Line>)>();
+        var result = new List<(LayoutBlock block, List<Line> lines)>();
         // Lines inside a ruled table keep their order (which is the reading
         // order of the table, not of the surrounding ink), but do not influence
         // the blocks of the region - otherwise a table in the middle of a
@@ -260,8 +260,8 @@ public static class PdfLayoutAnalyzer
             });
         // The left and right edges of each region: indentation and line ends
         // are measured against them
-        var dxMin = lines.GroupBy(l => l.Region).ToDictionary(g => g.Key, g => g.Min(l => l.X0));
-        var dxMax = lines.GroupBy(l => l.Region).ToDictionary(g => g.Key, g => g.Max(l => l.X1));
+        var regionLeft = lines.GroupBy(l => l.Region).ToDictionary(g => g.Key, g => g.Min(l => l.X0));
+        var regionRight = lines.GroupBy(l => l.Region).ToDictionary(g => g.Key, g => g.Max(l => l.X1));
         foreach (var line in lines)
         {
             if (inGrid.TryGetValue(line, out var grid))
@@ -284,7 +284,7 @@ public static class PdfLayoutAnalyzer
             {
                 if (current.Count > 0
                     && (line.Region != current[^1].Region && !Below(current[^1], line)
-                        || StartsBlock(current, line, dxMin[line.Region], dxMax[current[^1].Region],
+                        || StartsBlock(current, line, regionLeft[line.Region], regionRight[current[^1].Region],
                             leading.GetValueOrDefault(line.Size))))
                 {
                     Flush();
@@ -457,7 +457,7 @@ public static class PdfLayoutAnalyzer
     /// page that recur with the same text (digits ignored) on enough pages.
     /// Page numbers are headers or footers regardless of how often they occur.
     private static void ClassifyMargins(
-        IReadOnlyList<(PageLayout layout, PdfPage page, List<(LayoutBlock, List<Line>)> blocks)> pages, bool singlePage)
+        IReadOnlyList<(PageLayout layout, PdfPage page, List<(LayoutBlock block, List<Line> lines)> blocks)> pages, bool singlePage)
     {
         // Digits become "#" and whitespace collapses, so "Page 3" and "page  12" share the key
         // "page #".
@@ -468,8 +468,8 @@ public static class PdfLayoutAnalyzer
             var box = page.CropBox;
             var zone = 0.1 * box.Height;
             // The block at the very top and the very bottom of the page
-            var highest = blocks.Count == 0 ? null : blocks.MaxBy(b => b.Item1.Bounds.Top).Item1;
-            var lowest = blocks.Count == 0 ? null : blocks.MinBy(b => b.Item1.Bounds.Bottom).Item1;
+            var highest = blocks.Count == 0 ? null : blocks.MaxBy(b => b.block.Bounds.Top).block;
+            var lowest = blocks.Count == 0 ? null : blocks.MinBy(b => b.block.Bounds.Bottom).block;
             foreach (var (block, lines) in blocks)
             {
                 if (lines.Count > 3)

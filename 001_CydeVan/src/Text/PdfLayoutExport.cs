@@ -486,7 +486,7 @@ public static partial class PdfLayoutExport
                     WriteTable(id, block, table, page, box, scale, x);
                     continue;
                 }
-                var xmlRegion = block.Kind switch
+                var (type, custom) = block.Kind switch
                 {
                     LayoutBlockKind.Heading => ("heading", $"structure {{type:heading; level:{block.Level};}}"),
                     LayoutBlockKind.ListItem => ("paragraph", "structure {type:list_item;}"),
@@ -496,8 +496,6 @@ public static partial class PdfLayoutExport
                     LayoutBlockKind.Paragraph => ("paragraph", null),
                     _ => ("other", null)
                 };
-                string type = xmlRegion.Item1;
-                string? custom = xmlRegion.Item2;
                 x.WriteStartElement("TextRegion", ns);
                 x.WriteAttributeString("id", id);
                 if (custom is not null) x.WriteAttributeString("custom", custom);

@@ -154,7 +154,7 @@ public static class PdfTextExtractor
             // same reading order and column options.
             var lines = LineBuilder.BuildGlyphLines(
                 new GlyphCollector(options, true).Collect(page), options.SortByPosition, options.DetectColumns);
-            return lines.SelectMany(line => line.Select(e => e.Item1.ToLetter())).ToList();
+            return lines.SelectMany(line => line.Select(e => e.Glyph.ToLetter())).ToList();
         }
         catch (Exception ex) when (PdfException.IsUnexpectedInputError(ex))
         {
