@@ -698,10 +698,10 @@ public sealed class PdfPage : IResourceContainer
         PdfColor c = color ?? PdfColor.Rgb(0, 0, 0.55);
         // The whole line width is used as the padding, which keeps the round caps inside rect with
         // room to spare.
-        double half = lineWidth;
+        double padding = lineWidth;
         var rect = new PdfRectangle(
-            paths.Min(p => p.Min(q => q.X)) - half, paths.Min(p => p.Min(q => q.Y)) - half,
-            paths.Max(p => p.Max(q => q.X)) + half, paths.Max(p => p.Max(q => q.Y)) + half);
+            paths.Min(p => p.Min(q => q.X)) - padding, paths.Min(p => p.Min(q => q.Y)) - padding,
+            paths.Max(p => p.Max(q => q.X)) + padding, paths.Max(p => p.Max(q => q.Y)) + padding);
 
         PdfDictionary annotation = NewMarkup("Ink", rect, c, options);
         annotation[PdfName.Get("InkList")] = new PdfArray(paths.Select(p =>

@@ -116,10 +116,10 @@ public static class TextLayout
 
                 // Only a line that already holds visible content is closed here; a word that
                 // doesn't fit on an empty line is split by characters below instead.
-                bool fresh = current.Pieces.Count > 0 && ContentWidth(current) > 0;
+                bool hasContent = current.Pieces.Count > 0 && ContentWidth(current) > 0;
                 // When this is false, the line is empty or holds only spaces, so no break is made
                 // before the word and the word goes straight to character splitting.
-                if (fresh)
+                if (hasContent)
                 {
                     if (TryHyphenate(p, piece, space - present, out TextPiece head))
                     {
@@ -357,18 +357,18 @@ public static class TextLayout
             // The base level comes from the whole paragraph's text, so every line of a paragraph
             // resolves direction the same way.
             var all = Text.Shaping.Bidi.ParagraphLevel([.. string.Concat(p.Runs.Select(r => r.Text)).EnumerateRunes().Select(r => r.Value)]);
-            var content1 = new List<int>();
+            var codePoints = new List<int>();
             var origin = new List<int>();
             for (int i = 0; i <= last; i++)
                 foreach (System.Text.Rune r in line.Pieces[i].Text.EnumerateRunes())
-                { content1.Add(r.Value); origin.Add(i); }
-            byte[] per = Text.Shaping.Bidi.Levels([.. content1], all);
+                { codePoints.Add(r.Value); origin.Add(i); }
+            byte[] runeLevels = Text.Shaping.Bidi.Levels([.. codePoints], all);
 
             levels = new byte[last + 1];
             var set = new bool[last + 1];
             // Each piece takes the level of its first character. Later characters in the same
             // piece do not override it.
-            for (int i = 0; i < per.Length; i++) if (!set[origin[i]]) { levels[origin[i]] = per[i]; set[origin[i]] = true; }
+            for (int i = 0; i < runeLevels.Length; i++) if (!set[origin[i]]) { levels[origin[i]] = runeLevels[i]; set[origin[i]] = true; }
         }
 
         // Group consecutive, same-format pieces so adjacent runs aren't broken into separate
@@ -415,12 +415,12 @@ public static class TextLayout
             // gaps between words are widened through word spacing when justifying.
             var sb = new StringBuilder();
             double groupWidth = 0;
-            int left = 0;
+            int spaceCount = 0;
             for (int i = start; i <= end; i++)
             {
                 sb.Append(line.Pieces[i].Text);
                 groupWidth += line.Pieces[i].Width;
-                if (line.Pieces[i].IsSpace) left++;
+                if (line.Pieces[i].IsSpace) spaceCount++;
             }
             bool linkGroup = links is not null && first.Run.Uri is not null;
             if (linkGroup) links.Begin(first.Run);
@@ -435,7 +435,7 @@ public static class TextLayout
 
             // The drawn width includes the justification added to each space in the group, so the
             // underline, the strikethrough and the link area cover the stretched text.
-            double drawnWidth = groupWidth + left * spaceAdjust;
+            double drawnWidth = groupWidth + spaceCount * spaceAdjust;
 
             if (first.Run.Underline || first.Run.Strikethrough)
             {
