@@ -76,9 +76,9 @@ static partial class PdfEngine
             using var doc=new Document(path,null);
             string template=null;
             int count=0;int? firstMarked=null;int number=1;
-            for(int page=0;page<doc.Count;page++)
+            for(int index=0;index<doc.Count;index++)
             {
-                using var p=new Page(doc,page);var decorations=ReadDecorations(p);
+                using var page=new Page(doc,index);var decorations=ReadDecorations(page);
                 var watermark=decorations.LastOrDefault(item=>item.Kind==WatermarkMark);
                 // The first watermark text found is kept as the template, while count counts every
                 // watermarked page.
@@ -88,7 +88,7 @@ static partial class PdfEngine
                     var numbered=decorations.LastOrDefault(item=>item.Kind==PageNumberMark);
                     if(numbered!=null)
                     {
-                        firstMarked=page;
+                        firstMarked=index;
                         // Only the first numbered page is used, and its number before the slash
                         // becomes the starting number; text that does not parse keeps the default
                         // of 1.
@@ -152,12 +152,12 @@ static partial class PdfEngine
         try
         {
             Require(Pdfium.FPDFText_SetText(item,text));Require(Pdfium.FPDFPageObj_SetFillColor(item,grey,grey,grey,opacity));
-            // advanceY is reused to hold the horizontal anchor: left edge, right edge or centre of
-            // the unplaced text, depending on alignment; with no bounds the anchor is 0.
-            bool hasBounds=Pdfium.FPDFPageObj_GetBounds(item,out float left,out _,out float right,out float advanceY)!=0;
-            if(!hasBounds)advanceY=0;
+            // anchorX holds the horizontal anchor: left edge, right edge or centre of the unplaced
+            // text, depending on alignment; with no bounds the anchor is 0.
+            bool hasBounds=Pdfium.FPDFPageObj_GetBounds(item,out float left,out _,out float right,out float anchorX)!=0;
+            if(!hasBounds)anchorX=0;
             else
-                advanceY=alignment==PageTextAlignment.Left?left:alignment==PageTextAlignment.Right?right:(left+right)/2;
+                anchorX=alignment==PageTextAlignment.Left?left:alignment==PageTextAlignment.Right?right:(left+right)/2;
             // Shrinks the text only when maxWidth is set and the text is wider than that fraction
             // of the page width; for example, text 300 wide on a 600-wide page with maxWidth .4
             // gives scale 240/300 = 0.8. It never enlarges.
@@ -170,7 +170,7 @@ static partial class PdfEngine
             // The translation moves the chosen anchor onto the target point and shifts it by
             // baseline along the rotated vertical axis.
             Pdfium.FPDFPageObj_Transform(item,cos*scale,sin*scale,-sin,cos,
-                point.X-cos*advanceY*scale-sin*baseline,point.Y-sin*advanceY*scale+cos*baseline);
+                point.X-cos*anchorX*scale-sin*baseline,point.Y-sin*anchorX*scale+cos*baseline);
             // The text is stored UTF-8 and Base64 encoded in the mark's "Text" parameter, so
             // ReadDecorations can recover it exactly without reading glyphs; when a template is
             // given, that is stored instead of the drawn text.
@@ -220,20 +220,20 @@ static partial class PdfEngine
                     ||Math.Abs(matrix.D-cos)>.004)continue;
                 text??=new(page);
                 if(!GetPageBounds(page,item,out var itemBounds)) continue;
-                var saved=ReadTextTarget(item,text,index,itemBounds,null,false);
+                var target=ReadTextTarget(item,text,index,itemBounds,null,false);
                 // Watermarks must be bold Helvetica and page numbers regular Helvetica in the form
                 // "n / m"; anything else is left alone.
-                if(saved==null||!saved.FontName.StartsWith("Helvetica",StringComparison.OrdinalIgnoreCase)||watermarkColour!=saved.Bold||saved.Italic
-                    ||legacyPageNumber&&!System.Text.RegularExpressions.Regex.IsMatch(saved.Text,@"\A[0-9]+ / [0-9]+\z"))continue;
-                var saveFont=watermarkColour?CydeVan.Fonts.PdfStandardFont.HelveticaBold:CydeVan.Fonts.PdfStandardFont.Helvetica;
-                double halfWidth=saveFont.GetTextWidth(saved.Text,fontSize)/2;
-                double baseline=watermarkColour?-saveFont.CapHeight*fontSize/2000:-3;
+                if(target==null||!target.FontName.StartsWith("Helvetica",StringComparison.OrdinalIgnoreCase)||watermarkColour!=target.Bold||target.Italic
+                    ||legacyPageNumber&&!System.Text.RegularExpressions.Regex.IsMatch(target.Text,@"\A[0-9]+ / [0-9]+\z"))continue;
+                var standardFont=watermarkColour?CydeVan.Fonts.PdfStandardFont.HelveticaBold:CydeVan.Fonts.PdfStandardFont.Helvetica;
+                double halfWidth=standardFont.GetTextWidth(target.Text,fontSize)/2;
+                double baseline=watermarkColour?-standardFont.CapHeight*fontSize/2000:-3;
                 var point=DevicePoint(page,.5,legacyPageNumber?.9575:.5);
                 // The position is recomputed the way it was originally placed, centred with the
                 // same baseline offset, and must match within 0.45 units.
                 if(Math.Abs(matrix.E-(point.X-cos*halfWidth-sin*baseline))<.45&&
                     Math.Abs(matrix.F-(point.Y-sin*halfWidth+cos*baseline))<.45)
-                    result.Add(new(item,legacyPageNumber?PageNumberMark:WatermarkMark,saved.Text));
+                    result.Add(new(item,legacyPageNumber?PageNumberMark:WatermarkMark,target.Text));
             }
             return result;
         }
@@ -289,8 +289,8 @@ static partial class PdfEngine
                 // many glyphs share one object.
                 if(!objectModes.TryGetValue(item,out var mode))
                 {
-                    nint itemText=item==0?0:ReadStudioBlock(item).Mark;
-                    bool scan=itemText!=0&&ReadStudioValue(itemText,"Scan",16)!="1";
+                    nint studioMark=item==0?0:ReadStudioBlock(item).Mark;
+                    bool scan=studioMark!=0&&ReadStudioValue(studioMark,"Scan",16)!="1";
                     // Render modes 3 and 7 draw no visible fill or stroke, as used for text laid
                     // over scans.
                     bool hiddenText=item!=0&&FPDFTextObj_GetTextRenderMode(item) is 3 or 7;
@@ -367,8 +367,8 @@ static partial class PdfEngine
                 // not just its bounding box.
                 if(frame is {} value&&!new Rect(0,0,1,1).Contains(value.Unmap(position,ReadPageSize(page))))continue;
                 byte[] name=new byte[64];
-                bool beforeOcr=Enumerable.Range(0,Math.Max(0,FPDFPageObj_CountMarks(item))).Any(markIndex=>FPDFPageObjMark_GetName(FPDFPageObj_GetMark(item,(uint)markIndex),name,(uint)name.Length,out uint bytes)!=0&&ReadMarkString(name,bytes)==LineShapeMark);
-                return new(index,bounds,null,kind==OcrIllustrationMark,default,frame,beforeOcr);
+                bool lineShape=Enumerable.Range(0,Math.Max(0,FPDFPageObj_CountMarks(item))).Any(markIndex=>FPDFPageObjMark_GetName(FPDFPageObj_GetMark(item,(uint)markIndex),name,(uint)name.Length,out uint bytes)!=0&&ReadMarkString(name,bytes)==LineShapeMark);
+                return new(index,bounds,null,kind==OcrIllustrationMark,default,frame,lineShape);
             }
             return null;
         }

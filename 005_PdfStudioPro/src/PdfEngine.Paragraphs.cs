@@ -47,9 +47,9 @@ internal static partial class PdfEngine
         // The dominant font and emphasis is the one carrying the most visible characters, so a few
         // bold words do not turn the whole paragraph bold.
         var emphasis=fragments.GroupBy(fragment=>(fragment.FontName,fragment.Bold,fragment.Italic)).MaxBy(group=>group.Sum(fragment=>fragment.Text.Count(ch=>!char.IsWhiteSpace(ch)))).Key;
-        var bounds=CollectBlock(seed with{FontName=emphasis.FontName,Bold=emphasis.Bold,Italic=emphasis.Italic},runRows,pageHeight);
-        var joined=JoinNativeLines(orderedRows.Select(row=>NativeRuns(row,pageHeight)),bounds.Alignment,bounds.LineHeight);
-        return bounds with{Text=string.Concat(joined.Runs.Select(run=>run.Text)),
+        var block=CollectBlock(seed with{FontName=emphasis.FontName,Bold=emphasis.Bold,Italic=emphasis.Italic},runRows,pageHeight);
+        var joined=JoinNativeLines(orderedRows.Select(row=>NativeRuns(row,pageHeight)),block.Alignment,block.LineHeight);
+        return block with{Text=string.Concat(joined.Runs.Select(run=>run.Text)),
             Bounds=fragments.Select(item=>item.Bounds).Aggregate(Rect.Union),
             Paragraph=fragments.Select(item=>item.Index).Distinct().ToArray(),
             UnmappedText=fragments.Any(fragment=>fragment.UnmappedText),Rich=[joined]};
@@ -134,7 +134,7 @@ internal static partial class PdfEngine
                 PreserveOutsideCell(document,page,objectIndices.Select(i=>Pdfium.FPDFPage_GetObject(page.Handle,i)).ToArray(),cell);
             // Objects are made inactive rather than removed, and the document is never saved here,
             // so the file on disk stays as it was.
-            foreach(int index2 in objectIndices)Require(Pdfium.FPDFPageObj_SetIsActive(Require(Pdfium.FPDFPage_GetObject(page.Handle,index2)),0));
+            foreach(int objectIndex in objectIndices)Require(Pdfium.FPDFPageObj_SetIsActive(Require(Pdfium.FPDFPage_GetObject(page.Handle,objectIndex)),0));
             return RenderPage(document,page,2,RestoreResolution,"",true);
         }
     }
