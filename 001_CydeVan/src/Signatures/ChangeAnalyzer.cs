@@ -258,9 +258,8 @@ internal static class ChangeAnalyzer
                     continue;
                 }
                 bool changed = Reach(value);
-                PdfSignatureField? key;
-                before.TryGetValue(field.FullName, out key);
-                PdfObject? signedValue = key?.Dictionary[PdfName.V];
+                before.TryGetValue(field.FullName, out PdfSignatureField? signedField);
+                PdfObject? signedValue = signedField?.Dictionary[PdfName.V];
                 if (!changed && SameValue(value, signedValue))
                 {
                     continue;

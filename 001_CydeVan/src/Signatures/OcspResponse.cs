@@ -66,8 +66,8 @@ internal sealed class OcspResponse
             // ignored.
             if (basic.HasData)
             {
-                var certs = basic.PeekTag();
-                if (certs.HasSameClassAndValue(new Asn1Tag(TagClass.ContextSpecific, 0, true)))
+                var certsTag = basic.PeekTag();
+                if (certsTag.HasSameClassAndValue(new Asn1Tag(TagClass.ContextSpecific, 0, true)))
                 {
                     var certSet = basic.ReadSequence(new Asn1Tag(TagClass.ContextSpecific, 0, true)).ReadSequence();
                     while (certSet.HasData)

@@ -236,7 +236,7 @@ public static class PdfLtv
         var ltv = AddValidationData(pdf, options);
         var warnings = ltv.Warnings.ToList();
 
-        byte[] withSignature;
+        byte[] withTimestamp;
         string timestampField;
         try
         {
@@ -246,7 +246,7 @@ public static class PdfLtv
             timestampField = "DocTimeStamp" + (1 + (document.GetForm()?.Fields.Count(f =>
                 f.FullName.StartsWith("DocTimeStamp", StringComparison.Ordinal)) ?? 0));
 
-            withSignature = PdfSigner.AddDocumentTimestamp(ltv.Pdf, tsa, timestampField, options.Password);
+            withTimestamp = PdfSigner.AddDocumentTimestamp(ltv.Pdf, tsa, timestampField, options.Password);
         }
         catch (Exception ex) when (ex is PdfException or HttpRequestException or CryptographicException
                                        or TaskCanceledException or IOException)
@@ -258,7 +258,7 @@ public static class PdfLtv
         }
 
         // 2. Second DSS revision over the revision of the DocTimeStamp, under its field name.
-        var secondDss = new LtvOptions
+        var timestampLtvOptions = new LtvOptions
         {
             RevocationSource = options.RevocationSource,
             IncludeCrlsWithOcsp = options.IncludeCrlsWithOcsp,
@@ -269,15 +269,15 @@ public static class PdfLtv
             Password = options.Password,
         };
         // AdditionalCertificates has only a getter, so the certificates are copied one by one.
-        foreach (var cert in options.AdditionalCertificates) secondDss.AdditionalCertificates.Add(cert);
-        var ltvOverSignature = AddValidationData(withSignature, secondDss);
-        warnings.AddRange(ltvOverSignature.Warnings);
+        foreach (var cert in options.AdditionalCertificates) timestampLtvOptions.AdditionalCertificates.Add(cert);
+        var ltvOverTimestamp = AddValidationData(withTimestamp, timestampLtvOptions);
+        warnings.AddRange(ltvOverTimestamp.Warnings);
 
-        return new LtvResult(ltvOverSignature.Pdf,
-            ltv.CertificatesAdded + ltvOverSignature.CertificatesAdded,
-            ltv.OcspResponsesAdded + ltvOverSignature.OcspResponsesAdded,
-            ltv.CrlsAdded + ltvOverSignature.CrlsAdded,
-            ltv.IsComplete && ltvOverSignature.IsComplete,
+        return new LtvResult(ltvOverTimestamp.Pdf,
+            ltv.CertificatesAdded + ltvOverTimestamp.CertificatesAdded,
+            ltv.OcspResponsesAdded + ltvOverTimestamp.OcspResponsesAdded,
+            ltv.CrlsAdded + ltvOverTimestamp.CrlsAdded,
+            ltv.IsComplete && ltvOverTimestamp.IsComplete,
             warnings, PadesLevel.BaselineLTA);
     }
 
@@ -358,7 +358,7 @@ public static class PdfLtv
 
         // 3. Closing the chains up to the trust anchor, and revocation responses for
         //    every certificate in there. Certificates that are added directly count too.
-        var certsToAdd = new List<byte[]>();
+        var ocspsToAdd = new List<byte[]>();
         var crlsToAdd = new List<byte[]>();
         var revocationFor = new Dictionary<string, (List<byte[]> Ocsps, List<byte[]> Crls)>();
         var complete = true;
@@ -434,7 +434,7 @@ public static class PdfLtv
                 if (material.Ocsps.Count == 0 && material.Crls.Count == 0)
                 { warnings.Add($"No revocation information for '{chainCert.Subject}'."); complete = false; }
 
-                certsToAdd.AddRange(material.Ocsps);
+                ocspsToAdd.AddRange(material.Ocsps);
                 crlsToAdd.AddRange(material.Crls);
                 // Keyed by thumbprint so that the VRI step can find each chain certificate's own
                 // responses.
@@ -457,7 +457,7 @@ public static class PdfLtv
         var addedCrls = 0;
         // Every pooled certificate is written, including given extras that are not in any chain.
         foreach (var cert in pool.All) addedCertificates += writer.AddCertificate(cert.RawData) ? 1 : 0;
-        foreach (var response in certsToAdd) addedOcsps += writer.AddOcsp(response) ? 1 : 0;
+        foreach (var response in ocspsToAdd) addedOcsps += writer.AddOcsp(response) ? 1 : 0;
         foreach (var crl in crlsToAdd) addedCrls += writer.AddCrl(crl) ? 1 : 0;
 
         if (options.IncludeVri)
