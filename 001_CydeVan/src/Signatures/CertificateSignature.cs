@@ -19,7 +19,6 @@ internal static class CertificateSignature
     /// structure — a certificate or a CRL — against the issuer's key.</summary>
     public static bool? VerifySigned(byte[] der, X509Certificate2 signer)
     {
-        var issuer = signer;
         try
         {
             // The issuer's certificate is not checked here; only the signature math is verified.
@@ -32,7 +31,7 @@ internal static class CertificateSignature
             var signature = outer.ReadBitString(out _);
 
             // RSASSA-PSS carries its hash and salt length in the parameters.
-            if (oid == "1.2.840.113549.1.1.10")
+            if (oid == CmsUtil.OidRsaPss)
             {
                 // PSS without parameters is reported as unknown instead of assuming the defaults.
                 if (!algorithm.HasData)
@@ -40,7 +39,7 @@ internal static class CertificateSignature
                 var hash = PssHash(algorithm.ReadSequence());
                 if (hash is null)
                     return null;
-                using var rsa = issuer.GetRSAPublicKey();
+                using var rsa = signer.GetRSAPublicKey();
                 // Null when the issuer holds no RSA key, so a key-type mismatch reads as "don't
                 // know".
                 return rsa?.VerifyData(tbs.Span, signature, hash.Value, RSASignaturePadding.Pss);
@@ -60,10 +59,10 @@ internal static class CertificateSignature
             // OIDs under the RSA arc use PKCS#1 v1.5; everything else mapped above is ECDSA.
             if (oid.StartsWith("1.2.840.113549", StringComparison.Ordinal)) // RSA
             {
-                using var rsa = issuer.GetRSAPublicKey();
+                using var rsa = signer.GetRSAPublicKey();
                 return rsa?.VerifyData(tbs.Span, signature, hashAlgorithm.Value, RSASignaturePadding.Pkcs1);
             }
-            using var ecdsa = issuer.GetECDsaPublicKey();
+            using var ecdsa = signer.GetECDsaPublicKey();
             // X.509 ECDSA signatures are DER SEQUENCE { r, s }, not the fixed-width IEEE P1363
             // form .NET uses by default.
             return ecdsa?.VerifyData(tbs.Span, signature, hashAlgorithm.Value, DSASignatureFormat.Rfc3279DerSequence);

@@ -139,7 +139,7 @@ internal static class CmsVerifier
         using RSA? rsa = certificate.GetRSAPublicKey();
         if (rsa is not null)
         {
-            if (oid == "1.2.840.113549.1.1.10")
+            if (oid == CmsUtil.OidRsaPss)
             {
                 CheckPssParameters(algorithm, digestAlgorithm);
                 return rsa.VerifyHash(hash, signature, digestAlgorithm, RSASignaturePadding.Pss);

@@ -122,7 +122,7 @@ public static class PdfSignatureValidator
             var crls = new List<EmbeddedRevocation.Crl>(dssCrls);
 
             // Revocation data embedded by the signer (adbe-revocationInfoArchival).
-            byte[]? ri = result.GetSignedAttribute("1.2.840.113583.1.1.8");
+            byte[]? ri = result.GetSignedAttribute(EmbeddedRevocation.OidRevocationInfoArchival);
             if (ri is not null)
             {
                 var riCrls = new List<byte[]>();

@@ -242,10 +242,9 @@ public static class PdfSigner
 			?? throw new PdfException("Signature field '" + fieldName + "' not found.");
 		var byteRange = field.SignatureDictionary?.GetArray(PdfName.ByteRange)
 			?? throw new PdfException("The field has no prepared signature.");
-		var array = byteRange;
 		// The digest algorithm is fixed at SHA256 here; the prepared document does not record
 		// which algorithm was used to prepare it.
-		return Embed(new PreparedSignature(preparedPdf, fieldName, array.Select(o => ((PdfNumber)o.Resolve()).LongValue).ToArray(),
+		return Embed(new PreparedSignature(preparedPdf, fieldName, byteRange.Select(o => ((PdfNumber)o.Resolve()).LongValue).ToArray(),
 			HashAlgorithmName.SHA256), cmsContainer);
 	}
 
