@@ -125,9 +125,9 @@ internal static partial class PdfEngine
         // must stay on the page and be free of other objects.
         var shift = new Rect(tableBounds.Left, tableBounds.Bottom, tableBounds.Width, extra);
         var pageSize = ReadPageSize(page);
-        // One raster unit is one point, expressed as a fraction of the page height. It serves as
-        // the tolerance for edge comparisons.
-        double raster = 1 / pageSize.Height;
+        // onePoint is one point, expressed as a fraction of the page height. It serves as the
+        // tolerance for edge comparisons.
+        double onePoint = 1 / pageSize.Height;
         if (shift.Bottom > 1) throw new InvalidOperationException(UiText.Get("Spazio insufficiente per espandere la riga della tabella."));
         var moves = new List<(int Index, nint Item, Rect Bounds, bool Line)>();
         for (int offset = 0; offset < Pdfium.FPDFPage_CountObjects(page.Handle); offset++)
@@ -147,9 +147,9 @@ internal static partial class PdfEngine
             else
             {
                 var obstacle = Rect.Intersect(shift, bounds);
-                // Overlaps narrower than 0.001 of the width, or no taller than one raster unit,
+                // Overlaps narrower than 0.001 of the width, or no taller than one point,
                 // are tolerated as touching rather than colliding.
-                if (!obstacle.IsEmpty && obstacle.Width > .001 && obstacle.Height > raster)
+                if (!obstacle.IsEmpty && obstacle.Width > .001 && obstacle.Height > onePoint)
                     throw new InvalidOperationException(UiText.Get("Spazio insufficiente per espandere la riga della tabella."));
             }
         }
@@ -158,12 +158,12 @@ internal static partial class PdfEngine
         {
             // Objects centred at or below the boundary shift down whole. A table line is shifted
             // only when it is a horizontal rule or starts below the boundary.
-            if ((move.Bounds.Top + move.Bounds.Bottom) / 2 >= boundary - raster
-                && (!move.Line || move.Bounds.Height <= raster || move.Bounds.Top >= boundary - raster))
+            if ((move.Bounds.Top + move.Bounds.Bottom) / 2 >= boundary - onePoint
+                && (!move.Line || move.Bounds.Height <= onePoint || move.Bounds.Top >= boundary - onePoint))
                 MoveFlowObject(document, page, page, move.Item,
                     new FlowMove(new FlowItem([move.Index], move.Bounds), 0, move.Bounds.Top + extra), !move.Line);
-            else if (move.Line && move.Bounds.Height > raster && move.Bounds.Top < boundary - raster
-                     && move.Bounds.Bottom >= boundary - raster)
+            else if (move.Line && move.Bounds.Height > onePoint && move.Bounds.Top < boundary - onePoint
+                     && move.Bounds.Bottom >= boundary - onePoint)
             {
                 // Vertical lines that cross the boundary are stretched instead of moved. The
                 // stretch is anchored at their top, so only the bottom end grows by the extra
@@ -212,9 +212,9 @@ internal static partial class PdfEngine
         while (prefix < Math.Min(text.Length, edited.Length) && text[prefix] == edited[prefix]) prefix++;
         while (suffix < Math.Min(text.Length, edited.Length) - prefix
                && text[^(suffix + 1)] == edited[^(suffix + 1)]) suffix++;
-        var path = original.Paragraph ?? [original.Index];
+        var indices = original.Paragraph ?? [original.Index];
         using var reader = new TextPage(page);
-        var targets = path.Select(index => {
+        var targets = indices.Select(index => {
             nint item = Pdfium.FPDFPage_GetObject(page.Handle, index);
             return ReadTextTarget(item, reader, index,
                 GetPageBounds(page, item, out var bounds) ? bounds : Rect.Empty, null)!;
@@ -248,11 +248,11 @@ internal static partial class PdfEngine
             if (ReadTextTarget(item, check, target.Index, changed, null)?.Text != value) return false;
             if (original.Block is { } block)
             {
-                nint mark = Pdfium.FPDFPage_GetObject(page.Handle, path.Min());
-                nint studio = ReadStudioBlock(mark).Mark;
-                Require(FPDFPageObjMark_SetStringParam(document.Handle, mark, studio, "Content",
+                nint firstObject = Pdfium.FPDFPage_GetObject(page.Handle, indices.Min());
+                nint studioMark = ReadStudioBlock(firstObject).Mark;
+                Require(FPDFPageObjMark_SetStringParam(document.Handle, firstObject, studioMark, "Content",
                     Convert.ToBase64String(Encoding.UTF8.GetBytes(edited))));
-                Require(FPDFPageObjMark_SetStringParam(document.Handle, mark, studio, "Inline",
+                Require(FPDFPageObjMark_SetStringParam(document.Handle, firstObject, studioMark, "Inline",
                     EncodeInline([paragraph])));
             }
             return true;
@@ -302,7 +302,7 @@ internal static partial class PdfEngine
             Pdfium.FPDFPage_InsertObject(destination.Handle, item);
         }
     }
-    internal static (int Field, string Name) XfaField(string path, int index, Point location)
+    internal static (int Type, string Value) XfaField(string path, int index, Point location)
     {
         lock (Gate)
         {
