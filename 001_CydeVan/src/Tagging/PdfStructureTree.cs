@@ -268,11 +268,11 @@ public sealed class PdfStructureTree
             // already has one.
             nums.Add(value is PdfArray array ? _document.GetReference(array) ?? _document.AddObject(array) : value);
         }
-        var nameTree = new PdfDictionary();
-        nameTree[PdfName.Get("Nums")] = nums;
+        var numberTree = new PdfDictionary();
+        numberTree[PdfName.Get("Nums")] = nums;
         // Written as a single flat node with all pairs in Nums, replacing any previous Kids
         // structure.
-        _root[PdfName.Get("ParentTree")] = _document.AddObject(nameTree);
+        _root[PdfName.Get("ParentTree")] = _document.AddObject(numberTree);
         _root.Set(PdfName.Get("ParentTreeNextKey"), _nextKey);
         _dirty = false;
     }

@@ -48,7 +48,7 @@ internal static class StructureImporter
         // different elements; the same holds for pageMap and copies.
         var needed = new HashSet<PdfDictionary>(ReferenceEqualityComparer.Instance);
         var mcrs = new List<(PdfPage page, int mcid, PdfDictionary element)>();
-        var objrs = new List<(PdfDictionary source, PdfDictionary element)>();
+        var objrs = new List<(PdfDictionary annotation, PdfDictionary element)>();
         var pageMap = new Dictionary<PdfDictionary, PdfPage>(ReferenceEqualityComparer.Instance);
         foreach (var (sourcePage, targetPage) in pages)
         {
@@ -162,9 +162,9 @@ internal static class StructureImporter
         foreach (var (page, mcid, element) in mcrs)
             if (copies.TryGetValue(element, out var copy))
                 structure.SetMarkedContentOwner(page, mcid, copy);
-        foreach (var (image, element) in objrs)
+        foreach (var (annotation, element) in objrs)
             if (copies.TryGetValue(element, out var copy))
-                structure.SetAnnotationOwner(image, copy);
+                structure.SetAnnotationOwner(annotation, copy);
 
         // Class and role maps merge without overwriting definitions already there.
         MergeMaps(sourceRoot, structure.Dictionary, importer);
@@ -283,12 +283,12 @@ internal static class StructureImporter
                 {
                     if (kidDictionary.Get(Obj) is { } objr && importer.TryGetCopy(objr, out var objrCopy))
                     {
-                        var image = new PdfDictionary(PdfName.Get("OBJR"));
-                        image[Obj] = objrCopy;
+                        var objectReference = new PdfDictionary(PdfName.Get("OBJR"));
+                        objectReference[Obj] = objrCopy;
                         var page = MapPage(kidDictionary.GetDictionary(Pg), pageMap, target) ?? MapPage(element.GetDictionary(Pg), pageMap, target);
                         if (page != null)
-                            image[Pg] = page.Reference;
-                        kids.Add(image);
+                            objectReference[Pg] = page.Reference;
+                        kids.Add(objectReference);
                     }
                 }
                 else if (kidDictionary.ContainsKey(PdfName.S) && needed.Contains(kidDictionary))
