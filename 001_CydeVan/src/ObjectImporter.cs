@@ -90,22 +90,22 @@ internal sealed class ObjectImporter
         }
     }
 
-    private PdfObject ImportIndirect(PdfObject target)
+    private PdfObject ImportIndirect(PdfObject source)
     {
-        if (target is PdfNull)
+        if (source is PdfNull)
         {
             return PdfNull.Instance;
         }
 
         // A reference to a page of the source document becomes a reference to the copy of that page.
-        if (target is PdfDictionary dict && target is not PdfStream && dict.IsType(PdfName.Page))
+        if (source is PdfDictionary dict && source is not PdfStream && dict.IsType(PdfName.Page))
         {
             // Pages not registered beforehand turn into null, so RegisterPage must run for every
             // copied page before importing content that refers to them.
             return _pages.TryGetValue(dict, out var page) ? page : PdfNull.Instance;
         }
 
-        if (_copied.TryGetValue(target, out var existing))
+        if (_copied.TryGetValue(source, out var existing))
         {
             return existing;
         }
@@ -113,13 +113,13 @@ internal sealed class ObjectImporter
         // A placeholder is added and recorded before copying so cycles back to this object resolve
         // to the same reference instead of recursing forever.
         var reference = _target.AddObject(new PdfDictionary());
-        _copied[target] = reference;
-        PdfObject copy = target switch
+        _copied[source] = reference;
+        PdfObject copy = source switch
         {
             PdfStream s => CopyStream(s),
             PdfDictionary d => CopyDictionary(d),
-            PdfArray => Import(target),
-            _ => target.Clone(),
+            PdfArray => Import(source),
+            _ => source.Clone(),
         };
 
         _target.ReplaceObject(reference, copy);

@@ -831,11 +831,11 @@ public sealed class PdfDocument : IDisposable
                 importer.RegisterPage(page.Dictionary, pageReference);
             pairs.Add((page, pageReference));
         }
-        foreach (var (source2, pageReference) in pairs)
+        foreach (var (sourcePage, pageReference) in pairs)
         {
             // The placeholder created above is replaced under the same number, so references
             // already pointing at it stay valid.
-            var dictionary = importer.ImportPageDictionary(source2);
+            var dictionary = importer.ImportPageDictionary(sourcePage);
             dictionary[PdfName.Type] = PdfName.Page;
             ReplaceObject(pageReference, dictionary);
             var page = new PdfPage(this, dictionary, pageReference);

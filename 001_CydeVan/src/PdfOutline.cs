@@ -126,8 +126,8 @@ public sealed class PdfOutline
     {
         // Nothing happens unless the item already has a direct page destination; that page is kept
         // as D while SD points into the structure element.
-        var page = Dictionary.Get(PdfName.Dest);
-        if (page == null) return;
+        var pageDestination = Dictionary.Get(PdfName.Dest);
+        if (pageDestination == null) return;
         var destination = top is { } y
             ? new PdfArray(element.Reference, PdfName.Get("XYZ"), PdfNull.Instance, new PdfNumber(y), PdfNull.Instance)
             : new PdfArray(element.Reference, PdfName.Get("Fit"));
@@ -135,7 +135,7 @@ public sealed class PdfOutline
         Dictionary[PdfName.Get("A")] = new PdfDictionary
         {
             [PdfName.S] = PdfName.Get("GoTo"),
-            [PdfName.Get("D")] = page,
+            [PdfName.Get("D")] = pageDestination,
             [PdfName.Get("SD")] = destination
         };
     }

@@ -21,7 +21,7 @@ internal static class ResourceHelper
         {
             foreach ((PdfName key, PdfObject value) in dict)
             {
-                if (value is PdfReference reference2 && reference2.Equals(reference))
+                if (value is PdfReference existing && existing.Equals(reference))
                 {
                     return key;
                 }

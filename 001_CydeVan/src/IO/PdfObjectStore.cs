@@ -512,9 +512,9 @@ internal sealed class PdfObjectStore : IPdfObjectResolver, IDisposable
             // A header shorter than /N says ends the list early; the objects read so far remain
             // usable.
             if (!lexer.Next() || lexer.Kind != TokenKind.Integer) break;
-            int num = (int)lexer.IntValue;
+            int objectNumber = (int)lexer.IntValue;
             if (!lexer.Next() || lexer.Kind != TokenKind.Integer) break;
-            numbers.Add(num);
+            numbers.Add(objectNumber);
             offsets.Add((int)lexer.IntValue);
         }
         index = new ObjectStreamIndex { Data = data, First = first, Numbers = [.. numbers], Offsets = [.. offsets] };

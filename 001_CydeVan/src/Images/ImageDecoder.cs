@@ -190,11 +190,11 @@ internal static partial class ImageDecoder
     private static byte[] Scale(byte[] source, int sw, int sh, int dw, int dh, int n)
     {
         var result = new byte[(long)dw * dh * n];
-        var source_x = new int[dw];
+        var sourceOffsets = new int[dw];
         for (var x = 0; x < dw; x++)
         {
             // Source column is precomputed once, times n, e.g. sw=4, dw=10, x=7 gives column 2.
-            source_x[x] = (int)((long)x * sw / dw) * n;
+            sourceOffsets[x] = (int)((long)x * sw / dw) * n;
         }
         for (var y = 0; y < dh; y++)
         {
@@ -206,7 +206,7 @@ internal static partial class ImageDecoder
             {
                 for (var c = 0; c < n; c++)
                 {
-                    result[destRow + x * n + c] = source[sourceRow + source_x[x] + c];
+                    result[destRow + x * n + c] = source[sourceRow + sourceOffsets[x] + c];
                 }
             }
         }

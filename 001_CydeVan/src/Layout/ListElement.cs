@@ -296,9 +296,9 @@ public sealed class ListElement : LayoutElement {
                 // AddChild appends, and LBody was added before the label, so the last kid is
                 // rotated to the front.
                 if (lblParentK != null && lblParentK.Count >= 2) {
-                    var open = lblParentK[lblParentK.Count - 1];
+                    var labelKid = lblParentK[lblParentK.Count - 1];
                     lblParentK.RemoveAt(lblParentK.Count - 1);
-                    lblParentK.Insert(0, open);
+                    lblParentK.Insert(0, labelKid);
                 }
             }
 
