@@ -18,14 +18,14 @@ static partial class PdfEngine
         // The columns (A,B) and (C,D) are the image's unit axes and (E,F) is its origin, so the
         // three points below are three corners of the placed image.
         if (FPDFPageObj_GetMatrix(item, out var matrix) == 0) return null;
-        var left = ImageViewPoint(page, matrix.E, matrix.F);
-        var top = ImageViewPoint(page, matrix.E + matrix.A, matrix.F + matrix.B);
-        var right = ImageViewPoint(page, matrix.E + matrix.C, matrix.F + matrix.D);
+        var origin = ImageViewPoint(page, matrix.E, matrix.F);
+        var xEnd = ImageViewPoint(page, matrix.E + matrix.A, matrix.F + matrix.B);
+        var yEnd = ImageViewPoint(page, matrix.E + matrix.C, matrix.F + matrix.D);
         var size = ReadPageSize(page);
         // Scaling by the page size compares the axes in page units rather than in 0..1 view units,
         // so the angle and the perpendicular test stay correct on pages that are not square.
-        var widthAxis = new Vector((top.X - left.X) * size.Width, (top.Y - left.Y) * size.Height);
-        var heightAxis = new Vector((left.X - right.X) * size.Width, (left.Y - right.Y) * size.Height);
+        var widthAxis = new Vector((xEnd.X - origin.X) * size.Width, (xEnd.Y - origin.Y) * size.Height);
+        var heightAxis = new Vector((origin.X - yEnd.X) * size.Width, (origin.Y - yEnd.Y) * size.Height);
         var width = widthAxis.Length;
         var height = heightAxis.Length;
         // A cross product of zero or less means a mirrored frame. The dot-product test allows skew
@@ -35,8 +35,8 @@ static partial class PdfEngine
         var angle = ImageFrame.NormalizeAngle(Math.Atan2(widthAxis.Y, widthAxis.X) * 180 / Math.PI);
         // The midpoint of two opposite corners is the frame's centre. The rectangle is built
         // around that centre with its unrotated size, and the angle is stored separately.
-        return new ImageFrame(new Rect((top.X + right.X - width / size.Width) / 2,
-            (top.Y + right.Y - height / size.Height) / 2, width / size.Width, height / size.Height), angle);
+        return new ImageFrame(new Rect((xEnd.X + yEnd.X - width / size.Width) / 2,
+            (xEnd.Y + yEnd.Y - height / size.Height) / 2, width / size.Width, height / size.Height), angle);
     }
 
     /// <summary>
@@ -161,12 +161,12 @@ static partial class PdfEngine
                 var hover = bounds; hover.Inflate(.006, .006);
                 var isHit = hover.Contains(normalized);
                 if (!isHit && !paragraph) continue;
-                var studio = ReadTextTarget(item, text, objectIndex, bounds,
+                var target = ReadTextTarget(item, text, objectIndex, bounds,
                     mapped.GetValueOrDefault(item)?.ToString(), true);
-                if (studio == null) continue;
+                if (target == null) continue;
                 if (selected != null)
                 {
-                    studio = studio with
+                    target = target with
                     {
                         Text = NormalizeEditableText(string.Concat(selected.Select(glyph => glyph.Text))).Trim(),
                         SharedCellText = true
@@ -181,18 +181,18 @@ static partial class PdfEngine
                     // matrix, for example a font size of 1 with a scale of 12 gives 12 pt. Blocks
                     // marked SourceRows use the smaller axis, so stretched text is not overstated.
                     var renderedSize = glyphSize * (visibleSourceRows ? Math.Min(fullScaleY, fullScaleX) : fullScaleY);
-                    if (double.IsFinite(renderedSize) && renderedSize > 0) studio = studio with
+                    if (double.IsFinite(renderedSize) && renderedSize > 0) target = target with
                     {
                         Size = Math.Clamp(renderedSize, 1, 512)
                     };
                     // Maps the text origin through a 100,000-unit square, so Baseline is the view
                     // fraction of the baseline's y.
                     if (Pdfium.FPDF_PageToDevice(page.Handle, 0, 0, 100000, 100000, 0, matrix.E, matrix.F,
-                        out _, out var baseline) != 0) studio = studio with { Baseline = baseline / 100000.0 };
+                        out _, out var baseline) != 0) target = target with { Baseline = baseline / 100000.0 };
                 }
-                if (isHit && hit == null) hit = studio;
-                if (!paragraph) return studio;
-                candidates.Add(studio);
+                if (isHit && hit == null) hit = target;
+                if (!paragraph) return target;
+                candidates.Add(target);
             }
             var pageHeight = ReadPageSize(page).Height;
             if (cell is Rect cellBox)
@@ -294,9 +294,9 @@ static partial class PdfEngine
             r = (byte)fr; g = (byte)fg;
             b = (byte)fb;
         }
-        var (blockId, cell, study) = ReadStudioBlock(item);
+        var (blockId, savedBox, _) = ReadStudioBlock(item);
         return new TextTarget(index, value, box, Math.Clamp(size, 6, 120),
-            family.Length > 0 ? family : baseName, r, g, b, null, 0, BoxAlignment.Left, blockId, cell, bold, italic,
+            family.Length > 0 ? family : baseName, r, g, b, null, 0, BoxAlignment.Left, blockId, savedBox, bold, italic,
             value.Contains('�') || (value.Contains('?') && (mapped?.Contains('�') ?? false)));
     }
 
@@ -326,10 +326,10 @@ static partial class PdfEngine
                 if (!GetPageBounds(page, item, out var box) || box.Width <= 0 || box.Height <= 0) continue;
                 // Text reaching outside the page is left in the image.
                 if (!new Rect(0, 0, 1, 1).Contains(box)) continue;
-                var studio = ReadTextTarget(item, text, itemIndex, box);
-                if (studio == null || string.IsNullOrWhiteSpace(studio.Text)) continue;
-                if (word && studio.UnmappedText) continue;
-                hidden.Add((item, studio));
+                var target = ReadTextTarget(item, text, itemIndex, box);
+                if (target == null || string.IsNullOrWhiteSpace(target.Text)) continue;
+                if (word && target.UnmappedText) continue;
+                hidden.Add((item, target));
             }
             var texts = new List<TextTarget>();
             // Objects are deactivated only after the scan, and only those actually hidden are
