@@ -24,7 +24,7 @@ namespace PdfStudioPro
             {
                 var handle = FPDFPageObj_GetMark(item, mark);
                 if (handle == 0 || FPDFPageObjMark_GetName(handle, buffer, (uint)buffer.Length, out var actual) == 0) continue;
-                if (ReadMarkString(buffer, actual) == "SelneRaTable") return handle;
+                if (ReadMarkString(buffer, actual) == ContentMark) return handle;
             }
             return 0;
         }
@@ -257,9 +257,9 @@ namespace PdfStudioPro
                 var offset = 0;
                 for (var page = 0; page < pages.Count; page++)
                 {
-                    var paragraph = pages[page];
+                    var textPage = pages[page];
                     var start = offset;
-                    foreach (var line in paragraph.Lines)
+                    foreach (var line in textPage.Lines)
                     {
                         // If any line doesn't match the content at the current offset, slicing is
                         // abandoned. Every later page then falls back to joining its lines.
@@ -268,9 +268,9 @@ namespace PdfStudioPro
                         // Exactly one newline after a line is consumed. A wrapped line has none.
                         if (offset < content.Length && content[offset] == '\n') offset++;
                     }
-                    pages[page] = paragraph with
+                    pages[page] = textPage with
                     {
-                        EditableContent = content is null ? string.Join("\n", paragraph.Lines) : content[start..offset].TrimEnd('\n'),
+                        EditableContent = content is null ? string.Join("\n", textPage.Lines) : content[start..offset].TrimEnd('\n'),
                     };
                 }
             }
@@ -319,8 +319,8 @@ namespace PdfStudioPro
                 var layout = LayOutTextFlow(box, ReadPageSize(page), flow);
                 // The original text objects are hidden so the preview doesn't show the old and new
                 // text together.
-                foreach (var move in flow.Style.Paragraph ?? [flow.Style.Index])
-                    Require(Pdfium.FPDFPageObj_SetIsActive(Require(Pdfium.FPDFPage_GetObject(page.Handle, move)), 0));
+                foreach (var objectIndex in flow.Style.Paragraph ?? [flow.Style.Index])
+                    Require(Pdfium.FPDFPageObj_SetIsActive(Require(Pdfium.FPDFPage_GetObject(page.Handle, objectIndex)), 0));
                 foreach (var move in layout.Moves)
                     foreach (var indexToMove in move.Item.Indices)
                     {
