@@ -52,8 +52,10 @@ internal sealed class IndicShaper
     private enum RephPosition { AfterMain, BeforeSub, AfterSub, BeforePost, AfterPost }
 
     // Category bit sets for consonant-like and joiner glyphs.
-    private const uint ConsonantFlags = 183302u;
-    private const uint JoinerFlags = 96u;
+    private const uint ConsonantFlags =
+        (1u << (int)IndicCategory.C) | (1u << (int)IndicCategory.V) | (1u << (int)IndicCategory.Placeholder) | (1u << (int)IndicCategory.DottedCircle) |
+        (1u << (int)IndicCategory.Ra) | (1u << (int)IndicCategory.CM) | (1u << (int)IndicCategory.CS);
+    private const uint JoinerFlags = (1u << (int)IndicCategory.ZWNJ) | (1u << (int)IndicCategory.ZWJ);
 
     // Feature mask bits set during reordering.
     private const uint InitMask = 16u;
@@ -189,8 +191,8 @@ internal sealed class IndicShaper
             foreach (string feature in BasicFeatures)
                 ApplyFeatures(gsub, buffer, feature);
 
-        foreach ((int start_, int end_) in Syllables(buffer))
-            FinalReordering(buffer, start_, end_);
+        foreach ((int syllableStart, int syllableEnd) in Syllables(buffer))
+            FinalReordering(buffer, syllableStart, syllableEnd);
 
         if (gsub is not null)
             ApplyFeatures(gsub, buffer,
@@ -206,7 +208,7 @@ internal sealed class IndicShaper
         // The cache key is the comma-joined feature list, so the same features given in another
         // order are collected and cached separately.
         List<(int Lookup, string Feature)> stages = _stages.GetOrAdd(string.Join(",", features),
-            _ => [.. OtLayout_gsub_gpos_collect(gsub, features)]);
+            _ => [.. CollectLookups(gsub, features)]);
         foreach ((int lookup, string feature) in stages)
         {
             // These five features run with both context flags off; locl and ccmp also pass false
@@ -216,10 +218,7 @@ internal sealed class IndicShaper
                 !zeroContext && feature != "locl" && feature != "ccmp");
         }
 
-        // The local function below is reached only through the call above; this return ends the
-        // method.
-        return;
-        IEnumerable<(int, string)> OtLayout_gsub_gpos_collect(OpenTypeLayout layout, string[] fs) =>
+        IEnumerable<(int, string)> CollectLookups(OpenTypeLayout layout, string[] fs) =>
             layout.CollectLookups(_gsubTags, null, new HashSet<string>(fs, StringComparer.Ordinal));
     }
 
@@ -687,7 +686,8 @@ internal sealed class IndicShaper
         // stable sort keeps them attached. A halant that would land in the pre-matra group takes
         // the position of the glyph before that group instead.
         for (int i = start; i < end; i++)
-            if ((F(b[i].Category) & 36984u) != 0)
+            if ((F(b[i].Category) & ((1u << (int)IndicCategory.N) | (1u << (int)IndicCategory.H) | (1u << (int)IndicCategory.ZWNJ) |
+                                     (1u << (int)IndicCategory.ZWJ) | (1u << (int)IndicCategory.RS) | (1u << (int)IndicCategory.CM))) != 0)
             {
                 b[i].Position = lastPosition;
                 if (b[i].Category == IndicCategory.H && b[i].Position == IndicPosition.PreM)
@@ -718,10 +718,10 @@ internal sealed class IndicShaper
         for (int i = 0; i < sorted.Count; i++)
             b[start + i] = sorted[i];
 
-        int firstMatra = end, lastMatra = end, base_ = end;
+        int firstMatra = end, lastMatra = end, baseIndex = end;
         for (int i = start; i < end; i++)
             if (b[i].Position == IndicPosition.BaseC)
-            { base_ = i; break; }
+            { baseIndex = i; break; }
             else if (b[i].Position == IndicPosition.PreM)
             {
                 if (firstMatra == end)
@@ -735,12 +735,12 @@ internal sealed class IndicShaper
             // matras while keeping each matra's trailing marks behind it: M1 x M2 becomes x M2 M1
             // and then M1 x M2 stays grouped per matra.
             b.Reverse(firstMatra, lastMatra - firstMatra + 1);
-            int mo = firstMatra;
-            for (int i = mo; i <= lastMatra; i++)
+            int matraStart = firstMatra;
+            for (int i = matraStart; i <= lastMatra; i++)
                 if (b[i].Category == IndicCategory.M)
                 {
-                    b.Reverse(mo, i - mo + 1);
-                    mo = i + 1;
+                    b.Reverse(matraStart, i - matraStart + 1);
+                    matraStart = i + 1;
                 }
         }
 
@@ -752,24 +752,24 @@ internal sealed class IndicShaper
         // New-spec scripts with BlwfPreAndPost also allow below forms before the base; old-spec
         // ones never do.
         uint preBaseMask = HalfMask | (!_oldSpec && _config.BlwfPreAndPost ? BlwfMask : 0);
-        for (int i = start; i < base_; i++)
+        for (int i = start; i < baseIndex; i++)
             b[i].Mask |= preBaseMask;
-        for (int i = base_ + 1; i < end; i++)
+        for (int i = baseIndex + 1; i < end; i++)
             b[i].Mask |= BlwfMask | AbvfMask | PstfMask;
 
         // Old-spec Devanagari: Ra + halant before the base takes below forms.
         if (_oldSpec && _script == UnicodeScript.Devanagari)
-            for (int i = start; i + 1 < base_; i++)
+            for (int i = start; i + 1 < baseIndex; i++)
                 if (b[i].Category == IndicCategory.Ra && b[i + 1].Category == IndicCategory.H &&
-                    (i + 2 == base_ || b[i + 2].Category != IndicCategory.ZWJ))
+                    (i + 2 == baseIndex || b[i + 2].Category != IndicCategory.ZWJ))
                 {
                     b[i].Mask |= BlwfMask;
                     b[i + 1].Mask |= BlwfMask;
                 }
 
         // Mark the first post-base pair that pref would substitute.
-        if (_hasPref && base_ + 2 < end)
-            for (int i = base_ + 1; i + 1 < end; i++)
+        if (_hasPref && baseIndex + 2 < end)
+            for (int i = baseIndex + 1; i + 1 < end; i++)
                 if (Would(_pref, b[i].Gid, b[i + 1].Gid))
                 { b[i].Mask |= PrefMask; b[i + 1].Mask |= PrefMask; break; }
 
@@ -804,37 +804,37 @@ internal sealed class IndicShaper
                     b[i].Ligated = b[i].Multiplied = false;
                 }
 
-        bool try_pref = _hasPref;
-        int base_ = start;
-        while (base_ < end)
+        bool tryPref = _hasPref;
+        int baseIndex = start;
+        while (baseIndex < end)
         {
             // The base is the first glyph positioned at BaseC or later; a pref-masked glyph left
             // unformed becomes the base instead, past any halants.
-            if (b[base_].Position >= IndicPosition.BaseC)
+            if (b[baseIndex].Position >= IndicPosition.BaseC)
             {
-                if (try_pref && base_ + 1 < end)
+                if (tryPref && baseIndex + 1 < end)
                 {
-                    for (int i = base_ + 1; i < end; i++)
+                    for (int i = baseIndex + 1; i < end; i++)
                         if ((b[i].Mask & PrefMask) != 0)
                         {
                             if (!(b[i].Substituted && b[i].Ligated && !b[i].Multiplied))
                             {
-                                base_ = i;
-                                while (base_ < end && IsHalant(b[base_]))
-                                    base_++;
-                                if (base_ < end)
-                                    b[base_].Position = IndicPosition.BaseC;
-                                try_pref = false;
+                                baseIndex = i;
+                                while (baseIndex < end && IsHalant(b[baseIndex]))
+                                    baseIndex++;
+                                if (baseIndex < end)
+                                    b[baseIndex].Position = IndicPosition.BaseC;
+                                tryPref = false;
                             }
                             break;
                         }
-                    if (base_ == end)
+                    if (baseIndex == end)
                         break;
                 }
 
                 // Malayalam: a below-form consonant after a halant (and joiners) becomes the base.
                 if (_script == UnicodeScript.Malayalam)
-                    for (int i = base_ + 1; i < end; i++)
+                    for (int i = baseIndex + 1; i < end; i++)
                     {
                         while (i < end && IsJoiner(b[i]))
                             i++;
@@ -845,35 +845,35 @@ internal sealed class IndicShaper
                             i++;
                         if (i < end && IsConsonant(b[i]) && b[i].Position == IndicPosition.BelowC)
                         {
-                            base_ = i;
-                            b[base_].Position = IndicPosition.BaseC;
+                            baseIndex = i;
+                            b[baseIndex].Position = IndicPosition.BaseC;
                         }
                     }
 
                 // A glyph positioned after BaseC is not the base, so the search steps back one.
-                if (start < base_ && b[base_].Position > IndicPosition.BaseC)
-                    base_--;
+                if (start < baseIndex && b[baseIndex].Position > IndicPosition.BaseC)
+                    baseIndex--;
                 break;
             }
-            base_++;
+            baseIndex++;
         }
 
         // A trailing ZWJ with no base found makes the glyph before it the reference point.
-        if (base_ == end && start < base_ && IsOneOf(b[base_ - 1], F(IndicCategory.ZWJ)))
-            base_--;
+        if (baseIndex == end && start < baseIndex && IsOneOf(b[baseIndex - 1], F(IndicCategory.ZWJ)))
+            baseIndex--;
 
         // The base moves back over halants and nuktas so matras and the reph are placed before
         // them.
-        if (base_ < end)
-            while (start < base_ && IsOneOf(b[base_], F(IndicCategory.N) | F(IndicCategory.H)))
-                base_--;               // → Halant, Nukta
+        if (baseIndex < end)
+            while (start < baseIndex && IsOneOf(b[baseIndex], F(IndicCategory.N) | F(IndicCategory.H)))
+                baseIndex--;               // → Halant, Nukta
 
         // 1. Pre-base matras move to just after the last halant before the base.
-        if (start + 1 < end && start < base_)
+        if (start + 1 < end && start < baseIndex)
         {
             // Without a base the search starts two glyphs from the end. Malayalam and Tamil skip
             // the halant search and keep the first candidate.
-            int leftMost = base_ == end ? base_ - 2 : base_ - 1;
+            int leftMost = baseIndex == end ? baseIndex - 2 : baseIndex - 1;
             if (_script is not UnicodeScript.Malayalam and not UnicodeScript.Tamil)
                 while (true)
                 {
@@ -896,11 +896,11 @@ internal sealed class IndicShaper
                         int pre = i - 1;
                         // A matra taken from before the base and placed at or after it shifts the
                         // base left by one.
-                        if (pre < base_ && base_ <= leftMost)
-                            base_--;
-                        ShapingGlyph t0 = b[pre];
+                        if (pre < baseIndex && baseIndex <= leftMost)
+                            baseIndex--;
+                        ShapingGlyph movedGlyph = b[pre];
                         b.RemoveAt(pre);
-                        b.Insert(leftMost, t0);
+                        b.Insert(leftMost, movedGlyph);
                         leftMost--;
                     }
         }
@@ -919,11 +919,11 @@ internal sealed class IndicShaper
                 bool AfterFirstHalant()
                 {
                     newRephPos = start + 1;
-                    while (newRephPos < base_ && !IsHalant(b[newRephPos]))
+                    while (newRephPos < baseIndex && !IsHalant(b[newRephPos]))
                         newRephPos++;
-                    if (newRephPos < base_ && IsHalant(b[newRephPos]))
+                    if (newRephPos < baseIndex && IsHalant(b[newRephPos]))
                     {
-                        if (newRephPos + 1 < base_ && IsJoiner(b[newRephPos + 1]))
+                        if (newRephPos + 1 < baseIndex && IsJoiner(b[newRephPos + 1]))
                             newRephPos++;  // include a joiner after the halant
                         return true;
                     }
@@ -938,7 +938,7 @@ internal sealed class IndicShaper
                     if (!found && rephPos == RephPosition.AfterMain)
                     {
                         // After the base and anything up to AFTER_MAIN.
-                        newRephPos = base_;
+                        newRephPos = baseIndex;
                         while (newRephPos + 1 < end && b[newRephPos + 1].Position <= IndicPosition.AfterMain)
                             newRephPos++;
                         found = newRephPos < end;
@@ -946,7 +946,7 @@ internal sealed class IndicShaper
                     // After the base, up to the first POST_C, AFTER_POST or SMVD glyph.
                     if (!found && rephPos == RephPosition.AfterSub)
                     {
-                        newRephPos = base_;
+                        newRephPos = baseIndex;
                         while (newRephPos + 1 < end && b[newRephPos + 1].Position is not
                                    (IndicPosition.PostC or IndicPosition.AfterPost or IndicPosition.Smvd))
                             newRephPos++;
@@ -968,31 +968,31 @@ internal sealed class IndicShaper
                     // After a final halant the reph steps back one place per matra after the base,
                     // so it lands before them.
                     if (IsHalant(b[newRephPos]))
-                        for (int i = base_ + 1; i < newRephPos; i++)
+                        for (int i = baseIndex + 1; i < newRephPos; i++)
                             if (b[i].Category == IndicCategory.M)
                                 newRephPos--;
                 }
 
-                ShapingGlyph t0 = b[start];
+                ShapingGlyph movedGlyph = b[start];
                 b.RemoveAt(start);
-                b.Insert(newRephPos, t0);
+                b.Insert(newRephPos, movedGlyph);
                 // Moving the reph from before the base to at or past it shifts the base left by
                 // one.
-                if (start < base_ && base_ <= newRephPos)
-                    base_--;
+                if (start < baseIndex && baseIndex <= newRephPos)
+                    baseIndex--;
             }
         }
 
         // 3. A formed pref glyph after the base moves before it, behind any halant or matra.
-        if (try_pref && base_ + 1 < end)
-            for (int i = base_ + 1; i < end; i++)
+        if (tryPref && baseIndex + 1 < end)
+            for (int i = baseIndex + 1; i < end; i++)
                 if ((b[i].Mask & PrefMask) != 0)
                 {
                     // Only a formed pref glyph, a non-multiplied ligature, moves; the first masked
                     // glyph ends the search either way.
                     if (b[i].Ligated && !b[i].Multiplied)
                     {
-                        int newPos = base_;
+                        int newPos = baseIndex;
                         if (_script is not UnicodeScript.Malayalam and not UnicodeScript.Tamil)
                             while (newPos > start && !IsOneOf(b[newPos - 1], F(IndicCategory.M) | F(IndicCategory.H)))
                                 newPos--;
@@ -1005,8 +1005,8 @@ internal sealed class IndicShaper
                         b.RemoveAt(oldPos);
                         b.Insert(newPos, saved);
                         // Inserting before or at the base pushes the base one place right.
-                        if (newPos <= base_ && base_ < oldPos)
-                            base_++;
+                        if (newPos <= baseIndex && baseIndex < oldPos)
+                            baseIndex++;
                     }
                     break;
                 }
