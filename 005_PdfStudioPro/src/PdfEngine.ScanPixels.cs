@@ -12,7 +12,6 @@ using System.Windows.Controls;
 using CydeVan.Fonts.TrueType;
 using Point = System.Windows.Point;
 using Color = System.Windows.Media.Color;
-using Rectangle = System.Windows.Int32Rect;
 
 namespace PdfStudioPro;
 
@@ -49,21 +48,21 @@ internal static partial class PdfEngine
         internal IEnumerable<Rect> FindIllustrations(Rect[] excluded, CancellationToken cancellation)
         {
             // These are tile counts, not tile sizes. The grid has between 6 and 85 tiles per side.
-            var tileWidth = Math.Clamp(width / 24, 6, 85);
-            var tileHeight = Math.Clamp(height / 24, 6, 85);
-            var active = new bool[tileHeight, tileWidth];
+            var tilesAcross = Math.Clamp(width / 24, 6, 85);
+            var tilesDown = Math.Clamp(height / 24, 6, 85);
+            var active = new bool[tilesDown, tilesAcross];
             var paper = Brightness(PaperTone(new(0, 0, width, height)));
-            for (var tileY = 0; tileY < tileHeight; tileY++)
+            for (var tileY = 0; tileY < tilesDown; tileY++)
             {
                 cancellation.ThrowIfCancellationRequested();
-                for (var tileX = 0; tileX < tileWidth; tileX++)
+                for (var tileX = 0; tileX < tilesAcross; tileX++)
                 {
-                    var tile = new Rect((double)tileX / tileWidth, (double)tileY / tileHeight, 1.0 / tileWidth, 1.0 / tileHeight);
+                    var tile = new Rect((double)tileX / tilesAcross, (double)tileY / tilesDown, 1.0 / tilesAcross, 1.0 / tilesDown);
                     // Tiles touching an excluded region are never marked active, so flood fills
                     // cannot grow through them.
                     if (excluded.Any(tile.IntersectsWith)) continue;
                     var bounds = PixelBounds(tile, 0);
-                    var color = 0;
+                    var markedSamples = 0;
                     var darkest = 2550;
                     var brightest = 0;
                     for (var yi = 1; yi <= 4; yi++) for (var xi = 1; xi <= 4; xi++)
@@ -76,16 +75,16 @@ internal static partial class PdfEngine
                         var luma = Brightness(p);
                         // A sample counts when it is noticeably coloured (channel spread over 33)
                         // or far from the paper brightness.
-                        if (Math.Max(p.R, Math.Max(p.G, p.B)) - Math.Min(p.R, Math.Min(p.G, p.B)) > 33 || Math.Abs(luma - paper) > 550) color++;
+                        if (Math.Max(p.R, Math.Max(p.G, p.B)) - Math.Min(p.R, Math.Min(p.G, p.B)) > 33 || Math.Abs(luma - paper) > 550) markedSamples++;
                         darkest = Math.Min(darkest, luma);
                         brightest = Math.Max(brightest, luma);
                     }
                     // A tile needs at least 7 of 16 counted samples. It also needs either real
                     // tonal range, or 13 or more counted samples for flat colour fills.
-                    active[tileY, tileX] = color >= 7 && (brightest - darkest > 330 || color >= 13);
+                    active[tileY, tileX] = markedSamples >= 7 && (brightest - darkest > 330 || markedSamples >= 13);
                 }
             }
-            for (var start_y = 0; start_y < tileHeight; start_y++) for (var start_x = 0; start_x < tileWidth; start_x++)
+            for (var start_y = 0; start_y < tilesDown; start_y++) for (var start_x = 0; start_x < tilesAcross; start_x++)
             {
                 if (!active[start_y, start_x]) continue;
                 cancellation.ThrowIfCancellationRequested();
@@ -94,7 +93,7 @@ internal static partial class PdfEngine
                 int minX = start_x, maxX = start_x, minY = start_y, maxY = start_y;
                 // Clearing the flag when a tile is enqueued keeps each tile in exactly one
                 // component and stops it being queued twice.
-                void Add(int x, int y) { if (x >= 0 && x < tileWidth && y >= 0 && y < tileHeight && active[y, x]) { active[y, x] = false; queue.Enqueue((x, y)); } }
+                void Add(int x, int y) { if (x >= 0 && x < tilesAcross && y >= 0 && y < tilesDown && active[y, x]) { active[y, x] = false; queue.Enqueue((x, y)); } }
                 Add(start_x, start_y);
                 while (queue.TryDequeue(out var tile))
                 {
@@ -102,7 +101,7 @@ internal static partial class PdfEngine
                     minX = Math.Min(minX, tile.X); maxX = Math.Max(maxX, tile.X); minY = Math.Min(minY, tile.Y); maxY = Math.Max(maxY, tile.Y);
                     Add(tile.X - 1, tile.Y); Add(tile.X + 1, tile.Y); Add(tile.X, tile.Y - 1); Add(tile.X, tile.Y + 1);
                 }
-                var area = new Rect((double)minX / tileWidth, (double)minY / tileHeight, (double)(maxX - minX + 1) / tileWidth, (double)(maxY - minY + 1) / tileHeight);
+                var area = new Rect((double)minX / tilesAcross, (double)minY / tilesDown, (double)(maxX - minX + 1) / tilesAcross, (double)(maxY - minY + 1) / tilesDown);
                 // Regions are rejected if they have fewer than 8 tiles, are under 3.2% of a page
                 // side, cover 72% or more of the page, fill less than 40% of their box, or overlap
                 // an excluded region by more than a negligible area.
@@ -120,7 +119,7 @@ internal static partial class PdfEngine
                 samples.Add(Read(x, Math.Max(0, area.Y - 2)));
                 samples.Add(Read(x, Math.Min(height - 1, area.Y + area.Height + 1)));
             }
-            for (var y = area.Y; y < area.Y + area.Height; y += Math.Max(1, area.Height / UnderlineSubtype))
+            for (var y = area.Y; y < area.Y + area.Height; y += Math.Max(1, area.Height / 10))
             {
                 samples.Add(Read(Math.Max(0, area.X - 2), y));
                 samples.Add(Read(Math.Min(width - 1, area.X + area.Width + 1), y));
