@@ -71,7 +71,7 @@ public static class FacturX
         string? text = PdfTextExtractor.ExtractText(document);
         var findings = new List<FacturXFinding>();
         XElement? root = invoice.Root;
-        XElement? document_ = Element(root, "ExchangedDocument", "HeaderExchangedDocument");
+        XElement? exchangedDocument = Element(root, "ExchangedDocument", "HeaderExchangedDocument");
         XElement? seller = root?.Descendants().FirstOrDefault(e => e.Name.LocalName == "SellerTradeParty");
         XElement? buyer = root?.Descendants().FirstOrDefault(e => e.Name.LocalName == "BuyerTradeParty");
 
@@ -82,10 +82,10 @@ public static class FacturX
                 findings.Add(new FacturXFinding(term, name, value.Trim()));
         }
 
-        Visible("BT-1", "Invoice number", Element(document_, "ID")?.Value);
+        Visible("BT-1", "Invoice number", Element(exchangedDocument, "ID")?.Value);
 
         // The date is stored as yyyyMMdd and compared with the usual printed notations.
-        string? issued = Element(Element(document_, "IssueDateTime"), "DateTimeString")?.Value.Trim();
+        string? issued = Element(Element(exchangedDocument, "IssueDateTime"), "DateTimeString")?.Value.Trim();
         if (!string.IsNullOrEmpty(issued) && !ContainsDate(text, issued))
             findings.Add(new FacturXFinding("BT-2", "Invoice issue date", issued));
 

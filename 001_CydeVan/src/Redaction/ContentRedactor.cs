@@ -424,20 +424,20 @@ internal sealed class ContentRedactor(
             rendering.Transform(0, gs.Rise + 0.85 * size),
             rendering.Transform(advance, gs.Rise + 0.85 * size),
         });
-        var area = box.Width * box.Height;
+        var boxArea = box.Width * box.Height;
         // A degenerate box has no area to compare against, so the test falls back to whether its
         // centre lies inside an area.
-        if (area <= 1e-9)
+        if (boxArea <= 1e-9)
         {
             var cx = box.Left + box.Width / 2;
             var cy = box.Bottom + box.Height / 2;
             return _areas.Any(a => cx >= a.Left && cx <= a.Right && cy >= a.Bottom && cy <= a.Top);
         }
-        foreach (var area2 in _areas)
+        foreach (var redactedArea in _areas)
         {
-            var w = Math.Min(area2.Right, box.Right) - Math.Max(area2.Left, box.Left);
-            var h = Math.Min(area2.Top, box.Top) - Math.Max(area2.Bottom, box.Bottom);
-            if (w > 0 && h > 0 && w * h >= area * _options.GlyphOverlapThreshold)
+            var w = Math.Min(redactedArea.Right, box.Right) - Math.Max(redactedArea.Left, box.Left);
+            var h = Math.Min(redactedArea.Top, box.Top) - Math.Max(redactedArea.Bottom, box.Bottom);
+            if (w > 0 && h > 0 && w * h >= boxArea * _options.GlyphOverlapThreshold)
             {
                 return true;
             }
@@ -498,14 +498,14 @@ internal sealed class ContentRedactor(
         var bbox = xobject.GetRectangle(PdfName.BBox);
         if (bbox is { } box)
         {
-            var corners = Bounds(new[]
+            var bounds = Bounds(new[]
             {
                 childCtm.Transform(box.Left, box.Bottom), childCtm.Transform(box.Right, box.Bottom),
                 childCtm.Transform(box.Left, box.Top), childCtm.Transform(box.Right, box.Top),
             });
             // A form whose transformed BBox misses every area is reused unchanged without being
             // parsed.
-            if (Covered(corners) == Coverage.None)
+            if (Covered(bounds) == Coverage.None)
             {
                 return name;
             }
@@ -577,9 +577,9 @@ internal sealed class ContentRedactor(
                 return null;
             }
             PdfLimits.Current.CheckImage(width, height);
-            if (ImageDecoder.DecodeJpxSamples(image, width, height) is (var jpx, var jpxComponents, var jpxSpace, _))
+            if (ImageDecoder.DecodeJpxSamples(image, width, height) is (var jpxSamples, var jpxComponents, var jpxSpace, _))
             {
-                samples = jpx;
+                samples = jpxSamples;
                 components = jpxComponents;
                 outputColorSpace = jpxSpace;
                 bits = 8;
