@@ -245,16 +245,15 @@ internal static partial class PdfEngine
             void SetHalf(int index, bool second)
             {
                 using var page = new Page(document, index);
-                Pdfium.PdfRect old_box;
                 // A copied page may still carry the original box until the split boxes replace it.
-                Require(Pdfium.FPDF_GetPageBoundingBox(page.Handle, out old_box));
+                Require(Pdfium.FPDF_GetPageBoundingBox(page.Handle, out Pdfium.PdfRect old_box));
                 // Side by side gives left and right halves of (0,0)-(0.5,1) and (0.5,0)-(1,1).
                 // Otherwise the halves are top and bottom, split at y 0.5.
-                double start = sideBySide ? .5 : 0;
-                double breadth = sideBySide ? 0 : .5;
+                double startX = sideBySide ? .5 : 0;
+                double startY = sideBySide ? 0 : .5;
                 var half = new Rect(
-                    new Point(second ? start : 0, second ? breadth : 0),
-                    new Point(second ? 1 : 1 - start, second ? 1 : 1 - breadth));
+                    new Point(second ? startX : 0, second ? startY : 0),
+                    new Point(second ? 1 : 1 - startX, second ? 1 : 1 - startY));
                 bool changed = false;
                 // Remove only text objects outside the requested half; an object on the exact
                 // divider belongs to both outputs.
@@ -507,8 +506,7 @@ internal static partial class PdfEngine
         // Only finite angles up to 15 degrees either way are accepted.
         if (!double.IsFinite(adjustment.Angle) || Math.Abs(adjustment.Angle) > 15)
             throw new ArgumentOutOfRangeException(nameof(adjustment));
-        Pdfium.PdfRect box;
-        Require(Pdfium.FPDF_GetPageBoundingBox(page, out box));
+        Require(Pdfium.FPDF_GetPageBoundingBox(page, out Pdfium.PdfRect box));
         var (width, height, scale) = adjustment.Fit(box.Right - box.Left, box.Top - box.Bottom);
         var cx = (box.Left + box.Right) / 2.0;
         var cy = (box.Top + box.Bottom) / 2.0;
@@ -685,13 +683,13 @@ internal static partial class PdfEngine
         // and moved to the rect's top-left device point. Sizes below 1 point are raised to 1.
         void AddVector(Rect rect, uint gray, string? table)
         {
-            double textWidth = Math.Max(1, rect.Width * width), textHeight = Math.Max(1, rect.Height * height);
+            double pathWidth = Math.Max(1, rect.Width * width), pathHeight = Math.Max(1, rect.Height * height);
             nint path = Require(Pdfium.FPDFPageObj_CreateNewPath(0, 0));
             try
             {
-                Require(Pdfium.FPDFPath_LineTo(path, (float)textWidth, 0));
-                Require(Pdfium.FPDFPath_LineTo(path, (float)textWidth, (float)(textHeight * 1.0015)));
-                Require(Pdfium.FPDFPath_LineTo(path, 0, (float)(textHeight * 1.0015)));
+                Require(Pdfium.FPDFPath_LineTo(path, (float)pathWidth, 0));
+                Require(Pdfium.FPDFPath_LineTo(path, (float)pathWidth, (float)(pathHeight * 1.0015)));
+                Require(Pdfium.FPDFPath_LineTo(path, 0, (float)(pathHeight * 1.0015)));
                 Require(Pdfium.FPDFPath_LineTo(path, 0, 0));
                 var point = DevicePoint(page, rect.Left, rect.Top);
                 Pdfium.FPDFPageObj_Transform(path, Math.Cos(rotation), Math.Sin(rotation),
