@@ -314,9 +314,9 @@ internal static partial class PdfEngine {
             double right=Math.Max(column.Right,fullFlow.Column.Right);
             double bottom=Math.Max(column.Bottom,fullFlow.Column.Bottom);
             // Keep only alignment room, rather than branding a full normal paragraph gap as part of the movable block.
-            double origin=seed.OcrRows?.5/size.Height:3/size.Height;
+            double margin=seed.OcrRows?.5/size.Height:3/size.Height;
             foreach(var item in fullFlow.Following.Where(item=>item.Bounds.Top>=seed.Bounds.Bottom))
-                bottom=Math.Min(bottom,Math.Max(column.Bottom,item.Bounds.Top-origin));
+                bottom=Math.Min(bottom,Math.Max(column.Bottom,item.Bounds.Top-margin));
             var limit=new Rect(column.TopLeft,new Point(right,bottom));
             return flow with{Column=column,Following=[],FixedRegion=true,ResizeLimit=limit};
         }

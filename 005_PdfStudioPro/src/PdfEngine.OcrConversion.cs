@@ -319,9 +319,9 @@ static partial class PdfEngine
                     (targets.Count == 0 || !targets.Any(image => image.Bounds.Width * image.Bounds.Height >= 0.53)) &&
                     Enumerable.Range(0, Pdfium.FPDFPage_CountObjects(page.Handle)).Select(
                         n => Pdfium.FPDFPage_GetObject(page.Handle, n))
-                        .All(item => { int t = Pdfium.FPDFPageObj_GetType(item); return t is Pdfium.FPDF_PAGEOBJ_IMAGE or Pdfium.FPDF_PAGEOBJ_SHADING ||
+                        .All(item => { int type = Pdfium.FPDFPageObj_GetType(item); return type is Pdfium.FPDF_PAGEOBJ_IMAGE or Pdfium.FPDF_PAGEOBJ_SHADING ||
                                                        (Pdfium.FPDFPageObj_GetType(item) == Pdfium.FPDF_PAGEOBJ_TEXT &&
-                                                        ((t = FPDFTextObj_GetTextRenderMode(item)) is 3 or 7)); }))
+                                                        ((type = FPDFTextObj_GetTextRenderMode(item)) is 3 or 7)); }))
                     rendered = RenderPage(document, page, 3.35, 3600, "", false).Bitmap;
             }
             finally
