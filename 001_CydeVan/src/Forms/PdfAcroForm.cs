@@ -550,14 +550,14 @@ public sealed class PdfAcroForm {
                          matrixArray.GetDouble(3, 0), matrixArray.GetDouble(4, 0), matrixArray.GetDouble(5, 0))
             : Matrix.Identity;
         // the bounding box as transformed by the form matrix, then mapped onto the annotation rectangle
-        (double, double)[] corners = {
+        (double X, double Y)[] corners = {
             matrix.Transform(bbox.Left, bbox.Bottom), matrix.Transform(bbox.Right, bbox.Bottom),
             matrix.Transform(bbox.Left, bbox.Top), matrix.Transform(bbox.Right, bbox.Top)
         };
-        double minX = corners.Min(c => c.Item1);
-        double minY = corners.Min(c => c.Item2);
-        double maxX = corners.Max(c => c.Item1);
-        double maxY = corners.Max(c => c.Item2);
+        double minX = corners.Min(c => c.X);
+        double minY = corners.Min(c => c.Y);
+        double maxX = corners.Max(c => c.X);
+        double maxY = corners.Max(c => c.Y);
         // The box bounds after the matrix are stretched onto /Rect. For example, a box 0 0 50 20
         // with identity matrix on a rect 100 200 200 240 gives scale 2 by 2 and offset 100, 200.
         double scaleX = maxX - minX == 0 ? 1 : rect.Width / (maxX - minX);

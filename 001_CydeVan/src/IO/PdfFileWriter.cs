@@ -470,7 +470,7 @@ internal sealed class PdfFileWriter
         var written = repaired ? new HashSet<int>(changed) : null;
         List<(int Number, XrefEntry Entry)> widowed = repaired
             ? _store.FileEntries()
-                .Where(e => !written!.Contains(e.Item1) && !_store.DeletedObjectNumbers.Contains(e.Item1))
+                .Where(e => !written!.Contains(e.Number) && !_store.DeletedObjectNumbers.Contains(e.Number))
                 .ToList()
             : new List<(int Number, XrefEntry Entry)>();
         // A traditional table cannot express type 2 entries, so carried-over compressed entries
