@@ -52,12 +52,12 @@ public sealed class PdfAttachment
     /// <summary>
     /// The modification date recorded for the embedded file, if any.
     /// </summary>
-    public DateTimeOffset? ModificationDate => PdfDate.Parse(Stream?.GetDictionary(PdfName.Get("Params"))?.GetText(PdfName.Get("ModDate")));
+    public DateTimeOffset? ModificationDate => PdfDate.Parse(Stream?.GetDictionary(PdfName.Get("Params"))?.GetText(PdfName.ModDate));
 
     /// <summary>
     /// The decoded size in bytes, if recorded.
     /// </summary>
-    public long? Size => Stream?.GetDictionary(PdfName.Get("Params"))?.GetNumber(PdfName.Get("Size"))?.LongValue;
+    public long? Size => Stream?.GetDictionary(PdfName.Get("Params"))?.GetNumber(PdfName.Size)?.LongValue;
 
     private PdfStream Stream
     {

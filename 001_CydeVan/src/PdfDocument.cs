@@ -173,10 +173,10 @@ public sealed class PdfDocument : IDisposable
         stream[PdfName.Subtype] = PdfName.Get(mimeType ?? "application/octet-stream");
         // Embedded file parameters expected by PDF/A (rules 6.4/6.9).
         var parameters = new PdfDictionary();
-        parameters.Set(PdfName.Get("Size"), data.Length);
+        parameters.Set(PdfName.Size, data.Length);
         var now = new PdfString(PdfDate.Format(modificationDate ?? DateTimeOffset.Now));
-        parameters[PdfName.Get("ModDate")] = now;
-        parameters[PdfName.Get("CreationDate")] = now.Clone();
+        parameters[PdfName.ModDate] = now;
+        parameters[PdfName.CreationDate] = now.Clone();
         // /CheckSum is the MD5 digest of the uncompressed file bytes, written as a hex string.
         parameters[PdfName.Get("CheckSum")] = new PdfString(MD5.HashData(data), true);
         stream[PdfName.Get("Params")] = parameters;
@@ -1561,7 +1561,7 @@ public sealed class PdfDocument : IDisposable
             for (var i = 0; i + 1 < names.Count; i += 2)
                 if (names.Get(i) is PdfString s && s.Bytes.AsSpan().SequenceEqual(key))
                     return names.Get(i + 1);
-        if (node.GetArray(PdfName.Get("Kids")) is { } kids)
+        if (node.GetArray(PdfName.Kids) is { } kids)
             foreach (var kid in kids)
                 if (kid.Resolve() is PdfDictionary result && FindInNameTree(result, key, depth + 1) is { } found)
                     return found;

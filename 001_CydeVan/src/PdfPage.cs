@@ -611,7 +611,7 @@ public sealed class PdfPage : IResourceContainer
             + string.Join(' ', color.Components.Select(PdfNumber.FormatReal))
             + (color.Components.Length == 1 ? " g" : color.Components.Length == 4 ? " k" : " rg"));
         // The /Q values map left, centre and right to 0, 1 and 2.
-        annotation.Set(PdfName.Get("Q"), alignment switch
+        annotation.Set(PdfName.Q, alignment switch
         {
             TextAlignment.Center => 1,
             TextAlignment.Right => 2,
@@ -621,7 +621,7 @@ public sealed class PdfPage : IResourceContainer
         {
             // With no border colour given, the border width is set to 0. /C still holds the text
             // colour in that case.
-            annotation[PdfName.BS] = new PdfDictionary { [PdfName.Get("W")] = new PdfNumber(0) };
+            annotation[PdfName.BS] = new PdfDictionary { [PdfName.W] = new PdfNumber(0) };
         }
 
         SetAppearance(annotation, rect, canvas =>
@@ -706,7 +706,7 @@ public sealed class PdfPage : IResourceContainer
         PdfDictionary annotation = NewMarkup("Ink", rect, c, options);
         annotation[PdfName.Get("InkList")] = new PdfArray(paths.Select(p =>
             (PdfObject)PdfArray.FromNumbers(p.SelectMany(q => new[] { q.X, q.Y }).ToArray())));
-        annotation[PdfName.BS] = new PdfDictionary { [PdfName.Get("W")] = new PdfNumber(lineWidth) };
+        annotation[PdfName.BS] = new PdfDictionary { [PdfName.W] = new PdfNumber(lineWidth) };
 
         SetAppearance(annotation, rect, canvas =>
         {
@@ -747,7 +747,7 @@ public sealed class PdfPage : IResourceContainer
     {
         PdfColor color = stroke ?? PdfColor.Rgb(0.85, 0, 0);
         PdfDictionary annotation = NewMarkup(subtype, rect, color, options);
-        annotation[PdfName.BS] = new PdfDictionary { [PdfName.Get("W")] = new PdfNumber(lineWidth) };
+        annotation[PdfName.BS] = new PdfDictionary { [PdfName.W] = new PdfNumber(lineWidth) };
         if (fill is { } interior)
         {
             annotation[PdfName.Get("IC")] = PdfArray.FromNumbers(interior.Components);
@@ -799,7 +799,7 @@ public sealed class PdfPage : IResourceContainer
         // The ending names come from the enum member names, so those names must match the PDF
         // line-ending names.
         annotation[PdfName.Get("LE")] = new PdfArray([PdfName.Get(start.ToString()), PdfName.Get(end.ToString())]);
-        annotation[PdfName.BS] = new PdfDictionary { [PdfName.Get("W")] = new PdfNumber(lineWidth) };
+        annotation[PdfName.BS] = new PdfDictionary { [PdfName.W] = new PdfNumber(lineWidth) };
 
         SetAppearance(annotation, rect, canvas =>
         {
@@ -859,8 +859,8 @@ public sealed class PdfPage : IResourceContainer
         embedded[PdfName.Type] = PdfName.Get("EmbeddedFile");
         embedded[PdfName.Subtype] = PdfName.Get(mimeType ?? "application/octet-stream");
         var embedParams = new PdfDictionary();
-        embedParams.Set(PdfName.Get("Size"), data.Length);
-        embedParams[PdfName.Get("ModDate")] = new PdfString(PdfDate.Format(DateTimeOffset.Now));
+        embedParams.Set(PdfName.Size, data.Length);
+        embedParams[PdfName.ModDate] = new PdfString(PdfDate.Format(DateTimeOffset.Now));
         // CheckSum is the MD5 of the bytes, stored as a hex string.
         embedParams[PdfName.Get("CheckSum")] = new PdfString(System.Security.Cryptography.MD5.HashData(data), hex: true);
         embedded[PdfName.Get("Params")] = embedParams;
@@ -943,7 +943,7 @@ public sealed class PdfPage : IResourceContainer
         var now = new PdfString(PdfDate.Format(DateTimeOffset.Now));
         annotation[PdfName.M] = now;
         // The date is cloned so /M and /CreationDate are separate objects.
-        annotation[PdfName.Get("CreationDate")] = now.Clone();
+        annotation[PdfName.CreationDate] = now.Clone();
         annotation.SetText(PdfName.Get("NM"), Guid.NewGuid().ToString()); // unique id
         if (color is { } inner)
         {

@@ -31,7 +31,7 @@ internal sealed class PathCollector
         if(options.IncludeAnnotations)
             foreach(var annotation in page.Annotations)
                 if(annotation.Dictionary.GetDictionary(PdfName.AP)?.Get(PdfName.N) is PdfStream appearance
-                   && !collector.IsHidden(annotation.Dictionary)&&(annotation.Dictionary.GetInt(PdfName.Get("F"),0)&2)==0)
+                   && !collector.IsHidden(annotation.Dictionary)&&(annotation.Dictionary.GetInt(PdfName.F,0)&2)==0)
                     collector.Process(appearance.GetBytes(),appearance.GetDictionary(PdfName.Resources)??resources,new State{Ctm=AppearanceMatrix(appearance,annotation.Rect)},1);
         return collector._paths;
     }
@@ -73,7 +73,7 @@ internal sealed class PathCollector
             case "j":gs.Join=Math.Clamp((int)N(0),0,2);break;
             case "d":if(o.Count>=2&&o[0] is PdfArray dash){gs.Dash=dash.OfType<PdfNumber>().Select(n=>n.Value).ToArray();gs.DashPhase=N(1);}break;
             case "gs":
-                if(o.Count>=1&&o[0] is PdfName gsName&&resources?.GetDictionary(PdfName.Get("ExtGState"))?.GetDictionary(gsName) is{} ext)
+                if(o.Count>=1&&o[0] is PdfName gsName&&resources?.GetDictionary(PdfName.ExtGState)?.GetDictionary(gsName) is{} ext)
                     ApplyExtGState(ext,gs);
                 break;
             case "g":gs.FillSpace=ColorSpace.Gray;gs.Fill=ContentColor.ToColor(gs.FillSpace,o);break;

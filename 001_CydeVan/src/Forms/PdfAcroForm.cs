@@ -707,7 +707,7 @@ public sealed class PdfAcroForm {
                 : values.Count == 1 ? new PdfString(values[0]) : new PdfArray(values.Select(v => new PdfString(v)));
         }
         PdfDictionary fdf = new();
-        fdf[PdfName.Get("Fields")] = fields;
+        fdf[PdfName.Fields] = fields;
         if (pdfFileName != null)
             fdf.SetText(PdfName.F, pdfFileName);
         PdfDictionary catalog = new();
@@ -864,7 +864,7 @@ public sealed class PdfAcroForm {
                     ?? file._objects.Values.OfType<PdfDictionary>().FirstOrDefault(d => d.ContainsKey(PdfName.Get("FDF")));
                 if (root?.GetDictionary(PdfName.Get("FDF")) is not { } fdf)
                     throw new PdfException("The FDF data has no /FDF dictionary.");
-                file.Fields = fdf.GetArray(PdfName.Get("Fields"));
+                file.Fields = fdf.GetArray(PdfName.Fields);
                 return file;
             } catch (PdfParseException e) {
                 throw new PdfException("The FDF data cannot be parsed: " + e.Message, e);

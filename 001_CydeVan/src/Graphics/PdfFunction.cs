@@ -155,7 +155,7 @@ internal abstract class PdfFunction
         {
             var function = new Sampled
             {
-                _size = Numbers(stream.GetArray(PdfName.Get("Size"))).Select(v => (int)v).ToArray()
+                _size = Numbers(stream.GetArray(PdfName.Size)).Select(v => (int)v).ToArray()
             };
             var bits = stream.GetInt(PdfName.Get("BitsPerSample"), 0);
             var range = Numbers(stream.GetArray(PdfName.Get("Range")));

@@ -299,9 +299,9 @@ internal static partial class ImageDecoder
         {
             (components, colorSpace) = jpx.ColorChannels switch
             {
-                1 or 2 => (1, (PdfObject?)PdfName.Get("DeviceGray")),
-                3 => (3, PdfName.Get("DeviceRGB")),
-                4 => (4, PdfName.Get("DeviceCMYK")),
+                1 or 2 => (1, (PdfObject?)PdfName.DeviceGray),
+                3 => (3, PdfName.DeviceRGB),
+                4 => (4, PdfName.DeviceCMYK),
                 _ => (0, null),
             };
         }

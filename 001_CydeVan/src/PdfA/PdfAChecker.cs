@@ -95,7 +95,7 @@ public static class PdfAChecker
             {
                 if (string.IsNullOrEmpty(cfg.GetText(PdfName.Name)))
                     issues.Add("Optional content configuration without /Name.");
-                if (cfg.ContainsKey(PdfName.Get("AS")))
+                if (cfg.ContainsKey(PdfName.AS))
                     issues.Add("Optional content configuration with /AS (automatic state changes).");
             }
         }

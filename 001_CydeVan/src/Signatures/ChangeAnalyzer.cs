@@ -593,7 +593,7 @@ internal static class ChangeAnalyzer
                 Add(DocumentChangeKind.FormFields, form is null ? "form removed" : "form added");
                 return;
             }
-            Claim(form[PdfName.Get("Fields")]);
+            Claim(form[PdfName.Fields]);
             foreach (PdfName key in form.Keys.Concat(signedForm.Keys).Distinct())
             {
                 // Because SigFlags is skipped, a change to it is never reported.

@@ -91,7 +91,7 @@ public sealed class PdfFieldLock
         dict[PdfName.Get("Action")] = PdfName.Get(Action.ToString());
         // /Fields is written only for Include and Exclude, matching the empty Fields of All.
         if (Action != FieldLockAction.All)
-            dict[PdfName.Get("Fields")] = new PdfArray(Fields.Select(f => new PdfString(f)));
+            dict[PdfName.Fields] = new PdfArray(Fields.Select(f => new PdfString(f)));
         if (type == TransformParams)
             dict[PdfName.V] = PdfName.Get("1.2");
         return dict;
@@ -110,7 +110,7 @@ public sealed class PdfFieldLock
             return All();
         // Entries that are not strings, or are empty, are dropped and duplicates are removed, just
         // as Validate does for constructed locks.
-        string[]? fields = d.GetArray(PdfName.Get("Fields"))?
+        string[]? fields = d.GetArray(PdfName.Fields)?
             .Select(o => (o.Resolve() as PdfString)?.Text)
             .Where(f => !string.IsNullOrEmpty(f))
             .Select(f => f!)

@@ -250,7 +250,7 @@ public sealed class PdfStructureTree
                 if (entries[i].Resolve() is PdfNumber { } key)
                     _parentTree[key.IntValue] = entries[i + 1];
         }
-        if (node.GetArray(PdfName.Get("Kids")) is { } kids)
+        if (node.GetArray(PdfName.Kids) is { } kids)
             foreach (var kid in kids)
                 if (kid.Resolve() is PdfDictionary child)
                     ReadNumberTree(child, depth + 1);

@@ -103,14 +103,14 @@ public static class PdfUAChecker
             {
                 // Each popped item is treated as a parent, and its First/Next chain walks its
                 // children; every child is pushed so its own children are visited later.
-                var item = stack.Pop().Get(PdfName.Get("First"))?.Resolve() as PdfDictionary;
+                var item = stack.Pop().Get(PdfName.First)?.Resolve() as PdfDictionary;
                 // The seen set stops the walk on a repeated item, so a cyclic Next or First chain
                 // terminates instead of looping.
                 while (item != null && seen.Add(item))
                 {
                     if (!HasStructureDestination(item)) missing++;
                     stack.Push(item);
-                    item = item.Get(PdfName.Get("Next"))?.Resolve() as PdfDictionary;
+                    item = item.Get(PdfName.Next)?.Resolve() as PdfDictionary;
                 }
             }
             if (missing > 0) issues.Add($"{missing} bookmark(s) without structure destination (/SD, required by PDF/UA-2).");

@@ -235,7 +235,7 @@ internal static class StructureImporter
             {
                 // P, K and Pg are rebuilt for the target, ID is not copied, and keys already set
                 // on the copy (such as /Lang) are not overwritten.
-                if (key == PdfName.P || key == PdfName.K || key == Pg || key == PdfName.Get("ID") || copy.ContainsKey(key))
+                if (key == PdfName.P || key == PdfName.K || key == Pg || key == PdfName.ID || copy.ContainsKey(key))
                     continue;
                 if (key == Ns)
                 {

@@ -59,10 +59,10 @@ internal sealed class GlyphCollector
         }
 
         // Type 0 fonts keep their descriptor on the first descendant font.
-        var descriptor = font.GetDictionary(PdfName.Get("FontDescriptor"))
-            ?? (font.GetArray(PdfName.Get("DescendantFonts"))?.Count > 0
-                ? ((font.GetArray(PdfName.Get("DescendantFonts"))![0].Resolve() as PdfDictionary)
-                    ?.GetDictionary(PdfName.Get("FontDescriptor")))
+        var descriptor = font.GetDictionary(PdfName.FontDescriptor)
+            ?? (font.GetArray(PdfName.DescendantFonts)?.Count > 0
+                ? ((font.GetArray(PdfName.DescendantFonts)![0].Resolve() as PdfDictionary)
+                    ?.GetDictionary(PdfName.FontDescriptor))
                 : null);
 
         var name = font.GetName(PdfName.BaseFont)?.Value ?? "";

@@ -321,7 +321,7 @@ internal sealed class FontOutlines
         {
             DiagnosticContext.Warning("FontMissing", $"Font {name} is not embedded and no substitute is installed; its text is not drawn.", font);
         }
-        else if (program == null && descriptor?.GetStream(PdfName.FontFile2) == null && descriptor?.GetStream(PdfName.Get("FontFile3")) == null && descriptor?.GetStream(PdfName.Get("FontFile")) == null)
+        else if (program == null && descriptor?.GetStream(PdfName.FontFile2) == null && descriptor?.GetStream(PdfName.FontFile3) == null && descriptor?.GetStream(PdfName.FontFile) == null)
         {
             DiagnosticContext.Information("FontSubstituted", $"Font {name} is not embedded; it is drawn with {substitute.FileName}.", font);
         }
@@ -473,7 +473,7 @@ internal sealed class FontOutlines
                 return new SfntFont(ff2.GetBytes(), 0);
             }
 
-            if (descriptor.GetStream(PdfName.Get("FontFile3")) is { } ff3)
+            if (descriptor.GetStream(PdfName.FontFile3) is { } ff3)
             {
                 byte[] bytes = ff3.GetBytes();
                 // A FontFile3 stream is read as sfnt when its subtype says OpenType, or when its
@@ -484,7 +484,7 @@ internal sealed class FontOutlines
                 return openType ? new SfntFont(bytes, 0) : new CffFont(bytes);
             }
 
-            if (descriptor.GetStream(PdfName.Get("FontFile")) is { } ff1)
+            if (descriptor.GetStream(PdfName.FontFile) is { } ff1)
             {
                 // Length1 gives the size of the cleartext part of a Type 1 program; a missing
                 // value is passed as 0.
@@ -501,7 +501,7 @@ internal sealed class FontOutlines
 
     private static int[]? ReadCidToGid(PdfDictionary? descendant)
     {
-        var stream = descendant?.GetStream(PdfName.Get("CIDToGIDMap"));
+        var stream = descendant?.GetStream(PdfName.CIDToGIDMap);
         if (stream == null)
         {
             return null;
