@@ -132,8 +132,8 @@ internal sealed class PdfLexer
                 return true;
             case (byte)'>':
                 Position++;
-                // A lone ">" is also reported as DictEnd; ArrayParser stops on it rather than
-                // looping.
+                // A lone ">" is also reported as DictEnd; PdfObjectParser.ParseArray stops on it
+                // rather than looping.
                 if (Position < _end && _data[Position] == '>') Position++;
                 Kind = TokenKind.DictEnd;
                 return true;
