@@ -74,18 +74,18 @@ static partial class OfficeExports
             int right = (int)Math.Clamp(Math.Floor((area.Right - area.Width * .1) * width), left + 1, width);
             int top = (int)Math.Clamp(Math.Ceiling((area.Top + area.Height * .15) * height), 0, height - 1);
             int bottom = (int)Math.Clamp(Math.Floor((area.Bottom - area.Height * .15) * height), top + 1, height);
-            const int stride = 4;
-            var row = new byte[(right - left) * stride];
+            const int bytesPerPixel = 4;
+            var row = new byte[(right - left) * bytesPerPixel];
             var tones = new Dictionary<uint, int>();
             var sampled = 0;
             // Steps through about eight rows and twelve columns whatever the cell size, so a large
             // cell costs the same as a small one.
             for (int y = top; y < bottom; y += Math.Max(1, (bottom - top) / 8))
             {
-                pixels.CopyPixels(new Int32Rect(left, y, right - left, 1), row, stride * (right - left), 0);
+                pixels.CopyPixels(new Int32Rect(left, y, right - left, 1), row, bytesPerPixel * (right - left), 0);
                 for (int x = 0; x < right - left; x += Math.Max(1, (right - left) / 12))
                 {
-                    var blue = row[x * stride]; var green = row[x * stride + 1]; var red = row[x * stride + 2];
+                    var blue = row[x * bytesPerPixel]; var green = row[x * bytesPerPixel + 1]; var red = row[x * bytesPerPixel + 2];
                     var tone = Rgb(red, green, blue);
                     tones[tone] = tones.GetValueOrDefault(tone) + 1;
                     sampled++;
@@ -95,9 +95,9 @@ static partial class OfficeExports
             // one fill fall into a single bucket; the busiest bucket must cover at least 60% of
             // samples (sum * 5 >= sampled * 3), e.g. 58 of 96, otherwise the cell has no uniform
             // background and gets no fill.
-            var page = tones.GroupBy(tone => tone.Key & 0xF0F0F0u).MaxBy(group => group.Sum(tone => tone.Value));
-            if (page is null || page.Sum(tone => tone.Value) * 5 < sampled * 3) return null;
-            var fill = page.MaxBy(tone => tone.Value).Key; // Report the original pixel, not the bucket centre
+            var bucket = tones.GroupBy(tone => tone.Key & 0xF0F0F0u).MaxBy(group => group.Sum(tone => tone.Value));
+            if (bucket is null || bucket.Sum(tone => tone.Value) * 5 < sampled * 3) return null;
+            var fill = bucket.MaxBy(tone => tone.Value).Key; // Report the original pixel, not the bucket centre
             return fill >> 16 < 250 || ((fill >> 8) & 0xFF) < 250 || (fill & 0xFF) < 250 // Near-white is the paper, not a fill
                 ? fill
                 : null;

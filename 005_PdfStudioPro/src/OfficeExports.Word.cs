@@ -28,7 +28,7 @@ internal static partial class OfficeExports
         paragraph.Add(WordRun(text, points, family, bold, italic, Colors.Black, stretch, background));
 
     /// <summary>The distinct words of a text.</summary>
-    private static IEnumerable<string> WordBoxes(string text) => text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Distinct();
+    private static IEnumerable<string> DistinctWords(string text) => text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Distinct();
 
     /// <summary>
     /// Where a word of the block lies, as page fractions: the union of its occurrences, mapped
@@ -177,7 +177,7 @@ internal static partial class OfficeExports
     /// </summary>
     private static class PageHighlights
     {
-        internal static (Rect Area, Color Color)[] Impl(byte[] pixels, int width, int height)
+        internal static (Rect Area, Color Color)[] Find(byte[] pixels, int width, int height)
         {
             int step = Math.Max(2, Math.Min(width, height) / 300), columns = width / step, rows = height / step;
             var cells = new Color?[rows, columns];

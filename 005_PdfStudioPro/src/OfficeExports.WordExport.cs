@@ -64,8 +64,8 @@ static partial class OfficeExports
                 int width = raster.PixelWidth, height = raster.PixelHeight;
                 var pixels = new byte[width * height * 4];
                 raster.CopyPixels(pixels, width * 4, 0);
-                var high = PageHighlights.Impl(pixels, width, height);
-                return highlightIndex < high.Length ? high[highlightIndex].Color : null;
+                var highlights = PageHighlights.Find(pixels, width, height);
+                return highlightIndex < highlights.Length ? highlights[highlightIndex].Color : null;
             }
             BitmapSource PageRaster()
             {
@@ -104,7 +104,7 @@ static partial class OfficeExports
                     block.Kind is LayoutBlockKind.Figure or LayoutBlockKind.Formula));
             }
             var nativeWords = blocks.Where(item => item.block.Table is null)
-                .SelectMany(item => WordBoxes(item.block.Text).Select(text => (
+                .SelectMany(item => DistinctWords(item.block.Text).Select(text => (
                     WordBoundingBox(item.block, text, item.area, physical), WordTokens(text))))
                 .Where(item => item.Item2.Count > 0 && !item.Item1.IsEmpty).ToArray();
             var images = PdfEngine.ReadImages(source, null, index, true, true);
@@ -155,28 +155,28 @@ static partial class OfficeExports
             for (int wordSection = 0; wordSection < wordLayoutSections.Count; wordSection++)
             {
                 var layoutSection = wordLayoutSections[wordSection];
-                var two = layoutSection.Columns;
-                if (two is not null)
+                var columns = layoutSection.Columns;
+                if (columns is not null)
                 {
-                    double leftEnd = two.Split - two.Gap / 2, rightStart = two.Split + two.Gap / 2;
+                    double leftEnd = columns.Split - columns.Gap / 2, rightStart = columns.Split + columns.Gap / 2;
                     var left = new Rect(contentRegion.Left, contentRegion.Top, leftEnd - contentRegion.Left, contentRegion.Height);
                     var right = new Rect(rightStart, contentRegion.Top, contentRegion.Right - rightStart, contentRegion.Height);
                     // On scans the vertical space between the previous section and the column top
                     // is reproduced, in shrunk page units minus 8. It is emitted at the head of
                     // each column so both start level.
                     double flowGap = scanPage && wordSection > 0
-                        ? Math.Max(0, (two.Top - wordLayoutSections[wordSection - 1].Pieces.Max(piece => piece.Area.Bottom)
+                        ? Math.Max(0, (columns.Top - wordLayoutSections[wordSection - 1].Pieces.Max(piece => piece.Area.Bottom)
                         ) * size.Height - 8) : 0;
                     if (flowGap > 3) body.Add(ScanWordSpacer(flowGap));
-                    AddColumn(layoutSection.Pieces.Where(piece => piece.Area.Left + piece.Area.Width / 2 < two.Split),
-                        left, two.Top);
+                    AddColumn(layoutSection.Pieces.Where(piece => piece.Area.Left + piece.Area.Width / 2 < columns.Split),
+                        left, columns.Top);
                     // A column break ends the left column's content. Pieces are assigned by their
                     // horizontal centre, so every piece lands in exactly one column.
                     body.Add(new XElement(W + "p", new XElement(W + "pPr", WordSpacing(1)),
                         new XElement(W + "r", new XElement(W + "br", WA("type", "column")))));
                     if (flowGap > 3) body.Add(ScanWordSpacer(flowGap));
-                    AddColumn(layoutSection.Pieces.Where(piece => piece.Area.Left + piece.Area.Width / 2 >= two.Split),
-                        right, two.Top);
+                    AddColumn(layoutSection.Pieces.Where(piece => piece.Area.Left + piece.Area.Width / 2 >= columns.Split),
+                        right, columns.Top);
                 }
                 else AddColumn(layoutSection.Pieces, contentRegion,
                     wordSection == 0 ? contentRegion.Top : pageColumns?.Bottom ?? contentRegion.Top);
