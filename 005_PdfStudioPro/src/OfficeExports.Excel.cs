@@ -38,8 +38,8 @@ internal static partial class OfficeExports
         // rendered and tables are searched for by OCR.
         if (best?.Cells.Any(cell => cell.Text.Length > 0) == true)
         {
-            var scannedColors = new ExcelPageColors(source, index, null, true);
-            return best with { Cells = best.Cells.Select(scannedColors.Style).ToArray() };
+            var nativeColors = new ExcelPageColors(source, index, null, true);
+            return best with { Cells = best.Cells.Select(nativeColors.Style).ToArray() };
         }
 
         var recognizer = new ImageRecognition();
@@ -333,7 +333,7 @@ internal static partial class OfficeExports
             return new XElement(a + "theme", new XAttribute("name", "RG-PdfPro"),
                 new XElement(a + "themeElements",
                     new XElement(a + "clrScheme", new XAttribute("name", "RG-PdfPro"), colors.Select(color => new XElement(a + color.Name,
-                        new XElement(a + (color.Name.StartsWith("dk") || color.Name.StartsWith("lt") ? "srgbClr" : "srgbClr"), new XAttribute("val", color.Value))))),
+                        new XElement(a + "srgbClr", new XAttribute("val", color.Value))))),
                     new XElement(a + "fontScheme", new XAttribute("name", "Arial"), Font("majorFont"), Font("minorFont")),
                     new XElement(a + "fmtScheme", new XAttribute("name", "RG-PdfPro"),
                         new XElement(a + "fillStyleLst", Fill(), Fill(), Fill()),
