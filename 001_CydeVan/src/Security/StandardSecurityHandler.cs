@@ -353,8 +353,7 @@ internal sealed class StandardSecurityHandler : IObjectDecryptor, IObjectEncrypt
             }
         }
 
-        Span<byte> slice = hash.AsSpan(0, length);
-        return slice.ToArray();
+        return hash.AsSpan(0, length).ToArray();
     }
 
     private static byte[] OwnerRc4Key(byte[] ownerPassword, int r, int length)
@@ -383,7 +382,7 @@ internal sealed class StandardSecurityHandler : IObjectDecryptor, IObjectEncrypt
         var outcome = Rc4.Apply(key, hash);
         for (var i = 1; i <= 19; i++)
         {
-            outcome = Rc4.Apply(XorKey([.. key], i), outcome);
+            outcome = Rc4.Apply(XorKey(key, i), outcome);
         }
 
         // R3+ compares only 16 bytes, since the rest of /U is arbitrary fill.

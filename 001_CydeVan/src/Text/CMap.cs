@@ -22,8 +22,7 @@ internal sealed class CMap
     public static CMap Identity2Byte()
     {
         // Covers every two-byte code, so each pair of bytes reads as one code.
-        var m = new CMap { _codeSpaces = { (new byte[] { 0, 0 }, new byte[] { 0xFF, 0xFF }) } };
-        return m;
+        return new CMap { _codeSpaces = { (new byte[] { 0, 0 }, new byte[] { 0xFF, 0xFF }) } };
     }
 
     public string? GetUnicode(int code) => _unicode.TryGetValue(code, out var s) ? s : null;

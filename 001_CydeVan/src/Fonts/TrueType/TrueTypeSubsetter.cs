@@ -64,8 +64,7 @@ internal static class TrueTypeSubsetter
         }
         if (!output.ContainsKey("loca")) output["loca"] = newLoca;
         if (!output.ContainsKey("glyf")) output["glyf"] = glyfOut.ToArray();
-        var result = WriteFont(output);
-        return result;
+        return WriteFont(output);
     }
 
     /// <summary>Replaces the post table with a version 3.0 header (no glyph names), keeping its metric fields.</summary>
