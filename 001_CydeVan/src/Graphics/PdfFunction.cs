@@ -29,14 +29,14 @@ internal abstract class PdfFunction
     public void Evaluate(ReadOnlySpan<double> input, Span<double> output)
     {
         // The buffer always has at least one element, so the stackalloc size is never zero.
-        Span<double> x = Inputs <= 64 ? stackalloc double[System.Math.Max(1, Inputs)] : new double[Inputs];
+        Span<double> x = Inputs <= 64 ? stackalloc double[Math.Max(1, Inputs)] : new double[Inputs];
 
         for (var i = 0; i < Inputs; i++)
         {
             var value = i < input.Length ? input[i] : 0.0;
             // A non-finite input is replaced by the interval's lower bound before clamping, so NaN
             // never reaches Compute.
-            x[i] = System.Math.Clamp(double.IsFinite(value) ? value : Domain[2 * i], System.Math.Min(Domain[2 * i], Domain[2 * i + 1]), System.Math.Max(Domain[2 * i], Domain[2 * i + 1]));
+            x[i] = Math.Clamp(double.IsFinite(value) ? value : Domain[2 * i], Math.Min(Domain[2 * i], Domain[2 * i + 1]), Math.Max(Domain[2 * i], Domain[2 * i + 1]));
         }
 
         Compute(x[.. Inputs], output);
@@ -47,7 +47,7 @@ internal abstract class PdfFunction
             // clamped.
             for (var i = 0; i < output.Length && 2 * i + 1 < Range.Length; i++)
             {
-                output[i] = System.Math.Clamp(double.IsFinite(output[i]) ? output[i] : Range[2 * i], System.Math.Min(Range[2 * i], Range[2 * i + 1]), System.Math.Max(Range[2 * i], Range[2 * i + 1]));
+                output[i] = Math.Clamp(double.IsFinite(output[i]) ? output[i] : Range[2 * i], Math.Min(Range[2 * i], Range[2 * i + 1]), Math.Max(Range[2 * i], Range[2 * i + 1]));
             }
         }
     }
@@ -244,11 +244,11 @@ internal abstract class PdfFunction
             for (var i = 0; i < n; i++)
             {
                 var position = Interpolate(x[i], Domain[2 * i], Domain[2 * i + 1], _encode[2 * i], _encode[2 * i + 1]);
-                position = System.Math.Clamp(position, 0.0, _size[i] - 1);
+                position = Math.Clamp(position, 0.0, _size[i] - 1);
                 // The cell index is capped at size - 2 so that index + 1 always stays inside the
                 // grid. With size 5 and position 4.0, the index is 3 and the weight is 1.0, which
                 // lands exactly on the last sample.
-                var index = System.Math.Min((int)System.Math.Floor(position), System.Math.Max(0, _size[i] - 2));
+                var index = Math.Min((int)Math.Floor(position), Math.Max(0, _size[i] - 2));
                 indexes[i] = index;
                 // An axis with a single sample has no neighbour to blend with, so its weight is
                 // pinned to 0.
@@ -330,7 +330,7 @@ internal abstract class PdfFunction
             {
                 // C1 is padded with zeros or truncated to match the length of C0. For example, C0
                 // of length 3 with C1 = [5] becomes C1 = [5, 0, 0].
-                function._c1 = function._c1.Concat(new double[System.Math.Max(0, function._c0.Length - function._c1.Length)]).Take(function._c0.Length).ToArray();
+                function._c1 = function._c1.Concat(new double[Math.Max(0, function._c0.Length - function._c1.Length)]).Take(function._c0.Length).ToArray();
             }
 
             function._n = dict.GetDouble(PdfName.N, 1.0);
@@ -342,7 +342,7 @@ internal abstract class PdfFunction
         {
             // A fractional exponent applied to a negative input gives NaN, and that case is
             // replaced by 0 on the next step.
-            var t = _n == 1 ? x[0] : System.Math.Pow(x[0], _n);
+            var t = _n == 1 ? x[0] : Math.Pow(x[0], _n);
 
             if (!double.IsFinite(t))
             {
@@ -461,7 +461,7 @@ internal abstract class PdfFunction
 
         private const int MaxSteps = 100_000;
 
-        private PdfFunction.Calculator.Instruction[] _program = [];
+        private Instruction[] _program = [];
 
         private int _outputs;
 
@@ -580,7 +580,7 @@ internal abstract class PdfFunction
                             return null;
                         }
 
-                        program.Add(new PdfFunction.Calculator.If(procedures[0], null));
+                        program.Add(new If(procedures[0], null));
                         procedures.Clear();
                         break;
 
@@ -590,7 +590,7 @@ internal abstract class PdfFunction
                             return null;
                         }
 
-                        program.Add(new PdfFunction.Calculator.If(procedures[0], procedures[1]));
+                        program.Add(new If(procedures[0], procedures[1]));
                         procedures.Clear();
                         break;
 
@@ -604,16 +604,16 @@ internal abstract class PdfFunction
 
                         if (double.TryParse(token, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var number))
                         {
-                            program.Add(new PdfFunction.Calculator.Push(number));
+                            program.Add(new Push(number));
                         }
                         else
                         {
                             // true and false are represented by the conventional 1 / 0.
                             program.Add(token switch
                             {
-                                "true" => new PdfFunction.Calculator.Push(1),
-                                "false" => new PdfFunction.Calculator.Push(0),
-                                _ => new PdfFunction.Calculator.Operator(token)
+                                "true" => new Push(1),
+                                "false" => new Push(0),
+                                _ => new Operator(token)
                             });
                         }
 
@@ -668,7 +668,7 @@ internal abstract class PdfFunction
 
                 switch (instruction)
                 {
-                    case PdfFunction.Calculator.Push push:
+                    case Push push:
                         if (sp >= s.Length)
                         {
                             throw new InvalidOperationException();
@@ -677,7 +677,7 @@ internal abstract class PdfFunction
                         s[sp++] = push.Value;
                         break;
 
-                    case PdfFunction.Calculator.If branch:
+                    case If branch:
                         if (sp < 1)
                         {
                             throw new InvalidOperationException();
@@ -694,7 +694,7 @@ internal abstract class PdfFunction
 
                         break;
 
-                    case PdfFunction.Calculator.Operator op:
+                    case Operator op:
                         Execute(op.Name, s, ref sp);
                         break;
                 }
@@ -704,7 +704,7 @@ internal abstract class PdfFunction
         private static void Execute(string name, double[] s, ref int sp)
         {
             void Need(int n, int sp) { if (sp < n) { throw new InvalidOperationException(); } }
-            long L(double v) => (long)System.Math.Truncate(v);
+            long L(double v) => (long)Math.Truncate(v);
 
             switch (name)
             {
@@ -717,18 +717,18 @@ internal abstract class PdfFunction
                     // take degrees. ln and log give 0 for non-positive input.
                     s[sp - 1] = name switch
                     {
-                        "abs" => System.Math.Abs(a),
+                        "abs" => Math.Abs(a),
                         "neg" => -a,
-                        "ceiling" => System.Math.Ceiling(a),
-                        "floor" => System.Math.Floor(a),
-                        "round" => System.Math.Floor(a + 0.5),
-                        "truncate" => System.Math.Truncate(a),
-                        "sqrt" => System.Math.Sqrt(System.Math.Max(0, a)),
-                        "sin" => System.Math.Sin(a * System.Math.PI / 180),
-                        "cos" => System.Math.Cos(a * System.Math.PI / 180),
-                        "ln" => a > 0 ? System.Math.Log(a) : 0,
-                        "log" => a > 0 ? System.Math.Log10(a) : 0,
-                        "cvi" => System.Math.Truncate(a),
+                        "ceiling" => Math.Ceiling(a),
+                        "floor" => Math.Floor(a),
+                        "round" => Math.Floor(a + 0.5),
+                        "truncate" => Math.Truncate(a),
+                        "sqrt" => Math.Sqrt(Math.Max(0, a)),
+                        "sin" => Math.Sin(a * Math.PI / 180),
+                        "cos" => Math.Cos(a * Math.PI / 180),
+                        "ln" => a > 0 ? Math.Log(a) : 0,
+                        "log" => a > 0 ? Math.Log10(a) : 0,
+                        "cvi" => Math.Truncate(a),
                         "cvr" => a,
                         _ => a == 0 ? 1 : a == 1 ? 0 : ~L(a)  // not
                     };
@@ -752,12 +752,12 @@ internal abstract class PdfFunction
                         "div" => q == 0 ? 0 : p / q,
                         "idiv" => L(q) == 0 ? 0 : L(p) / L(q),
                         "mod" => L(q) == 0 ? 0 : L(p) % L(q),
-                        "exp" => double.IsFinite(System.Math.Pow(p, q)) ? System.Math.Pow(p, q) : 0,
-                        "atan" => (System.Math.Atan2(p, q) * 180 / System.Math.PI + 360) % 360,
+                        "exp" => double.IsFinite(Math.Pow(p, q)) ? Math.Pow(p, q) : 0,
+                        "atan" => (Math.Atan2(p, q) * 180 / Math.PI + 360) % 360,
                         "and" => L(p) & L(q),
                         "or" => L(p) | L(q),
                         "xor" => L(p) ^ L(q),
-                        "bitshift" => L(q) >= 0 ? L(p) << (int)System.Math.Min(63, L(q)) : L(p) >> (int)System.Math.Min(63, -L(q)),
+                        "bitshift" => L(q) >= 0 ? L(p) << (int)Math.Min(63, L(q)) : L(p) >> (int)Math.Min(63, -L(q)),
                         "eq" => p == q ? 1 : 0,
                         "ne" => p != q ? 1 : 0,
                         "gt" => p > q ? 1 : 0,
