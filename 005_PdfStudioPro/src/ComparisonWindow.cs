@@ -134,19 +134,19 @@ internal sealed class ComparisonWindow : Window
         {
             // A pixel covered by only one page always counts as changed, so a difference in page
             // size is shown as highlighted area.
-            bool a = x < width1 && y < height1, b = x < width2 && y < height2;
+            bool inFirst = x < width1 && y < height1, inSecond = x < width2 && y < height2;
             int i1 = (y * width1 + x) * 4, i2 = (y * width2 + x) * 4, o = (y * width + x) * 4;
-            bool key = a != b;
+            bool pixelChanged = inFirst != inSecond;
             for (int c = 0; c < 3; c++)
             {
                 // Where the second page has no pixel, a light grey of 245 fills the area.
-                byte fill = b ? data2[i2 + c] : (byte)245;
+                byte fill = inSecond ? data2[i2 + c] : (byte)245;
                 diff[o + c] = fill;
                 // A channel must differ by more than 27 to count, so small rendering noise and
                 // antialiasing are not reported.
-                if (a && b && Math.Abs(data1[i1 + c] - fill) > 27) key = true;
+                if (inFirst && inSecond && Math.Abs(data1[i1 + c] - fill) > 27) pixelChanged = true;
             }
-            if (key)
+            if (pixelChanged)
             {
                 changed++;
                 // Changed pixels keep a third of their colour, with fixed offsets added, so the

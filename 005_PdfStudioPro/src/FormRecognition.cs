@@ -300,12 +300,12 @@ namespace PdfStudioPro
             {
                 token.ThrowIfCancellationRequested();
                 var box = Cv2.BoundingRect(contour);
-                var largeWidth = box.Width * page.Width / width;
-                var largeHeight = box.Height * page.Height / height;
+                var boxWidth = box.Width * page.Width / width;
+                var boxHeight = box.Height * page.Height / height;
                 // Sizes are in page units; boxes from 3.1 to 11.5 units per side with ratio 0.78
                 // to 1.28 count.
-                if (largeWidth < 3.1 || largeWidth > 11.5 || largeHeight < 3.1 || largeHeight > 11.5) continue;
-                var ratio = largeWidth / largeHeight;
+                if (boxWidth < 3.1 || boxWidth > 11.5 || boxHeight < 3.1 || boxHeight > 11.5) continue;
+                var ratio = boxWidth / boxHeight;
                 if (ratio is < .78 or > 1.28) continue;
                 // The contour must fill at least 65 % of its bounding box, rejecting thin or open
                 // shapes.

@@ -13,7 +13,7 @@ namespace PdfStudioPro;
 internal static class OfficeImports
 {
     private static readonly XNamespace Relations = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
-    private static readonly CultureInfo Number = CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
     /// <summary>
     /// The font is loaded from the system fonts folder on first use, so a missing arial.ttf fails
     /// at the first text or table written, not at startup.
@@ -282,7 +282,7 @@ internal static class OfficeImports
     /// Only finite numbers parsed with the invariant culture are used; a missing attribute, "NaN",
     /// "Infinity" or text like "1,5" falls back to the default.
     /// </summary>
-    private static double AttrNumber(XElement? root, string attr, double fallback) => double.TryParse(Attribute(root, attr), NumberStyles.Float, Number, out double value) && double.IsFinite(value) ? value : fallback;
+    private static double AttrNumber(XElement? root, string attr, double fallback) => double.TryParse(Attribute(root, attr), NumberStyles.Float, Invariant, out double value) && double.IsFinite(value) ? value : fallback;
     private static int Column(string reference, int fallback)
     {
         int value = 0; string text = reference ?? "";

@@ -120,15 +120,15 @@ internal static partial class PdfEngine
         {
             // Converting to Bgr32 gives every pixel four bytes whatever the source format, so the
             // stride and indexing below hold for any input.
-            var memory = new FormatConvertedBitmap(source, PixelFormats.Bgr32, null, 0);
-            width = memory.PixelWidth;
-            height = memory.PixelHeight;
+            var converted = new FormatConvertedBitmap(source, PixelFormats.Bgr32, null, 0);
+            width = converted.PixelWidth;
+            height = converted.PixelHeight;
             // 32-bit formats are packed, so `width * 4` is the row stride.
             stride = checked(width * 4);
             // checked makes an oversized image throw OverflowException instead of allocating a
             // wrapped, too-small buffer.
             pixels = new byte[checked(stride * height)];
-            memory.CopyPixels(pixels, stride, 0);
+            converted.CopyPixels(pixels, stride, 0);
         }
 
         internal Int32Rect PixelBounds(Rect area, int padding) =>

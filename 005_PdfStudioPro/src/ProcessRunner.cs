@@ -8,7 +8,7 @@ namespace PdfStudioPro; internal static class PdfCompression
     private static readonly Settings[] Levels = [new(), new(86, 2800), new(76, 2200), new(65, 1700), new(54, 1300), new(43, 1000), new(35, 750)];
     internal readonly record struct Settings(int? Quality = null, int MaxSide = 0);
     internal readonly record struct Result(string Path, long Size, bool ReachedTarget);
-    private static CydeVan.Objects.PdfName N(string name) =>
+    private static CydeVan.Objects.PdfName Name(string name) =>
         CydeVan.Objects.PdfName.Get(name);
 
     internal static Result Prepare(string source, WorkFolder work, Settings? settings, long? target, CancellationToken cancellation)
@@ -47,12 +47,12 @@ namespace PdfStudioPro; internal static class PdfCompression
         {
             cancellation.ThrowIfCancellationRequested();
             if (!seen.Add(resources)) return;
-            if (resources.GetDictionary(N("XObject")) is not { } xobjects) return;
+            if (resources.GetDictionary(Name("XObject")) is not { } xobjects) return;
             foreach (var pair in xobjects) {
                 cancellation.ThrowIfCancellationRequested();
                 if (pair.Value.Resolve() is not CydeVan.Objects.PdfStream image) continue;
                 var subtype = image.GetName(CydeVan.Objects.PdfName.Subtype)?.Value;
-                if (subtype == "Form" && image.GetDictionary(N("Resources")) is { } formResources) {
+                if (subtype == "Form" && image.GetDictionary(Name("Resources")) is { } formResources) {
                     Visit(formResources);
                     continue;
                 }
@@ -65,7 +65,7 @@ namespace PdfStudioPro; internal static class PdfCompression
             // Resources may be inherited from a Parent node. The parents set stops the walk on a
             // cyclic Parent chain.
             while (current is not null && parents.Add(current)) {
-                if (current.GetDictionary(N("Resources")) is { } resources) {
+                if (current.GetDictionary(Name("Resources")) is { } resources) {
                     Visit(resources); break;
                 }
                 current = current.GetDictionary(CydeVan.Objects.PdfName.Parent);
@@ -75,16 +75,16 @@ namespace PdfStudioPro; internal static class PdfCompression
     private static void Recompress(CydeVan.Objects.PdfStream image, Settings setting)
     {
         var colorSpace = image.GetName(CydeVan.Objects.PdfName.ColorSpace)?.Value;
-        var width = image.GetInt(N("Width"), 0);
-        var height = image.GetInt(N("Height"), 0);
+        var width = image.GetInt(Name("Width"), 0);
+        var height = image.GetInt(Name("Height"), 0);
         // Only plain 8-bit RGB or gray images are rewritten. Masks, decode arrays and image masks
         // are skipped because the JPEG output cannot carry them. The pixel cap limits memory, for
         // example 8000x4000 = 32,000,000 is allowed.
         if (colorSpace is not ("DeviceRGB" or "DeviceGray") || width < 1 || height < 1 ||
             (long)width * height > 32_000_000 ||
-            image.GetInt(CydeVan.Objects.PdfName.BitsPerComponent, 0) != 8 || image.Get(N("Mask")) is not null ||
-            image.Get(N("SMask")) is not null || image.Get(N("Decode")) is not null ||
-            image.GetBool(N("ImageMask"), false)) return;
+            image.GetInt(CydeVan.Objects.PdfName.BitsPerComponent, 0) != 8 || image.Get(Name("Mask")) is not null ||
+            image.Get(Name("SMask")) is not null || image.Get(Name("Decode")) is not null ||
+            image.GetBool(Name("ImageMask"), false)) return;
         var filters = image.GetFilters();
         if (filters.Count > 1 || filters.Count == 1 && filters[0].Value is not ("FlateDecode" or "DCTDecode")) return;
         var original = image.RawBytes;
@@ -115,7 +115,7 @@ namespace PdfStudioPro; internal static class PdfCompression
                 bitmap = new System.Windows.Media.Imaging.TransformedBitmap(bitmap, new System.Windows.Media.ScaleTransform(scale, scale));
             }
             // Every output is converted to Bgr24, so even a DeviceGray source becomes a
-            // three-channel JPEG; line 106 relabels the color space to match.
+            // three-channel JPEG; the ColorSpace entry is set to DeviceRGB below to match.
             bitmap = new System.Windows.Media.Imaging.FormatConvertedBitmap(bitmap, System.Windows.Media.PixelFormats.Bgr24, null, 0);
             var encoder = new System.Windows.Media.Imaging.JpegBitmapEncoder { QualityLevel = setting.Quality!.Value };
             encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
@@ -126,9 +126,9 @@ namespace PdfStudioPro; internal static class PdfCompression
             if (encoded.Length >= original.Length) return;
             image.SetRawBytes(encoded.ToArray());
             image[CydeVan.Objects.PdfName.Filter] = CydeVan.Objects.PdfName.DCTDecode;
-            image.Remove(N("DecodeParms"));
+            image.Remove(Name("DecodeParms"));
             image[CydeVan.Objects.PdfName.ColorSpace] = CydeVan.Objects.PdfName.DeviceRGB;
-            image.Set(N("Width"), bitmap.PixelWidth); image.Set(N("Height"), bitmap.PixelHeight);
+            image.Set(Name("Width"), bitmap.PixelWidth); image.Set(Name("Height"), bitmap.PixelHeight);
         }
         catch (Exception exception) when (exception is IOException or NotSupportedException or ArgumentException or CydeVan.PdfException) { }
     }

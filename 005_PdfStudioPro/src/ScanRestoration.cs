@@ -104,7 +104,7 @@ namespace PdfStudioPro
             }
 
             int background = 0, threshold = 127;
-            double minimumIntraClassVariance = 0, backgroundTotal = 0;
+            double bestBetweenClassVariance = 0, backgroundTotal = 0;
             // The loop stops at 254 so the foreground is never empty by construction. The value
             // kept is the split with the largest background·foreground·(mean difference)², which
             // is Otsu's between-class criterion. If every pixel has the same value, 127 is
@@ -118,9 +118,9 @@ namespace PdfStudioPro
                     continue;
                 double difference = backgroundTotal / background - (total - backgroundTotal) / foreground;
                 double variance = (double)background * foreground * difference * difference;
-                if (variance > minimumIntraClassVariance)
+                if (variance > bestBetweenClassVariance)
                 {
-                    minimumIntraClassVariance = variance;
+                    bestBetweenClassVariance = variance;
                     threshold = i;
                 }
             }
@@ -433,12 +433,12 @@ namespace PdfStudioPro
                             int gray = (77 * pixels[offset + 2] + 150 * pixels[offset + 1] + 29 * pixels[offset]) >> 8;
                             histogram[gray]++; count++;
                         }
-                    int median = 0, seen = 0;
-                    while (median < 255 && (seen += histogram[median]) < count * 0.88) median++;
+                    int brightTone = 0, seen = 0;
+                    while (brightTone < 255 && (seen += histogram[brightTone]) < count * 0.88) brightTone++;
                     // The gain brings that tone to 249. It is never below 1, so bright tiles are
                     // not darkened, and it is capped at 2.5 so dark tiles are not blown out. A
                     // tile at 166 gets 1.5.
-                    scales[row, column] = Math.Clamp(249.0 / Math.Max(median, 1), 1, 2.5);
+                    scales[row, column] = Math.Clamp(249.0 / Math.Max(brightTone, 1), 1, 2.5);
                 }
             }
             for (int y = 0; y < height; y++)
