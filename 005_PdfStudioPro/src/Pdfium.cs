@@ -320,7 +320,7 @@ internal static class Pdfium
     /// handles that absence.
     /// </summary>
     [DllImport(Library, EntryPoint = "FPDFDOC_InitFormFillEnvironment", CallingConvention = CallingConvention.StdCall)]
-    private static extern IntPtr InitXfaForm(IntPtr document, IntPtr info);
+    private static extern IntPtr FPDFDOC_InitFormFillEnvironment(IntPtr document, IntPtr info);
 
     [DllImport(Library, EntryPoint = "FPDF_LoadXFA", CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDF_LoadXFA(IntPtr document);
@@ -384,7 +384,7 @@ internal static class Pdfium
         };
         // The block lives on this stack frame, and the environment is exited before the method
         // returns, so the pointer is never used after the frame is gone.
-        var form = InitXfaForm(document, (IntPtr)(&info));
+        var form = FPDFDOC_InitFormFillEnvironment(document, (IntPtr)(&info));
         if (form == 0) return;
         try
         {
@@ -520,7 +520,7 @@ internal static class Pdfium
                 }, info, false);
                 // The environment must exist before FPDF_LoadXFA. The XFA loader uses the
                 // callbacks registered here.
-                form = InitXfaForm(doc, info);
+                form = FPDFDOC_InitFormFillEnvironment(doc, info);
                 if (form == 0 || FPDF_LoadXFA(doc) == 0)
                     throw new InvalidOperationException(UiText.Get("Il contenuto XFA non può essere aperto dal motore PDF."));
                 // Set only after both calls succeed. Until then the pageAt callback refuses to
@@ -529,9 +529,9 @@ internal static class Pdfium
             }
             catch (EntryPointNotFoundException)
             {
-                // A build without XFA fails on InitXfaForm or FPDF_LoadXFA. Dispose frees the
-                // blocks already allocated, and the caller gets a clear message instead of a
-                // missing-export error.
+                // A build without XFA fails on FPDFDOC_InitFormFillEnvironment or FPDF_LoadXFA.
+                // Dispose frees the blocks already allocated, and the caller gets a clear message
+                // instead of a missing-export error.
                 Dispose();
                 throw new InvalidOperationException(UiText.Get("Il motore PDF in uso non include il supporto XFA."));
             }
