@@ -1365,7 +1365,7 @@ public sealed class PdfDocument : IDisposable
 
     /// <summary>The permissions granted by the password used to open the document.</summary>
     public PdfPermissions Permissions =>
-        _security is { IsOwnerAccess: false } security ? (PdfPermissions)(security.Permissions & 3900) : PdfPermissions.All;
+        _security is { IsOwnerAccess: false } security ? (PdfPermissions)(security.Permissions & (int)PdfPermissions.All) : PdfPermissions.All;
 
     /// <summary>The encryption revision, or 0 for a document without encryption.</summary>
     public int EncryptionRevision => _security?.Revision ?? 0;

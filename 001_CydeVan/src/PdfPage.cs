@@ -409,7 +409,7 @@ public sealed class PdfPage : IResourceContainer
         link[PdfName.Subtype] = PdfName.Link;
         link[PdfName.Rect] = PdfArray.FromRectangle(area);
         link[PdfName.Border] = PdfArray.FromNumbers(0, 0, 0); // no border drawn
-        link.Set(PdfName.F, 4); // Print
+        link.Set(PdfName.F, (int)AnnotationFlags.Print);
         return link;
     }
 
@@ -434,8 +434,7 @@ public sealed class PdfPage : IResourceContainer
         }
         note[PdfName.M] = new PdfString(PdfDate.Format(DateTimeOffset.Now));
         note[PdfName.C] = PdfArray.FromNumbers(iconColor.Components);
-        // 28 is 4 + 8 + 16.
-        note.Set(PdfName.F, 28); // Print | NoZoom | NoRotate
+        note.Set(PdfName.F, (int)(AnnotationFlags.Print | AnnotationFlags.NoZoom | AnnotationFlags.NoRotate));
         note[PdfName.Name] = PdfName.Get("Comment");
 
         SetAppearance(note, new PdfRectangle(x, y - 20, x + 20, y), canvas =>
@@ -938,8 +937,7 @@ public sealed class PdfPage : IResourceContainer
         var annotation = new PdfDictionary();
         annotation[PdfName.Subtype] = PdfName.Get(subtype);
         annotation[PdfName.Rect] = PdfArray.FromRectangle(rect);
-        // 4 is Print and 128 is Locked.
-        annotation.Set(PdfName.F, options?.Locked == true ? 4 | 128 : 4); // Print, plus Locked
+        annotation.Set(PdfName.F, options?.Locked == true ? (int)(AnnotationFlags.Print | AnnotationFlags.Locked) : (int)AnnotationFlags.Print);
         var now = new PdfString(PdfDate.Format(DateTimeOffset.Now));
         annotation[PdfName.M] = now;
         // The date is cloned so /M and /CreationDate are separate objects.

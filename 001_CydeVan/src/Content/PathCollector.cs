@@ -31,7 +31,7 @@ internal sealed class PathCollector
         if(options.IncludeAnnotations)
             foreach(var annotation in page.Annotations)
                 if(annotation.Dictionary.GetDictionary(PdfName.AP)?.Get(PdfName.N) is PdfStream appearance
-                   && !collector.IsHidden(annotation.Dictionary)&&(annotation.Dictionary.GetInt(PdfName.F,0)&2)==0)
+                   && !collector.IsHidden(annotation.Dictionary)&&(annotation.Flags&AnnotationFlags.Hidden)==0)
                     collector.Process(appearance.GetBytes(),appearance.GetDictionary(PdfName.Resources)??resources,new State{Ctm=AppearanceMatrix(appearance,annotation.Rect)},1);
         return collector._paths;
     }

@@ -198,7 +198,7 @@ public sealed class PdfAcroForm {
         widget.SetText(PdfName.T, name);
         widget[PdfName.Subtype] = PdfName.Widget;
         widget[PdfName.Rect] = PdfArray.FromRectangle(rect);
-        widget.Set(PdfName.F, 4); // print
+        widget.Set(PdfName.F, (int)AnnotationFlags.Print);
         // The widget must be an indirect object on the page before it is listed in /Fields, which
         // stores the reference returned here.
         PdfAnnotation annotation = page.AddAnnotation(widget);
@@ -251,8 +251,8 @@ public sealed class PdfAcroForm {
                                        PdfColor? border = null, PdfColor? background = null) {
         EnsureDefaultFont("Helv", PdfStandardFont.Helvetica);
         PdfDictionary widget = NewWidgetField(page, name, rect, "Btn");
-        // 65536 is the push button bit of /Ff; CreateField reads it to build a PdfPushButton.
-        widget.Set(PdfName.Ff, 65536); // push button
+        // CreateField reads the push button bit of /Ff to build a PdfPushButton.
+        widget.Set(PdfName.Ff, (int)FieldFlags.PushButton);
         widget[PdfName.DA] = new PdfString("/Helv 0 Tf 0 g");
         widget[PdfName.MK] = CreateMk(border, background);
         // The cast holds because the flag set above makes CreateField build a PdfPushButton for
@@ -337,7 +337,7 @@ public sealed class PdfAcroForm {
         // A size of 0 in /DA tells the viewer to size the text automatically.
         widget[PdfName.DA] = new PdfString("/Helv " + PdfNumber.FormatReal(fontSize) + " Tf 0 g");
         if (multiline)
-            widget.Set(PdfName.Ff, 4096); // multiline
+            widget.Set(PdfName.Ff, (int)FieldFlags.Multiline);
         widget[PdfName.MK] = CreateMk(borderColor, background);
         SetBorderWidth(widget, borderWidth);
         PdfTextField field = (PdfTextField) GetField(name);
@@ -405,7 +405,7 @@ public sealed class PdfAcroForm {
             widget[PdfName.Subtype] = PdfName.Widget;
             widget[PdfName.Rect] = PdfArray.FromRectangle(rect);
             widget[PdfName.Parent] = reference;
-            widget.Set(PdfName.F, 4); // print
+            widget.Set(PdfName.F, (int)AnnotationFlags.Print);
             PdfDictionary mk = CreateMk(borderColor, background);
             mk[PdfName.Get("CA")] = new PdfString("l");
             widget[PdfName.MK] = mk;
@@ -460,9 +460,9 @@ public sealed class PdfAcroForm {
     /// <summary>Adds an unsigned signature field.</summary>
     public PdfSignatureField AddSignatureField(PdfPage page, string name, PdfRectangle rect) {
         PdfDictionary widget = NewWidgetField(page, name, rect, "Sig");
-        // 132 combines the print flag (4) with the locked flag (128), so viewers keep the field
-        // from being moved or deleted.
-        widget.Set(PdfName.F, 132); // print, locked
+        // The print flag is combined with the locked flag, so viewers keep the field from being
+        // moved or deleted.
+        widget.Set(PdfName.F, (int)(AnnotationFlags.Print | AnnotationFlags.Locked));
         // A zero or negative size gets no appearance at all, since an XObject with an empty box
         // would have no use.
         if (rect.Width > 0 && rect.Height > 0) {

@@ -36,12 +36,11 @@ public sealed class PdfWidget
     }
     public bool IsHidden
     {
-        // Bit value 2 of the annotation flags is the hidden bit; the setter keeps all other bits
-        // unchanged.
-        get => (Dictionary.GetInt(PdfName.F, 0) & 2) != 0;
+        // The setter keeps all other annotation flag bits unchanged.
+        get => (Dictionary.GetInt(PdfName.F, 0) & (int)AnnotationFlags.Hidden) != 0;
         set => Dictionary.Set(PdfName.F, value
-            ? Dictionary.GetInt(PdfName.F, 0) | 2
-            : Dictionary.GetInt(PdfName.F, 0) & ~2);
+            ? Dictionary.GetInt(PdfName.F, 0) | (int)AnnotationFlags.Hidden
+            : Dictionary.GetInt(PdfName.F, 0) & ~(int)AnnotationFlags.Hidden);
     }
     internal PdfFormField? Field { get; set; }
 

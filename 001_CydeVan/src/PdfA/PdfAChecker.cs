@@ -9,11 +9,6 @@ namespace CydeVan.PdfA;
 /// </summary>
 public static class PdfAChecker
 {
-    private const int InvisibleFlag = 1;
-    private const int HiddenFlag = 2;
-    private const int PrintFlag = 4;
-    private const int NoViewFlag = 32;
-
     public static IReadOnlyList<string> Check(PdfDocument document, PdfAConformance conformance)
     {
         var issues = new List<string>();
@@ -58,10 +53,10 @@ public static class PdfAChecker
                 int flags = annot.Dictionary.GetInt(PdfName.F, 0);
                 // Popup annotations are exempt from the print-flag rule but not from the
                 // hidden/noview check below.
-                if (subtype != "Popup" && (flags & PrintFlag) == 0)
+                if (subtype != "Popup" && (flags & (int)AnnotationFlags.Print) == 0)
                     issues.Add($"{where}: {subtype} annotation without print flag.");
-                // Any one of the three bits (values 1, 2, 32) is enough to report the annotation.
-                if ((flags & (InvisibleFlag | HiddenFlag | NoViewFlag)) != 0)
+                // Any one of the three bits is enough to report the annotation.
+                if ((flags & (int)(AnnotationFlags.Invisible | AnnotationFlags.Hidden | AnnotationFlags.NoView)) != 0)
                     issues.Add($"{where}: {subtype} annotation is invisible, hidden or noview.");
 
                 if (subtype == "FileAttachment" && !conformance.AllowsAnyAttachment())

@@ -132,8 +132,8 @@ namespace CydeVan.Redaction
             dict[PdfName.C] = PdfArray.FromNumbers([1, 0, 0]);
             if (overlayText != null)
                 dict.SetText(PdfName.Get("OverlayText"), overlayText);
-            // Flag value 4 is the Print flag, so the mark also appears when printed.
-            dict.Set(PdfName.F, 4); // print
+            // The Print flag makes the mark appear when printed too.
+            dict.Set(PdfName.F, (int)AnnotationFlags.Print);
             return page.AddAnnotation(dict);
         }
 

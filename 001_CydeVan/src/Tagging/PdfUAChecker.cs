@@ -42,7 +42,7 @@ public static class PdfUAChecker
         {
             PdfDictionary? encrypt = document.Trailer.GetDictionary(PdfName.Encrypt);
             // Bit 10 has the mask 0x200; a missing /P reads as 0 here and is reported.
-            if (encrypt != null && (encrypt.GetInt(PdfName.P) & 0x200) == 0)
+            if (encrypt != null && (encrypt.GetInt(PdfName.P) & (int)PdfPermissions.ExtractForAccessibility) == 0)
                 issues.Add("Encryption must allow content extraction for accessibility (permission bit 10).");
         }
 
