@@ -1194,7 +1194,7 @@ public sealed class PdfDocument : IDisposable
             var producer = Info.Producer;
             if (string.IsNullOrWhiteSpace(producer)) Info.Producer = ProducerName;
             else if (!producer.Contains(ProducerName, StringComparison.Ordinal))
-                Info.Producer = producer + "; modified with miPDFlib";
+                Info.Producer = producer + "; modified with " + ProducerName;
             // producerChanged drives the XMP update below; it stays false when the producer
             // already named this library.
             producerChanged = Info.Producer != producer;

@@ -129,7 +129,7 @@ public static class PdfUAChecker
             // alike.
             if (kids is PdfArray arr && arr.Count == 1) kids = arr[0].Resolve();
             if (kids is not PdfDictionary top || top.GetName(PdfName.S)?.Value != "Document"
-                || NamespaceUri(top) != "http://iso.org/pdf2/ssn")
+                || NamespaceUri(top) != PdfStructureTree.Pdf20Namespace)
                 issues.Add("The structure tree root must have a single Document element in the PDF 2.0 namespace as its only child.");
         }
         CheckStructure(root.Get(PdfName.K), context, 0);
@@ -250,7 +250,7 @@ public static class PdfUAChecker
     private static string? StandardType(PdfDictionary element, string type, StructureContext context)
     {
         string? namespaceUri = NamespaceUri(element);
-        if (namespaceUri == "http://iso.org/pdf2/ssn")
+        if (namespaceUri == PdfStructureTree.Pdf20Namespace)
             return StructureType.IsPdf20Type(type) ? type : null;
         if (namespaceUri is { } ns and not "http://iso.org/pdf/ssn")
         {
