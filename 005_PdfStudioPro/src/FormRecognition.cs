@@ -200,8 +200,8 @@ namespace PdfStudioPro
         private static IEnumerable<(double[] X, double[] Y)> VectorGrids(PdfPage pdf, PageImage page)
         {
             var areas = PdfGraphicsExtractor.ExtractRules(pdf).Select(rule => ProfessionalPdf.ViewRect(pdf,
-                new PdfRectangle(Math.Min(rule.Start.Item1, rule.End.Item1), Math.Min(rule.Start.Item2, rule.End.Item2),
-                    Math.Max(rule.Start.Item1, rule.End.Item1), Math.Max(rule.Start.Item2, rule.End.Item2)))).Where(area => !area.IsEmpty).ToArray();
+                new PdfRectangle(Math.Min(rule.Start.X, rule.End.X), Math.Min(rule.Start.Y, rule.End.Y),
+                    Math.Max(rule.Start.X, rule.End.X), Math.Max(rule.Start.Y, rule.End.Y)))).Where(area => !area.IsEmpty).ToArray();
             // Horizontal rules are at least 55 px long and under 1 px high; vertical ones at least
             // 22 px high and under 1 px wide.
             var horizontal = areas.Where(rule => rule.Width * page.Width >= 55 && rule.Height * page.Height < 1).ToArray();

@@ -39,7 +39,7 @@ namespace PdfStudioPro
                     // name, and the edited widget itself, with duplicates removed. Widgets that
                     // share a name show the same value, so all of them can change with one edit.
                     Rect[] areas = previous.Concat(updated.Where(item => item.Field.Name == widget.Field.Name)).Select(item => item.Bounds).Append(widget.Bounds).Distinct().ToArray();
-                    return (updated, PdfEngine.RenderWidgetRegions(path, page, width, height, areas), regions);
+                    return (updated, Pixels: PdfEngine.RenderWidgetRegions(path, page, width, height, areas), regions);
                 }, cancellation);
                 // The page may have changed while the background work ran. If the revision, the
                 // page or the preview bitmap is no longer the one this edit started from, the new
@@ -51,7 +51,7 @@ namespace PdfStudioPro
                 }
                 // The stride is Area.Width * 4, so each pixel is taken as 4 bytes. This only
                 // matches the preview bitmap if the regions are rendered in a 32-bit format.
-                foreach (var region in fresh.Item2) preview.WritePixels(region.Area, region.Pixels, region.Area.Width * 4, 0);
+                foreach (var region in fresh.Pixels) preview.WritePixels(region.Area, region.Pixels, region.Area.Width * 4, 0);
                 activeWidgets = fresh.updated;
                 CloseWidgetEntry();
                 RememberRevision(new Revision(path, source.Info, page, source.Selection));
@@ -202,7 +202,7 @@ namespace PdfStudioPro
             catch { TryDelete(output); throw; }
         }
 
-        async Task SaveAsAsync(Action<(string, CancellationToken)> action, string target, string busyMessage = "Salvataggio in corso…", bool openResult = false)
+        async Task SaveAsAsync(Action<(string Target, CancellationToken Token)> action, string target, string busyMessage = "Salvataggio in corso…", bool openResult = false)
         {
             // Saving does nothing without edit rights. There is no message.
             if (!license.CanEdit) return;

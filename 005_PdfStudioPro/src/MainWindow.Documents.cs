@@ -114,7 +114,7 @@ public partial class MainWindow
             Status.Text = UiText.Get("Il file di destinazione è già aperto in DalteLix.");
             return false;
         }
-        await SaveAsAsync(stage => File.Copy(current.Path, stage.Item1), target);
+        await SaveAsAsync(stage => File.Copy(current.Path, stage.Target), target);
         return saved == current.Path && filePath == target;
     }
 

@@ -221,7 +221,7 @@ public partial class MainWindow : Window
 		string? destination = Destination("Documento PDF (*.pdf)|*.pdf", documentName + "-estratto.pdf");
 		if (destination is null) return;
 		await ExportAdvanced(destination, UiText.Get("Estrazione…"), stage => PdfEngine.Assemble(
-			stage.Item1, (current.Path, selected)));
+			stage.Target, (current.Path, selected)));
 	}
 
 	async Task ExportPageGroups(string source, (int[] Pages, string Name)[] groups)
@@ -390,16 +390,16 @@ public partial class MainWindow : Window
 		try
 		{
 			var interactions = await Task.Run(() => (
-				PdfEngine.GetNotes(source.Path, secret, page),
-				ProfessionalPdf.ReadWidgets(source.Path, page, secret),
-				PdfEngine.ReadHighlights(source.Path, secret, page)));
+				Notes: PdfEngine.GetNotes(source.Path, secret, page),
+				Widgets: ProfessionalPdf.ReadWidgets(source.Path, page, secret),
+				Highlights: PdfEngine.ReadHighlights(source.Path, secret, page)));
 			// Results from an older render or a closed window are dropped, so hotspots never land
 			// on a different page.
 			if (closed || renderVersion != version) return;
-			pageHighlights = interactions.Item3;
-			activeWidgets = interactions.Item2;
+			pageHighlights = interactions.Highlights;
+			activeWidgets = interactions.Widgets;
 			var hotspots = new List<(WinButton, WinRect, bool)>();
-			foreach (var note in interactions.Item1)
+			foreach (var note in interactions.Notes)
 			{
 				var hotspot = NewHotspot();
 				hotspot.Background = new SolidColorBrush(WinRgbColor.FromArgb(34, 255, 215, 72));
@@ -413,7 +413,7 @@ public partial class MainWindow : Window
 				// hotspots keep a 1-pixel minimum and follow their real bounds.
 				hotspots.Add((hotspot, note.Bounds, true));
 			}
-			foreach (var widget in interactions.Item2)
+			foreach (var widget in interactions.Widgets)
 			{
 				var hotspot = NewHotspot();
 				hotspot.Tag = widget.AnnotationIndex;

@@ -197,7 +197,7 @@ finally{try{FileWriting.Delete(temporary);}catch(IOException) {}}},token);writte
 if(!written)return;
 Status.Text=UiText.Get("Esportazione completata.");
 if(openResult)StartDetached(new ProcessStartInfo{FileName=target,UseShellExecute=true});}
-bool CurrentPageHasOcr=>Current is {} stableSource&&convertedOcrPage is {} stablePage&&stablePage.Item1==stableSource.Path&&stablePage.Item2==PageIndex;
+bool CurrentPageHasOcr=>Current is {} stableSource&&convertedOcrPage is {} stablePage&&stablePage.Path==stableSource.Path&&stablePage.Page==PageIndex;
 bool HasReadingSelection=>selectionAnchor>=0&&selectionEnd>=0;
 async Task LoadReadingData(Revision source,string? secret,int page,int version,
 PdfEngine.PageImage drawn){
@@ -212,13 +212,13 @@ if(!PdfEngine.CanCopyText(source.Path,secret)||source.Info.Xfa)
 {glyphs=[];images=[];}
 else{glyphs=PdfEngine.ReadGlyphs(source.Path,page,secret);
 images=PdfEngine.ReadImages(source.Path,secret,page);}
-return(glyphs,images,PdfEngine.ReadInternalLinks(source.Path,secret,page),
-!source.Info.Protected&&PdfEngine.HasConvertedOcr(source.Path,page));
+return(glyphs,images,links:PdfEngine.ReadInternalLinks(source.Path,secret,page),
+hasConvertedOcr:!source.Info.Protected&&PdfEngine.HasConvertedOcr(source.Path,page));
 });
 // A newer render or a closed window makes these results stale, so they are dropped.
 if(version!=renderVersion||closed)return;
-readingGlyphs=data.glyphs;readingImages=data.images;readingLinks=data.Item3;
-convertedOcrPage=data.Item4?(source.Path,page):null;
+readingGlyphs=data.glyphs;readingImages=data.images;readingLinks=data.links;
+convertedOcrPage=data.hasConvertedOcr?(source.Path,page):null;
 OcrButton.IsEnabled=PagesEditable&&!CurrentPageHasOcr;
 // OpenCV must not run on the WPF dispatcher.
 if(analyze&&await Task.Run(()=>FormRecognition.LikelyForm(

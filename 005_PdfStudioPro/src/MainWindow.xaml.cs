@@ -76,7 +76,7 @@ namespace PdfStudioPro
             if (Current is not { Info.Protected: false } source) return;
             if (sender is not Button { Tag: string extension }) return;
             var output = Destination("Documento Office (*." + extension + ")|*." + extension, documentName + "." + extension);
-            if (output != null) await ExportAdvanced(output, UiText.Get("Conversione Office…"), path => OfficeExports.Write(source.Path, path.Item1, extension, path.Item2), true);
+            if (output != null) await ExportAdvanced(output, UiText.Get("Conversione Office…"), path => OfficeExports.Write(source.Path, path.Target, extension, path.Token), true);
         }
 
         private void ExtractExcelTable(object sender, RoutedEventArgs e)
@@ -105,7 +105,7 @@ namespace PdfStudioPro
                 var dialog = new StudioDialog(this, "Anteprima tabella", "Controlla le celle riconosciute prima di esportare.", null, false, null, null, -1, null, "Esporta in Excel", null, null, "Annulla", grid);
                 if (dialog.ShowDialog() != true) return;
                 var output = Destination("Cartella di lavoro Excel (*.xlsx)|*.xlsx", documentName + "_tabella.xlsx");
-                if (output != null) await ExportAdvanced(output, UiText.Get("Esportazione della tabella…"), path => OfficeExports.WriteExcelTable(path.Item1, table), true);
+                if (output != null) await ExportAdvanced(output, UiText.Get("Esportazione della tabella…"), path => OfficeExports.WriteExcelTable(path.Target, table), true);
             });
         }
 
@@ -330,8 +330,8 @@ namespace PdfStudioPro
             {
                 using var document = CydeVan.PdfDocument.Open(source.Path);
                 var form = document.GetForm() ?? throw new InvalidOperationException(UiText.Get("Il PDF non contiene moduli AcroForm."));
-                if (xfdf) File.WriteAllText(result.Item1, form.ExportXfdf());
-                else File.WriteAllBytes(result.Item1, form.ExportFdf());
+                if (xfdf) File.WriteAllText(result.Target, form.ExportXfdf());
+                else File.WriteAllBytes(result.Target, form.ExportFdf());
             }, false);
         }
 
@@ -423,7 +423,7 @@ namespace PdfStudioPro
             var pin = new StudioDialog(this, UiText.Get("Password certificato"), "", new[] { ("Password PFX", "") }, true);
             if (pin.ShowDialog() != true) return;
             var output = Destination("Documento PDF (*.pdf)|*.pdf", documentName + "-firmato.pdf");
-            if (output != null) await ExportAdvanced(output, UiText.Get("Firma digitale…"), result => ProfessionalPdf.Sign(source.Path, result.Item1, file.FileName, pin.Values[0], page, details.Values[0], details.Values[1]), false);
+            if (output != null) await ExportAdvanced(output, UiText.Get("Firma digitale…"), result => ProfessionalPdf.Sign(source.Path, result.Target, file.FileName, pin.Values[0], page, details.Values[0], details.Values[1]), false);
         }
 
         private async void VerifyPdf(object sender, RoutedEventArgs e)
@@ -465,7 +465,7 @@ namespace PdfStudioPro
             {
                 // The permission choice is matched by its leading word "Consenti". Renaming the
                 // first option would turn it into the restrictive setting.
-                ProfessionalPdf.Encrypt(source.Path, result.Item1, info[0], info[1], info[2].StartsWith("Consenti"));
+                ProfessionalPdf.Encrypt(source.Path, result.Target, info[0], info[1], info[2].StartsWith("Consenti"));
             }, false);
         }
 

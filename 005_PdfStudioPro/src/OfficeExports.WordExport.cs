@@ -105,8 +105,8 @@ static partial class OfficeExports
             }
             var nativeWords = blocks.Where(item => item.block.Table is null)
                 .SelectMany(item => DistinctWords(item.block.Text).Select(text => (
-                    WordBoundingBox(item.block, text, item.area, physical), WordTokens(text))))
-                .Where(item => item.Item2.Count > 0 && !item.Item1.IsEmpty).ToArray();
+                    Area: WordBoundingBox(item.block, text, item.area, physical), Tokens: WordTokens(text))))
+                .Where(item => item.Tokens.Count > 0 && !item.Area.IsEmpty).ToArray();
             var images = PdfEngine.ReadImages(source, null, index, true, true);
             bool scanPage = blocks.Length == 0;
             foreach (var image in images)
@@ -201,7 +201,7 @@ static partial class OfficeExports
                 if (hasHiddenText)
                 {
                     var (hidden, hiddenIndex) = EmbeddedImage(imageId++, EraseBitmapRegions(image,
-                        nativeWords.Where(word => word.Item1.IntersectsWith(area)).Select(word => Within(area, word.Item1))));
+                        nativeWords.Where(word => word.Area.IntersectsWith(area)).Select(word => Within(area, word.Area))));
                     body.Add(PictureParagraph(hidden, hiddenIndex, place, 0, true));
                     return;
                 }
@@ -210,7 +210,7 @@ static partial class OfficeExports
                 var grids = scan?.Tables.Where(table => table.IsValid).ToArray() ?? [];
                 var paragraphs = scan?.Paragraphs.Select(lines => lines.Where(line =>
                         !grids.Any(table => Overlap(table.Bounds, line.Bounds) > .6) && !scan.Images.Any(figure => Overlap(figure, line.Bounds) > .7) &&
-                        !WordTokens(line.Text).All(token => nativeWords.Any(word => word.Item2.Contains(token) && word.Item1.IntersectsWith(PlaceIn(area, line.Bounds)))))
+                        !WordTokens(line.Text).All(token => nativeWords.Any(word => word.Tokens.Contains(token) && word.Area.IntersectsWith(PlaceIn(area, line.Bounds)))))
                     .ToArray()).Where(lines => lines.Length > 0).ToArray() ?? [];
                 if (grids.Length + paragraphs.Length == 0)
                 {

@@ -81,8 +81,8 @@ internal static partial class PdfEngine
         double Spread(Func<Rect,double> anchor)=>group.Max(line=>anchor(line.Bounds))-group.Min(line=>anchor(line.Bounds));
         // The alignment whose anchor varies least across lines is chosen; ties keep the earlier
         // entry, so left wins over right and center.
-        var alignment=new[]{(BoxAlignment.Left,Spread(rect=>rect.Left)),(BoxAlignment.Right,Spread(rect=>rect.Right)),
-            (BoxAlignment.Center,Spread(rect=>(rect.Left+rect.Right)/2))}.MinBy(item=>item.Item2).Item1;
+        var alignment=new[]{(Alignment:BoxAlignment.Left,Spread:Spread(rect=>rect.Left)),(Alignment:BoxAlignment.Right,Spread:Spread(rect=>rect.Right)),
+            (Alignment:BoxAlignment.Center,Spread:Spread(rect=>(rect.Left+rect.Right)/2))}.MinBy(item=>item.Spread).Alignment;
         var collected=seed with{Text=string.Join(Environment.NewLine,group.Select(line=>line.Text)),Bounds=bounds,
             Paragraph=group.Select(line=>line.Index).ToArray(),Alignment=alignment};
         // Leading is the average top-to-top distance in points; three lines with tops 0.1 and 0.14

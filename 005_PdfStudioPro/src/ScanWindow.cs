@@ -74,11 +74,11 @@ internal sealed partial class ScanWindow : Window, IDisposable
         top.Children.Add(new TextBlock { Text = UiText.Get("Scansiona un documento"), FontSize = 22, FontWeight = FontWeights.SemiBold });
 
         var controls = new WrapPanel { Margin = new Thickness(0, 12, 0, 5) };
-        foreach (var item in new[] { ("Driver", driver), ("Scanner", device), ("Origine", source), ("Lati", sides), ("Risoluzione (dpi)", dpi), ("Colore", color) })
+        foreach (var item in new[] { (Label: "Driver", Control: driver), (Label: "Scanner", Control: device), (Label: "Origine", Control: source), (Label: "Lati", Control: sides), (Label: "Risoluzione (dpi)", Control: dpi), (Label: "Colore", Control: color) })
         {
             var labelled = new StackPanel { Margin = new Thickness(0, 0, 10, 6) };
-            labelled.Children.Add(new TextBlock { Text = item.Item1 });
-            labelled.Children.Add(item.Item2);
+            labelled.Children.Add(new TextBlock { Text = item.Label });
+            labelled.Children.Add(item.Control);
             controls.Children.Add(labelled);
         }
         top.Children.Add(controls);
