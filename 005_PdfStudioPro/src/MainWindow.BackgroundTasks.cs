@@ -114,8 +114,7 @@ namespace PdfStudioPro
 
         async Task<(int, string)> ReadXfaFieldAsync(Revision source, int page, Point location)
         {
-            var field = await Task.Run(() => PdfEngine.XfaField(source.Path, page, location));
-            return field;
+            return await Task.Run(() => PdfEngine.XfaField(source.Path, page, location));
         }
 
         static void WriteXfaField(Revision source, string output, int page, Point location, string text) =>

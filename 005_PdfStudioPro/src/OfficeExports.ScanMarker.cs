@@ -54,8 +54,8 @@ internal static partial class OfficeExports
                 {
                     // Maps the page-relative point into pixel space of the frame; the clamp keeps
                     // rounding at the far edge inside the image.
-                    int x = Math.Clamp((int)((area.X + area.Width * (double)j / 9.0 - frame.X) * (double)width / frame.Width), 0, width - 1);
-                    int offset = (Math.Clamp((int)((area.Y + area.Height * (double)i / 7.0 - frame.Y) * (double)height / frame.Height), 0, height - 1) * width + x) * 4;
+                    int x = Math.Clamp((int)((area.X + area.Width * j / 9.0 - frame.X) * width / frame.Width), 0, width - 1);
+                    int offset = (Math.Clamp((int)((area.Y + area.Height * i / 7.0 - frame.Y) * height / frame.Height), 0, height - 1) * width + x) * 4;
                     byte blue = pixels.Value[offset];
                     byte green = pixels.Value[offset + 1];
                     byte red = pixels.Value[offset + 2];

@@ -75,10 +75,7 @@ static partial class OfficeExports
                 return image;
             }
             var ink = new WordInk(PdfEngine.ReadHighlights(source, null, index,
-                highlightIndex =>
-                {
-                    return HighlightColor(highlightIndex);
-                }),
+                HighlightColor),
                 () =>
                 {
                     return PdfEngine.ReadGlyphs(source, index);

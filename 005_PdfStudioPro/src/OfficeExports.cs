@@ -60,7 +60,7 @@ internal static partial class OfficeExports
         // numbers would lose digits in a spreadsheet's double-precision cells.
         if(!protectedZero&&raw.Count(char.IsAsciiDigit)<=15&&decimal.TryParse(raw,NumberStyles.AllowLeadingSign|NumberStyles.AllowDecimalPoint,culture,out var number))
             return new XElement(ns+"c",new XAttribute("r",address),new XElement(ns+"v",number.ToString(CultureInfo.InvariantCulture)));
-        var cell=new XElement(ns+"c",new XAttribute("r",address),new XAttribute("t","inlineStr"),new XElement(ns+"is",new XElement(ns+"t",new XAttribute(XNamespace.Xml+"space","preserve"),Clean(value))));return cell;
+        return new XElement(ns+"c",new XAttribute("r",address),new XAttribute("t","inlineStr"),new XElement(ns+"is",new XElement(ns+"t",new XAttribute(XNamespace.Xml+"space","preserve"),Clean(value))));
     }
     /// <summary>
     /// Converts a 1-based column index to bijective base-26 letters: 1 gives "A", 26 gives "Z", 27

@@ -22,23 +22,20 @@ static partial class PdfEngine
     }
     static unsafe void Save(Document doc, string path)
     {
-        try
-        {
-            // CreateNew refuses to overwrite, so the output path must not exist yet.
-            using var output = new FileStream(path,FileMode.CreateNew,FileAccess.Write,FileShare.None);
-            Exception failure=null;
-            // Each chunk PDFium hands over is copied straight into the file; an exception cannot
-            // cross back into native code, so it is kept and 0 is returned to stop the save.
-            var writer=new Pdfium.FileWriter{Version=1,Write=(_,data,size)=>{try{output.Write(new ReadOnlySpan<byte>((void*)data,checked((int)size)));return 1;}catch(Exception ex){failure=ex;return 0;}}};
-            var result=Pdfium.FPDF_SaveAsCopy(doc.Handle,ref writer,2);
-            // The delegate must stay reachable until the native save returns, or the collector
-            // could free it while PDFium still calls it.
-            GC.KeepAlive(writer.Write);
-            // A write failure is reported before the save result, so the caller sees the real IO
-            // error instead of a generic PDFium one.
-            if(failure!=null)throw new IOException(UiText.Get("Impossibile scrivere il PDF."),failure);
-            Require(result);
-        }catch{throw;}
+        // CreateNew refuses to overwrite, so the output path must not exist yet.
+        using var output = new FileStream(path,FileMode.CreateNew,FileAccess.Write,FileShare.None);
+        Exception failure=null;
+        // Each chunk PDFium hands over is copied straight into the file; an exception cannot
+        // cross back into native code, so it is kept and 0 is returned to stop the save.
+        var writer=new Pdfium.FileWriter{Version=1,Write=(_,data,size)=>{try{output.Write(new ReadOnlySpan<byte>((void*)data,checked((int)size)));return 1;}catch(Exception ex){failure=ex;return 0;}}};
+        var result=Pdfium.FPDF_SaveAsCopy(doc.Handle,ref writer,2);
+        // The delegate must stay reachable until the native save returns, or the collector
+        // could free it while PDFium still calls it.
+        GC.KeepAlive(writer.Write);
+        // A write failure is reported before the save result, so the caller sees the real IO
+        // error instead of a generic PDFium one.
+        if(failure!=null)throw new IOException(UiText.Get("Impossibile scrivere il PDF."),failure);
+        Require(result);
     }
     static nint Require(nint result){if(result==0)throw new InvalidOperationException(UiText.Get("PDFium non ha completato l'operazione."));return result;}
     internal static (string Header,string Footer) ReadHeaderFooter(string source,int index)

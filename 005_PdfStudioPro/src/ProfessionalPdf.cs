@@ -521,7 +521,7 @@ internal static class ProfessionalPdf
     /// <summary>
     /// Blank or whitespace-only text becomes null, which clears the entry.
     /// </summary>
-    private static string? Optional(string value) => string.IsNullOrWhiteSpace(value) ? (string?)null : value;
+    private static string? Optional(string value) => string.IsNullOrWhiteSpace(value) ? null : value;
 
     private static void UpdatePropertiesXmp(
         PdfDocument document, DocumentProperties properties,
