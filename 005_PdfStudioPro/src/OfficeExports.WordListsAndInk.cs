@@ -85,7 +85,7 @@ internal static partial class OfficeExports
         internal WordInk(PdfEngine.HighlightTarget[] annotations, Func<PdfEngine.TextGlyph[]> glyphs, Func<System.Windows.Media.Imaging.BitmapSource> page)
         {
             // Only annotations of subtype 9 feed highlight colours, one entry per area.
-            highlights = [.. annotations.Where(annotation => annotation.Subtype == 9).SelectMany(annotation => annotation.Areas.Select(area => (area, annotation.Color)))];
+            highlights = [.. annotations.Where(annotation => annotation.Subtype == PdfEngine.HighlightSubtype).SelectMany(annotation => annotation.Areas.Select(area => (area, annotation.Color)))];
             this.glyphs = new Lazy<PdfEngine.TextGlyph[]>(glyphs);
             this.page = page;
         }

@@ -230,7 +230,7 @@ internal static partial class PdfEngine
         GCHandle gc = GCHandle.Alloc(data, GCHandleType.Pinned);
         try
         {
-            nint bitmap = Require(FPDFBitmap_CreateEx(area.Width, area.Height, 3,
+            nint bitmap = Require(FPDFBitmap_CreateEx(area.Width, area.Height, Bgrx,
                 gc.AddrOfPinnedObject(), stride));
             try
             {
@@ -241,7 +241,7 @@ internal static partial class PdfEngine
                 // pixelWidth×pixelHeight, and the negative offset places the area's corner at
                 // bitmap origin 0,0.
                 FPDF_RenderPageBitmap(bitmap, page.Handle, -area.X, -area.Y,
-                    pixelWidth, pixelHeight, 0, annotations ? 1 : 0);
+                    pixelWidth, pixelHeight, 0, annotations ? DrawAnnotations : 0);
                 if (annotations)
                 {
                     if (document.Xfa is { } xfa)
@@ -488,7 +488,7 @@ internal static partial class PdfEngine
             for (int i = 0; i < FPDFPage_CountObjects(page.Handle); i++)
             {
                 nint obj = FPDFPage_GetObject(page.Handle, i);
-                if (FPDFPageObj_GetType(obj) != 1) continue;
+                if (FPDFPageObj_GetType(obj) != FPDF_PAGEOBJ_TEXT) continue;
                 // The first call returns the needed byte count, including the UTF-16 terminator.
                 // Below 2 means no text, and objects above 4096 bytes are skipped.
                 uint required = FPDFTextObj_GetText(obj, text.Handle, null, 0);
@@ -539,7 +539,7 @@ internal static partial class PdfEngine
             };
             // The annotation handle is always closed, even when setting a value fails. The note
             // itself stays on the page.
-            nint note = Require(FPDFPage_CreateAnnot(page.Handle, 1));
+            nint note = Require(FPDFPage_CreateAnnot(page.Handle, NoteSubtype));
             try
             {
                 Require(FPDFAnnot_SetRect(note, ref rect));
@@ -560,7 +560,7 @@ internal static partial class PdfEngine
             {
                 // The index may now point to a different annotation. Only a subtype-1 annotation
                 // is accepted as the note being edited.
-                if (FPDFAnnot_GetSubtype(note) != 1)
+                if (FPDFAnnot_GetSubtype(note) != NoteSubtype)
                     throw new InvalidOperationException(UiText.Get(
                         "La nota non è più disponibile."));
                 Require(FPDFAnnot_SetStringValue(note, "Contents", value));
@@ -604,7 +604,7 @@ internal static partial class PdfEngine
             if (annotation == 0) continue;
             try
             {
-                if (FPDFAnnot_GetSubtype(annotation) != 1 ||
+                if (FPDFAnnot_GetSubtype(annotation) != NoteSubtype ||
                     FPDFAnnot_GetRect(annotation, out PdfRect value) == 0) continue;
                 if (FPDF_PageToDevice(page.Handle, 0, 0, 10000, 10000, 0,
                         value.Left, value.Top, out int firstX, out int firstY) == 0 ||
@@ -685,7 +685,7 @@ internal static partial class PdfEngine
         nint bitmap = 0;
         try
         {
-            bitmap = Require(FPDFBitmap_CreateEx(width, height, 3,
+            bitmap = Require(FPDFBitmap_CreateEx(width, height, Bgrx,
                 handle.AddrOfPinnedObject(), stride));
             Require(FPDFImageObj_SetBitmap(0, 0, obj, bitmap));
         }

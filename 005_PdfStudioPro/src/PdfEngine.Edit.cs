@@ -187,7 +187,7 @@ static partial class PdfEngine
             int count=Pdfium.FPDFPage_CountObjects(page.Handle);
             for(int index=0;index<count;index++)
             {
-                nint item=Pdfium.FPDFPage_GetObject(page.Handle,index);if(Pdfium.FPDFPageObj_GetType(item)!=1)continue;
+                nint item=Pdfium.FPDFPage_GetObject(page.Handle,index);if(Pdfium.FPDFPageObj_GetType(item)!=Pdfium.FPDF_PAGEOBJ_TEXT)continue;
                 string markedKind=DecorationMark(item,out nint tag);
                 if(markedKind!=null)
                 {
@@ -290,7 +290,7 @@ static partial class PdfEngine
                     bool scan=studioMark!=0&&ReadStudioValue(studioMark,"Scan",16)!="1";
                     // Render modes 3 and 7 draw no visible fill or stroke, as used for text laid
                     // over scans.
-                    bool hiddenText=item!=0&&FPDFTextObj_GetTextRenderMode(item) is 3 or 7;
+                    bool hiddenText=item!=0&&FPDFTextObj_GetTextRenderMode(item) is Pdfium.FPDF_TEXTRENDERMODE_INVISIBLE or Pdfium.FPDF_TEXTRENDERMODE_CLIP;
                     mode=(scan,hiddenText);objectModes[item]=mode;
                 }
                 glyphs.Add(new(bounds,new System.Text.Rune((int)unicode).ToString(),separator,mode.Scan,mode.HiddenText));separator="";
@@ -334,7 +334,7 @@ static partial class PdfEngine
             // The inserted image is taken to be the last object on the page; any other type aborts
             // the edit.
             nint visual=Require(Pdfium.FPDFPage_GetObject(page.Handle,Pdfium.FPDFPage_CountObjects(page.Handle)-1));
-            if(Pdfium.FPDFPageObj_GetType(visual)!=3)throw new InvalidOperationException(UiText.Get("Impossibile inserire la forma."));
+            if(Pdfium.FPDFPageObj_GetType(visual)!=Pdfium.FPDF_PAGEOBJ_IMAGE)throw new InvalidOperationException(UiText.Get("Impossibile inserire la forma."));
             Require(FPDFPageObj_AddMark(visual,LineShapeMark));
             Require(Pdfium.FPDFPage_GenerateContent(page.Handle));
         },index);
@@ -347,7 +347,7 @@ static partial class PdfEngine
             // Objects are searched from last to first, so the topmost one under the point wins.
             for(int index=Pdfium.FPDFPage_CountObjects(page.Handle)-1;index>=0;index--)
             {
-                nint item=Pdfium.FPDFPage_GetObject(page.Handle,index);if(Pdfium.FPDFPageObj_GetType(item)!=3||!GetPageBounds(page,item,out var bounds))continue;
+                nint item=Pdfium.FPDFPage_GetObject(page.Handle,index);if(Pdfium.FPDFPageObj_GetType(item)!=Pdfium.FPDF_PAGEOBJ_IMAGE||!GetPageBounds(page,item,out var bounds))continue;
                 string kind=OcrImageKind(item);
                 // Images thinner than 0.002 of the page are skipped so they cannot catch clicks.
                 bounds.Intersect(new Rect(0,0,1,1));if(bounds.IsEmpty||bounds.Width<=.002||bounds.Height<=.002||!bounds.Contains(position))continue;

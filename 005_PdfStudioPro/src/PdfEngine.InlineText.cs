@@ -188,7 +188,7 @@ internal static partial class PdfEngine {
         for(int index=0;index<Pdfium.FPDFPage_CountObjects(page.Handle);index++) {
             var item=Require(Pdfium.FPDFPage_GetObject(page.Handle,index));
             // Type 1 with render mode 3 is invisible text, kept apart so it can survive a restore.
-            if(Pdfium.FPDFPageObj_GetType(item)==1&&FPDFTextObj_GetTextRenderMode(item)==3) {
+            if(Pdfium.FPDFPageObj_GetType(item)==Pdfium.FPDF_PAGEOBJ_TEXT&&FPDFTextObj_GetTextRenderMode(item)==Pdfium.FPDF_TEXTRENDERMODE_INVISIBLE) {
                 hiddenText.Add(item);continue;
             }
             // Any other object that is not raster, or whose bounds cannot be read, disqualifies
@@ -205,10 +205,10 @@ internal static partial class PdfEngine {
 
     static bool IsRaster(IntPtr item,int depth) {
         int type=Pdfium.FPDFPageObj_GetType(item);
-        if(type==3)return true;
+        if(type==Pdfium.FPDF_PAGEOBJ_IMAGE)return true;
         // Form objects count as raster only if every nested object is raster; depth stops at 8 to
         // bound recursion on deeply nested forms.
-        if(type!=5||depth>=8)return false;
+        if(type!=(int)PageObjectType.Form||depth>=8)return false;
         int count=FPDFFormObj_CountObjects(item);if(count<=0)return false;
         for(int index=0;index<count;index++) {
             IntPtr nested=FPDFFormObj_GetObject(item,index);

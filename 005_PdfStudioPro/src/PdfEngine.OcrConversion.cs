@@ -238,7 +238,7 @@ static partial class PdfEngine
                             // from the last index down keeps the remaining indices valid while
                             // objects are removed.
                             if (Pdfium.FPDFPageObj_GetType(old) == Pdfium.FPDF_PAGEOBJ_TEXT &&
-                                FPDFTextObj_GetTextRenderMode(old) is 3 or 7 &&
+                                FPDFTextObj_GetTextRenderMode(old) is Pdfium.FPDF_TEXTRENDERMODE_INVISIBLE or Pdfium.FPDF_TEXTRENDERMODE_CLIP &&
                                 GetPageBounds(page, old, out var oldBounds) &&
                                 masks.Any(mask => oldBounds.Left >= mask.Left - 0.012 && oldBounds.Right <= mask.Right + 0.012 &&
                                                    oldBounds.Top >= mask.Top - 0.012 && oldBounds.Bottom <= mask.Bottom + 0.012))
@@ -321,7 +321,7 @@ static partial class PdfEngine
                         n => Pdfium.FPDFPage_GetObject(page.Handle, n))
                         .All(item => { int type = Pdfium.FPDFPageObj_GetType(item); return type is Pdfium.FPDF_PAGEOBJ_IMAGE or Pdfium.FPDF_PAGEOBJ_SHADING ||
                                                        (Pdfium.FPDFPageObj_GetType(item) == Pdfium.FPDF_PAGEOBJ_TEXT &&
-                                                        ((type = FPDFTextObj_GetTextRenderMode(item)) is 3 or 7)); }))
+                                                        ((type = FPDFTextObj_GetTextRenderMode(item)) is Pdfium.FPDF_TEXTRENDERMODE_INVISIBLE or Pdfium.FPDF_TEXTRENDERMODE_CLIP)); }))
                     rendered = RenderPage(document, page, 3.35, 3600, "", false).Bitmap;
             }
             finally

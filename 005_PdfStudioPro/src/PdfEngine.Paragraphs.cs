@@ -154,7 +154,7 @@ internal static partial class PdfEngine
     {
         var originals=(box.Paragraph??(removeObject is{} index?[index]:[])).Select(i=>Pdfium.FPDFPage_GetObject(page.Handle,i)).ToArray();
         // Type 1 is text in PDFium, and only text objects can be replaced by a text box.
-        if(originals.Any(item=>Pdfium.FPDFPageObj_GetType(item)!=1))
+        if(originals.Any(item=>Pdfium.FPDFPageObj_GetType(item)!=Pdfium.FPDF_PAGEOBJ_TEXT))
             throw new InvalidOperationException(UiText.Get("L’oggetto selezionato non è testo."));
         if(box.InlineRows is not null) {DrawInlineRows(doc,page,box);FinishTextEdit();return;}
         // An embedded font is needed for studio fonts and for any character outside ASCII, which

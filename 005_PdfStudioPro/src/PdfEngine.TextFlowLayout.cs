@@ -131,7 +131,7 @@ namespace PdfStudioPro
                     // Render modes 3 and 7 draw nothing visible, so those objects are never
                     // treated as flowing rows.
                     var ocrRow = type == (int)PageObjectType.Text &&
-                                 FPDFTextObj_GetTextRenderMode(item) is not 3 and not 7;
+                                 FPDFTextObj_GetTextRenderMode(item) is not Pdfium.FPDF_TEXTRENDERMODE_INVISIBLE and not Pdfium.FPDF_TEXTRENDERMODE_CLIP;
                     if (table != 0 || ocrRow ||
                         type is (int)PageObjectType.Image or (int)PageObjectType.Form)
                         items.Add((i, area, group ??

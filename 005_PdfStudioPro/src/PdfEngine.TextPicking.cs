@@ -128,8 +128,8 @@ static partial class PdfEngine
                 {
                     // Render mode 3 is invisible text and 7 only adds to the clip, so neither can
                     // be seen or clicked.
-                    case 3: continue;
-                    case 7: continue;
+                    case Pdfium.FPDF_TEXTRENDERMODE_INVISIBLE: continue;
+                    case Pdfium.FPDF_TEXTRENDERMODE_CLIP: continue;
                 }
                 if (picked == null && TableMark(item) != 0) continue;
                 if (DecorationMark(item, out _) != null) continue;
@@ -319,8 +319,8 @@ static partial class PdfEngine
                 if (Pdfium.FPDFPageObj_GetType(item) != Pdfium.FPDF_PAGEOBJ_TEXT) continue;
                 switch (FPDFTextObj_GetTextRenderMode(item))
                 {
-                    case 3: continue;
-                    case 7: continue;
+                    case Pdfium.FPDF_TEXTRENDERMODE_INVISIBLE: continue;
+                    case Pdfium.FPDF_TEXTRENDERMODE_CLIP: continue;
                 }
                 if (word && (FPDFTextObj_GetTextRenderMode(item) != 0 || !HorizontalWordText(page, item))) continue;
                 if (!GetPageBounds(page, item, out var box) || box.Width <= 0 || box.Height <= 0) continue;

@@ -28,116 +28,116 @@ internal static partial class PdfEngine
     private const string OcrIllustrationMark = "SelneRaOcrIllustration";
     private const double ContinuationTop = 0.055;
     private const double ContinuationBottom = 0.95;
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFAnnot_GetColor(nint annotation, int colorType,
         out uint red, out uint green, out uint blue, out uint alpha);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern nuint FPDFAnnot_CountAttachmentPoints(nint annotation);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFAnnot_GetAttachmentPoints(nint annotation, nuint index,
         out AnnotationQuad quad);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFPage_RemoveAnnot(nint page, int index);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFPage_GetAnnotIndex(nint page, nint annotation);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern nint FPDFAnnot_GetLinkedAnnot(nint annotation,
         [MarshalAs(UnmanagedType.LPStr)] string key);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFPageObj_GetMatrix(nint item, out Pdfium.PageMatrix matrix);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFImageObj_GetImagePixelSize(nint image, out uint width, out uint height);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern nint FPDFImageObj_GetRenderedBitmap(nint document, nint page, nint image);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern nint FPDFImageObj_GetBitmap(nint image);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFBitmap_GetWidth(nint bitmap);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFBitmap_GetHeight(nint bitmap);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFBitmap_GetStride(nint bitmap);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFBitmap_GetFormat(nint bitmap);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern nint FPDFBitmap_GetBuffer(nint bitmap);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFText_IsGenerated(nint text, int index);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFText_GetCharOrigin(nint text, int index, out double x, out double y);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern uint FPDF_GetDocPermissions(nint document);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern uint FPDFText_GetUnicode(nint page, int index);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFText_GetCharBox(nint page, int index, out double left, out double right,
         out double bottom, out double top);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFFont_GetWeight(nint font);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern nint FPDFText_LoadFont(nint document, byte[] data, uint size, int type, int cid);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern void FPDFFont_Close(nint font);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern nint FPDFPageObj_CreateNewRect(float x, float y, float width, float height);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFPath_SetDrawMode(nint path, int fill, int stroke);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFTextObj_GetTextRenderMode(nint text);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFPageObj_CountMarks(nint obj);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern nint FPDFPageObj_GetMark(nint obj, uint index);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern nint FPDFPageObj_AddMark(nint obj, [MarshalAs(UnmanagedType.LPStr)] string name);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFPageObjMark_GetName(nint mark, [Out] byte[] buffer, uint length, out uint actual);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFPageObjMark_GetParamStringValue(nint mark, [MarshalAs(UnmanagedType.LPStr)] string key, [Out] byte[] buffer, uint length, out uint actual);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFPageObjMark_SetStringParam(nint doc, nint obj, nint mark,
         [MarshalAs(UnmanagedType.LPStr)] string key, [MarshalAs(UnmanagedType.LPStr)] string value);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern nint FPDFTextObj_GetFont(nint item);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern nuint FPDFFont_GetFamilyName(nint font, [Out] byte[] name, nuint length);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern nuint FPDFFont_GetBaseFontName(nint font, [Out] byte[] name, nuint length);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern nint FPDFPageObj_CreateTextObj(nint document, nint font, float size);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFPageObj_GetFillColor(nint item, out uint r, out uint g, out uint b, out uint a);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFLink_Enumerate(nint page, ref int start, out nint link);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFLink_GetAnnotRect(nint link, out Pdfium.PdfRect rectangle);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern nint FPDFLink_GetDest(nint document, nint link);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern nint FPDFLink_GetAction(nint link);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern uint FPDFAction_GetType(nint action);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern nint FPDFAction_GetDest(nint document, nint action);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFDest_GetDestPageIndex(nint document, nint destination);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFDest_GetLocationInPage(nint destination, out int hasX, out int hasY,
         out int hasZoom, out float x, out float y, out float zoom);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDF_RenderPage(nint dc, nint page, int x, int y, int width, int height,
         int rotate, int flags);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFPage_InsertObjectAtIndex(nint page, nint item, nuint index);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFImageObj_LoadJpegFileInline(nint pages, int count, nint image, ref PdfMemoryFile file);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFFormObj_CountObjects(nint form);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern nint FPDFFormObj_GetObject(nint form, int index);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern nint FPDFText_GetTextObject(nint textPage, int index);
-    [DllImport("pdfstudio-pdfium", CallingConvention = CallingConvention.StdCall)]
+    [DllImport(Pdfium.Library, CallingConvention = CallingConvention.StdCall)]
     private static extern int FPDFText_HasUnicodeMapError(nint textPage, int index);
     private static readonly object Gate = new();
 
@@ -288,7 +288,7 @@ internal static partial class PdfEngine
                 var type = Pdfium.FPDFPageObj_GetType(item);
                 // Object type 3 is an image and type 5 is a form. Images smaller than 0.2% of the
                 // page in either direction are ignored.
-                if (type == 3 && GetImageViewBounds(page, item, hierarchy, out var bounds))
+                if (type == Pdfium.FPDF_PAGEOBJ_IMAGE && GetImageViewBounds(page, item, hierarchy, out var bounds))
                 {
                     bounds.Intersect(new Rect(0, 0, 1, 1));
                     if (!bounds.IsEmpty && bounds.Width > 0.002 && bounds.Height > 0.002)
@@ -310,7 +310,7 @@ internal static partial class PdfEngine
                         }
                     }
                 }
-                else if (includeNested && type == 5 && children.Length < 12 &&
+                else if (includeNested && type == (int)PageObjectType.Form && children.Length < 12 &&
                          FPDFPageObj_GetMatrix(item, out var matrix) != 0)
                 {
                     var nested = new System.Windows.Media.Matrix(matrix.A, matrix.B, matrix.C, matrix.D,
@@ -378,7 +378,7 @@ internal static partial class PdfEngine
             // inward.
             foreach (var child in target.Children ?? Array.Empty<int>())
                 item = Require(FPDFFormObj_GetObject(item, child));
-            if (Pdfium.FPDFPageObj_GetType(item) != 3)
+            if (Pdfium.FPDFPageObj_GetType(item) != Pdfium.FPDF_PAGEOBJ_IMAGE)
                 throw new InvalidOperationException(UiText.Get("Immagine non disponibile."));
             if (withoutRotation && target.Frame is not null)
             {
