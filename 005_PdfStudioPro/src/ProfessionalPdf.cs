@@ -166,9 +166,9 @@ internal static class ProfessionalPdf
         for (var i = 0; i < annotations.Count; i++)
         {
             var annotation = annotations[i];
-            // Annotation flag mask 35 covers Invisible (1), Hidden (2) and NoView (32). Widgets
-            // with any of these are not offered for editing.
-            if (annotation.Subtype != "Widget" || (annotation.Dictionary.GetInt(PdfName.F, 0) & 35) != 0)
+            // The flag mask covers Invisible (1), Hidden (2) and NoView (32). Widgets with any of
+            // these are not offered for editing.
+            if (annotation.Subtype != "Widget" || (annotation.Dictionary.GetInt(PdfName.F, 0) & (int)(AnnotationFlags.Invisible | AnnotationFlags.Hidden | AnnotationFlags.NoView)) != 0)
             {
                 continue;
             }
