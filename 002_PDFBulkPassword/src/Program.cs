@@ -867,7 +867,7 @@ namespace PDFBulkPassword
 
             Console.ForegroundColor = ConsoleColor.DarkGray;
 
-            Console.WriteLine("Version 0.1.0");
+            Console.WriteLine("Version " + ApplicationVersion);
 
             Console.WriteLine(
                 "Written by Tom Torvedex (https://www.torvedex.example)");
