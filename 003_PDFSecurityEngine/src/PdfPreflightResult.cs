@@ -169,17 +169,17 @@ public class PdfPreflightResult
 
         output.AppendLine(
             "OpenAction: " +
-            YesNo(HasOpenAction)
+            DetectedOrNone(HasOpenAction)
         );
 
         output.AppendLine(
             "Additional Actions: " +
-            YesNo(HasAdditionalActions)
+            DetectedOrNone(HasAdditionalActions)
         );
 
         output.AppendLine(
             "Launch Action: " +
-            YesNo(HasLaunchAction)
+            DetectedOrNone(HasLaunchAction)
         );
 
         output.AppendLine(
@@ -189,12 +189,12 @@ public class PdfPreflightResult
 
         output.AppendLine(
             "XFA: " +
-            YesNo(HasXfa)
+            DetectedOrNone(HasXfa)
         );
 
         output.AppendLine(
             "AcroForm: " +
-            YesNo(HasAcroForm)
+            DetectedOrNone(HasAcroForm)
         );
 
         // This prints UrlCount, a separately settable value, not Urls.Count. The scanner keeps the
@@ -236,8 +236,8 @@ public class PdfPreflightResult
                 {
                     output.AppendLine("  Length: " + js.Length + " characters");
                     output.AppendLine("  SHA-256: " + js.Sha256);
-                    output.AppendLine("  eval(): " + YesNo(js.HasEval));
-                    output.AppendLine("  atob(): " + YesNo(js.HasAtob));
+                    output.AppendLine("  eval(): " + DetectedOrNone(js.HasEval));
+                    output.AppendLine("  atob(): " + DetectedOrNone(js.HasAtob));
                     output.AppendLine();
 
                     output.AppendLine("  Code:");
@@ -325,7 +325,7 @@ public class PdfPreflightResult
     /// <summary>
     /// Gives the same wording as the JavaScript and embedded-file lines: "DETECTED" or "None".
     /// </summary>
-    private string YesNo(bool value)
+    private string DetectedOrNone(bool value)
     {
         string result;
 

@@ -98,20 +98,20 @@ namespace PDFSecurityEngine
 
             try
             {
-                var sensitive =
+                var result =
                     PdfPreflightScanner.Scan(filePath, userPassword);
 
                 // No banner is printed in JSON mode, so standard output holds only the JSON
                 // document.
                 if (jsonMode)
                 {
-                    Console.WriteLine(JsonReportWriter.SerializeSuccess(sensitive));
+                    Console.WriteLine(JsonReportWriter.SerializeSuccess(result));
                     return 0;
                 }
 
                 DisplayBanner();
 
-                string output = sensitive.ToDisplayText();
+                string output = result.ToDisplayText();
                 // Colouring depends on ToDisplayText containing this exact string. If the wording
                 // differs, the report prints uncoloured through the else branch.
                 const string riskMarker = "RESULT: POTENTIALLY RISKY CONTENT DETECTED";
