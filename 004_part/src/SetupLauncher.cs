@@ -139,13 +139,13 @@ internal static class SetupLauncher
 
         void UpdateLanguage()
         {
-            Language l = Selected;
-            title.Text = l.Title; label.Text = l.Label; choices.AccessibleName = l.Label; note.Text = l.Note;
+            Language language = Selected;
+            title.Text = language.Title; label.Text = language.Label; choices.AccessibleName = language.Label; note.Text = language.Note;
             printer.Text = PrinterOptions[choices.SelectedIndex];
             usage.Text = PrivacyLabels[choices.SelectedIndex, 0];
             device.Text = PrivacyLabels[choices.SelectedIndex, 1];
             privacy.Text = PrivacyLabels[choices.SelectedIndex, 2];
-            next.Text = l.Next; cancel.Text = l.Cancel;
+            next.Text = language.Next; cancel.Text = language.Cancel;
         }
     }
 
