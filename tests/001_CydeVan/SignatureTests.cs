@@ -117,6 +117,11 @@ public class SignatureTests
         Assert.Equal((PadesLevel.BaselineLTA, RevocationStatus.Good), (signature.Level!.Value, signature.Revocation!.Value));
         Assert.False(signature.HasDisallowedChanges);
 
+        // revocation data without any time-stamp leaves the signature at B, since LT builds on T
+        byte[] untimed = PdfSigner.Sign(FormPdf(), signer, new PdfSignatureOptions(), [pki.Root]);
+        Assert.Equal(PadesLevel.BaselineB, Assert.Single(PdfSignatureValidator.Validate(
+            PdfLtv.AddValidationData(untimed, new LtvOptions { RevocationSource = pki.RevocationSource() }).Pdf, options)).Level);
+
         // the signer's certificate revoked an hour ago: judged at the signature's time-stamp, so a
         // signature stamped two hours ago stays good
         pki.TimestampAge = TimeSpan.FromHours(2);
