@@ -79,8 +79,8 @@ public static class PdfSignatureValidator
             // protects an earlier signature; one in the same or an earlier revision does not.
             bool timestampCoversIt = results.Any(r => r.IsDocumentTimestamp && r.IsIntegrityValid && r.SignedRevisionLength > result.SignedRevisionLength);
 
-            // LTA needs both revision data and a covering document time-stamp, LT revision data and
-            // the signature's own time-stamp; a time-stamp alone, embedded or covering, gives T.
+            // LTA needs both revocation data and a covering document time-stamp, LT revocation data
+            // and the signature's own time-stamp; a time-stamp alone, embedded or covering, gives T.
             result.Level = hasRevocationData && timestampCoversIt ? PadesLevel.BaselineLTA
                 : hasRevocationData && result.HasTimestamp ? PadesLevel.BaselineLT
                 : result.HasTimestamp || timestampCoversIt ? PadesLevel.BaselineT
